@@ -1,0 +1,384 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Windows.Forms;
+using System.Runtime.InteropServices;
+using System.Management;
+using System.Security.Cryptography;
+using System.Media;
+using NationalInstruments.DAQmx;
+using FTD2XX_NET;
+namespace App {
+	internal partial class BasicParser : Language {
+
+		private bool CompileStateTable(IFileLoader loader) {
+			string bb = ""; // Forward declaration
+
+			// Directives are read in a first pass over the whole text. Position and the line count
+			// are then reset so the main pass starts again from the top.
+			Position = 0;
+			lastPosition = 0; // reset line offset
+			statementStart = 0; // reset word offset
+			LastStart = 1; // reset line number
+			ParseDirectives(loader);
+			Position = 0;
+			LastStart = 0;
+
+			if (!ParsePreamble()) return false;
+
+			// reset
+			CurrentState.State.TokenStart = Position;
+
+			// Starts at 1 and is increased before use, so the first unnumbered state set is
+			// labelled "unknown 2".
+			int state_set_number_field = 1; // Parse state requires 1 ahead
+			lastPosition = Position; // state set can occur on same line as text
+			// Main loop: each pass may read a state-set header, then a state header, then one
+			// input list and its statements.
+			while (Position<SelectedKey.Length) {
+				if (CurrentState.Cancelled) return false;
+				// Lets the UI repaint and process a cancel request during long compiles.
+				// Cancellation is checked at the top of each pass.
+				System.Windows.Forms.Application.DoEvents();
+				ScanPercentSection(); // Get to next line
+				statementStart = Position; // New word
+
+				if (TryConsumeToken(Language.KeyDescriptions[Language.Keyword.StateSet])) { // parse state set
+					int this_line_number = lineStart;
+					CurrentState.Diagnostics.TryAdd(CurrentState.Positions.GetSpan(lastPosition, Position), Language.HighlightKind.StateSetHeader, "State set definition"); // So we don't report it again
+					state_set_number_field++;
+					int bh;
+					if (TryReadSignedInteger(out bh)) { // If number is valid Issue 295
+						InputHandler.BeginStateSet(bh.ToString(), CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetLocation(Position - Language.KeyDescriptions[Language.Keyword.StateSet].Length));
+						// The line-by-itself check runs twice: before the comma, for text earlier
+						// on the line, and after skipping whitespace, for text later on the same
+						// line.
+						if (statementStart != lineStart) { // If S.S. is on same line at another word
+							CurrentState.ReportError(statementStart, Position, "STATE SET declaration S.S." + bh.ToString() + " is not on a line by itself. Although MedEdit can interpret this, TRANS may give a cryptic error.");
+						}
+
+						if (!TryConsumeToken(",")) { // Fixup the comma needed for next parse
+							CurrentState.ReportError(statementStart, Position, "Need comma after state set declaration");
+						}
+						SkipWhitespace(); // Error reporting resets...
+
+						if (lineStart == this_line_number) {
+							CurrentState.ReportError(statementStart, Position, "STATE SET declaration S.S." + bh.ToString() + " is not on a line by itself. Although MedEdit can interpret this, TRANS may give a cryptic error.");
+						}
+
+					} else {
+						this.ReportError(lastPosition, Position, "S.S. should be followed by state set number.");
+						InputHandler.BeginStateSet("unknown " + state_set_number_field.ToString(), CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetLocation(Position - Language.KeyDescriptions[Language.Keyword.StateSet].Length));
+					}
+					ScanPercentSection();
+				}
+
+				statementStart = Position; // set new word offset on line
+				if (TryConsumeToken("s")) { // parse state declaration
+					// bd points at the "s" just consumed. If no number follows, Position is
+					// restored here so the "s" can be reparsed as an input or statement.
+					int bd = Position-1; // ISSUE 233
+					CurrentState.State.TokenStart = bd; // ISSUE 233
+					int this_state_number_field;
+					if (TryReadSignedInteger(out this_state_number_field)) {
+						int eend = Position;
+						int this_line_number = lineStart;
+						if (!TryConsumeToken(",")) { // So that statement can begin
+							CurrentState.ReportError(bd, eend, "Need comma after state name");
+						}
+
+						// A state number of zero or below is reported, but the state is still
+						// registered.
+						if (this_state_number_field <= 0) {
+							ReportError(bd, eend, "State number cannot be zero or negative");
+						}
+						if (bd != lineStart) {
+							CurrentState.ReportError(bd, Position, "STATE declaration S" + this_state_number_field.ToString() + " is not on a line by itself. Although MedEdit can interpret this, TRANS may give a cryptic error.");
+						}
+
+						CurrentState.Diagnostics.TryAdd(CurrentState.Positions.GetSpan(statementStart, Position - 1), Language.HighlightKind.StateHeader, "Beginning of state S" + this_state_number_field.ToString()); // So we don't report it again
+
+						if (!InputHandler.TryBeginState("S" + this_state_number_field.ToString(), CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetSpan(bd, Position), out bb)) {
+							ReportError(statementStart, Position, bb);
+						}
+						SkipWhitespace();
+
+						if (lineStart == this_line_number) {
+							CurrentState.ReportError(statementStart, Position, "STATE declaration S" + this_state_number_field.ToString() + " is not on a line by itself. Although MedEdit can interpret this, TRANS may give a cryptic error.");
+						}
+						ScanPercentSection();
+					} else { // not a state declaration, so we skip
+						// Rewind so the "s" is handled as ordinary text later in the loop.
+						Position = bd;
+					}
+				} else if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.AllowEnhancedCode)) { // parse state name alias Issue 275
+					if (TryConsumeToken("_")) {
+						int subvv = Position-1; // the "_"
+						string state_name_this;
+
+						if (TryReadIdentifier(out state_name_this)) {
+							CurrentState.Diagnostics.TryAdd(CurrentState.Positions.GetSpan(statementStart, Position), Language.HighlightKind.StateHeader, "Beginning of state _" + state_name_this); // So we don't report it again
+							if (!InputHandler.TryBeginState(state_name_this, CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetSpan(subvv, Position), out bb)) {
+								ReportError(statementStart, Position, bb);
+							}
+							ScanPercentSection();
+						} else { // not a state name, so we skip
+							// Rewind to the "_" when no identifier follows it.
+							Position = subvv; // rewind
+						}
+					}
+				}
+
+				int bf_35_begin = Position;
+				int input_count = 0;
+				List<Language.Expression> input_args_val_aa2 = new List<Language.Expression>();
+				List<Language.CommandCode> input_types_aa2 = new List<Language.CommandCode>();
+				List<Language.Expression> input_condition_args_val_aa2 = new List<Language.Expression>();
+				// If a register name can be read where an input was expected, the state is treated
+				// as empty. Position is rewound so the outer loop reparses that text.
+				if (this.ReadRegisterName()!=null) { // ISSUE: Changed to cope with Enhanced state machine
+					this.ReportError(bf_35_begin, Position, "Previous state appears to be empty.");
+					Position=bf_35_begin;
+				} else {
+					while (true) { // Parse input descriptions separated by equal signs
+						if (CurrentState.Cancelled) return false;
+						bool providedinput = false;
+						if (TryConsumeToken("%")) {
+							Position++; // Skip %
+							string input_mnemonic;
+							this.ReadUntil("%", out input_mnemonic);
+						}
+						// A leading %...% mnemonic is skipped. If no arithmetic value follows, the
+						// condition value defaults to 1 and providedinput is set, so a bare ":" or
+						// "!" is then not taken as a timed input.
+						Language.Expression this_input_condition_value;
+						if (!TryParseArithmetic(out this_input_condition_value, out bb, true)) { // Might not be an argument such as %CLOCK% which is an alias to #K0%L
+							this_input_condition_value = new Language.Expression(1.0m, null);
+							providedinput = true;
+						}
+						this.SkipWhitespace();
+						// Halt means "no valid input". Only non-Halt inputs are added to the three
+						// lists, so the lists always stay the same length.
+						Language.CommandCode input_type_aa2 = Language.CommandCode.Halt;
+						this.statementStart = this.Position; // ISSUE: fixup location of input
+						if (this.TryConsumeToken("#")) {
+							if (this.Position >= this.SelectedKey.Length) break;
+							char input_symbol = this.SelectedKey[this.Position];
+							this.Position++;
+							input_symbol = Char.ToUpper(input_symbol);
+							input_count++;
+
+							inputDescription.Clear();
+							switch (input_symbol) {
+								case 'T':
+									input_type_aa2 = Language.CommandCode.Nop;
+									inputDescription.Append("Respond after specified time in ticks");
+									break;
+								case 'R':
+									input_type_aa2 = Language.CommandCode.Start;
+									inputDescription.Append("Respond to a hardware input");
+									break;
+								case 'Z':
+									input_type_aa2 = Language.CommandCode.Get;
+									inputDescription.Append("Respond to Z pulse");
+									break;
+								case 'K':
+									input_type_aa2 = Language.CommandCode.Set;
+									inputDescription.Append("Respond to K pulse");
+									break;
+								case 'S':
+									// Step back onto the 'S' so the whole word START can be
+									// matched. Any other #S... is reported as unrecognized and
+									// keeps the Halt type.
+									this.Position--;
+									if (this.TryConsume("START")) {
+										input_type_aa2 = Language.CommandCode.Jump;
+										inputDescription.Append("Input condition that is met when START command is issued");
+									} else {
+										ReportError(statementStart, this.Position, "Unrecognized input type");
+									}
+									break;
+								default:
+									input_type_aa2 = Language.CommandCode.Halt;
+									ReportError(statementStart, this.Position, "Unrecognized input type");
+									break;
+							}
+							// Let's tag it
+							if (input_type_aa2 != Language.CommandCode.Halt) {
+								this.CurrentState.Diagnostics.TryAdd(this.CurrentState.Positions.GetSpan(this.statementStart, this.Position), Language.HighlightKind.InputCondition, inputDescription.ToString());
+							}
+						} else {
+							this.SkipWhitespace(); // reset on error
+							// With no "#", a ":" or "!" right after a parsed value marks a timed
+							// input and counts as Nop. A defaulted value is excluded so empty text
+							// is not mistaken for an input.
+							if (!providedinput && (this.MatchesAt(":") || this.MatchesAt("!"))) { // Issue 297, Support TIM inputs
+								input_count++;
+								input_type_aa2 = Language.CommandCode.Nop;
+							} else {
+								if (this.Position >= this.SelectedKey.Length) break;
+								input_type_aa2 = Language.CommandCode.Halt; // Error
+								ReportError(statementStart, this.Position, "Expected an input designation here (e.g. #R, #Z, #K, or time designation) followed by a colon.  Are you missing a pound \"#\" symbol?  This error may also indicate that previous line is malformed.");
+							}
+						}
+
+						if (input_type_aa2 != Language.CommandCode.Halt) {
+							this.CurrentState.State.TokenStart = this.Position; // New input token begins
+							Language.Expression input_arg_val_aa2 = null;
+							switch (input_type_aa2) {
+								case Language.CommandCode.Start: // Fall through
+								case Language.CommandCode.Set: // Fall through
+								case Language.CommandCode.Get:
+									if (!TryParseArithmetic(out input_arg_val_aa2, out bb, true)) {
+										ReportError(statementStart, Position, "Input statement " + Language.KeyNames[input_type_aa2] + " lacks numerical argument: " + bb);
+									}
+									break;
+							}
+							// Timers, START and timed inputs take no argument, and a failed parse
+							// leaves null, so -1 stands for "not provided" and keeps the lists
+							// aligned.
+							if (input_arg_val_aa2 == null)
+								input_arg_val_aa2 = new Language.Expression(-1.0, null); // not provided
+							input_types_aa2.Add(input_type_aa2);
+							input_args_val_aa2.Add(this_input_condition_value);
+							input_condition_args_val_aa2.Add(input_arg_val_aa2);
+						}
+						this.SkipWhitespace(); // reset on error
+						// Inputs chained with "!" loop for another condition. Anything else ends
+						// the input list.
+						if (!this.TryConsume("!")) break; // Not a TIM input, so we finish
+					}
+
+					if (input_types_aa2.Count > 0) { // Can be zero
+						if (!InputHandler.TryAddInputs(input_args_val_aa2, input_types_aa2, input_condition_args_val_aa2, CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetLocation(bf_35_begin), out bb)) {
+							ReportError(lastPosition, Position, bb);
+						}
+					} else { // Normally not okay
+						// With no inputs, an empty input set is still registered so the state is
+						// not lost. At end of text the span end is pulled back by one so it stays
+						// inside the source.
+						int fff = Position;
+						if (Position == SelectedKey.Length) fff--;
+						if (fff >= 0) {
+							ReportError(bf_35_begin, fff, "Input statement(s) expected, e.g. #K, #R, #T, #Z, but none were found.  Either you omitted an input, or previous line ended unintentionally with --->");
+							if (!InputHandler.TryAddInputs(null, null, null, CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetLocation(bf_35_begin), out bb)) {
+								ReportError(lastPosition, Position, bb);
+							}
+						}
+					}
+					if (Position >= SelectedKey.Length) { // We're at the end
+						lastPosition = Position;
+						break;
+					}
+					this.CurrentState.State.TokenStart = this.Position; // Statements begin
+					// The colon is only required when at least one input was parsed. Otherwise the
+					// missing-input error above already covers the line.
+					if (input_types_aa2.Count > 0 && !this.TryConsumeToken(":")) { // HARDWARE INPUTS: Warn if missing colon
+						this.ReportError(this.CurrentState.State.TokenStart, this.Position, "Missing colon after input and before statements");
+					}
+					if (this.Position >= this.SelectedKey.Length) {
+						this.lastPosition = this.Position;
+						break;
+					}
+					this.lastPosition = this.Position;
+					this.CurrentState.State.TokenStart = this.Position;
+					string bf3_op_code;
+					// If statement parsing fails, one raw statement is consumed so the loop makes
+					// progress instead of stalling at the same position.
+					if (!this.ParseStatements(0,false)) { // Begin actual statements
+						this.ReadStatement(out bf3_op_code);
+					}
+					// lastPosition marks where the next state, input or error span begins.
+					this.lastPosition = Position; // Update in case of syntax error
+				}
+			}
+
+			InputHandler.Finish(CurrentState.Positions.GetLocation(Position));
+
+			List<string> daq_channel_available = new List<string>();
+			foreach (KeyValuePair<string, decimal> channel in CurrentState.Channels) {  // Issue 697
+				if (CurrentState.Cancelled) return false;
+				daq_channel_available.Add(channel.Key);
+            }
+            // Every configured DAQ channel name is passed on as one statement with an empty span,
+            // since it comes from no position in the source.
+            InputHandler.Add(new Language.Statement(Language.Keyword.DaqChannels, daq_channel_available, CurrentState.Positions.GetSpan(0,0)));
+			InputHandler.Validate(CurrentState); // Handle constants never used etc.
+			// Process constants used and not used Issue 707
+			foreach (KeyValuePair<string, decimal> constant_iter in constants) {
+				// A use count of zero means the constant was defined but never referenced. This is
+				// only a warning and does not fail the compile.
+				if (constants.GetCount(constant_iter.Key) == 0) { // Issue 971
+					CurrentState.ReportWarning(constants.Lookup(constant_iter.Key), "Constant ^" + constant_iter.Key + " is defined but never used");
+				}
+			}
+			// The compile succeeds only when no errors were recorded. Warnings do not count.
+			return CurrentState.State.Errors.Length == 0;
+		}
+
+		/// <summary>
+		/// Moves past the next '\n' and increments the line count. Returns false without moving
+		/// past the end when no newline remains.
+		/// </summary>
+		private bool SkipLine() {
+			while (true) {
+				if (Position >= SelectedKey.Length) {
+					return false;
+				}
+				if (SelectedKey[Position] == '\n') {
+					break;
+				}
+				Position++; // increment first since newline might come later
+			}
+			Position++;
+			LastStart++;
+			CurrentState.State.TokenStart = Position;
+			return true;
+		}
+
+
+		/// <summary>
+		/// Same as SkipLine, but works on caller-supplied position and line counters. It still
+		/// updates the shared TokenStart.
+		/// </summary>
+		private bool SkipLine(ref int position, ref int lineNumber) {
+			while (true) {
+				if (position >= SelectedKey.Length) {
+					return false;
+				}
+				if (SelectedKey[position] == '\n') {
+					break;
+				}
+				position++; // increment first since newline might come later
+			}
+			position++;
+			lineNumber++;
+			CurrentState.State.TokenStart = position;
+			return true;
+		}
+		/// <summary>
+		/// Counts spaces and tabs as one each. Returns false if the text ends before any other
+		/// character, leaving Position at the end.
+		/// </summary>
+		private bool CountIndent(out int count) { // Skip consecutive whitespace
+			count = 0;
+			while (true) {
+				if (Position >= SelectedKey.Length) {
+					return false;
+				}
+				switch (SelectedKey[Position]) {
+					case ' ':
+						Position++;
+						count++;
+						break;
+					case '\t':
+						Position++;
+						count++;
+						break;
+					default:
+						return true;
+				}
+			}
+		}
+	}
+}

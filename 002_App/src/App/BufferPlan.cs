@@ -1,0 +1,141 @@
+using System;
+using System.Linq;
+using NationalInstruments.DAQmx;
+using NationalInstruments;
+
+namespace App
+{
+    class BufferPlan
+    {
+        private ParallelPortLatencyTester.DeviceInfo2 device;
+
+        public double SampleRate;
+        public int ChunkSize;
+        public int BufferLength;
+        public int PaddingSamples;
+        public int ReserveSamples;
+        public int ChannelCount;
+        public double WindowMs;
+        public int BufferSamples;
+        public int SpikeWindowSamples; // spike duration in samples
+        public int PreSpikeWindowSamples; // pre-spike duration in samples
+        public bool HighResolution;
+
+        private BufferPlan.BufferMode mode;
+        public enum BufferMode
+        {
+            Idle = 0, ChunkOnly = 1, FiveChunks = 2, FullBuffer = 3
+        }
+
+        public BufferPlan(int boxIndex, int channelsPerScan)
+        {
+            this.HighResolution = false;
+            MiteVex.DataStructures.DaqMap.DaqBoxDescriptor daqBoxDescriptor = ChannelHub.AppSession.DaqMap.DaqBoxDescriptorArray[boxIndex];
+            this.device = ChannelHub.AppSession.Devices[daqBoxDescriptor.DeviceIndex][daqBoxDescriptor.DeviceInstance];
+            this.ChannelCount = daqBoxDescriptor.NumChannels;
+            // Only USB-series extended boards that are not parallel devices use ten-millisecond
+            // chunks.
+            if (this.device != null && this.device.IsExtendedDevice() && !this.device.IsParallelDevice() && ((NiBoard.NiDevice)this.device).boardSeries == NiBoard.NiDevice.BoardSeries.UsbSeries)
+            {
+                this.HighResolution = true;
+            }
+            this.Configure(this.GetChannelRate(boxIndex), channelsPerScan);
+        }
+
+        public double GetChannelRate(int boxIndex)
+        {
+            // USV mode ignores channel count and uses up to 125 kHz.
+            if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode))
+                return Math.Min(125000, device.MaxMultiChannelRate);
+
+            double num1 = 0;
+            int num2 = ChannelHub.AppSession.DaqMap.GetConfiguredChannelCount(boxIndex);
+            if (num2 == 0)
+                num2 = 1;
+            // Split the device's aggregate rate across the configured channels; a zero channel
+            // count is treated as one to avoid dividing by zero.
+            if ((double)this.device.InputChannelCount > 0.0 && num2 > 0)
+                num1 = this.device.MaxMultiChannelRate / (double)num2;
+            else
+                num1 = 10000;
+            // Extended devices are capped by the user's target rate as well as the device limit.
+            if (this.device.IsExtendedDevice())
+                return Math.Min((double)ProgramPreferences.GetInteger(ProgramPreferences.PreferenceInteger.TargetEphysSampleRate), num1);
+            if (num2 > 0)
+                return this.device.MaxMultiChannelRate / (double)num2;
+            return this.device.MaxMultiChannelRate;
+        }
+
+        public void Configure(double sampleRate, int channelsPerScan)
+        {
+            this.SampleRate = sampleRate;
+            double num1 = this.SampleRate * (double)channelsPerScan;
+            double num2 = 1.0;
+            if (this.HighResolution)
+                num2 *= 10.0;
+            // A chunk is one millisecond of interleaved samples, or ten in high-resolution mode.
+            // Example: 40000 Hz with 4 channels per scan gives 160000 samples/s, so 160 per chunk,
+            // or 1600.
+            this.ChunkSize = (int)(num1 * num2 / 1000.0);
+            if (this.ChunkSize < 5)
+                this.ChunkSize = 5;
+            // Round up to a whole number of scans so a chunk never splits a scan across channels;
+            // the 5-sample floor can make the chunk longer than 1 ms.
+            this.ChunkSize = (int)Math.Ceiling(this.ChunkSize / (double)channelsPerScan) * channelsPerScan;
+            // Recompute the real chunk duration in milliseconds after rounding, so the display
+            // buffer holds whole chunks.
+            num2 = (double)this.ChunkSize * 1000.0 / num1;
+            this.BufferSamples = this.ChunkSize * (int)((double)StationDefaults.DisplayBufferDuration / num2);
+            // Below 5000 samples/s the display buffer is doubled.
+            if (num1 < 5000)
+                this.BufferSamples *= 2;
+            // A chunk longer than the display duration truncates to zero chunks; fall back to one
+            // chunk.
+            if (this.BufferSamples == 0)
+                this.BufferSamples = this.ChunkSize;
+            this.BufferLength = this.BufferSamples;
+            // Spike windows scale with the interleaved rate, not the per-channel rate, and never
+            // fall below 2 samples.
+            this.SpikeWindowSamples = Math.Max((int)((double)ProgramPreferences.GetInteger(ProgramPreferences.PreferenceInteger.SpikeWaveMicroseconds) * num1 / 1000000.0), 2);
+            this.PreSpikeWindowSamples = Math.Max((int)((double)ProgramPreferences.GetInteger(ProgramPreferences.PreferenceInteger.PreSpikeWaveMicroseconds) * num1 / 1000000.0), 2);
+        }
+
+        public bool AllUnitsInBounds(int boxIndex, MiteVex.DataStructures.VirtualUnitInfo[][] units)
+        {
+            bool flag = false;
+            // Checks every channel rather than stopping at the first failure; returns true only if
+            // all cursors fit.
+            for (int index = 0; index < this.ChannelCount; ++index)
+            {
+                MiteVex.DataStructures.VirtualUnitInfo virtualUnitInfo = units[boxIndex][index];
+                if (!virtualUnitInfo.CheckCursorBounds(this.PreSpikeWindowSamples, this.SpikeWindowSamples))
+                    flag = true;
+            }
+            return !flag;
+        }
+
+        public void SetMode(BufferPlan.BufferMode newMode)
+        {
+            this.mode = newMode;
+        }
+
+        public void UpdateBufferLength()
+        {
+            switch (this.mode)
+            {
+                case BufferPlan.BufferMode.ChunkOnly:
+                    this.BufferLength = this.ChunkSize;
+                    break;
+                case BufferPlan.BufferMode.FiveChunks:
+                    this.BufferLength = this.ChunkSize * 5;
+                    break;
+                case BufferPlan.BufferMode.FullBuffer:
+                    this.BufferLength = this.BufferSamples;
+                    break;
+            }
+            // A mode applies to one update only, then resets, so later calls leave BufferLength
+            // unchanged.
+            this.mode = BufferPlan.BufferMode.Idle;
+        }
+    }
+}

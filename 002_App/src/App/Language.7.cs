@@ -1,0 +1,268 @@
+using System;
+
+namespace App
+{
+	internal partial class Language
+	{
+		public partial class EventQueue
+		{
+			/// <summary>
+			/// Runs every statement against the box and stops at the first one that fails, so
+			/// statements after a failure are never executed. The error text is taken from the
+			/// first timer's message rather than from the failing statement's own output.
+			/// </summary>
+			public bool ValidateEntries(BoxState box, out bool foundAssignment, ref string error)
+			{
+				foundAssignment = false;
+				foreach (Statement ci in Statements)
+				{
+					string message;
+					int line;
+					if (!ci.Execute(box, out message, out line))
+					{
+						// Assumes a failed statement has left at least one timer on the box; an
+						// empty timer list throws here.
+						error = box.Timers[0].Message;
+						return false;
+					}
+					if (ci.IsAssignment())
+					{
+						foundAssignment = true;
+					}
+				}
+				return true;
+			}
+
+			public bool Validate(BoxState box)
+			{
+				string error = "";
+				// Trace mode makes ProcessInstructions visit every instruction instead of stopping
+				// at the first mismatch, so a single pass reports against all of them.
+				box.Trace = true;
+				ProcessInstructions(box, ref error);
+				box.Trace = false;
+				// Success is judged only by the timer list being empty, not by the value
+				// ProcessInstructions returns.
+				return box.Timers.Count == 0;
+			}
+
+			public bool ProcessInstructions(BoxState box, ref string error)
+			{
+				try
+				{
+					foreach (Instruction instruction in this.Instructions)
+					{
+						// Outside trace mode a mismatch stops the secondary and ends processing at
+						// once.
+						if (!instruction.TryMatchAllStates(box, ref error) && !box.Trace)
+						{
+							box.Secondary.RequestStop();
+
+							return false;
+						}
+					}
+					return true;
+				}
+				catch (Exception ex)
+				{
+					// Any exception becomes a plain failure carrying its message, so the caller
+					// never sees it thrown.
+					error = ex.Message;
+					return false;
+				}
+			}
+
+			public override string ToString()
+			{
+				// Joins the instructions with no separator, so an empty list gives an empty
+				// string.
+				string ret = "";
+				foreach (var action in this.Instructions)
+				{
+					ret += action.ToString();
+				}
+				return ret;
+			}
+		}
+
+		protected enum ResultKind
+		{
+			None,
+			Success,
+			Warning,
+			Failure,
+		};
+		
+		public enum CommandCode
+		{
+			Nop,
+			Start,
+			Stop,
+			Wait,
+			Set,
+			Get,
+			Jump,
+			Halt
+		}
+
+		public enum Operator
+		{
+			NoOp,
+			LoadA,
+			LoadB,
+			StoreA,
+			StoreB,
+			Add2,
+			Subtract,
+			Multiply,
+			Divide,
+			Compare,
+			JumpIf,
+			Call,
+			Return,
+			Print
+		}
+
+		public enum CommandCategory
+		{
+			Idle,
+			Armed,
+			Running,
+			Paused,
+			Finished,
+		}
+
+		public enum Keyword
+		{
+			Unknown,
+			Add2,
+			AlertOn,
+			AlertOff,
+			ArithmeticMean,
+			Clear2,
+			Date,
+			DefineMacro,
+			Dim,
+			DiskColumns,
+			DiskFormat,
+			DiskOptions,
+			DiskVars,
+			Flush2,
+			GeometricMean,
+			Transition,
+			HarmonicMean,
+			If,
+			Then,
+			Else,
+			KPulse,
+			Library2,
+			ListNext,
+			List2,
+			MaxArray,
+			MaxArrayIndex,
+			MinArray,
+			MinArrayIndex,
+			On,
+			Off,
+			PopulationVariance,
+			Print,
+			PrintColumns,
+			PrintFormat,
+			PrintOptions,
+			PrintVars,
+			RandomWithoutReplacement,
+			RandomWithReplacement,
+			SampleVariance,
+			Set,
+			Show2,
+			StateSet,
+			Sub,
+			SumArray,
+			SumSquareArray,
+			Time,
+			VarAlias,
+			WithPi,
+			ZPulse,
+			Extra1,
+			Extra2,
+			SendEventName,
+			SendText,
+			SendNumber,
+			SendEvent,
+		}
+
+		public enum KeyBinding
+		{
+			Unset,
+			Box,
+			CurrentDate,
+			CurrentHours,
+			CurrentMinutes,
+			CurrentMonth,
+			CurrentYear,
+			CurrentSeconds,
+			DateToday,
+			StartDate,
+			StartHours,
+			StartMinutes,
+			StartSeconds,
+			StartMonth,
+			StartYear,
+			EndDate,
+			EndHours,
+			EndMinutes,
+			EndSeconds,
+			EndMonth,
+			EndYear,
+			SecondsToday,
+			StateSetId,
+			SubjectNumber,
+			GroupNumber,
+			ExperimentNumber,
+		}
+
+		public enum ExportFormats
+		{
+			Off,
+			On
+		}
+
+		public enum Channel
+		{
+			Nominal,
+			Decaying,
+			TrialDependent,
+			ProcessDependent,
+			TimeDependent
+		}
+
+		public enum HighlightKind
+		{
+			None,
+			Variable,
+			Output,
+			Input,
+			Keyword,
+			Comment,
+			Number,
+			Library,
+			StateSet,
+			Label,
+			Text,
+			Operator,
+			Constant,
+			Function,
+			Error,
+			Macro
+		};
+
+
+		public enum Flag
+		{
+			Sx,
+			StopAbort,
+			StopAbortFlush,
+			StopKill
+		}
+	}
+}

@@ -1,0 +1,52 @@
+namespace App {
+using System.Windows.Forms;
+using FTD2XX_NET;
+
+internal class PageViewer {
+    public int CurrentPage;
+    public bool ShowScrollbars;
+    public bool AutoFit;
+    public bool ShowToolbar;
+    public bool IsZoomed;
+    public ParallelPortLatencyTester Document;
+    public System.Windows.Forms.ContextMenuStrip PageContextMenu;
+    public System.Windows.Forms.ContextMenuStrip ThumbnailContextMenu;
+    public int SelectedPage = -1;
+    public float HorizontalZoom = 1;
+    public float VerticalZoom = 1;
+    public int ItemCount;
+    public bool IsEditing;
+        public PageViewer() {
+        }
+
+        public bool IsPageInGroup(int page)
+        {
+            int channel = ChannelHub.ActiveChannel;
+            // A negative active channel means none is active, so no page counts as in the group.
+            if (channel < 0)
+            {
+                return false;
+            }
+            int num2 = this.GetGroupSize(channel);
+            int num3 = ChannelHub.ChannelPositions[channel];
+            // Round the position down to a multiple of the group size to get the group's first
+            // page, e.g. position 13 with size 5 gives 10, so pages 10 to 14 match.
+            int num = num3 - (num3 % num2);
+            return ((page >= num) && (page < (num + num2)));
+        }
+
+        public int GetGroupSize(int channel)
+        {
+            if (ChannelHub.AppSession.Config == null)
+            {
+                return 1;
+            }
+            int num = ChannelHub.AppSession.Config.GroupSizes[channel];
+            if (num <= 0)
+            {
+                return 1;
+            }
+            return num;
+        }
+    }
+}

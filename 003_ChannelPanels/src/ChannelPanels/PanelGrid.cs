@@ -1,0 +1,400 @@
+using System;
+using System.Windows.Forms;
+using System.Drawing;
+using ClassLibraryShared;
+using ClassLibraryShared.EphysDataArray;
+
+namespace ChannelPanels
+{
+	/// <summary>
+	/// Grid container that owns one TPanel per channel, lays the visible ones out in rows and
+	/// columns, and forwards selection, refresh and mouse-mode updates to them.
+	/// </summary>
+	internal class PanelGrid<TPanel> : System.Windows.Forms.Panel where TPanel : ChannelPanel, IWindowLayout, new()
+	{
+		public enum LayoutMode
+		{
+			Auto,
+			FixedColumns,
+			FixedRows,
+			SingleRow
+		}
+
+		private int panelCount;
+
+		public DisplayContext State;
+
+		public TPanel[] Panels;
+
+		private LayoutMode layoutMode;
+
+		private int fixedColumnsSetting = 4;
+
+		private int fixedRowsSetting = 4;
+
+		public PanelGrid()
+		{
+		}
+
+		public PanelGrid(int panelCount, DataStructuresBase dataStructures, ContextMenuStrip channelMenu, ContextMenuStrip panelMenu, bool enabled)
+		{
+			State = new DisplayContext();
+			State.DataStructures = dataStructures;
+			State.ChannelMenu = channelMenu;
+			State.PanelMenu = panelMenu;
+			State.Enabled = enabled;
+			this.Dock = DockStyle.Fill;
+			EventAggregator.ChangedTrackbarSelection += OnChangedTrackbarSelection;
+			EventAggregator.RefreshVisiblePlotPanels += OnRefreshVisiblePlotPanels;
+			InitializePanels(panelCount);
+			BindPanels();
+			ApplyLayout();
+		}
+
+		public void SetPanelCount(int panelCount)
+		{
+			int oldCount = Panels.Length;
+			this.panelCount = panelCount;
+			// Shrinking only stores the count. Existing panels are never removed, so Panels.Length
+			// can exceed panelCount.
+			if (panelCount <= Panels.Length)
+			{
+				return;
+			}
+			Array.Resize(ref Panels, panelCount);
+			for (int index = oldCount; index < panelCount; index++)
+			{
+				CreatePanel(index);
+				// Each new panel is bound to the current array, so earlier panels still hold the
+				// reference to the array that existed before it was resized.
+				Panels[index].Bind(State, Panels, index);
+			}
+			ApplyLayout();
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (Panels != null)
+			{
+				TPanel[] array = Panels;
+				for (int i = 0; i < array.Length; i++)
+				{
+					TPanel panel = array[i];
+					panel.Dispose();
+				}
+			}
+			base.Dispose(disposing);
+		}
+
+		private void OnRefreshVisiblePlotPanels()
+		{
+			if (State.SelectedIndex < 0)
+			{
+				return;
+			}
+			ApplyLayout();
+			if (!State.ShowGroupOnly)
+			{
+				EraseRedrawAllPanels();
+			}
+		}
+
+		private void OnChangedTrackbarSelection()
+		{
+			if (State.SelectedIndex < 0 || Panels.Length == 0)
+			{
+				return;
+			}
+			GetVisibleRange(out var first, out var last);
+			for (int i = first; i < last; i++)
+			{
+				Panels[i].Apply();
+			}
+		}
+
+		public int PanelCount
+		{
+			get
+			{
+				return panelCount;
+			}
+		}
+
+		public void InitializePanels(int count)
+		{
+			panelCount = count;
+			Panels = new TPanel[panelCount];
+			for (int i = 0; i < count; i++)
+			{
+				CreatePanel(i);
+			}
+		}
+
+		private void CreatePanel(int index)
+		{
+			TPanel[] array = Panels;
+			int num = index;
+			TPanel val = new TPanel();
+			TPanel val2 = (array[num] = val);
+			val2.ChannelIndex = index;
+			val2.BorderStyle = BorderStyle.None;
+			val2.BackColor = Color.Black;
+			base.Controls.Add(val2);
+		}
+
+		public void BindPanels()
+		{
+			// The panels are given the grid through the shared State, so State must exist before
+			// binding.
+			State.Grid = this;
+			for (int i = 0; i < Panels.Length; i++)
+			{
+				Panels[i].Bind(State, Panels, i);
+			}
+		}
+
+		public bool IsPanelShown(int index)
+		{
+			if (State.ShowGroupOnly && !Panels[index].Visible)
+			{
+				return false;
+			}
+			return true;
+		}
+
+		public void SelectTrodeGroup(TrodeGroupID groupId)
+		{
+			if (!(groupId == null))
+			{
+				// Index of the first channel of the group. Only that panel is selected, and only
+				// when it is in range and differs from the current selection.
+				int num = groupId.TrodalGroupIndex * State.ChannelsPerGroup;
+				if (num >= 0 && num < Panels.Length && State.SelectedIndex != num)
+				{
+					Panels[num].BringToFront();
+					Panels[num].SelectChannel(true);
+					ApplyLayout();
+				}
+			}
+		}
+
+		public void ApplyLayout()
+		{
+			int width = base.Width;
+			int height = base.Height;
+			// num counts rows and num2 counts columns. Both start at 1 so the divisions below have
+			// a nonzero divisor even when no case sets them.
+			int num = 1;
+			int num2 = 1;
+			switch (layoutMode)
+			{
+			case LayoutMode.Auto:
+				if (State.ShowGroupOnly)
+				{
+					if (State.ChannelsPerGroup > 3)
+					{
+						// Groups larger than 3 are split into two columns. Example: 5 channels
+						// gives 3 rows by 2 columns.
+						num = (int)Math.Ceiling((double)State.ChannelsPerGroup / 2.0);
+						num2 = 2;
+					}
+					else
+					{
+						num = 1;
+						num2 = State.ChannelsPerGroup;
+					}
+				}
+				else if (panelCount > 16)
+				{
+					// Above 16 panels the grid is 5 columns wide. Example: 18 panels gives 4 rows
+					// by 5 columns.
+					num = (int)Math.Ceiling((double)panelCount / 5.0);
+					num2 = 5;
+				}
+				else if (panelCount > 4)
+				{
+					num = (int)Math.Ceiling((double)panelCount / 4.0);
+					num2 = 4;
+				}
+				else
+				{
+					num = (int)Math.Ceiling((double)panelCount / 2.0);
+					num2 = ((panelCount <= 1) ? 1 : 2);
+				}
+				break;
+			case LayoutMode.SingleRow:
+				num2 = panelCount;
+				break;
+			case LayoutMode.FixedRows:
+				// FixedRows keeps the setting as the column count and derives the row count.
+				// FixedColumns below does the reverse. The setting must be positive, or the
+				// divisions fail.
+				num = (int)Math.Ceiling((double)panelCount / (double)fixedRowsSetting);
+				num2 = fixedRowsSetting;
+				break;
+			case LayoutMode.FixedColumns:
+				num2 = (int)Math.Ceiling((double)panelCount / (double)fixedColumnsSetting);
+				num = fixedColumnsSetting;
+				break;
+			}
+			// A negative selection is replaced by 0 before the range is computed, so layout always
+			// shows something when panels exist.
+			if (State.SelectedIndex < 0)
+			{
+				State.SelectedIndex = 0;
+			}
+			GetVisibleRange(out var first, out var last);
+			// Only the first panelCount panels are laid out. SetPanelCount can lower panelCount
+			// without shrinking Panels, and the extra panels keep their old visibility.
+			for (int i = 0; i < panelCount; i++)
+			{
+				ChannelPanel panel = Panels[i];
+				if (i < first || i >= last)
+				{
+					panel.Visible = false;
+					continue;
+				}
+				panel.Visible = true;
+				int num3 = i - first;
+				int num4 = num3 / num2;
+				int num5 = num3 % num2;
+				// Edges come from integer products rather than a fixed cell size, so rounding
+				// leftovers spread across cells and the last cell ends exactly at the container
+				// edge. Example: width 100 over 3 columns gives lefts 0, 33, 66 and widths 33, 33,
+				// 34.
+				panel.Left = num5 * width / num2;
+				panel.Width = (num5 + 1) * width / num2 - num5 * width / num2;
+				panel.Top = num4 * height / num;
+				panel.Height = (num4 + 1) * height / num - num4 * height / num;
+				panel.InvalidateEraseRedraw();
+			}
+		}
+
+		public void GetVisibleRange(out int first, out int last)
+		{
+			first = 0;
+			last = 0;
+			if (State.SelectedIndex >= 0)
+			{
+				if (State.ShowGroupOnly)
+				{
+					// Rounds the selection down to the start of its group. Example: 4 channels per
+					// group and selected index 6 gives first 4 and last 8.
+					first = State.SelectedIndex - State.SelectedIndex % State.ChannelsPerGroup;
+				}
+				else
+				{
+					first = 0;
+				}
+				if (State.ShowGroupOnly)
+				{
+					last = first + State.ChannelsPerGroup;
+				}
+				else
+				{
+					last = panelCount;
+				}
+			}
+		}
+
+		public void ResetSelectedPanel()
+		{
+			if (State.SelectedIndex >= 0 && State.SelectedIndex < Panels.Length)
+			{
+				Panels[State.SelectedIndex].Resize(0, 0);
+			}
+		}
+
+		public void InvalidateSelectedPanel()
+		{
+			if (State.SelectedIndex >= 0 && State.SelectedIndex < Panels.Length)
+			{
+				Panels[State.SelectedIndex].InvalidateEraseRedraw();
+			}
+		}
+
+		public void InvalidateAllPanels()
+		{
+			TPanel[] array = Panels;
+			int i = 0;
+			for (; i < array.Length; i++)
+			{
+				TPanel panel = array[i];
+				panel.Invalidate();
+			}
+		}
+
+		public void EraseRedrawAllPanels()
+		{
+			TPanel[] array = Panels;
+			int i = 0;
+			for (; i < array.Length; i++)
+			{
+				TPanel panel = array[i];
+				panel.InvalidateEraseRedraw();
+			}
+		}
+
+		protected override void OnResize(EventArgs eventargs)
+		{
+			// Layout runs before base resize handlers, so they see panels already placed for the
+			// new size.
+			ApplyLayout();
+			base.OnResize(eventargs);
+		}
+
+		public void HandleSelectedPanelEvent(ChannelPanel.ClickAction action)
+		{
+			if (Panels.Length != 0)
+			{
+				// With no selection yet, panel 0 is selected first so the next line has a valid
+				// index to use.
+				if (State.SelectedIndex < 0)
+				{
+					Panels[0].SelectChannel(false);
+				}
+				Panels[State.SelectedIndex].HandleAction(action);
+				ApplyLayout();
+			}
+		}
+
+		public void SetLayoutMode(LayoutMode layoutMode, int setting = 1)
+		{
+			this.layoutMode = layoutMode;
+			if (this.layoutMode == LayoutMode.FixedColumns)
+			{
+				fixedColumnsSetting = setting;
+			}
+			if (this.layoutMode == LayoutMode.FixedRows)
+			{
+				fixedRowsSetting = setting;
+			}
+		}
+
+		public void UpdateMouseStatus(EventAggregator.UpdateType updateType)
+		{
+			// Both mouse modes are cleared on every call. The code after this line sets the update
+			// type again only when the checks pass.
+			EventAggregator.mouseStatusUpdateType = EventAggregator.UpdateType.None;
+			EventAggregator.mouseStatusWaveIdentificationMethod = EventAggregator.WaveformIdentificationMethod.None;
+			if (State.SelectedIndex >= 0)
+			{
+				if (updateType != EventAggregator.UpdateType.Zoom)
+				{
+					int selectedInterspikePanel = EventAggregator.SelectedInterspikePanel;
+					// Any mode other than Zoom needs an interspike panel selected. Without one,
+					// the mode stays cleared and the user is told what to click.
+					if (selectedInterspikePanel <= 0)
+					{
+						MessageBox.Show("Please select a sort unit by clicking on one of the interspike interval histograms at the top right");
+						return;
+					}
+				}
+				if (EventAggregator.mouseStatusUpdateType != EventAggregator.UpdateType.Boundary || updateType != EventAggregator.UpdateType.Boundary)
+				{
+					EventAggregator.mouseStatusUpdateType = updateType;
+				}
+			}
+		}
+	}
+}
