@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 
-using DataStructuresBase;
+using static ClassLibraryShared.DataStructuresBase;
 
 namespace ClassLibraryShared
 {

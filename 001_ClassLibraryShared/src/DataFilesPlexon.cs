@@ -262,7 +262,7 @@ namespace ClassLibraryShared
                 try
                 {
                     Application.DoEvents();
-                    mostRecentScanMode = ScanData(false, false, false, false, selectiveLoad.MakeContinuousDataAvailable ? ScanMode.StoreAllContinuousData : ScanMode.StoreTrodalGroup);
+                    mostRecentScanMode = ScanData(false, false, false, false, selectiveLoad.MakeContinuousDataAvailable ? ScanMode.StoreEverything : ScanMode.AllExceptContinuousChannels);
                     if (CurrentReadHeader.ChangedCountsFlag)
                     {  //Recalculate counts and print second version of header if counts changed by scanning data
                         rtbHeaderText.AppendText("\r\n\r\nTimestamp/event counts in header are missing or inaccurate.  Counts shown below were obtained by scanning entire file.\n\n");

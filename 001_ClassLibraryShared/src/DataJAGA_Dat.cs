@@ -10,6 +10,9 @@ using System.Text;
 {
     public class DataJAGA_Dat : DataStructuresBase
     {
+        /// <summary>Indexes of the two data-gap events in EventHeaderArray.</summary>
+        private enum events { DataGapStart = 0, DataGapEnd = 1 }
+
         private enum ModeBit :int
         {
             USING_TTL = 15, //bit 15 - TTL acquisition on/off
@@ -280,7 +283,7 @@ using System.Text;
 
         public override ReasonForStop ScanData(bool printText, bool printWaveformValues, bool printUnsortedUnits, bool printInvalidatedUnits, ScanMode scanMode, EphysDataArray.TrodeGroupID group = null)
         {
-            bool storeEvents = EventAggregator.CheckBoxEvents;         
+            bool storeEvents = EventAggregator.CheckBoxEvents != null;         
             if (entries > 0)
             {
                 return ReasonForStop.ScanUnnecessary;

@@ -1,13 +1,12 @@
 using System;
+using Accord.Statistics.Analysis;
 using System.IO;
 using System.Windows.Forms;
 using System.Linq;
 using System.Text;
-using Accord.Statistics.Analysis;
 using System.Collections.Generic;
 using System.Threading;
 using System.Drawing;
-using Microsoft.WindowsAPICodePack.Dialogs;
 
 namespace ClassLibraryShared
 {
@@ -126,6 +125,21 @@ namespace ClassLibraryShared
             /// </summary>
             NLX,
             /// <summary>
+            /// Tucker-Davis Technologies tank files
+            /// </summary>
+            TDT,
+            /// <summary>
+            /// Open Ephys flat binary (.dat) raw streams
+            /// </summary>
+            BinaryOpenEphys,
+            Plexon = PLX,
+            Csv = CSV,
+            Neuralynx = NLX,
+            /// <summary>
+            /// The program's own recording format, written by DataFilesPlexon
+            /// </summary>
+            MiteVex = PLX,
+            /// <summary>
             /// Auto is resolved to PLX when saving; it has no extension entry.
             /// </summary>
             Auto = 999
@@ -187,7 +201,11 @@ namespace ClassLibraryShared
             /// <summary>
             /// All spike channels, including already-read channels
             /// </summary>
-            AllExceptContinuousChannels
+            AllExceptContinuousChannels,
+            /// <summary>
+            /// Read one trodal group's spikes, leaving spikes of other groups unstored
+            /// </summary>
+            SingleChannel_SkipStoringLooseSpikes = StoreTrodalGroup
         };
 
         /// <summary>
@@ -222,7 +240,11 @@ namespace ClassLibraryShared
             ICA1,
             ICA2,
 
-            Timestamp
+            Timestamp,
+
+            PeakVoltage,
+            MinVoltage,
+            FileFilterRange
         };
 
         /// <summary>
@@ -1208,7 +1230,9 @@ namespace ClassLibraryShared
         public static Dictionary<FileFormats, string> extensionDictionary = new Dictionary<FileFormats, string> {
                 { FileFormats.PLX, "plx" },
                 { FileFormats.CSV, "csv" },
-                { FileFormats.NLX, "nlx" }
+                { FileFormats.NLX, "nlx" },
+                { FileFormats.TDT, "tev" },
+                { FileFormats.BinaryOpenEphys, "dat" }
             };
 
         /// <summary>
@@ -1224,7 +1248,10 @@ namespace ClassLibraryShared
              {SortType.PCA2A, "Element1 PCA2"},
              {SortType.PCA1B, "Element2 PCA1"},
              {SortType.PCA2B, "Element2 PCA2"},
-             {SortType.Timestamp, "Timestamp"}
+             {SortType.Timestamp, "Timestamp"},
+             {SortType.PeakVoltage, "Peak Voltage"},
+             {SortType.MinVoltage, "Min Voltage"},
+             {SortType.FileFilterRange, "Filtered Range"}
          };
 
         /// <summary>
@@ -1252,7 +1279,10 @@ namespace ClassLibraryShared
              {SortType.PCA2C, "Element3 PCA2"},
              {SortType.PCA2D, "Element4 PCA2"},
 
-             {SortType.Timestamp, "Timestamp"}
+             {SortType.Timestamp, "Timestamp"},
+             {SortType.PeakVoltage, "Peak Voltage"},
+             {SortType.MinVoltage, "Min Voltage"},
+             {SortType.FileFilterRange, "Filtered Range"}
          };
 
         /// <summary>
@@ -1264,7 +1294,10 @@ namespace ClassLibraryShared
              {SortType.Cursor2A, "Cursor2"},
              {SortType.PCA1A, "PCA1"},
              {SortType.PCA2A, "PCA2"},
-             {SortType.Timestamp, "Timestamp"}
+             {SortType.Timestamp, "Timestamp"},
+             {SortType.PeakVoltage, "Peak Voltage"},
+             {SortType.MinVoltage, "Min Voltage"},
+             {SortType.FileFilterRange, "Filtered Range"}
          };
 
         /// <summary>
@@ -1517,7 +1550,7 @@ namespace ClassLibraryShared
             }
 
             // A 50,000,000-byte margin is kept above the estimate before any load is allowed.
-            long availableMemory = GalmevanLibrary.Tools.GetAvailableVirtualMemory();
+            long availableMemory = (long)GalmevanLibrary.Tools.GetAvailableVirtualMemory();
 
             if (availableMemory < 50000000 + totalMemory)
             {
@@ -1542,7 +1575,7 @@ namespace ClassLibraryShared
                     // For partial loads, stored waveforms are dropped first and memory is checked
                     // once more before giving up.
                     DataArray.PurgeWaveforms();
-                    availableMemory = GalmevanLibrary.Tools.GetAvailableVirtualMemory();
+                    availableMemory = (long)GalmevanLibrary.Tools.GetAvailableVirtualMemory();
 
                     if (availableMemory < 50000000 + totalMemory)
                     {

@@ -109,7 +109,7 @@ namespace ClassLibraryShared
 
             //copy the contents of the top of the undo stack into the dataArray
             dataArray.TrodeArray[groupId.TrodalGroupIndex].CopyDataFrom(item.Value);
-            dataArray.TrodeArray[groupId.TrodalGroupIndex].Reclassify(); //makes transition from unclassified state to classified state more clear
+            dataArray.TrodeArray[groupId.TrodalGroupIndex].Reclassify(0, EventAggregator.UpdateType.None, EventAggregator.WaveformIdentificationMethod.None, null); //makes transition from unclassified state to classified state more clear
 
             // This is remembered so that the next Undo or Redo can push it to the opposite stack
             // without copying the live group again.
@@ -144,7 +144,7 @@ namespace ClassLibraryShared
 
             //copy the contents of the top of the redo stack into the dataArray
             dataArray.TrodeArray[groupId.TrodalGroupIndex].CopyDataFrom(item.Value);
-            dataArray.TrodeArray[groupId.TrodalGroupIndex].Reclassify(); //makes transition from unclassified state to classified state more clear
+            dataArray.TrodeArray[groupId.TrodalGroupIndex].Reclassify(0, EventAggregator.UpdateType.None, EventAggregator.WaveformIdentificationMethod.None, null); //makes transition from unclassified state to classified state more clear
 
             cachedCurrentState = item.Value;
             EventAggregator.OnChooseNewSelectedChannel(groupId.TrodalGroupIndex);

@@ -550,7 +550,7 @@ namespace ClassLibraryShared
                                             // valid pass, which keeps block lists from being
                                             // duplicated.
                                             if (DataArray.EventAndContinuousCounts.ContinuousCountsValid == false)
-                                                DataArray.StoreContinuousBlock(iSlowChan, channelID, tmpReadDataBlockHeader.NumberOfWordsInWaveform,
+                                                DataArray.StoreContinuousBlock(iSlowChan, (short)channelID, tmpReadDataBlockHeader.NumberOfWordsInWaveform,
                                                     fileLocationOfFirstSample,
                                                     tmpReadDataBlockHeader.GetEntireTimestamp(),
                                                     ContinuousHeaderArray[iSlowChan].ExactAdFrequency, shouldStoreThisIndividualSpikeOrContinuous ? continuousAdBits : null
