@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using ClassLibraryShared;
+using Xunit;
+
+namespace Tests
+{
+    public class PlexonTests
+    {
+        /// <summary>
+        /// Writes a .plx the way a box session does (headers, events, tracker samples, header rewrite)
+        /// and reads it back as the sorter does.
+        /// </summary>
+        [Fact]
+        public void SessionFileReadsBackWithItsEventsAndSamples()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "plx" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string name = Path.Combine(dir, "session.plx");
+
+            var writer = new DataFilesPlexon(null);
+            Assert.True(writer.OpenForWriting(name, false, true, DataStructuresBase.FileFormats.Plexon));
+            writer.WriteHeader(new DataFilesPlexon.PlxFileHeader(40000, 1, 3, 1, 32, 8, 16, 3000, 3000, 1, 0, 1, "test", new DateTime(2026, 1, 2, 3, 4, 5)), new FileBase.SelectiveSaveParameters());
+            writer.WriteSpikeChannelHeader(new DataFilesPlexon.PlxSpikeChanHeader("Spike1", 1, 1, 100, null, 0));
+            for (int ev = 0; ev < 3; ev++)
+                writer.WriteEventHeader(new DataStructuresBase.EventHeader("Event" + ev, ev));
+            writer.WriteContinuousChannelHeader(new DataFilesPlexon.PlxContinuousChannelHeader("VideoTrackX", 1, 1000, 1, 1));
+            writer.SignalHeadersFinished();
+
+            Assert.True(writer.WriteEvent(1, 400));
+            Assert.True(writer.WriteEvent(1, 800));
+            Assert.True(writer.WriteEvent(2, 1200));
+            short[] samples = { 5, -6, 7, -8, 9 };
+            Assert.True(writer.WriteContinuousRawData(1, 1000, samples, samples.Length, 0, 100));
+            writer.ReWriteHeaderForCurrentlyOpenFile(true);
+
+            var reader = new DataFilesPlexon(null);
+            var headers = new RichTextBox();
+            Assert.True(reader.ReadDisplayAllHeaders(new ListBox(), headers, name, new FileBase.SelectiveLoadParameters()));
+
+            Assert.Equal(1, reader.CurrentReadHeader.NumSpikeChannels);
+            Assert.Equal(3, reader.CurrentReadHeader.NumEventChannels);
+            Assert.Equal(1, reader.CurrentReadHeader.NumContinuousChannels);
+            Assert.Contains("Event2", headers.Text);
+            var events = reader.DataArray.EventTimestampList;
+            Assert.Equal(new long[] { 400, 800 }, events.First(e => e.EventID == 1).Timestamps);
+            Assert.Equal(new long[] { 1200 }, events.First(e => e.EventID == 2).Timestamps);
+            var block = reader.DataArray.ContinuousChanArray[0].blockArray.Single();
+            Assert.Equal(1000, block.TimestampInDaqSamples);
+            Assert.Equal(samples, block.RawQuantizedValues);
+            reader.CloseFile();
+            Directory.Delete(dir, true);
+        }
+    }
+}
