@@ -92,7 +92,7 @@ namespace ClassLibraryShared
                 Version = 200;
                 // The comment is pre-filled to its fixed width of 256 with the pad character.
                 Comment = "".PadRight(256, NexGlobals.PadChar);
-                Init(0, 0, 256);
+                Init(DataFilesPlexon.PlxGlobals.MaxChansInTSCountArray, DataFilesPlexon.PlxGlobals.MaxEventTypesInEVCountArray, 256);
             }
 
             public override Boolean ReadHeader(BinaryReader br)
@@ -375,7 +375,8 @@ namespace ClassLibraryShared
 
                         EventHeader eh = EventHeaderArray[eventChannelIndex];
                         NexVar nv = nfh.nexVarArray[nexFileVarIndex];
-                        eh.EventID = nv.unitNumber;
+                        // Event variables carry no ID of their own; they are numbered from 1 in file order.
+                        eh.EventID = eventChannelIndex + 1;
                         eh.Name = nv.name;
 
                         eventChannelIndex++;
@@ -387,9 +388,10 @@ namespace ClassLibraryShared
                 {
                     if (nfh.nexVarArray[nexVar].type == NexGlobals.NexTypeContinuous)
                     {
-                        // Only empty continuous headers are created here. Their name, frequency
-                        // and other fields are left at constructor defaults.
-                        ContinuousHeaderArray[contChannelIndex] = new NexContinuousChannelHeader();
+                        // Continuous variables are numbered from 1 in file order, and take their
+                        // name and sampling rate from the variable header.
+                        NexVar nv = nfh.nexVarArray[nexVar];
+                        ContinuousHeaderArray[contChannelIndex] = new NexContinuousChannelHeader(nv.name, contChannelIndex + 1, nv.WFrequency, 1, 1);
                         contChannelIndex++;
                     }
                 }
@@ -611,7 +613,10 @@ namespace ClassLibraryShared
                                     break;
                                 }
                             }
-                            bool store = false;
+                            bool store = scanMode == ScanMode.StoreEverything
+                                || (scanMode == ScanMode.StoreTrodalGroup && DataArray.TrodeArray[group.TrodalGroupIndex].ContainsWireID(nv.wireNumber))
+                                || (scanMode == ScanMode.StoreSingleChannelSpikes && DataArray.SingleWireArray[((EphysDataArray.WireID)group).GetWireIndex()].ChannelID == nv.wireNumber)
+                                || scanMode == ScanMode.StoreUnstoredSpikeChannels;
                             int channelIndex;
                             switch (nv.type)
                             {
@@ -668,6 +673,10 @@ namespace ClassLibraryShared
                                     {
                                         channelIndex = nfh.nexVarArray[nv.partnerVariableIndex].indexInTypeSpecificArray;
                                         EphysDataArray.SpikeChannel waveformChannel = DataArray.SingleWireArray[channelIndex];
+                                        if (waveformChannel.HaveStoredSpikeWaveforms)
+                                        {
+                                            store = false;
+                                        }
                                         if (store || printWaveformValues)
                                         {
                                             // Both the per-waveform point count and the total
@@ -702,7 +711,7 @@ namespace ClassLibraryShared
                                                 }
                                                 for (int i = 0; i < nv.n; i++)
                                                 {
-                                                    timestamps[i] = (short)br.ReadInt32();
+                                                    timestamps[i] = br.ReadInt32();
                                                 }
                                                 if (nv.n > 0)
                                                 {
@@ -734,6 +743,7 @@ namespace ClassLibraryShared
                                     // range, so the first sample read replaces both.
                                     short maxSample = -32768;
                                     short minSample = 32767;
+                                    store = scanMode == ScanMode.StoreEverything;
                                     try
                                     {
                                         // Continuous data is 2 bytes per sample, and nPointsWave
@@ -782,11 +792,21 @@ namespace ClassLibraryShared
                                         break;
                                     }
                                     channelIndex = nv.indexInTypeSpecificArray;
-                                    DataArray.StoreContinuousBlock(channelIndex, (short)nv.wireNumber, nv.nPointsWave, nv.offsetInFile,
+                                    DataArray.StoreContinuousBlock(channelIndex, (short)ContinuousHeaderArray[channelIndex].ChannelID, nv.nPointsWave, nv.offsetInFile,
                                         tmpReadDataBlockHeader.GetEntireTimestamp(), ContinuousHeaderArray[channelIndex].ExactAdFrequency,
                                         store ? continuousSamples : null, maxSample, minSample);
                                     break;
                                 case NexGlobals.NexTypeEvent:
+                                    // Event timestamps are stored once, like the continuous blocks.
+                                    if (DataArray.EventAndContinuousCounts.EventCountsValid || !FitsInFile(nv, nv.n, 4))
+                                    {
+                                        break;
+                                    }
+                                    DataArray.EventAndContinuousCounts.NumCountedEvents[nv.indexInTypeSpecificArray] += nv.n;
+                                    for (int i = 0; i < nv.n; i++)
+                                    {
+                                        DataArray.StoreEventTimestamp(nv.indexInTypeSpecificArray, br.ReadInt32());
+                                    }
                                     break;
                                 case NexGlobals.NexTypeInterval:
                                     break;
@@ -808,9 +828,14 @@ namespace ClassLibraryShared
                                 break;
                             }
                         }
+                        // A complete pass has reached the end of the file.
+                        if (reason == ReasonForStop.NotStopped)
+                        {
+                            reason = ReasonForStop.EndOfFile;
+                        }
                         EventAggregator.UpdateProgressBar(0d);
                         // Any reason other than EndOfFile returns here, which skips PostScan and
-                        // the final text flush. This includes NotStopped after a complete pass.
+                        // the final text flush.
                         if (reason != ReasonForStop.EndOfFile)
                         {
                             return reason;

@@ -498,6 +498,7 @@ using System.Text;
                                                     {
                                                         DataArray.ContinuousChanArray[f] = new
                                                             EphysDataArray.ContinuousChannel(this.CurrentReadHeader.ADFrequency);
+                                                        DataArray.ContinuousChanArray[f].ChannelID = ContinuousHeaderArray[f].ChannelID;
                                                     }
                                                     EphysDataArray.ContinuousChannel chanData = DataArray.ContinuousChanArray[f];
 

@@ -566,13 +566,11 @@ namespace ClassLibraryShared
             /// <returns>Num counts</returns>
             public int GetEventCount(int channelID)
             {
-                // The ID is used directly as an index into the 4096-entry map. The returned index
-                // is then range-checked against EVCounts.
-                int index = getIndexFromEventChannelID[channelID];
-                if ((index < 0) || (index >= this.EVCounts.Length))
+                // EVCounts is indexed by event ID, as the writers and UpdateHeaderCountsFromDataArray fill it.
+                if ((channelID < 0) || (channelID >= this.EVCounts.Length))
                     return 0;
 
-                return EVCounts[index];
+                return EVCounts[channelID];
             }
 
             /// <summary>
@@ -2331,9 +2329,7 @@ namespace ClassLibraryShared
                 {
                     for (int ch = 0; ch < CurrentReadHeader.NumEventChannels; ch++)
                     {
-                        // This indexes EVCounts by the header position ch, while other code
-                        // indexes it by event ID.
-                        rtb.AppendText(ch + "\t" + EventHeaderArray[ch].EventID + "\t" + EventHeaderArray[ch].Name + "\t" + "(" + CurrentReadHeader.EVCounts[ch] + ")\n");
+                        rtb.AppendText(ch + "\t" + EventHeaderArray[ch].EventID + "\t" + EventHeaderArray[ch].Name + "\t" + "(" + CurrentReadHeader.GetEventCount(EventHeaderArray[ch].EventID) + ")\n");
                     }
                 }
             }
@@ -2922,6 +2918,7 @@ namespace ClassLibraryShared
                             bw.Write(rawValues[n + i]);
                         WriteFileSize += chunkSize * 2;
                     }
+                    IncrementHeaderCounts(tmpWriteBlockHeader, timeStampTicks);
 
                     n += chunkSize;
                     // The next block's timestamp moves one tick per sample. This assumes the tick
@@ -3103,7 +3100,7 @@ namespace ClassLibraryShared
                 WriteLine("Max voltage for EEG/LFP (+/- mV), " + ((double)fh.SlowMaxMagnitudeMV_singleSided / (double)fh.PreAmpGain));
                 /// SpikeHeaderArray.NumPointWaveForms reports wave form points without pre-thresh pts.
                 /// fh.NumPointsWaveAuxiliary (same as SpikeHeaderArray.NumPointWaveForms) reports wfpts without pre-thresh pts.
-                WriteLine("Comment, " + fh.Comment.ToCharArray());
+                WriteLine("Comment, " + fh.Comment.TrimEnd('\0'));
 
                 for (int ch = 0; ch < fh.TSCounts.GetLength(0); ch++)			/// For each spike channel
                 {

@@ -25,7 +25,10 @@ namespace ClassLibraryShared
 
         public int Trodalness = 1;
 
-        private Accord.Statistics.Analysis.PrincipalComponentAnalysis[] pca = new Accord.Statistics.Analysis.PrincipalComponentAnalysis[4];
+        // Per wire of the group last recalculated: the mean shaped waveform and the first two principal components.
+        private MathNet.Numerics.LinearAlgebra.Vector<double>[] pcaMean = new MathNet.Numerics.LinearAlgebra.Vector<double>[4];
+        private MathNet.Numerics.LinearAlgebra.Matrix<double>[] pca = new MathNet.Numerics.LinearAlgebra.Matrix<double>[4];
+        private TrodeGroupID pcaGroup;
         private Accord.Statistics.Analysis.IndependentComponentAnalysis[] ica = new Accord.Statistics.Analysis.IndependentComponentAnalysis[4];
 
         public EphysDataArray(DataStructuresBase.FileHeader fh)
@@ -304,6 +307,126 @@ namespace ClassLibraryShared
             fhRef.NumEventChannels = newChan + 1;
         }
 
+        /// <summary>
+        /// Computes each spike's two cluster coordinates for the chosen features and records the
+        /// features as the channel's SortType1/2. PCA is recalculated from SelectWaveformsForPCA
+        /// when asked (or for a group without components yet); otherwise the previous ones are kept.
+        /// </summary>
+        public void RecalculateClusters(TrodeGroupID group, bool recalculatePCA, DataStructuresBase.SortType sortType1, DataStructuresBase.SortType sortType2, bool useAllWaveforms)
+        {
+            if (TrodeArray == null || group == null || group.TrodalGroupIndex < 0 || group.TrodalGroupIndex >= TrodeArray.Length)
+                return;
+            TrodalGroup tg = TrodeArray[group.TrodalGroupIndex];
+            if (pcaGroup != group)
+                recalculatePCA = true;
+            pcaGroup = group;
+            for (int w = 0; w < tg.NumWires && w < pca.Length; w++)
+            {
+                SpikeChannel sc = tg.WireList[w];
+                if (sc.Spikes == null || sc.numTotalStoredSpikeWaveforms == 0 || sc.Spikes[0].RawWaveform == null)
+                    continue;
+                int numWords = sc.Spikes[0].RawWaveform.Length;
+                if (shapingFilter == null || shapingFilter.Length != numWords)
+                    InitShapingFilter(numWords);
+                if (recalculatePCA || pca[w] == null)
+                {
+                    sc.SelectWaveformsForPCA(!useAllWaveforms, shapingFilter);
+                    ComputePCA(w, sc.WaveformsForPCA);
+                }
+            }
+            SpikeChannel first = tg.WireList[0];
+            for (int i = 0; first.Spikes != null && i < first.numTotalStoredSpikeTimestamps; i++)
+            {
+                double s1 = GetSortValue(tg, i, sortType1), s2 = GetSortValue(tg, i, sortType2);
+                foreach (SpikeChannel sc in tg.WireList)
+                {
+                    if (sc.Spikes == null || i >= sc.Spikes.Length || sc.Spikes[i] == null)
+                        continue;
+                    if (sc.Spikes[i].SpikeSortPoint == null)
+                        sc.Spikes[i].SpikeSortPoint = new SortPoint(s1, s2);
+                    else
+                        sc.Spikes[i].SpikeSortPoint.SetValue(s1, s2);
+                }
+            }
+            foreach (SpikeChannel sc in tg.WireList)
+            {
+                sc.SortType1 = sortType1;
+                sc.SortType2 = sortType2;
+            }
+        }
+
+        void ComputePCA(int wire, double[,] waves)
+        {
+            pca[wire] = null;
+            if (waves.GetLength(0) < 2)
+                return;
+            var x = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.DenseOfArray(waves);
+            pcaMean[wire] = x.ColumnSums() / x.RowCount;
+            for (int r = 0; r < x.RowCount; r++)
+                x.SetRow(r, x.Row(r) - pcaMean[wire]);
+            var evd = (x.TransposeThisAndMultiply(x) / (x.RowCount - 1)).Evd(MathNet.Numerics.LinearAlgebra.Symmetricity.Symmetric);
+            // Eigenvalues come in ascending order, so the two largest components are the last two columns.
+            int n = evd.EigenVectors.ColumnCount;
+            pca[wire] = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.DenseOfColumnVectors(evd.EigenVectors.Column(n - 1), evd.EigenVectors.Column(Math.Max(0, n - 2)));
+        }
+
+        double GetSortValue(TrodalGroup tg, int index, DataStructuresBase.SortType sortType)
+        {
+            int wire = 0, cursor = 0, component = -1;
+            switch (sortType)
+            {
+                case DataStructuresBase.SortType.Timestamp:
+                case DataStructuresBase.SortType.FileFilterRange:
+                    // The file's time span is mapped onto the sort range, as the cluster plot marks the selected region.
+                    long ticks = tg.WireList[0].Spikes[index].TimestampTicks;
+                    return fhRef.LastTimestampTicks > 0 ? ticks / fhRef.LastTimestampTicks * SORT_POINT_RANGE : ticks;
+                case DataStructuresBase.SortType.PeakVoltage:
+                case DataStructuresBase.SortType.MinVoltage:
+                    short[] wave = tg.WireList[0].Spikes[index].RawWaveform;
+                    if (wave == null || wave.Length == 0)
+                        return 0;
+                    short extreme = wave[0];
+                    foreach (short v in wave)
+                        if (sortType == DataStructuresBase.SortType.PeakVoltage ? v > extreme : v < extreme)
+                            extreme = v;
+                    return extreme;
+                case DataStructuresBase.SortType.Cursor1A: case DataStructuresBase.SortType.Cursor2A:
+                case DataStructuresBase.SortType.Cursor1B: case DataStructuresBase.SortType.Cursor2B:
+                case DataStructuresBase.SortType.Cursor1C: case DataStructuresBase.SortType.Cursor2C:
+                case DataStructuresBase.SortType.Cursor1D: case DataStructuresBase.SortType.Cursor2D:
+                    int c = sortType - DataStructuresBase.SortType.Cursor1A;
+                    wire = c / 2;
+                    cursor = c % 2;
+                    break;
+                case DataStructuresBase.SortType.PCA1A: case DataStructuresBase.SortType.PCA2A:
+                case DataStructuresBase.SortType.PCA1B: case DataStructuresBase.SortType.PCA2B:
+                case DataStructuresBase.SortType.PCA1C: case DataStructuresBase.SortType.PCA2C:
+                case DataStructuresBase.SortType.PCA1D: case DataStructuresBase.SortType.PCA2D:
+                    int p = sortType - DataStructuresBase.SortType.PCA1A;
+                    wire = p / 2;
+                    component = p % 2;
+                    break;
+                default:
+                    return 0;
+            }
+            if (wire >= tg.NumWires)
+                return 0;
+            Spike s = tg.WireList[wire].Spikes == null || index >= tg.WireList[wire].Spikes.Length ? null : tg.WireList[wire].Spikes[index];
+            if (s == null || s.RawWaveform == null)
+                return 0;
+            if (component < 0)
+            {
+                int sample = tg.ChannelSortInfo.TimeCursor[wire, cursor] + tg.preSpikeSamples;
+                return sample >= 0 && sample < s.RawWaveform.Length ? s.RawWaveform[sample] : 0;
+            }
+            if (pca[wire] == null || pca[wire].RowCount != s.RawWaveform.Length)
+                return 0;
+            double sum = 0;
+            for (int j = 0; j < s.RawWaveform.Length; j++)
+                sum += (s.RawWaveform[j] * shapingFilter[j] - pcaMean[wire][j]) * pca[wire][j, component];
+            return sum;
+        }
+
         public class SpikeChannel
         {
             public Int32 ChannelID;
@@ -502,10 +625,9 @@ namespace ClassLibraryShared
                 }
                 s.TimestampTicks = timestampTicks;
                 s.SortUnitID = sortUnit;
-                // The histogram index is sortUnit itself, which is not range-checked here; values
-                // outside what isiHistogram holds will throw even though the count arrays above
-                // skipped them.
-                ChannelRasterData.isiHistogram[sortUnit].AddTimestampMilliseconds(s.TimestampTicks * 1000.0 / ADfrequency);
+                // Invalidated spikes (unit -1) have no ISI histogram.
+                if (sortUnit >= 0 && sortUnit < ChannelRasterData.isiHistogram.Length)
+                    ChannelRasterData.isiHistogram[sortUnit].AddTimestampMilliseconds(s.TimestampTicks * 1000.0 / ADfrequency);
 
                 // Must run after SortUnitID and TimestampTicks are set, because it reads them back
                 // from Spikes[ts].
@@ -699,6 +821,11 @@ namespace ClassLibraryShared
                 ADfrequency = sc.ADfrequency;
                 numTotalStoredSpikeTimestamps = sc.numTotalStoredSpikeTimestamps;
                 numTotalStoredSpikeWaveforms = sc.numTotalStoredSpikeWaveforms;
+                NumTotalReadSpikes = sc.NumTotalReadSpikes;
+                HaveStoredSpikeTimestamps = sc.HaveStoredSpikeTimestamps;
+                HaveStoredSpikeWaveforms = sc.HaveStoredSpikeWaveforms;
+                SortType1 = sc.SortType1;
+                SortType2 = sc.SortType2;
                 // The destination array is reused when big enough, so slots past the copied count
                 // keep whatever they held before.
                 if (Spikes == null || numTotalStoredSpikeTimestamps > Spikes.Length)
@@ -857,6 +984,9 @@ namespace ClassLibraryShared
                     WireList[i] = new SpikeChannel(0, tg2.WireList[i].ElectrodeVoltsPerQuantum, 0, tg2.WireList[i].NumPointsWaves, tg2.WireList[i].NumPointsPreThreshold);
                     WireList[i].CopyDataFrom(tg2.WireList[i]);
                 }
+                ChannelSortInfo = tg2.ChannelSortInfo;
+                preSpikeSamples = tg2.preSpikeSamples;
+                waveformSamples = tg2.waveformSamples;
             }
 
             public bool ContainsWireID(int wireID)
@@ -1183,12 +1313,13 @@ namespace ClassLibraryShared
             }
 
             /// <summary>
-            /// Waveforms are not copied; a reused spike keeps its own RawWaveform.
+            /// The waveform array is shared, not duplicated: sort edits never change it.
             /// </summary>
             public Spike CopyFrom(Spike s)
             {
                 this.TimestampTicks = s.TimestampTicks;
                 this.SortUnitID = s.SortUnitID;
+                this.RawWaveform = s.RawWaveform;
                 if (s.SpikeSortPoint != null)
                 {
                     this.SpikeSortPoint = new SortPoint(s.SpikeSortPoint.Sort1, s.SpikeSortPoint.Sort2);

@@ -83,7 +83,14 @@ namespace ClassLibraryShared
 
         public enum UpdateType
         {
-            None, Add, Remove, Invalidate, DeleteUnit, DeleteChannel, Revalidate
+            None, Add, Remove, Invalidate, DeleteUnit, DeleteChannel, Revalidate,
+            // The sorter panels' names for the same edits: the Add/Remove/Invalidate buttons, the
+            // ISI menu, and the line drawn across the waveforms in those modes.
+            Addition = Add, Deletion = Remove, Invalidation = Invalidate, Revalidation = Revalidate, Fullerase = DeleteUnit,
+            AddPointsFromISImenu = Add, RemovePointsFromISImenu = Remove,
+            ExtendDurationForQuickSort = Add, ExtendWaveDurationForInvalidation = Invalidate, ExtendWaveDurationForReversingInvalidation = Remove,
+            // Modes that change no sort unit.
+            FullRedraw, Zoom, Boundary, ExtendOrChangeSortUnit, StartAutoCircleCluster, StartOutCircleCluster, StartInCircleCluster
         };
         /// <summary>
         /// The mode is shared by all plot panels, so any panel's mouse handlers read the same
@@ -93,7 +100,10 @@ namespace ClassLibraryShared
 
         public enum WaveformIdentificationMethod
         {
-            None, Region, Intersect
+            None, Region, Intersect,
+            // Peak marks an edit of every spike; Hand is a polygon drawn in the cluster plot and
+            // ExtendDuration a line drawn across the waveforms.
+            Peak = None, Hand = Region, ExtendDuration = Intersect
         };
         public static WaveformIdentificationMethod mouseStatusWaveIdentificationMethod = WaveformIdentificationMethod.None;
         public enum TrodalDetectModeEnum
@@ -101,7 +111,10 @@ namespace ClassLibraryShared
             Auto,
             ForceSingle,
             ForceStereotrode,
-            ForceTetrode
+            ForceTetrode,
+            Single = ForceSingle,
+            Stereotrodes = ForceStereotrode,
+            Tetrodes = ForceTetrode
         };
         /// <summary>
         /// Auto is the default, and the Force values override it.

@@ -1,6 +1,7 @@
 using Accord.Statistics;
 using GalmevanLibrary;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Diagnostics;
@@ -13,6 +14,12 @@ namespace ClassLibraryShared
     public class DataFilesCSV : DataStructuresBase
     {
         int entries;
+        /// <summary>Text reader over the open file; the header and the data lines are read through it.</summary>
+        StreamReader sr;
+        /// <summary>Samples of the data line most recently read by ReadDataBlockHeader.</summary>
+        short[] lineValues = new short[128];
+        /// <summary>Set when ReadDataBlockHeader finds no further line.</summary>
+        bool reachedEnd;
 
         public DataFilesCSV(RichTextBox rtbDataText)
         {
@@ -37,7 +44,8 @@ namespace ClassLibraryShared
             try
             {
                 // Read header
-                if (CurrentReadHeader.ReadHeader(br) == false)
+                sr = new StreamReader(br.BaseStream);
+                if (((CSVFileHeader)CurrentReadHeader).ReadHeader(sr) == false)
                 {
                     CloseFile();
                     return false;
@@ -56,19 +64,21 @@ namespace ClassLibraryShared
 
                 for (short i = 0; i < CurrentReadHeader.NumSpikeChannels; i++) SpikeHeaderArray[i] = new CSVSpikeChanHeader();
                 for (short i = 0; i < CurrentReadHeader.NumContinuousChannels; i++) ContinuousHeaderArray[i] = new ContinuousChannelHeader();
+                ReadChannelHeaders();
 
                 if (DataArray.Init(selectiveLoad, CurrentReadHeader, SpikeHeaderArray, EventHeaderArray,
                         ContinuousHeaderArray) == false)
                     return false;
 
-                dataStart = br.BaseStream.Position;
+                // Scans read the text from its first line; ReadDataBlockHeader passes over the header lines.
+                dataStart = 0;
                 PrintAllHeaders(true, rtbHeaderText);
 
                 try
                 {
                     Application.DoEvents();
 
-                    rstop = ScanData(false, false, false, false, (selectiveLoad.MakeContinuousDataAvailable ? ScanMode.StoreTrodalGroup : ScanMode.AllExceptContinuousChannels), null);
+                    rstop = ScanData(false, false, false, false, (selectiveLoad.MakeContinuousDataAvailable ? ScanMode.StoreEverything : ScanMode.AllExceptContinuousChannels), null);
                     if (CurrentReadHeader.ChangedCountsFlag)
                     {
                         rtbHeaderText.AppendText("\r\n\r\nTimestamp/event counts in header are missing or inaccurate.  Counts shown below were obtained by scanning entire file.\n\n");
@@ -190,9 +200,10 @@ namespace ClassLibraryShared
                         rtbData.BeginInvoke(new Action<string>(rtbData.AppendText), "Index\tticks\tsecs\tType\tID\tunit\tName\n");
                     }
 
-                    // Every scan restarts at the first data block recorded after the header, so
-                    // repeated scans see the same blocks.
+                    // Every scan restarts at the top of the text, so repeated scans see the same
+                    // lines.
                     br.BaseStream.Position = dataStart;
+                    sr.DiscardBufferedData();
 
                     StringBuilder screenText = new StringBuilder("");
                     bool alreadyReportedUnusedChannelHeader = false;
@@ -218,14 +229,15 @@ namespace ClassLibraryShared
                                 MessageBox.Show("Quitting file read.");
                                 break;
                             }
-                            if (br.BaseStream.Position == br.BaseStream.Length)
+                            if (sr.EndOfStream)
                             {
                                 rstop = ReasonForStop.EndOfFile;
                                 break;
                             }
                             if (ReadDataBlockHeader() == false)
                             {
-                                MessageBox.Show("File may be corrupted.  Will not continue reading datablocks, but some header data may still be present.");
+                                if (!reachedEnd)
+                                    MessageBox.Show("File may be corrupted.  Will not continue reading datablocks, but some header data may still be present.");
                                 rstop = ReasonForStop.EndOfFile;
                                 break;
                             }
@@ -298,14 +310,7 @@ namespace ClassLibraryShared
                                             numWaveformValuesToRead = tmpReadDataBlockHeader.NumberOfWaveforms * tmpReadDataBlockHeader.NumberOfWordsInWaveform;
                                         }
 
-                                        if (CurrentReadHeader.NumSpikeChannels == 0)
-                                        {
-                                            // With no spike channels declared, the samples are
-                                            // still skipped at 2 bytes each so the next block
-                                            // header is read at the right position.
-                                            if (numWaveformValuesToRead > 0) br.ReadBytes(numWaveformValuesToRead * 2);
-                                        }
-                                        else 
+                                        if (CurrentReadHeader.NumSpikeChannels > 0)
                                         {
                                             int iChan;
                                             // An out-of-range channel ID gives index -1. That
@@ -340,10 +345,8 @@ namespace ClassLibraryShared
                                                         if (numWaveformValuesToRead >= waveformAdBits.Length)
                                                             waveformAdBits = new short[numWaveformValuesToRead];
                                                         for (int ib = 0; ib < numWaveformValuesToRead; ib++)
-                                                            waveformAdBits[ib] = br.ReadInt16();
+                                                            waveformAdBits[ib] = lineValues[ib];
                                                     }
-                                                    else
-                                                        br.ReadBytes(2 * numWaveformValuesToRead);
                                                 }
                                                 catch (System.IO.IOException)
                                                 {
@@ -407,7 +410,6 @@ namespace ClassLibraryShared
                                 case DataType.Event:
                                     if (CurrentReadHeader.NumEventChannels == 0)
                                     {
-                                        if (numWaveformValuesToRead > 0) br.ReadBytes(numWaveformValuesToRead * 2);
                                         // This continue skips the print and error checks at the
                                         // end of the loop body for this block.
                                         continue;
@@ -449,30 +451,10 @@ namespace ClassLibraryShared
                                         else
                                             iEvent = -1;
                                     }
-                                    try
-                                    {
-                                        if (numWaveformValuesToRead > 0)
-                                            br.ReadBytes(numWaveformValuesToRead * 2);
-                                    }
-                                    catch (System.IO.IOException)
-                                    {
-                                        MessageBox.Show("File appears to be truncated.");
-                                        rstop = ReasonForStop.EndOfFile;
-                                    }
                                     break;
                                 case DataType.ContinuousWaveform:
                                     if (CurrentReadHeader.NumContinuousChannels == 0)
                                     {
-                                        try
-                                        {
-                                            if (numWaveformValuesToRead > 0)
-                                                br.ReadBytes(numWaveformValuesToRead * 2);
-                                        }
-                                        catch (System.IO.IOException)
-                                        {
-                                            MessageBox.Show("File appears to be truncated.");
-                                            rstop = ReasonForStop.EndOfFile;
-                                        }
                                         break;
                                     }
                                     else 
@@ -525,7 +507,7 @@ namespace ClassLibraryShared
                                                                 short* continuousAdBitsPtrCopy = continuousAdBitsPtr;
                                                                 for (int ib = 0; ib < numWaveformValuesToRead; ib++)
                                                                 {
-                                                                    short val = br.ReadInt16();
+                                                                    short val = lineValues[ib];
                                                                     *continuousAdBitsPtrCopy++ = val;
                                                                     if (val > maxSampleInThisBlock)
                                                                         maxSampleInThisBlock = val;
@@ -535,8 +517,6 @@ namespace ClassLibraryShared
                                                             }
                                                         }
                                                     }
-                                                    else
-                                                        br.ReadBytes(2 * numWaveformValuesToRead);
                                                 }
                                                 catch (System.IO.IOException)
                                                 {
@@ -677,18 +657,11 @@ namespace ClassLibraryShared
             }
         }
 
-        public bool ReadSpikeChannelHeader(SpikeChanHeader[] sha, StreamReader sr)
+        public bool ReadSpikeChannelHeader(SpikeChanHeader[] sha, string s)
         {
-            // The position is saved so a line that is not a spike header can be handed back to the
-            // next reader. This relies on the stream reader's buffering not running ahead of the
-            // base stream.
-            long posSaved = sr.BaseStream.Position;
-            string s = sr.ReadLine();
-            if (s == null) return false;
             string[] a = s.Split(',');
-            if (a[0].StartsWith("Spike Channel Name") == false)
+            if (a[0].StartsWith("Spike channel name") == false)
             {
-                sr.BaseStream.Seek(posSaved, SeekOrigin.Begin);
                 return false;
             }
             // A spike header line needs exactly 8 comma-separated fields: name at 1, ID at 3,
@@ -703,7 +676,7 @@ namespace ClassLibraryShared
                 throw new Exception("Error: spike channel header has channel ID " + chanID + " outside the range of channels in the header");
             SpikeChanHeader shah = sha[chanID - 1];
 
-            shah.Name = a[1];
+            shah.Name = a[1].Trim();
             shah.ChannelID = chanID;
             if (!int.TryParse(a[5], out shah.RefID))
                 throw new Exception("Error: spike channel header for channel " + chanID + " has non-integer reference ID \"" + a[5] + "\"");
@@ -724,36 +697,95 @@ namespace ClassLibraryShared
             ReadString(br, 132);
         }
 
-        public bool ReadContinuousChannelHeader(StreamReader sr, ContinuousChannelHeader[] cchArray)
+        public bool ReadContinuousChannelHeader(string s, ContinuousChannelHeader[] cchArray)
         {
-            string s = sr.ReadLine();
             string[] a = s.Split(',');
-            if (a[0].StartsWith("Continuous channel name") == false)
+            // Headers are filled in the order of their lines: name, ID, approximate rate, exact rate.
+            int index = Array.FindIndex(cchArray, h => h.Name == null);
+            if (a[0].StartsWith("EEG/LFP channel name") == false || a.Length < 8 || index < 0)
             {
                 return false;
             }
-            int chanID = 0;
-            ContinuousChannelHeader cch = ContinuousHeaderArray[chanID - 1];
-            cch.Name = a[1];
-            cch.ChannelID = chanID;
+            ContinuousChannelHeader cch = cchArray[index];
+            cch.Name = a[1].Trim();
+            cch.ChannelID = int.Parse(a[3]);
+            cch.AdSampleRateApproximate = int.Parse(a[5]);
+            cch.ExactAdFrequency = double.Parse(a[7]);
+            cch.ChannelSpecificGain = 1;
             // default - assume all channels are enabled
             cch.Enabled = 1;
             return true;
         }
 
+        /// <summary>
+        /// Reads the channel header lines that follow the file header. Only channels with a header
+        /// line are kept; events the writer left unnamed take their IDs from the header's count lines.
+        /// </summary>
+        private void ReadChannelHeaders()
+        {
+            List<EventHeader> events = new List<EventHeader>();
+            string s;
+            while ((s = sr.ReadLine()) != null && !s.StartsWith("Data type"))
+            {
+                string[] a = s.Split(',');
+                if (a[0].StartsWith("Spike channel name"))
+                    ReadSpikeChannelHeader(SpikeHeaderArray, s);
+                else if (a[0].StartsWith("EEG/LFP channel name"))
+                    ReadContinuousChannelHeader(s, ContinuousHeaderArray);
+                else if (a[0].StartsWith("Event channel name") && a.Length >= 4)
+                    events.Add(new EventHeader(a[1].Trim(), int.Parse(a[a.Length - 1])));
+            }
+            for (int id = 0; id < CurrentReadHeader.EVCounts.Length; id++)
+                if (CurrentReadHeader.EVCounts[id] > 0 && !events.Exists(e => e.EventID == id))
+                    events.Add(new EventHeader("Event" + id, id));
+            EventHeaderArray = events.ToArray();
+            SpikeHeaderArray = SpikeHeaderArray.Where(h => h.Name != null).ToArray();
+            ContinuousHeaderArray = ContinuousHeaderArray.Where(h => h.Name != null).ToArray();
+            CurrentReadHeader.NumSpikeChannels = SpikeHeaderArray.Length;
+            CurrentReadHeader.NumEventChannels = EventHeaderArray.Length;
+            CurrentReadHeader.NumContinuousChannels = ContinuousHeaderArray.Length;
+        }
+
+        /// <summary>
+        /// Reads the next data line as the CSV writer writes it: "Spike, time, channel, unit[,samples]",
+        /// "Event, time, ID[, name]" or "EEG/LFP, time, channel[,samples]". Other lines are passed
+        /// over. A time with a decimal point is in seconds and is turned back into ticks.
+        /// </summary>
         public override bool ReadDataBlockHeader()
         {
             try
             {
-                // A block header is 16 bytes: type, upper timestamp word, lower 4 timestamp bytes,
-                // channel, unit, waveform count and words per waveform. It is read in this order.
-                tmpReadDataBlockHeader.Type = (DataType)br.ReadInt16();// 1 = spike, 4 = ext event, 5 = continuous
-                tmpReadDataBlockHeader.UpperByteOf5ByteTimestamp = br.ReadUInt16();
-                tmpReadDataBlockHeader.TimeStampLower4Bytes = br.ReadUInt32();
-                tmpReadDataBlockHeader.ChannelID = br.ReadInt16();
-                tmpReadDataBlockHeader.Unit = br.ReadInt16(); // 0 = unsorted
-                tmpReadDataBlockHeader.NumberOfWaveforms = br.ReadInt16();
-                tmpReadDataBlockHeader.NumberOfWordsInWaveform = br.ReadInt16();
+                string[] a;
+                do
+                {
+                    string s = sr.ReadLine();
+                    reachedEnd = (s == null);
+                    if (reachedEnd)
+                        return false;
+                    a = s.Split(',');
+                } while (a.Length < 3 || (a[0] != "Spike" && a[0] != "Event" && a[0] != "EEG/LFP"));
+
+                tmpReadDataBlockHeader.Type = (a[0] == "Spike") ? DataType.SpikeWaveform : (a[0] == "Event") ? DataType.Event : DataType.ContinuousWaveform;
+                string time = a[1].Trim();
+                tmpReadDataBlockHeader.SetTimestamp(time.Contains(".") ? (long)Math.Round(double.Parse(time) * CurrentReadHeader.ADFrequency) : long.Parse(time));
+                tmpReadDataBlockHeader.ChannelID = short.Parse(a[2]);
+                tmpReadDataBlockHeader.Unit = 0; // 0 = unsorted
+                int firstSample = 3;
+                if (tmpReadDataBlockHeader.Type == DataType.SpikeWaveform)
+                {
+                    string unit = a[3].Trim();
+                    tmpReadDataBlockHeader.Unit = (short)((unit == "unsorted") ? 0 : (unit == "invalidated") ? -1 : unit[0] - 'a' + 1);
+                    firstSample = 4;
+                }
+                else if (tmpReadDataBlockHeader.Type == DataType.Event)
+                    firstSample = a.Length; // the rest is the event name
+                int numSamples = Math.Max(0, a.Length - firstSample);
+                if (numSamples > lineValues.Length)
+                    lineValues = new short[numSamples];
+                for (int i = 0; i < numSamples; i++)
+                    lineValues[i] = short.Parse(a[firstSample + i]);
+                tmpReadDataBlockHeader.NumberOfWaveforms = (short)(numSamples > 0 ? 1 : 0);
+                tmpReadDataBlockHeader.NumberOfWordsInWaveform = numSamples;
             }
             catch (Exception e)
             {
@@ -830,7 +862,7 @@ namespace ClassLibraryShared
                 MagicNumber = 1480936528u;
                 Version = 200;
                 Comment = "";
-                Init();
+                Init(DataFilesPlexon.PlxGlobals.MaxChansInTSCountArray, DataFilesPlexon.PlxGlobals.MaxEventTypesInEVCountArray, 256);
             }
 
             /// <summary>
@@ -893,20 +925,21 @@ namespace ClassLibraryShared
                         { NumPointsPreThresholdAuxiliary = GetInt(value); }
                         else if (recordType.StartsWith("Recording Date"))
                         {
-                            // The date is year/month/day. Parts that fail to parse default to
-                            // 1900, 1 and 1. Any count other than 3 parts leaves the date as it
-                            // was.
+                            // The date is month/day/year, as the writer puts it. Parts that fail to
+                            // parse default to 1, 1 and 1900. Any count other than 3 parts leaves
+                            // the date as it was.
                             string[] b = value.Split('/');
                             if (b.Length == 3)
                             {
-                                Year = GetInt(b[0], 1900);
-                                Month = GetInt(b[1], 1);
-                                Day = GetInt(b[2], 1);
+                                Month = GetInt(b[0], 1);
+                                Day = GetInt(b[1], 1);
+                                Year = GetInt(b[2], 1900);
                             }
                         }
                         else if (recordType.StartsWith("Recording Time"))
                         {
-                            string[] b = value.Split('/');
+                            // hours:minutes:seconds.milliseconds
+                            string[] b = value.Split(':', '.');
                             if (b.Length >= 3)
                             {
                                 Hour = GetInt(b[0], 0);
@@ -916,6 +949,13 @@ namespace ClassLibraryShared
                                 if (b.Length >= 4) // again, these mat not be included
                                     StartTimeMilliseconds = (ushort)GetInt(b[3], 0);
                             }
+                        }
+                        else if (recordType.StartsWith("Event channel"))
+                        {
+                            // "Event channel, ID, total items, count"
+                            int id = GetInt(value, -1);
+                            if (id >= 0 && id < EVCounts.Length && a.Length >= 4)
+                                EVCounts[id] = GetInt(a[3]);
                         }
                         else if (recordType.StartsWith("Last timestamp in ticks"))
                         { 
@@ -960,12 +1000,12 @@ namespace ClassLibraryShared
                             }
                             // so we do not have saved data with gains > 1000, 1000 = 3 digits, so we check for numbers small enough to allow that
                             // SpikeMaxMagnitudeMV_singleSided * PreAmpGain are still both of type unsigned short
-                            else if (SpikeMaxMagnitudeMV_singleSided * 1000 < 65535)
+                            else if (d * 1000 < 65535)
                             {
                                 PreAmpGain = 1000;
                                 SpikeMaxMagnitudeMV_singleSided = (ushort)(d * 1000);
                             }
-                            else if (SpikeMaxMagnitudeMV_singleSided * 1000 < 65535)
+                            else if (d * 10 < 65535)
                             {
                                 PreAmpGain = 10;
                                 SpikeMaxMagnitudeMV_singleSided = (ushort)(d * 10);
@@ -986,12 +1026,12 @@ namespace ClassLibraryShared
                             }
                             // so we do not have saved data with gains > 1000, 1000 = 3 digits, so we check for numbers small enough to allow that
                             // SpikeMaxMagnitudeMV_singleSided * PreAmpGain are still both of type unsigned short
-                            else if (SlowMaxMagnitudeMV_singleSided * 1000 < 65535)
+                            else if (d * 1000 < 65535)
                             {
                                 PreAmpGain = 1000;
                                 SlowMaxMagnitudeMV_singleSided = (ushort)(d * 1000);
                             }
-                            else if (SlowMaxMagnitudeMV_singleSided * 1000 < 65535)
+                            else if (d * 10 < 65535)
                             {
                                 PreAmpGain = 10;
                                 SlowMaxMagnitudeMV_singleSided = (ushort)(d * 10);

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
-using System.Management;
 using System.Security.Cryptography;
 using System.Media;
-using NationalInstruments.DAQmx;
-using FTD2XX_NET;
 namespace App {
 	internal partial class BasicParser : Language {
 
@@ -45,7 +42,7 @@ namespace App {
 
 				if (TryConsumeToken(Language.KeyDescriptions[Language.Keyword.StateSet])) { // parse state set
 					int this_line_number = lineStart;
-					CurrentState.Diagnostics.TryAdd(CurrentState.Positions.GetSpan(lastPosition, Position), Language.HighlightKind.StateSetHeader, "State set definition"); // So we don't report it again
+					CurrentState.Triggers.AddHighlight(CurrentState.Positions.GetSpan(lastPosition, Position), Language.HighlightKind.StateSetHeader, "State set definition"); // So we don't report it again
 					state_set_number_field++;
 					int bh;
 					if (TryReadSignedInteger(out bh)) { // If number is valid Issue 295
@@ -96,7 +93,7 @@ namespace App {
 							CurrentState.ReportError(bd, Position, "STATE declaration S" + this_state_number_field.ToString() + " is not on a line by itself. Although MedEdit can interpret this, TRANS may give a cryptic error.");
 						}
 
-						CurrentState.Diagnostics.TryAdd(CurrentState.Positions.GetSpan(statementStart, Position - 1), Language.HighlightKind.StateHeader, "Beginning of state S" + this_state_number_field.ToString()); // So we don't report it again
+						CurrentState.Triggers.AddHighlight(CurrentState.Positions.GetSpan(statementStart, Position - 1), Language.HighlightKind.StateHeader, "Beginning of state S" + this_state_number_field.ToString()); // So we don't report it again
 
 						if (!InputHandler.TryBeginState("S" + this_state_number_field.ToString(), CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetSpan(bd, Position), out bb)) {
 							ReportError(statementStart, Position, bb);
@@ -117,7 +114,7 @@ namespace App {
 						string state_name_this;
 
 						if (TryReadIdentifier(out state_name_this)) {
-							CurrentState.Diagnostics.TryAdd(CurrentState.Positions.GetSpan(statementStart, Position), Language.HighlightKind.StateHeader, "Beginning of state _" + state_name_this); // So we don't report it again
+							CurrentState.Triggers.AddHighlight(CurrentState.Positions.GetSpan(statementStart, Position), Language.HighlightKind.StateHeader, "Beginning of state _" + state_name_this); // So we don't report it again
 							if (!InputHandler.TryBeginState(state_name_this, CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetSpan(subvv, Position), out bb)) {
 								ReportError(statementStart, Position, bb);
 							}
@@ -205,7 +202,7 @@ namespace App {
 							}
 							// Let's tag it
 							if (input_type_aa2 != Language.CommandCode.Halt) {
-								this.CurrentState.Diagnostics.TryAdd(this.CurrentState.Positions.GetSpan(this.statementStart, this.Position), Language.HighlightKind.InputCondition, inputDescription.ToString());
+								this.CurrentState.Triggers.AddHighlight(this.CurrentState.Positions.GetSpan(this.statementStart, this.Position), Language.HighlightKind.InputCondition, inputDescription.ToString());
 							}
 						} else {
 							this.SkipWhitespace(); // reset on error

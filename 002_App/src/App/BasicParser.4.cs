@@ -448,7 +448,7 @@ namespace App
 
 						default:
 						{
-							CommandCategory category = Language.KeyLimitsTable.GetCategory(found);
+							CommandCategory category = Language.KeyLimitsTable.GetKind(found);
 							if (category == CommandCategory.Preamble)
 							{
 								ReportError(Language.KeyDescriptions[found] + " is only allowed during preamble, not as regular command.");
@@ -461,8 +461,8 @@ namespace App
 								ReportError(Language.KeyDescriptions[found] + " is an extended command - these have not been enabled in program options.");
 								continue;
 							}
-							string argumentPattern = Language.KeyLimitsTable.GetArgumentPattern(found);
-							if (!TryParseArgumentList(found2, argumentPattern, ref listOfVars))
+							string argumentPattern = Language.KeyLimitsTable.GetSourceText(found);
+							if (!MatchPattern(found2, argumentPattern, ref listOfVars))
 							{
 								continue;
 							}

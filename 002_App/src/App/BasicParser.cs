@@ -163,7 +163,7 @@ namespace App {
                                     // Array names are always upper-cased, unlike constants, which
                                     // are upper-cased only when case-sensitive variables are off.
                                     l6 = l6.ToUpper();
-                                    if (!CurrentState.Arrays.TryAdd(l6, tokenElements)) {
+                                    if (!CurrentState.Samples.TryAddCounted(l6, tokenElements)) {
                                         SyntaxError(l1, Position, "Array \"" + l6 + "\" was already defined earlier");
                                     }
                                     // name and size of the array
@@ -216,7 +216,7 @@ namespace App {
                                     // On a duplicate name the error is reported but the statement
                                     // is still enqueued. The same holds for DIM, where the Dim
                                     // statement is queued after the duplicate report.
-                                    if (!CurrentState.Arrays.TryAdd(sVariableName, lValues)) {
+                                    if (!CurrentState.Samples.TryAddCounted(sVariableName, lValues)) {
                                         SyntaxError(l1, lTemp, "List \"" + sVariableName + "\" was already defined earlier");
                                     }
 
@@ -273,9 +273,9 @@ namespace App {
                             // Other keywords are judged by the category in the limits table. Only
                             // Idle commands are allowed here; Armed, Running and Paused commands
                             // are rejected, and any other category is dropped without an error.
-                            switch (KeyLimitsTable.GetCategory(category)) {
+                            switch (KeyLimitsTable.GetKind(category)) {
                                 case CommandCategory.Idle:
-                                    if (ParseArguments(KeyDescriptions[category], KeyLimitsTable.GetLimits(category), ref arguments)) {
+                                    if (MatchPattern(KeyDescriptions[category], KeyLimitsTable.GetSourceText(category), ref arguments)) {
                                         InputHandler.Enqueue(new Statement(category, arguments, CurrentState.PositionFactory.Create(statementStart, Position)));
                                     }
                                     break;

@@ -28,7 +28,7 @@ namespace App
             }
             if (BindingsByName.ContainsKey(name))
             {
-                CurrentState.Triggers.SetTokenAttributes(CurrentState.Store.CreateBlock(nameStart, Position), HighlightKind.SystemVariable, BindingRegistry.GetDescription(BindingsByName[name]));
+                CurrentState.Triggers.SetTokenAttributes(CurrentState.Store.CreateBlock(nameStart, Position), HighlightKind.SystemVariable, BindingRegistry.Describe(BindingsByName[name]));
                 return ResultKind.Warning;
             }
             // A lone "S" may start the state set form "S.S.n"; a name like "S12" is a state name,

@@ -100,9 +100,9 @@ public partial class BoxState
                         for (int i = 0; i < lst.Count; i++)
                         {
                             // A row of values ends either at the last cell or at any cell equal to
-                            // 987.987. That cell is written without an index and followed by a
-                            // blank line, but the loop goes on with any cells after it.
-                            bool isLast = i == lst.Count - 1 || lst[i] == new ArrayCell(987.987m);
+                            // the end-of-list marker -987.987. That cell is written without an index
+                            // and followed by a blank line, but the loop goes on with any cells after it.
+                            bool isLast = i == lst.Count - 1 || lst[i] == new ArrayCell(-987.987m);
                             if (!isLast)
                             {
                                 // An index label starts every group of five values, so the rows
@@ -384,6 +384,12 @@ public partial class BoxState
                 writer.Write("\t" + values[start + i].ToString());
             }
             return true;
+        }
+
+        // Pushes what is buffered to disk; the tick calls it now and then while a session runs
+        public void Compact()
+        {
+            if (writer != null) { writer.Flush(); }
         }
 
         // Flush out the data

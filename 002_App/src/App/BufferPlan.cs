@@ -31,7 +31,7 @@ namespace App
         {
             this.HighResolution = false;
             MiteVex.DataStructures.DaqMap.DaqBoxDescriptor daqBoxDescriptor = ChannelHub.AppSession.DaqMap.DaqBoxDescriptorArray[boxIndex];
-            this.device = ChannelHub.AppSession.Devices[daqBoxDescriptor.DeviceIndex][daqBoxDescriptor.DeviceInstance];
+            this.device = ChannelHub.AppSession.DeviceGroups[daqBoxDescriptor.DeviceIndex][daqBoxDescriptor.DeviceInstance];
             this.ChannelCount = daqBoxDescriptor.NumChannels;
             // Only USB-series extended boards that are not parallel devices use ten-millisecond
             // chunks.

@@ -104,7 +104,7 @@ namespace App
             {
                 IsASimulatedBoxSelected = true;
             }
-            AcquisitionDevice[] dcv = AppState.Boxes.varEphysDevicesControlV;
+            ChannelInfo[] dcv = AppState.Boxes.varEphysDevicesControlV;
             // The device array may be shorter than the selected index, or hold nulls. Both are
             // checked before the flag is read.
             if (dcv.Length > CurrentBoxIndex)
@@ -196,7 +196,7 @@ namespace App
         /// </summary>
         private bool CreateEphysDataGridHelper(int Index, ChannelMap channelMap)
         {
-            AcquisitionDevice boxV = AppState.Boxes.varEphysDevicesControlV[Index];
+            ChannelInfo boxV = AppState.Boxes.varEphysDevicesControlV[Index];
             if (boxV == null)
                 return false;
 
@@ -313,7 +313,7 @@ namespace App
             int BoxIndex = AppState.Boxes.varEphysDevicesControl.GetBoxIndexFromEphysTabIndex(tabControlChannelManager.SelectedIndex);
             if (BoxIndex < 0)
                 return;
-            AcquisitionDevice device = AppState.Boxes.varEphysDevicesControlV[BoxIndex];
+            ChannelInfo device = AppState.Boxes.varEphysDevicesControlV[BoxIndex];
             if (device==null)
             {
                 checkBoxAdvancedReferencing.Visible = false;
@@ -387,7 +387,7 @@ namespace App
             if (CurrentBoxIndex < 0)
                 return;
 
-            AcquisitionDevice dev_ctrl = AppState.Boxes.ReturnCurrentSelectedDeviceControl(CurrentBoxIndex);
+            ChannelInfo dev_ctrl = AppState.Boxes.ReturnCurrentSelectedDeviceControl(CurrentBoxIndex);
             // A simulated board already produces its own waveform, so starting a test signal on it
             // is refused.
             if (dev_ctrl.DevInfo.IsSimulatingData())
@@ -508,8 +508,10 @@ namespace App
 
         private void tabControlChannelManager_SelectedIndexChanged(object sender, System.EventArgs e)
         {
-            // SelectedTab can be null when there are no tabs, for example during TabPages.Clear.
+            // SelectedTab is null when there are no tabs, for example during TabPages.Clear.
             // The Tag holds the box index set in LoadBoards.
+            if (tabControlChannelManager.SelectedTab == null)
+                return;
             AppState.NotifyEphysTabSelected((int)tabControlChannelManager.SelectedTab.Tag, -1);
         }
 

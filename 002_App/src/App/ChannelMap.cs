@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace App
 {
-	class ChannelMap
+	partial class ChannelMap
 	{
 		public PhysicalUnitInfo[][][] PhysicalUnits;
 		public VirtualUnitInfo[][] VirtualUnits;
@@ -1067,6 +1067,57 @@ namespace App
 			}
 		}
 
+		#region The names other classes use for the members above
+
+		public ReferenceTable CrosspointTable { get { return References; } }
+		public ReferenceTable Crosspoints { get { return References; } }
+		public VirtualUnitInfo[,,] VirtualChannelMask { get { return VirtualUnitMap; } }
+		public VirtualUnitInfo[,,] virtualUnitInfo { get { return VirtualUnitMap; } }
+		public VirtualUnitInfo[][] instanceArray { get { return VirtualUnits; } }
+		public VirtualUnitInfo[][] PointProcessingModules { get { return VirtualUnits; } }
+
+		// A device's physical channel to its virtual unit.
+		public VirtualUnitInfo FindVirtualUnit(DaqDeviceId deviceId, int channel) { return GetVirtualUnit(deviceId, channel); }
+		public VirtualUnitInfo FindVirtualUnit(int boardNum, int instance, int channel) { return GetVirtualUnit(boardNum, instance, channel); }
+		public VirtualUnitInfo GetVirtualUnitInfo(DaqDeviceId deviceId, int channel) { return GetVirtualUnit(deviceId, channel); }
+		public VirtualUnitInfo GetVirtualChannelOfSpecificType(DaqDeviceId deviceId, int channel) { return GetVirtualUnit(deviceId, channel); }
+
+		// A box's channel to its virtual unit.
+		public VirtualUnitInfo GetVirtualUnitInfo(int box, int channel) { return FindVirtualUnit(box, channel); }
+		public VirtualUnitInfo GetUnitInfo(int box, int channel) { return FindVirtualUnit(box, channel); }
+
+		public int GetChannelReference(VirtualUnitInfo vui) { return GetReferenceChannel(vui); }
+		public void setRecordSpikes(VirtualUnitInfo vui, bool record) { SetRecordSpikes(vui, record); }
+
+		// The settings file.
+		public bool LoadConfigFile(string path) { return ReadConfiguration(path); }
+		public bool verify(string path) { return ReadConfiguration(path); }
+		public bool SaveConfigFile(string path, bool reportErrors) { return WriteConfiguration(path, reportErrors); }
+		public bool Save(string path, bool reportErrors) { return WriteConfiguration(path, reportErrors); }
+
+		// Every channel (box -1) or a box's channels back to the defaults of the experiment type.
+		public void Reload(int box) { ApplyDefaultConfiguration(box); }
+		public void ResetTimers(int box) { ApplyDefaultConfiguration(box); }
+		public void ResetToDefaults(int box) { ApplyDefaultConfiguration(box); }
+
+		/// <summary>Every channel is shown again with its settings.</summary>
+		public void RefreshUnits()
+		{
+			if (VirtualUnits == null)
+				return;
+			for (int box = 0; box < VirtualUnits.Length; box++)
+				if (VirtualUnits[box] != null)
+					for (int ch = 0; ch < VirtualUnits[box].Length; ch++)
+						ChannelHub.RefreshChannel(box, ch);
+		}
+
+		// A device has included or excluded its channels: the displays follow.
+		public void ResetVirtualChannels() { ChannelHub.Display.RefreshAll(); }
+		public void ResetChannels() { ChannelHub.Display.RefreshAll(); }
+		public void UpdateNumAcquiredChannelsInVirtualChannelsDict(int box) { ChannelHub.UpdateRecordingChannels(box, -1, true); }
+
+		#endregion
+
 		// manual channel reference mapping, custom reference layout for each box and bank
 		public class ReferenceTable
 		{
@@ -1144,6 +1195,10 @@ namespace App
 				this.Units[box][bank][(int)referenceId] = null;
 				ChannelHub.NotifyReferenceChanged(box, referenceId);
 			}
+
+			public PhysicalUnitInfo[][][] Entries { get { return Units; } }
+			public void ClearEntry(int box, short bank, ReferenceID referenceId) { ClearUnit(box, bank, referenceId); }
+			public bool TrySetCrosspoint(int box, short bank, ReferenceID referenceId, PhysicalUnitInfo physicalUnit, ChannelMap map) { return AssignUnit(box, bank, referenceId, physicalUnit, map); }
 		}
 
 		/// <summary>

@@ -113,7 +113,7 @@ namespace App
             }
             else if (ChannelSettings.Exclude == false)
             {
-                DrawTrace(ref gfx, vcx, ref channelInfo.myTrace, fErase, 1);
+                DrawTrace(ref gfx, vcx, channelInfo.myTrace, fErase, 1);
                 gfx.DrawRectangle(HasFocus ? Pens.Red : Pens.Gray, r);
                 gfx.FillRectangle(Brushes.DimGray, 0, 0, 20, 16);
                 gfx.DrawString((vcx + 1).ToString(), ChartControlBase.mydrawstringFont, ChartControlBase.mydrawstringBrush, 3.0F, 2.0F);
@@ -140,7 +140,7 @@ namespace App
         /// <param name="fErase"></param>
         /// <param name="kystbase"></param>
         protected void DrawTrace(ref Graphics gfx, int vcx,
-          ref SpikeIntervalRecorder series, bool fErase, int kystbase)
+          SpikeIntervalRecorder series, bool fErase, int kystbase)
 
         {
             if (fErase)

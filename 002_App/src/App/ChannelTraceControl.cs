@@ -118,7 +118,7 @@ namespace App
 			{
 				// Pad a short buffer with empty samples up to one screen width, so the sweep
 				// position computed below is based on a full window.
-				double numSamplesInXRange = stationData.Samples.SampleRate / FieldPotentialsControl.TimeRanges[(int)ActiveRecording.TimeRangeIndex];
+				double numSamplesInXRange = stationData.Samples.SampleRate / FieldPotentialsControl.TimeRanges[(int)Group.HorizontalZoom];
 
 				int cbi = 0;
 				if (stationData.Samples.Count < numSamplesInXRange)
@@ -204,7 +204,7 @@ namespace App
 				else
 					pen = ChartControlBase.MidLinePen;
 
-				DrawTrace(g, pen, Station.RecordLfp, ref stationData.Samples, (float)headstageGainK, ActiveRecording.VoltageScale);
+				DrawTrace(g, pen, Station.RecordLfp, ref stationData.Samples, (float)headstageGainK, Group.VerticalZoom);
 			}
 
 			if (Station.RecordLfp == false || Station.Exclude)
@@ -227,7 +227,7 @@ namespace App
 				return 0;
 			}
 
-			double numSamplesInXRange = stationSummary.AmpSamplingRate / FieldPotentialsControl.TimeRanges[(int)ActiveRecording.TimeRangeIndex];
+			double numSamplesInXRange = stationSummary.AmpSamplingRate / FieldPotentialsControl.TimeRanges[(int)Group.HorizontalZoom];
 			double pixelsPerSample = PixelsPerUnit(Width, numSamplesInXRange, 1);
 
 			// Keeping the position modulo Width lets it carry on across wraps; e.g. 1500 dumped
@@ -248,7 +248,7 @@ namespace App
 				return;
 			}
 
-			double samplingRate = stationSummary.AmpSamplingRate / FieldPotentialsControl.TimeRanges[(int)ActiveRecording.TimeRangeIndex];
+			double samplingRate = stationSummary.AmpSamplingRate / FieldPotentialsControl.TimeRanges[(int)Group.HorizontalZoom];
 
 			xStep = PixelsPerUnit(Width, samplingRate, 1);
 
@@ -439,8 +439,8 @@ namespace App
 			{
 				g.DrawLine(ChartControlBase.SpikeMarkerPen, start, 2, Width, 2);
 				g.DrawLine(ChartControlBase.SpikeMarkerPen, start, Height - 2, Width, Height - 2);
-				g.DrawLine(ChartControlBase.SpikeMarkerPen, 0, 2, 0, 2);
-				g.DrawLine(ChartControlBase.SpikeMarkerPen, start, Height - 2, endd, Height - 2);
+				g.DrawLine(ChartControlBase.SpikeMarkerPen, 0, 2, endd + 1, 2);
+				g.DrawLine(ChartControlBase.SpikeMarkerPen, 0, Height - 2, endd + 1, Height - 2);
 			}
 		}
 
@@ -480,7 +480,7 @@ namespace App
 				}
 				else
 				{
-					double timeDisplayRange = ChannelHub.AppSession.ChannelInfos[SelectedStationIndex].DisplayTimeBase / FieldPotentialsControl.TimeRanges[(int)ActiveRecording.TimeRangeIndex];
+					double timeDisplayRange = ChannelHub.AppSession.ChannelInfos[SelectedStationIndex].DisplayTimeBase / FieldPotentialsControl.TimeRanges[(int)Group.HorizontalZoom];
 					MiteVex.DataStructures.ReferenceID reference = Station.CrosspointReference;
 
 					if (reference == MiteVex.DataStructures.ReferenceID.AnimalGround)
@@ -493,7 +493,7 @@ namespace App
 					}
 					else
 					{
-						MiteVex.DataStructures.PhysicalUnitInfo physUnit = ChannelHub.AppSession.Config.Crosspoints.FindPhysicalUnit(Station, reference);
+						MiteVex.DataStructures.PhysicalUnitInfo physUnit = ChannelHub.AppSession.Config.Crosspoints.GetUnit(Station, reference);
 
 						if ((int)reference == 0)
 							infoText.Append("Reference: Secondary ");
@@ -520,11 +520,11 @@ namespace App
 
 					// Y is measured from the midline and increases upward, because screen y grows
 					// downward.
-					double yCoordToDisplay = ((height - y) * UnitsPerPixel(Height, spikeThresholdNegativeVoltage, ActiveRecording.VoltageScale));
+					double yCoordToDisplay = ((height - y) * UnitsPerPixel(Height, spikeThresholdNegativeVoltage, Group.VerticalZoom));
 					double xCoordToDisplay = x * UnitsPerPixel(Width, timeDisplayRange, 1);
 
-					infoText.Append("Display voltage:\r\n" + Logger.FormatNum(-spikeThresholdNegativeVoltage / 2 / ActiveRecording.VoltageScale, 1, false) + "V to " +
-						Logger.FormatNum(spikeThresholdNegativeVoltage / 2 / ActiveRecording.VoltageScale, 1, false) + "V\r\n\r\nX = " +
+					infoText.Append("Display voltage:\r\n" + Logger.FormatNum(-spikeThresholdNegativeVoltage / 2 / Group.VerticalZoom, 1, false) + "V to " +
+						Logger.FormatNum(spikeThresholdNegativeVoltage / 2 / Group.VerticalZoom, 1, false) + "V\r\n\r\nX = " +
 						Logger.FormatNum(xCoordToDisplay, 2, false) + "s\r\nY = " + Logger.FormatNum(yCoordToDisplay, 2, false) + "V\r\n\r\n");
 				}
 
@@ -560,8 +560,8 @@ namespace App
 			if (e.Button == MouseButtons.Right)
 			{
 				Point pos = new Point(e.X, e.Y);
-				if(ActiveRecording.PlotMenu != null)
-					ActiveRecording.PlotMenu.Show(this, pos);
+				if(Group.PageContextMenu != null)
+					Group.PageContextMenu.Show(this, pos);
 			}
 			base.OnMouseUp(e);
 		}

@@ -176,7 +176,11 @@ namespace App
 		    /// <summary>Deselect and unlock the display.</summary>
 		    Deselect,
 		    /// <summary>Toggle the selection.</summary>
-		    Toggle
+		    Toggle,
+		    /// <summary>The main window's paneled mode: select.</summary>
+		    Active = Select,
+		    /// <summary>The main window's tabbed and detached modes: deselect.</summary>
+		    Inactive = Deselect
 		};
 
 		/// <summary>Create a display and subscribe to the channel events.</summary>
@@ -223,6 +227,11 @@ namespace App
 		/// <param name="parent">The parent window of this control.</param>
         public virtual void AttachControl(UserControl parent)
         {
+            // The panels override the setter under their own names.
+            SetHost(parent);
+            SetHostControl(parent);
+            SetActiveView(parent);
+            OnParentUserControlChanged(parent);
         }
 
         /// <summary>Create the standard line pens and brushes.</summary>
@@ -420,6 +429,12 @@ namespace App
             ChannelIndex = index;
         }
 
+        /// <summary>The latency graph's name for ApplyLayout.</summary>
+        public void AddDataSource(PageViewer settings, SizeablePanel[] panels, int index)
+        {
+            ApplyLayout(settings, panels, index);
+        }
+
         /// <summary>Erase this visual element.</summary>
         void IPanelLayout.Reset()
         {
@@ -574,6 +589,9 @@ namespace App
 				}
 			}
             Group.CurrentPage = ChannelIndex;
+            // The host's zoom box follows the selected panel.
+            UpdateZoomValue();
+            OnSelectionChanged();
         }
 
         /// <summary>
@@ -919,5 +937,136 @@ namespace App
 				graphics.ReleaseHdc();
 			}
         }
+    		#region Names the panels use for the members above
+		// Each panel was written against this class under its own names; these lead to the one
+		// member that holds the value.
+
+		/// <summary>The unit shown (the context menus read it from the menu's source control).</summary>
+		public VirtualUnitInfo tag { get { return CurrentUnit; } }
+		protected VirtualUnitInfo ChannelSettings { get { return CurrentUnit; } }
+		protected VirtualUnitInfo Station { get { return CurrentUnit; } }
+		protected VirtualUnitInfo BoundObject { get { return CurrentUnit; } }
+		protected VirtualUnitInfo sortInfo { get { return CurrentUnit; } }
+		protected bool HasStation { get { return CurrentUnit != null; } }
+		protected bool HasDaq { get { return CurrentUnit != null; } }
+
+		protected int BoxStation { get { return CurrentBoxIndex; } }
+		protected int iBox { get { return CurrentBoxIndex; } }
+		protected int mStationInd { get { return CurrentBoxIndex; } }
+		protected int clickedWithThisStation { get { return CurrentBoxIndex; } }
+		protected int SelectedStationIndex { get { return CurrentBoxIndex; } }
+		protected int virtualStationIndex { get { return CurrentBoxIndex; } set { CurrentBoxIndex = value; } }
+		protected int iChannel { get { return CurrentChannelIndex; } }
+		protected int mChannelInd { get { return CurrentChannelIndex; } }
+		protected int PlotIndex { get { return CurrentChannelIndex; } }
+
+		/// <summary>The stimulation mode in which a click on a raster still picks the channel.</summary>
+		protected int SelectedMode = -1;
+
+		protected bool HasFocus { get { return IsSelected; } }
+		protected bool mHighlighted { get { return IsSelected; } }
+		protected bool bHasFocus { get { return IsSelected; } }
+		protected void ClickedThis(bool invalidate) { SetSelected(invalidate); }
+
+		public virtual void SetHost(UserControl parent) { }
+		public virtual void SetHostControl(UserControl parent) { }
+		public virtual void SetActiveView(UserControl parent) { }
+		public virtual void OnParentUserControlChanged(UserControl parent) { }
+
+		/// <summary>Write the readout for the mouse position into the host's status box.</summary>
+		public virtual void ShowInfo(int x, int y)
+		{
+			ShowInfoAt(x, y);
+			UpdateInfoText(x, y);
+			UpdateCursorReadout(x, y);
+		}
+		public virtual void ShowInfoAt(int x, int y) { }
+		public virtual void UpdateInfoText(int x, int y) { }
+		public virtual void UpdateCursorReadout(int x, int y) { }
+
+		/// <summary>Copy the panel's zoom into the host's zoom box.</summary>
+		public virtual void UpdateZoomValue()
+		{
+			UpdateStimulationNumeric();
+			SyncZoomFromScale();
+		}
+		public virtual void UpdateStimulationNumeric() { }
+		public virtual void SyncZoomFromScale() { }
+		/// <summary>Called when this panel becomes the selected one.</summary>
+		public virtual void OnSelectionChanged() { }
+		public virtual void OnSettingsChanged() { }
+
+		protected double time(int size, double units, double multiplier) { return ScaleToPixels(size, units, multiplier); }
+		protected double PixelsPerUnit(int size, double units, double multiplier) { return ScaleToPixels(size, units, multiplier); }
+		protected double inverseTime(int size, double units, double multiplier) { return ScaleFromPixels(size, units, multiplier); }
+		protected double UnitsPerPixel(int size, double units, double multiplier) { return ScaleFromPixels(size, units, multiplier); }
+		protected double TimeBaseDivision(int size, double units, double multiplier) { return ScaleFromPixels(size, units, multiplier); }
+		protected double ScaleToUnits(int size, double units, double multiplier) { return ScaleFromPixels(size, units, multiplier); }
+		/// <summary>Pixels per sort unit; the zoom is a power of two given by its bits.</summary>
+		protected double transformForSortSize(int size, double zoomBits, double multiplier) { return ScaleToPixels(size, Math.Pow(2, zoomBits), multiplier); }
+		protected double quantizedSortSize(int size, double zoomBits, double multiplier) { return ScaleFromPixels(size, Math.Pow(2, zoomBits), multiplier); }
+
+		protected void DrawBorder(Graphics graphics, Rectangle area, Pen pen) { DrawSelectionFrame(graphics, area, pen); }
+		protected void DrawBoxAroundPanel(Graphics graphics, Rectangle area, Pen pen) { DrawSelectionFrame(graphics, area, pen); }
+		protected void DrawInvertedUnitBox(Graphics graphics) { DrawCross(graphics); }
+		protected void drawUnknownSortRegion(Graphics graphics) { DrawCross(graphics); }
+
+		protected IntPtr dc { get { return HdcHandle; } set { HdcHandle = value; } }
+		protected IntPtr hpen { get { return PenHandle; } set { PenHandle = value; } }
+		protected IntPtr _oldpen { get { return OldPenHandle; } set { OldPenHandle = value; } }
+		protected List<Point> points { get { return LinePoints; } }
+
+		/// <summary>1-pixel pens in the bright colors, one per unit slot.</summary>
+		public static readonly Pen[] UnitPens = Array.ConvertAll(BrightColors, color => new Pen(color, 1f));
+		public static Pen MidlinePen { get { return DimPen; } }
+		public static Pen MidLinePen { get { return DimPen; } }
+		public static Pen ZeroLinePen { get { return DimPen; } }
+		public static Pen DividerPen { get { return DimPen; } }
+		protected static Pen axisPen { get { return DimPen; } }
+		protected static Pen disabledPen { get { return DimPen; } }
+		public static Pen BoxPen { get { return DimPen; } }
+		public static Pen UnsortedBoxPen { get { return DimPen; } }
+		public static Pen SortedBoxPen { get { return LightBluePen; } }
+		public static Pen SelectedBoxPen { get { return WhiteHeavyPen; } }
+		public static Pen FocusPen { get { return RedPen; } }
+		protected static Pen highlightedBorderPen { get { return RedPen; } }
+		public static Pen SpikeMarkerPen { get { return RedPen; } }
+		public static Pen StimulusPen { get { return WhitePen; } }
+		public static Pen PrimaryTracePen { get { return GreenPen; } }
+		public static Pen SecondaryTracePen { get { return RedPen; } }
+		public static Pen[] ChannelPens { get { return UnitPens; } }
+		protected static Pen[] sortColors { get { return UnitPens; } }
+		public static Pen[] SpikeColorsAllCells { get { return BasePens; } }
+		public static Pen[] AcceptedSpikePens { get { return UnitPens; } }
+		public static Font SmallFont { get { return LabelFont; } }
+		public static Font mydrawstringFont { get { return LabelFont; } }
+		public static Font DefaultTextFont { get { return LabelFont; } }
+		protected static Font drawingFont8 { get { return LabelFont; } }
+		public static Brush LeftJustify { get { return WhiteBrush; } }
+		public static Brush LabelBrush { get { return WhiteBrush; } }
+		public static Brush TextBrush { get { return WhiteBrush; } }
+		public static Brush mydrawstringBrush { get { return WhiteBrush; } }
+		protected static Brush whiteLabelBrush { get { return WhiteBrush; } }
+
+		/// <summary>The pen of a unit's spikes: slot 0 holds the unsorted spikes, 1 to 7 the units.</summary>
+		public Pen GetPenForUnit(int channel, int unit, int electrodes, bool grayed)
+		{
+			return grayed ? GrayPen : UnitPens[unit % UnitPens.Length];
+		}
+		public Pen SpikePen(int channel, int unit, int stack, bool grayed) { return GetPenForUnit(channel, unit, stack, grayed); }
+		/// <summary>The outline of a sort polygon, in the color of the unit it defines.</summary>
+		public Pen penSortColorStrongHighlight(int channel, int unit, int channelsPerPhysical, bool disabled)
+		{
+			return GetPen(unit, 2, 1, disabled);
+		}
+		public Brush getTextColorForUnit(int channel, int unit) { return GetBrush(unit, unit == 0 ? 1 : 2); }
+		/// <summary>Unsorted waveforms take their well's color, sorted ones their unit's.</summary>
+		public Pen ColorOfWaveform(int virtualIndex, int unit, int channelsPerWell, bool filtered)
+		{
+			if (filtered)
+				return DimPen;
+			return unit == 0 ? SpikeColorsAllCells[(virtualIndex / channelsPerWell) % BasePens.Length] : GetPenForUnit(virtualIndex, unit, channelsPerWell, false);
+		}
+		#endregion
     }
 }

@@ -305,7 +305,7 @@ namespace App
                 return; // we're already showing a reload message box
 
             FileSystemWatcher fileWatcher = (FileSystemWatcher)sender;
-            string filename = fileWatcher.Path + "\\" + fileWatcher.Filter;
+            string filename = Path.Combine(fileWatcher.Path, fileWatcher.Filter);
             
             DateTime fileWriteTime = File.GetLastWriteTime(filename);
             // One save often raises several Changed events. Events whose write time is within 0.5

@@ -89,7 +89,7 @@ namespace App
             ChannelHub.IgnoreMuteEvents = false;
         }
 
-		public new void LoadStations(out GridPanel<TraceChannelControl>[] panels, TabDescriptor tab)
+		public override void LoadStations(out GridPanel<TraceChannelControl>[] panels, TabDescriptor tab)
 		{
 			base.LoadStations(out panels, tab);
 			// After loading, the source starts muted at the slider's current volume.

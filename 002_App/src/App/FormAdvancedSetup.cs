@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using ClassLibraryShared.DataStructuresBase;
+using static ClassLibraryShared.DataStructuresBase;
 using MiteVex;
 using MiteVex.DataStructures;
 
@@ -95,7 +95,14 @@ namespace App {
 
 			if (tabStops.Length == 1) {
 				uint tabStop = tabStops[0];
-				NativeMethods.SendMessage(textBox.Handle, EM_SETTABSTOPS, new IntPtr(1), ref tabStop);
+				try {
+					NativeMethods.SendMessage(textBox.Handle, EM_SETTABSTOPS, new IntPtr(1), ref tabStop);
+				}
+				catch (DllNotFoundException) {
+					// No USER32 outside Windows: the text box keeps its default tab stops.
+				}
+				catch (EntryPointNotFoundException) {
+				}
 			}
 
 			textBox.Invalidate();
@@ -165,10 +172,10 @@ namespace App {
 				}
 			}
 
-			outputMap.saveFileFormat = fileFormatMap[comboBoxFileformat.SelectedIndex];
 			if (comboBoxFileformat.SelectedIndex < 0) {
 				comboBoxFileformat.SelectedIndex = 0;
 			}
+			outputMap.saveFileFormat = fileFormatMap[comboBoxFileformat.SelectedIndex];
 
 			SaveDefaults();
 
@@ -505,9 +512,11 @@ namespace App {
 				ProgramPreferences
 					.SetInteger(ProgramPreferences.PreferenceInteger.DefaultExperimentType,
 						(int)selectedType);
-				ChannelHub.AppSession.Config
-					.Reload(-1);
-				ChannelHub.LatencyTester.ApplyLatencyConfig();
+				if (ChannelHub.AppSession != null && ChannelHub.AppSession.Config != null)
+					ChannelHub.AppSession.Config
+						.Reload(-1);
+				if (ChannelHub.LatencyTester != null)
+					ChannelHub.LatencyTester.ApplyLatencyConfig();
 			}
 		}
 

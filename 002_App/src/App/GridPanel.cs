@@ -4,7 +4,6 @@ namespace App {
     using System;
     using System.Drawing;
     using System.Windows.Forms;
-    using NeuroSysBralalinWrapper;
     internal class GridPanel<T> : Panel where T : ChartControlBase, IPanelLayout, new() {
         private int cellCount = 0;
         public PageViewer layout;
@@ -53,6 +52,13 @@ namespace App {
             ChannelHub.OnSelectedIndexChanged -=
                 new ChannelHub.SelectedIndexChangedHandler(OnSelectedIndexChanged);
         }
+        /// <summary>The MainForm and the tab hosts name the cells and the layout after their own view.</summary>
+        public T[] Panels { get { return cells; } }
+        public T[] tempNeuronShapes { get { return cells; } }
+        public T[] Graphs { get { return cells; } }
+        public T[] Traces { get { return cells; } }
+        public PageViewer Viewer { get { return layout; } }
+        public GridPanel<T> Chart { get { return this; } }
         public int CellCount {
             get {
                 return cellCount;
@@ -205,6 +211,7 @@ namespace App {
                     vci = vcia[cellIndex];
                 // A cell with no matching virtual unit entry is hidden, as is one marked Exclude;
                 // only visible cells advance the placement counter.
+                cells[index].Unit = vci;
                 bool visible = vci != null && !vci.Exclude;
                 if (visible) {
                     if (InvokeRequired) cells[index].BeginInvoke((Action) delegate { cells[index].Show(); });
@@ -318,6 +325,20 @@ namespace App {
             foreach (T cell in cells)
                 cell.Invalidate();
         }
+        public void InvalidateEraseRedraw() { RedrawAll(); }
+        public void Redraw() { RedrawAll(); }
+        public void RefreshPanel() { RedrawAll(); }
+        public void InvalidateWithoutErase() { InvalidateAll(); }
+        public void InvalidateWithoutErase_All() { InvalidateAll(); }
+        public void UpdatePicture() { InvalidateAll(); }
+        public void EraseStatistics() { EraseAll(); }
+        public void UpdateScales() { ActivateCurrent(); }
+        /// <summary>Erase one cell; false when it is not shown.</summary>
+        public bool EraseChannel(int index) {
+            if (index < 0 || index >= cells.Length || !cells[index].Visible) return false;
+            cells[index].TriggerErase();
+            return true;
+        }
         public void RedrawAll() {
             UpdateLayout(-1);
             foreach (T cell in cells)
@@ -332,7 +353,7 @@ namespace App {
             // with the negative index.
             if (layout.CurrentPage < 0)
                 cells[0].SetSelected(false);
-            cells[layout.CurrentPage].HandleRunState(
+            cells[layout.CurrentPage].HandleSelectionAction(
                 state);
         }
         // Responds to arrow keys by moving to neighbouring channel.

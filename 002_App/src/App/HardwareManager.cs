@@ -8,7 +8,7 @@ using MiteVex.Library;
 
 namespace App
 {
-    internal class HardwareManager
+    internal partial class HardwareManager
     {
 
         public List<List<ParallelPortLatencyTester.DeviceInfo2>> DeviceGroups;
@@ -670,6 +670,55 @@ namespace App
             ConfigurationWindow.SelectTestTypeRadio(Config);
             ConfigurationWindow.Show();
         }
+
+        #region The names other classes use for the members above
+
+        // The handlers, one per box (bank boxes share theirs).
+        public ChannelInfo[] Devices { get { return DeviceHandlers; } }
+        public ChannelInfo[] DeviceList { get { return DeviceHandlers; } }
+        public ChannelInfo[] varEphysDevicesControlV { get { return DeviceHandlers; } }
+        public ChannelInfo[] ChannelInfos { get { return DeviceHandlers; } }
+        public ChannelInfo[] Acquisitions { get { return DeviceHandlers; } }
+        public ChannelInfo[] Stations { get { return DeviceHandlers; } }
+        public ChannelInfo[] Boxes { get { return DeviceHandlers; } }
+        public ChannelInfo GetDevice(int iDaq) { return GetHandler(iDaq); }
+        public ChannelInfo GetChannelInfo(int iDaq) { return GetHandler(iDaq); }
+        public ChannelInfo ReturnCurrentSelectedDeviceControl(int iDaq) { return GetHandler(iDaq); }
+        public ChannelInfo GetCurrentDevice() { return GetHandler(ChannelHub.SelectedBox); }
+
+        // The number of boxes.
+        public int DeviceCount { get { return DeviceHandlers == null ? 0 : HandlerCount; } }
+        public int TotalBoxes { get { return DeviceCount; } }
+        public int BoxCount { get { return DeviceCount; } }
+        public int StationCount { get { return DeviceCount; } }
+        public int varNumberOfBoxes { get { return DeviceCount; } }
+
+        // The DAQ map (which device and channels each box uses, and the file format).
+        public DaqMap DaqMap { get { return ChannelMap; } }
+        public DaqMap Layout { get { return ChannelMap; } }
+        public DaqMap Hardware { get { return ChannelMap; } }
+        public DaqMap Tabs { get { return ChannelMap; } }
+        public DaqMap Ephys { get { return ChannelMap; } }
+        public DaqMap varEphysDevicesControl { get { return ChannelMap; } }
+        public DaqMap SaveOptions { get { return ChannelMap; } }
+
+        // The channel map, under the names of the devices that refresh it.
+        public ChannelMap VirtualChannelInfo { get { return Config; } }
+        public ChannelMap Display { get { return Config; } }
+
+        public int GetChannelCount(int iDaq) { return GetBoxChannelCount(iDaq); }
+        public int getChannelCount(int iDaq) { return GetBoxChannelCount(iDaq); }
+        public int nGet_MaxNumOfVirtualDAQsPerArray(int iDaq) { return GetBoxChannelCount(iDaq); }
+
+        /// <summary>Where the devices' diagnostic lines go (ChannelInfo.DiagnosticOut).</summary>
+        public System.IO.TextWriter OutputFile
+        {
+            get { return outputFile ?? (outputFile = System.IO.TextWriter.Null); }
+            set { outputFile = value; }
+        }
+        System.IO.TextWriter outputFile;
+
+        #endregion
 
     }
 }

@@ -1,6 +1,6 @@
 using System.Management;
 using System.ComponentModel;
-using System.Runtime.InteropServices;
+using System.Diagnostics;
 
 namespace App
 {
@@ -12,11 +12,19 @@ namespace App
     {
         private static readonly long frequency;
 
-        [DllImport("kernel32.dll", EntryPoint = "QueryPerformanceCounter")]
-        private static extern bool QueryCounter(out long count);
+        // Stopwatch reads the same performance counter on Windows, and a monotonic clock under
+        // Mono, where kernel32 is not there.
+        private static bool QueryCounter(out long count)
+        {
+            count = Stopwatch.GetTimestamp();
+            return true;
+        }
 
-        [DllImport("kernel32.dll", EntryPoint = "QueryPerformanceFrequency")]
-        private static extern bool QueryFrequency(out long ticksPerSecond);
+        private static bool QueryFrequency(out long ticksPerSecond)
+        {
+            ticksPerSecond = Stopwatch.Frequency;
+            return Stopwatch.IsHighResolution;
+        }
 
         /// <summary>
         /// The counter frequency is fixed at boot, so it is read once here; a failed query makes

@@ -230,7 +230,7 @@ namespace App
         /// Keys are HighlightInfo objects kept in CompareByLocation order. The stored value is
         /// always 0 and carries no meaning.
         /// </summary>
-        public class HighlightList : SortedList
+        public partial class HighlightList : SortedList
         {
             private int baseOffset;
 

@@ -352,13 +352,13 @@ namespace App
 						long gapEnd = (long)App.Clock.ToGlobalTimestamp(deviceIndex, channelInfo.ToDeviceTime((double)(timestamp - 1L - (long)this.packet.Divisor * 0.0041) * (double)timeScale));
 						if (this.echelonIndex == 0)
 						{
-							App.ChannelHub.Devices[deviceIndex].Session.AddMarker(257, gapStart);
-							App.ChannelHub.Devices[deviceIndex].Session.AddMarker(258, gapEnd);
+							App.ChannelHub.Devices[deviceIndex].CurrentState.RecordEvent(257, gapStart);
+							App.ChannelHub.Devices[deviceIndex].CurrentState.RecordEvent(258, gapEnd);
 						}
 						else
 						{
-							App.ChannelHub.Devices[deviceIndex].Session.AddMarker(261, gapStart);
-							App.ChannelHub.Devices[deviceIndex].Session.AddMarker(262, gapEnd);
+							App.ChannelHub.Devices[deviceIndex].CurrentState.RecordEvent(261, gapStart);
+							App.ChannelHub.Devices[deviceIndex].CurrentState.RecordEvent(262, gapEnd);
 						}
 						this.consecutivePackets = 0L;
 						this.consecutivePacketsSinceGap = 0L;
@@ -612,8 +612,8 @@ namespace App
 								{
 									App.Logger.Log("Backlog is " + currentPacket.QueuedPackets.ToString() + " samples");
 								}
-								App.ChannelHub.Devices[deviceIndex].Session.AddMarker(259, startMarker);
-								App.ChannelHub.Devices[deviceIndex].Session.AddMarker(260, endMarker);
+								App.ChannelHub.Devices[deviceIndex].CurrentState.RecordEvent(259, startMarker);
+								App.ChannelHub.Devices[deviceIndex].CurrentState.RecordEvent(260, endMarker);
 							}
 						}
 					}

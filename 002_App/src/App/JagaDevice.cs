@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using NationalInstruments.DAQmx;
 using MiteVex;
 using MiteVex.DataStructures;
-using NationalInstruments.Common;
 using System.Windows.Forms;
 using System.Linq;
 using System.Threading;
@@ -284,9 +283,9 @@ namespace App
                     elapsed_time += 0.05;
                 }
 
-                // The loop only breaks after both headstages are found. rfFoundTime is then 0 if
-                // the first was seen on the very first pass, so that case returns false.
-                if (rfFoundTime > 0)
+                // The loop only breaks after both headstages are found; rfFoundTime is 0 when the
+                // first was seen on the very first pass.
+                if (rfFoundTime >= 0)
                     return true;
 
                 return false;
@@ -824,7 +823,7 @@ namespace App
         /// the sample rate and by 60, or -1 before data exists. Otherwise returns the lifetime
         /// lost/expected packet ratio, which is NaN before any packets are expected.
         /// </summary>
-        public double GetDataRate(int deviceID, bool samplesSetTo30Seconds)
+        public override double GetDataRate(int deviceID, bool samplesSetTo30Seconds)
         {
             if (!_DeviceIsRunning)
                 return 0;

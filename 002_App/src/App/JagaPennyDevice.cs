@@ -531,7 +531,7 @@ namespace App
                     {
                         Logger.Report("DEBUG MESSAGE: Activated channels.");
                     }
-                    for (int i = settings.Capacity; i < ChannelHub.AppSession.Config.VirtualUnits.GetLength(2); i++)
+                    for (int i = settings.Capacity; i < ChannelHub.AppSession.Config.VirtualUnitMap.GetLength(2); i++)
                     {
                         VirtualUnitInfo unit = ChannelHub.AppSession.Config.GetVirtualUnit(DeviceId, i);
                         if (unit == null)

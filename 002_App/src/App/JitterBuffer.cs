@@ -373,8 +373,8 @@ namespace App
           // timestamps.
           long gapStart = (long)Clock.ToTimestamp(channel, info.PacketsToTicks((PacketCounter - (gap - 1) * 4 - this.delay * 0.0041) * tickScale));
           long gapEnd = (long)Clock.ToTimestamp(channel, info.PacketsToTicks((PacketCounter - this.delay * 0.0041) * tickScale));
-          ChannelHub.Channels[channel].ParseContext.SetValue(257, gapStart);
-          ChannelHub.Channels[channel].ParseContext.SetValue(258, gapEnd);
+          ChannelHub.Channels[channel].CurrentState.RecordEvent(257, gapStart);
+          ChannelHub.Channels[channel].CurrentState.RecordEvent(258, gapEnd);
         }
       }
       return newFrames;
@@ -405,6 +405,7 @@ namespace App
     /// </summary>
     private bool AdvanceFrame()
     {
+      frameInfo[writeIndex].IsReady = true;
       writeIndex++;
       writePosition = 0;
       if (writeIndex >= FrameBufferCount)

@@ -135,7 +135,7 @@ namespace App
             }
         }
 
-        public class SourceMap
+        public partial class SourceMap
         {
             private string defaultFile = "";
             private System.Collections.Generic.List<MapEntry> entries =

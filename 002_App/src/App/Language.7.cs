@@ -102,7 +102,16 @@ namespace App
 			Set,
 			Get,
 			Jump,
-			Halt
+			Halt,
+			// Names used by the inputs (ControlStatement); the values are the codes above.
+			Count = Nop,
+			RPulse = Start,
+			RLPulse = Stop,
+			RTPulse = Wait,
+			KPulse = Set,
+			NormallyClosed = Get,
+			Start2 = Jump,
+			Always = Halt
 		}
 
 		public enum Operator
@@ -120,7 +129,22 @@ namespace App
 			JumpIf,
 			Call,
 			Return,
-			Print
+			Print,
+			// Names used by Expression; the values are the operators above.
+			Terminal = NoOp,
+			Plus = LoadA,
+			Minus = LoadB,
+			Multiply2 = StoreA,
+			Divide2 = StoreB,
+			Not = Add2,
+			And = Subtract,
+			Or = Multiply,
+			Equal = Divide,
+			Greater = Compare,
+			Less = JumpIf,
+			GreaterOrEqual = Call,
+			LessOrEqual = Return,
+			NotEqual = Print
 		}
 
 		public enum CommandCategory
@@ -130,6 +154,8 @@ namespace App
 			Running,
 			Paused,
 			Finished,
+			Preamble = Idle,
+			Output = Paused,
 		}
 
 		public enum Keyword
@@ -189,6 +215,8 @@ namespace App
 			SendText,
 			SendNumber,
 			SendEvent,
+			Var,
+			DaqChannels = Var,
 		}
 
 		public enum KeyBinding
@@ -224,16 +252,20 @@ namespace App
 		public enum ExportFormats
 		{
 			Off,
-			On
+			On,
+			Error = Off,
+			Warning = On
 		}
 
 		public enum Channel
 		{
-			Nominal,
-			Decaying,
-			TrialDependent,
-			ProcessDependent,
-			TimeDependent
+			Constant,
+			Variable,
+			Array,
+			StringLiteral,
+			SystemVariable,
+			Function = Array,
+			Literal = StringLiteral
 		}
 
 		public enum HighlightKind
@@ -253,7 +285,23 @@ namespace App
 			Constant,
 			Function,
 			Error,
-			Macro
+			Macro,
+			Command,
+			StateSetHeader,
+			StateHeader,
+			InputCondition,
+			Destination,
+			MacroName,
+			MacroExpansion,
+			SystemVariable,
+			StringLiteral,
+			BoldText,
+			Directive,
+			Section,
+			Symbol,
+			SearchResult,
+			Unhighlight,
+			Plain = None
 		};
 
 

@@ -49,7 +49,7 @@ namespace App
             }
             // Same rule for bindings: two entries sharing one name value would throw on Add.
             if (BindingsByName.Count == 0) {
-                foreach (var pair in BindingRegistry) {
+                foreach (KeyValuePair<KeyBinding, string> pair in BindingRegistry) {
                     BindingsByName.Add(pair.Value, pair.Key);
                 }
             }

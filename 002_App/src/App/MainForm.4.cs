@@ -408,11 +408,11 @@ namespace App
                     if (answer == DialogResult.No) return;
                     subject = "";
                 }
-                frameQueue.StartRecording(row, ok, subject, ok ? "Ephys" : "TTL_only", LocalOrRemote.Local, eventRelay.GetWideband(row), eventRelay.GetVideoChecked(row));
+                frameQueue.StartSession(row, ok, subject, ok ? "Ephys" : "TTL_only", LocalOrRemote.Local, eventRelay.GetWideband(row), eventRelay.GetVideoChecked(row));
             }
             else if (e.ColumnIndex == SessionTable.stopColumn)
             {
-                frameQueue.StopRecording(row);
+                frameQueue.StopBox(row);
             }
         }
 
@@ -442,7 +442,14 @@ namespace App
             Process process = Process.GetCurrentProcess();
             // Real-time priority needs administrator rights; without them Windows grants a lower
             // class.
-            process.PriorityClass = ProcessPriorityClass.RealTime;     // Promote the executable in Windows in order to optimize for the intensive DAQ library calls
+            try
+            {
+                process.PriorityClass = ProcessPriorityClass.RealTime;     // Promote the executable in Windows in order to optimize for the intensive DAQ library calls
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                // Without the right to raise the priority (Linux, non-root), the program runs at normal priority.
+            }
             Thread.CurrentThread.Priority = System.Threading.ThreadPriority.Highest;
             if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.VerboseDiagnosticMode))
             {

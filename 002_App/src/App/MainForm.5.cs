@@ -130,7 +130,7 @@ namespace App
 				Logger.SplashScreen.UpdateLabelText("Creating graphics ....", 1);
 			}
 			Logger.GraphicsManager.
-				Initialize(preampReader, this);
+				AttachDevice(preampReader, this);
 			if (Logger.IsBehaviorAvailable() &&
 				Logger.HasBehavioralHardware)
 			{
@@ -218,7 +218,7 @@ namespace App
 			{
 				ftDevices.ScanDevices(0, false);
 			}
-			frameQueue.Initialize(ProgramPreferences.BoxCount, this, ftDevices);
+			frameQueue.ConfigureBoxes(ProgramPreferences.BoxCount, this, ftDevices);
 
 			// Whether behavioral hardware is present depends on the installed USB device count
 			// after the scan above, and drives which tabs are kept.
@@ -523,7 +523,7 @@ namespace App
 			}
 
 			eventRelay.SetSessionLabels(stationIndex, experimentTitle, boxes[stationIndex].CurrentState.Subject);
-			frameQueue.UpdateSubject(stationIndex, boxes[stationIndex].CurrentState.Subject);
+			frameQueue.SetSubjectName(stationIndex, boxes[stationIndex].CurrentState.Subject);
 
 			if (boxViewer != null && boxes[stationIndex].Scope ==LocalOrRemote.Remote)
 				boxViewer.SetTabRunning(stationIndex, running);

@@ -403,7 +403,7 @@ namespace App
 
         #region Show Form Changes
         private void ShowDeviceWindow(object sender, EventArgs e) { if (pluginHost.Visible) { pluginHost.WindowState = FormWindowState.Normal; pluginHost.BringToFront(); } else { pluginHost.Show(); } }
-		private void ShowOverlayWindow(object sender, EventArgs e) { frameQueue.RefreshOverlay(); frameQueue.TopMost = true; frameQueue.WindowState = FormWindowState.Normal; frameQueue.Show(); Thread.Sleep(100); }
+		private void ShowOverlayWindow(object sender, EventArgs e) { frameQueue.LoadProgramList(); frameQueue.TopMost = true; frameQueue.WindowState = FormWindowState.Normal; frameQueue.Show(); Thread.Sleep(100); }
         #endregion
 
 		private void ActivateLogFromTray(object sender, EventArgs e) { ActivateLogWindow(); }

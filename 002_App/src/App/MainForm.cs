@@ -7,7 +7,6 @@ using System.IO;
 using System.Text;
 using System.Windows.Forms;
 using App;
-using NAudio.Wave;
 using MiteVex;
 using MiteVex.DataStructures;
 using System.Threading;

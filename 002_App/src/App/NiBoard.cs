@@ -656,7 +656,7 @@ namespace App
             {
                 // We need to write data one port at a time
                 NiDevice g = (NiDevice)DevInfo;
-                if (firstUnit.BankNum + i >= g.dioGroups.Length)
+                if (db + i >= g.dioGroups.Length)
                     return;
 
                 var group = ((NiDevice)DevInfo).dioGroups[db + i];
@@ -681,7 +681,7 @@ namespace App
                             else
                             {
                                 PhysicalUnitInfo refUnit = ChannelRegistry.CrosspointTable.GetUnit(boxIndex, i, (ReferenceID)k);
-                                if (refUnit == null || forceReferenceSix)
+                                if (refUnit == null || forceReferenceXPoint6)
                                 { dataAssignment = 0; }
                                 else
                                 { dataAssignment = (refUnit.ChanNum & 15) == j ? 1 : 0; }
@@ -718,7 +718,7 @@ namespace App
                                 }
                                 else
                                 {
-                                    if (forceReferenceSix)
+                                    if (forceReferenceXPoint6)
                                     { dataAssignment = k == 6 ? 1 : 0; }
                                     else
                                     { dataAssignment = ((int)virtualUnit.CrosspointReference) == k ? 1 : 0; }

@@ -185,7 +185,7 @@ namespace App
 
             int readSize = read.Length;
 
-            if (Tag < 8)
+            if (Tag < 8 && JagaDevice.SampleRateDivisors.ContainsKey(Tag))
                 SampleCount = JagaDevice.SampleRateDivisors[Tag];
             else if (Tag != 0)
             {

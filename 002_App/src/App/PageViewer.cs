@@ -1,6 +1,5 @@
 namespace App {
 using System.Windows.Forms;
-using FTD2XX_NET;
 
 internal class PageViewer {
     public int CurrentPage;
@@ -14,6 +13,9 @@ internal class PageViewer {
     public int SelectedPage = -1;
     public float HorizontalZoom = 1;
     public float VerticalZoom = 1;
+    /// <summary>The Y grid size and Y zoom of the Spikes and USV tabs are the vertical zoom.</summary>
+    public float YGridSize { get { return VerticalZoom; } set { VerticalZoom = value; } }
+    public float YZoom { get { return VerticalZoom; } set { VerticalZoom = value; } }
     public int ItemCount;
     public bool IsEditing;
         public PageViewer() {

@@ -3,13 +3,7 @@ using System.Runtime.InteropServices;
 
 using System.Xml.Serialization;
 
-using NAudio.Wave;
-
 using ClassLibraryShared;
-
-using NationalInstruments.DAQmx;
-
-using LibUsbDotNet;
 
 namespace App
 {

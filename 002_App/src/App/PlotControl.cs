@@ -69,7 +69,7 @@ namespace App
             {
                 if (!ChannelSettings.Exclude)
                 {
-                    DrawHistogramCurves(ref g, mChannelInd, !(ChannelSettings.RecordSpikes), ref data.spikeBuffer);
+                    DrawHistogramCurves(ref g, mChannelInd, !(ChannelSettings.RecordSpikes), data.spikeBuffer);
                     if (!ActiveRecording.IsNetworkConnectionAlive)
                     {
                         g.DrawRectangle(mHighlighted ? Pens.Red : Pens.Gray, r);
@@ -125,7 +125,7 @@ namespace App
             }
         }
 
-        protected void DrawHistogramCurves(ref Graphics g, int cc_channelIndex, bool showAll, ref SpikeIntervalRecorder buffer)
+        protected void DrawHistogramCurves(ref Graphics g, int cc_channelIndex, bool showAll, SpikeIntervalRecorder buffer)
         {
             int j = ActiveRecording.NumElectrodes(mStationInd);
             for (int i = 0; i < 8; ++i)

@@ -227,9 +227,9 @@ namespace App
         /// </summary>
         public static Dictionary<PathPreference, PathPreferenceEntry> PathPreferences = new Dictionary<PathPreference, PathPreferenceEntry>() {
             { PathPreference.DefaultConfigFile, new PathPreferenceEntry("DefaultConfigFile", "Default configuration file", "", PreferenceFlags.None3) },
-            { PathPreference.DataFolder, new PathPreferenceEntry("DataFolder", "Folder where behavior session data is stored", Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + DataFolderName, PreferenceFlags.SharedAcrossProducts) },
-            { PathPreference.EphysDataFolder, new PathPreferenceEntry("EphysDataFolder", "Folder where ephys session data is stored", Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + DataFolderName, PreferenceFlags.SharedAcrossProducts) },
-            { PathPreference.WidebandFolder, new PathPreferenceEntry("WidebandFolder", "Folder where raw ephys data files are stored", Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + DataFolderName, PreferenceFlags.SharedAcrossProducts) },
+            { PathPreference.DataFolder, new PathPreferenceEntry("DataFolder", "Folder where behavior session data is stored", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), DataFolderName), PreferenceFlags.SharedAcrossProducts) },
+            { PathPreference.EphysDataFolder, new PathPreferenceEntry("EphysDataFolder", "Folder where ephys session data is stored", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), DataFolderName), PreferenceFlags.SharedAcrossProducts) },
+            { PathPreference.WidebandFolder, new PathPreferenceEntry("WidebandFolder", "Folder where raw ephys data files are stored", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), DataFolderName), PreferenceFlags.SharedAcrossProducts) },
             { PathPreference.TestWaveformFilename, new PathPreferenceEntry("TestWaveformFilename", "WAV file used to generate test waveform", "test.wav", PreferenceFlags.None3) }
         };
 
@@ -433,7 +433,7 @@ namespace App
         /// </summary>
         public static string EnsureConfigFolder()
         {
-            string appPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\" + ProgramPreferences.ProductRelativePath;
+            string appPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), CompanyFolderName, ProductFolderName);
             try
             {
                 if (!System.IO.Directory.Exists(appPath))
@@ -620,13 +620,19 @@ namespace App
             }
         }
 
+        /// <summary>The root of the system drive ("C:\\"); where the system folder is not known, the root of the working folder.</summary>
+        static string SystemDrive
+        {
+            get { return Path.GetPathRoot(Environment.SystemDirectory.Length > 0 ? Environment.SystemDirectory : Path.GetFullPath(".")); }
+        }
+
         /// <summary>
         /// The folder is built on the root of the system drive, so it follows whichever drive
         /// Windows is installed on.
         /// </summary>
         public static string MedPcFolder  // Med-PC IV path.  Unlike ScriptFolder, which can change, this is fixed.
         {
-            get { return System.IO.Path.GetPathRoot(Environment.SystemDirectory) + "MED-PC IV\\"; }
+            get { return Path.Combine(SystemDrive, "MED-PC IV") + Path.DirectorySeparatorChar; }
         }
 
         /// <summary>
@@ -641,7 +647,7 @@ namespace App
                 object sfOrg = companyKey.GetValue("ScriptFolder");
                 if (sfOrg == null)
                 {
-                    string sf = MedPcFolder + "MPC\\";
+                    string sf = Path.Combine(MedPcFolder, "MPC") + Path.DirectorySeparatorChar;
                     if (!System.IO.Directory.Exists(sf))
                         sf = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                     companyKey.SetValue("ScriptFolder", sf);
@@ -664,7 +670,7 @@ namespace App
         /// </summary>
         public static void PromptForScriptFolder(bool editorFirstRun) // editor first run?
         {
-            string drive = System.IO.Path.GetPathRoot(Environment.SystemDirectory);
+            string drive = SystemDrive;
             if (editorFirstRun)
             {
                 string medPath = MedPcFolder;
@@ -783,7 +789,7 @@ namespace App
         /// </summary>
         public static string EnsureDataFolder()
         {
-            string folder = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + ProgramPreferences.DataFolderName;
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ProgramPreferences.DataFolderName);
 
             if (!Directory.Exists(folder))
                 Directory.CreateDirectory(folder);
@@ -838,7 +844,7 @@ namespace App
             string destFile = MedPcFolder + HeaderFileName;
             if (!File.Exists(destFile))
                 return false;
-            if (!FilesMatch(StartupDirectory + "\\Med\\BraravexDLL.hed", MedPcFolder + HeaderFileName))
+            if (!FilesMatch(Path.Combine(StartupDirectory, "Med", "BraravexDLL.hed"), MedPcFolder + HeaderFileName))
             {
                 MessageBox.Show("Med Associates header file is out of date. It will now get updated, after which you should recompile all Med-PC programs.");
                 return false;
@@ -952,7 +958,7 @@ namespace App
             {
                 // install header file?
                 if (!IsHeaderCurrent())
-                    File.Copy(StartupDirectory + "\\Med\\BraravexDLL.hed", MedPcFolder + HeaderFileName, true);
+                    File.Copy(Path.Combine(StartupDirectory, "Med", "BraravexDLL.hed"), MedPcFolder + HeaderFileName, true);
                 // install MED-PC integration reference?
                 if (!UserPasIncludesHeader())
                 {
@@ -1090,6 +1096,8 @@ namespace App
         /// The last ID is FirstBoxId plus BoxCount minus 1. For example, with first ID 1 and 4
         /// boxes the last ID is 4. With one box, first and last are the same.
         /// </summary>
+        public static BoxID BoxIds { get { return FirstBoxId; } }
+
         public static BoxID LastBoxId  // last box ID number
         {
             get { return new BoxID(FirstBoxId.Value + BoxCount - 1); }

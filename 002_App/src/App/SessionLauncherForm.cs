@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.IO;
 using System.Threading;
-using ClassLibraryShared.Config;
 
 namespace App
 {
@@ -322,7 +321,7 @@ namespace App
                         {
                             parser.LoadScript(scriptFile, null);
                             parser.Scope = ClassLibraryShared.LocalOrRemote.Integrated;
-                            hardwareGUI.boxViewer.UpdateHardware(box, ChannelHub.Parsers[box].SelectedKey, ChannelHub.Parsers[box].CurrentState.State); //update hardware
+                            hardwareGUI.boxViewer.ShowReport(box, ChannelHub.Parsers[box].SelectedKey, ChannelHub.Parsers[box].CurrentState.State); //update hardware
                             // A script with errors is left loaded but not started. Its station is
                             // brought into view, and loadFailed later suppresses the start prompt
                             // for all stations.
@@ -367,16 +366,17 @@ namespace App
                             ChannelHub.AppSession.EphysData.PrepareStation(box);
                         }
                         parser.CurrentState.ProgramName = programName;
+                        // The file names are built from the subject name, so it is set first.
+                        parser.CurrentState.SubjectName = GetSubjectName(box);
                         // The acquisition config is passed only when recording ephys. Otherwise
                         // null tells BeginSession there is no recording setup.
                         if (parser.CurrentState.BeginSession(parser.CurrentState.RecordEphys ? ChannelHub.AppSession.Config : null
                                 , parser.Scope
                                 , IsRawSelected(box)
-                                , ClassLibraryShared.DataStructuresBase.FileFormats.BinaryOpenEphys
+                                , ChannelHub.AppSession.SaveOptions.saveFileFormat
                                 , startTime
                                 , false))
                         {
-                            parser.CurrentState.SubjectName = GetSubjectName(box);
                             string ErrorMessage="";
                             // A failed validation leaves the session begun but not marked running.
                             // That station is then skipped, and the whole load counts as failed.
@@ -386,7 +386,7 @@ namespace App
                                 loadFailed = true;
                                 continue; 
                             }
-                            hardwareGUI.boxViewer.UpdateScriptStatus(box, ChannelHub.Parsers[box].InputHandler, true); //update status of script
+                            hardwareGUI.boxViewer.HighlightPatterns(box, ChannelHub.Parsers[box].InputHandler, true); //update status of script
                             // Marking the parser running is what StartOneBox later checks when it
                             // accepts a loaded station for START.
                             parser.CurrentState.IsRunning = true;   //Mark RP as running
@@ -435,7 +435,7 @@ namespace App
             {
                 // Parameters are offered for every station whose parser scope is Integrated,
                 // whether or not it is ticked in the grid.
-                if ( ChannelHub.Parsers[box].Scope == ClassLibraryShared.LocalOrRemote.Integrated)
+                if (ChannelHub.Parsers[box] == null || ChannelHub.Parsers[box].Scope == ClassLibraryShared.LocalOrRemote.Integrated)
                 {
                     selectedCount++;
                     if (ChannelHub.Parsers[box] == null)
@@ -448,7 +448,7 @@ namespace App
                         userVarsForm.Text = "Parameters for Station  " + ProgramPreferences.GetBoxIdAt(box);
                         userVarsForm.ShowDialog();
                         hardwareGUI.BringToFront();
-                        hardwareGUI.boxViewer.UpdateParameters(box, ChannelHub.Parsers[box].CurrentState);
+                        hardwareGUI.boxViewer.FillResultGrid(box, ChannelHub.Parsers[box].CurrentState);
                     }
                 }
             }
@@ -567,10 +567,10 @@ namespace App
                         }
                         return false;
                     }
-                    // When an ephys request can start the display, ClearPrimary is issued as a
-                    // software trigger. If the display cannot start, the station is still reported
-                    // as started.
-                    if (IsEphysSelected(boxIndex) && EnsureDisplayStarted(boxIndex))
+                    // ClearPrimary is issued as a software trigger, also for behaviour-only
+                    // stations; an ephys request needs the display started first. If the display
+                    // cannot start, the station is still reported as started.
+                    if (!(IsEphysSelected(boxIndex) && !EnsureDisplayStarted(boxIndex)))
                     {
                         ChannelHub.Parsers[boxIndex].ClearPrimary();  //do software trig
                     }
@@ -701,7 +701,7 @@ namespace App
             if ( parser.CurrentState.BeginSession(parser.CurrentState.RecordEphys ? ChannelHub.AppSession.Config : null
                 , parser.Scope
                 , rawSamples
-                , ClassLibraryShared.DataStructuresBase.FileFormats.BinaryOpenEphys 
+                , ChannelHub.AppSession.SaveOptions.saveFileFormat 
                 , startTime
                 , trackLatency
                 ) )

@@ -119,6 +119,7 @@ namespace App
             // the main grid's columns.
             AddTextColumn(ShadowGrid, "startSessionPlaceholder", "", 0, true);
             AddTextColumn(ShadowGrid, "stopSessionPlaceholder", "", 0, true);
+            AddTextColumn(ShadowGrid, "videoPlaceholder", "", 0, true);
             AddTextColumn(ShadowGrid, "widebandPlaceholder", "", 0, true);
             AddTextColumn(ShadowGrid, "boxSubject", "Subject name", 100, true);
             #endregion
@@ -171,8 +172,8 @@ namespace App
                     bool boxesEnabled = ChannelHub.AppSession.Stations != null && ChannelHub.AppSession.Stations[row] != null;
                     if (!boxesEnabled)
                     {
-                        ((CheckCell)MainGrid.Rows[row].Cells[startColumn]).Enabled = false;
-                        ((CheckCell)MainGrid.Rows[row].Cells[stopColumn]).Enabled = false;
+                        MainGrid.SetButtonEnabled(row, startColumn, false);
+                        MainGrid.SetButtonEnabled(row, stopColumn, false);
                         ((DataGridViewCheckBoxCell)MainGrid.Rows[row].Cells[widebandColumn]).ReadOnly = true;
                     }
                 }

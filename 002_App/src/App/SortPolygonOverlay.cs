@@ -143,7 +143,7 @@ namespace App
                         float y = (float)(Height / 2 - transformForSortSize(Height, zoomBits, ActiveRecording.sortYScale) * spike.spikeY);
                         // A one-pixel-tall line stands in for a single point, which DrawLine with
                         // equal ends may not render.
-                        g.DrawLine(highlightPen, x, y, x, y + 1);
+                        g.DrawLine(spike.Unit > 0 ? GetPenForUnit(iChannel, spike.Unit, virtualChannelsPerPhysical, false) : highlightPen, x, y, x, y + 1);
                         numSpikes++;
                     }
 
@@ -537,10 +537,10 @@ namespace App
                     InvalidateEraseRedraw();
                     this.Cursor = System.Windows.Forms.Cursors.Arrow;
                 }
-                else if (ActiveRecording.polygonContextMenuStrip != null)
+                else if (Group.ThumbnailContextMenu != null)
                 {
                     Point point = new Point(e.X, e.Y);
-                    ActiveRecording.polygonContextMenuStrip.Show(this, point);
+                    Group.ThumbnailContextMenu.Show(this, point);
                 }
             }
 

@@ -83,6 +83,10 @@ namespace App
             public short Channel;
             public SpikeEvent() { }
 
+            /// <summary>The raster's names: the unit slot picks the tick's colour.</summary>
+            public int waveformStartIndex { get { return Channel; } }
+            public double time { get { return Timestamp; } }
+
             public SpikeEvent(long timestamp, short channel)
             {
                 Timestamp = timestamp;
@@ -105,6 +109,10 @@ namespace App
             public double Anchor;
             public double Before;
             public double After;
+
+            /// <summary>The raster's names: rows are aligned on the anchor, the stimulus.</summary>
+            public double time0 { get { return Anchor; } }
+            public double stimTime { get { return Anchor; } }
 
             public TimeWindow(double anchor, double before, double after)
             {

@@ -15,6 +15,11 @@ namespace App
         private Color colorIsTransparent = Color.Transparent;
         private Color backC = SystemColors.ButtonFace;
 
+        /// <summary>MainForm renders spike events while "Show thresholded" is checked.</summary>
+        public CheckBox SpikesCheckBox { get { return ShowThresholdedCheckBox; } }
+        /// <summary>MainForm disables it while the selected box's session runs: thresholds stay fixed during a recording.</summary>
+        public Button StartStopButton { get { return buttonAutoThreshold; } }
+
         public SpikesControl()
             : base()
         {
@@ -102,7 +107,7 @@ namespace App
             return Math.Pow(2d, device.DisplayScaleFactorBits);
         }
 
-        public new void LoadStations(out GridPanel<TraceChannelControl>[] panels, TabDescriptor descriptor)
+        public override void LoadStations(out GridPanel<TraceChannelControl>[] panels, TabDescriptor descriptor)
         {
             base.LoadStations(out panels, descriptor);
             // Loading stations always starts with audio muted, at the current slider volume, on

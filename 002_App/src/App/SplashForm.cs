@@ -13,6 +13,29 @@ namespace App
             InitializeComponent();
         }
 
+        /// <summary>Set when the user closes the splash during start-up: the program then exits.</summary>
+        public bool ApplicationExiting { get; set; }
+
+        /// <summary>Shows the start-up step in the title bar.</summary>
+        public void UpdateLabelText(string text, int refreshCount)
+        {
+            Text = text;
+            for (int i = 0; i < refreshCount; i++)
+                Refresh();
+        }
+
+        protected override void WndProc(ref Message m)
+        {
+            const int WM_SYSCOMMAND = 0x0112, SC_CLOSE = 0xF060;
+            // A close from the system menu or Alt+F4 (not the program's own Close call) asks to exit.
+            if (m.Msg == WM_SYSCOMMAND && ((int)m.WParam & 0xFFF0) == SC_CLOSE)
+            {
+                ApplicationExiting = true;
+                return;
+            }
+            base.WndProc(ref m);
+        }
+
         protected override void Dispose(bool disposing)
         {
             // components stays null because InitializeComponent never creates it, so the base call

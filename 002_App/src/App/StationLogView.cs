@@ -21,6 +21,8 @@ namespace App
         [System.Runtime.InteropServices.DllImport("USER32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto,
             SetLastError = true)]
         private static extern IntPtr LockWindowUpdate(IntPtr hWndLock);
+        // user32 exists only on Windows; under Mono the box simply keeps repainting.
+        private static readonly bool HasUser32 = Environment.OSVersion.Platform == PlatformID.Win32NT;
 
 
         // Tab control and its children
@@ -340,7 +342,7 @@ namespace App
 
             // This stops the box from repainting while it is cleared and re-highlighted. It must
             // be released at the end of the method, or the box stays frozen.
-            LockWindowUpdate(RTBs[index].Handle);
+            if (HasUser32) LockWindowUpdate(RTBs[index].Handle);
             // The character at the top-left corner is remembered so the view can be returned there
             // after the selections below move it.
             int oldStartIndex = RTBs[index].GetCharIndexFromPosition(new System.Drawing.Point(0, 0));
@@ -374,7 +376,7 @@ namespace App
             RTBs[index].SelectionStart = oldStartIndex;
             RTBs[index].SelectionLength = 1;
 
-            LockWindowUpdate(IntPtr.Zero);
+            if (HasUser32) LockWindowUpdate(IntPtr.Zero);
         }
 
         // Clicking a line of the error log box highlights the code it refers to

@@ -47,7 +47,7 @@ namespace App
 
 		private void HandleOnCheckStateChangedEvent(object o, EventArgs e)
 		{
-			ChannelHub.AppSession.Config.SetExcludeChannel(this.BoundObject, IsChecked);
+			ChannelHub.AppSession.Config.SetExcludeChannel(this.BoundObject, !IsChecked);
 		}
 
 
@@ -823,7 +823,7 @@ namespace App
 			if (e.Button == MouseButtons.Right)
 			{
 				System.Drawing.Point point = new System.Drawing.Point(e.X, e.Y);
-				ActiveRecording.EphysRightClickMenu.Show(this, point);
+				Group.PageContextMenu.Show(this, point);
 			}
 			base.OnMouseUp(e);
 		}

@@ -107,14 +107,33 @@ namespace App
 
         #region API overrides
 
-        [DllImport("USER32.dll")]
-        private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+        [DllImport("USER32.dll", EntryPoint = "SendMessage")]
+        private static extern IntPtr SendMessageNative(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
-        [DllImport("USER32.dll")]
-        private static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, ref Point lParam);
+        [DllImport("USER32.dll", EntryPoint = "SendMessage")]
+        private static extern IntPtr SendMessageNative(IntPtr hWnd, int msg, int wParam, ref Point lParam);
 
-        [DllImport("USER32.dll")]
-        private static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, IntPtr lParam);
+        [DllImport("USER32.dll", EntryPoint = "SendMessage")]
+        private static extern IntPtr SendMessageNative(IntPtr hWnd, int msg, int wParam, IntPtr lParam);
+
+        // user32 exists only on Windows; elsewhere (Mono) the messages are skipped, so the box
+        // keeps painting and the caller's selection stays as the control leaves it.
+        private static readonly bool HasUser32 = Environment.OSVersion.Platform == PlatformID.Win32NT;
+
+        private static IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam)
+        {
+            return HasUser32 ? SendMessageNative(hWnd, msg, wParam, lParam) : IntPtr.Zero;
+        }
+
+        private static IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, ref Point lParam)
+        {
+            return HasUser32 ? SendMessageNative(hWnd, msg, wParam, ref lParam) : IntPtr.Zero;
+        }
+
+        private static IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, IntPtr lParam)
+        {
+            return HasUser32 ? SendMessageNative(hWnd, msg, wParam, lParam) : IntPtr.Zero;
+        }
         #endregion
 
         /// <summary>
@@ -785,5 +804,41 @@ namespace App
         private IntPtr savedEventMask = IntPtr.Zero;
         public bool IsSelectionSuspended;
         public bool IsCaretPreserved;
+    }
+
+    /// <summary>
+    /// The editor's text box (CodeEditorControl, NumberedEditorControl): the undo box under the
+    /// names the editor uses.
+    /// </summary>
+    internal class CodeTextBox : UndoRichTextBox
+    {
+        public delegate void ShortcutHandler();
+        public delegate void SelectionHandler(bool useDialog);
+
+        /// <summary>Set while code changes the text, so the edit is not taken as the user's.</summary>
+        public bool SuppressChangeEvents { get => IsCaretPreserved; set => IsCaretPreserved = value; }
+        public bool ignoreSelectionChanged;
+        public bool IsDisposing => Disposing;
+        /// <summary>Top visible line, and how much of it is scrolled off, for the line numbers.</summary>
+        public int firstLineToDraw;
+        public double myFractionalLineToStart;
+
+        public void SetHandlers(ShortcutHandler onChange, SelectionHandler onSearch)
+        {
+            SetCallbacks(onChange == null ? null : new ChangeHandler(onChange), onSearch == null ? null : new SearchHandler(onSearch));
+        }
+
+        public void BeginUpdate(bool useLocalLock) { BeginColumnSelection(useLocalLock); }
+        public void EndUpdate(bool useLocalLock) { RestoreColumnSelection(useLocalLock); }
+        public void SuspendDrawing(bool useLocalLock) { BeginColumnSelection(useLocalLock); }
+        public void ResumeDrawing(bool useLocalLock) { RestoreColumnSelection(useLocalLock); }
+        public void OnTextReplaced() { ClearHistory(); }
+        public void SetSelectionMargin(bool show) { ShowSelectionMargin = show; }
+    }
+
+    /// <summary>The lock that the editor's colouring and the text box's key handling share.</summary>
+    internal static class LockSource
+    {
+        public static readonly object SyncRoot = new object();
     }
 }

@@ -12,6 +12,8 @@ namespace App {
     class ZoomableTraceView : ChartControlBase {
         const int DisplaySampleCount = 2000;
         public static DiagnosticControl SharedZoom;
+        /// <summary>The designer's name for SharedZoom.</summary>
+        public DiagnosticControl ThisDiagnosticControl { get { return SharedZoom; } set { SharedZoom = value; } }
         private double zoomOffset = 0; //zoom x position
         private bool isScrolling = false; //scrolling
         private int scrollStartX; //scroll x position

@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using System.Diagnostics;
 using System.Threading;
 using System.Collections.Generic;
+using System.Linq;
 using GalmevanLibrary;
 using FTD2XX_NET;
 using System.ComponentModel;
@@ -49,9 +50,9 @@ namespace MiteVex
                 AppState.LatencyTester = this;
                 // One jagged entry per box config, allocated before the devices are created and
                 // initialized.
-                AppState.Boxes.Config.PhysicalUnits = new PhysicalUnitInfo[AppState.Boxes.BoxConfigs.Count][][];
-                AppState.Boxes.CreateDevices();
-                AppState.Boxes.Initialize();
+                AppState.Boxes.Config.PhysicalUnits = new PhysicalUnitInfo[AppState.Boxes.DeviceGroups.Count][][];
+                AppState.Boxes.CreateHandlers();
+                AppState.Boxes.ApplyConfiguration();
             }
 
             // Run state change handler
@@ -99,7 +100,7 @@ namespace MiteVex
 
             public void SetChannelValue(int boxIndex, int channel, int value)
             {
-                AcquisitionDevice device = AppState.Boxes.GetDevice(boxIndex);
+                ChannelInfo device = AppState.Boxes.GetDevice(boxIndex);
                 if (device != null)
                 {
                     device.SetChannelValue(boxIndex, channel, value);
@@ -107,7 +108,7 @@ namespace MiteVex
             }
             public void SetChannelReference(int boxIndex, int channel, ReferenceID reference)
             {
-                AcquisitionDevice device = AppState.Boxes.GetDevice(boxIndex);
+                ChannelInfo device = AppState.Boxes.GetDevice(boxIndex);
                 if (device != null)
                 {
                     device.SetChannelReference(boxIndex, channel, reference);
@@ -123,7 +124,7 @@ namespace MiteVex
                 // is saved and the output file closed.
                 AppState.SendCommand(AppState.DeviceCommand.Stop, -1, -1, -1);
                 stopRequested = true;
-                foreach (AcquisitionDevice device in AppState.Boxes.DeviceList)
+                foreach (ChannelInfo device in AppState.Boxes.DeviceList)
                 {
                     if (device != null)
                     {
@@ -142,15 +143,15 @@ namespace MiteVex
 
             }
 
-            public AcquisitionDevice.BoardStatus GetChannelFlags(int boxIndex)
+            public ChannelInfo.BoardStatus GetChannelFlags(int boxIndex)
             {
-                AcquisitionDevice device = AppState.Boxes.GetDevice(boxIndex);
+                ChannelInfo device = AppState.Boxes.GetDevice(boxIndex);
                 if (device != null)
                 {
                     return device.GetChannelFlags(boxIndex);
                 }
                 // With no device for the box, both status flags are false.
-                return new AcquisitionDevice.BoardStatus(false, false);
+                return new ChannelInfo.BoardStatus(false, false);
             }
 
             /// <summary>
@@ -160,7 +161,7 @@ namespace MiteVex
             public bool TryRestartAnalog()
             {
                 var RestartNeeded = false;
-                foreach (AcquisitionDevice device in AppState.Boxes.DeviceList)
+                foreach (ChannelInfo device in AppState.Boxes.DeviceList)
                 {
                     if ((device != null) && device.RequestRestartAnalogFlag && !device.IsCollecting)
                     {
@@ -174,7 +175,7 @@ namespace MiteVex
 
             public void ResetChannels()
             {
-                foreach (AcquisitionDevice device in AppState.Boxes.DeviceList)
+                foreach (ChannelInfo device in AppState.Boxes.DeviceList)
                 {
                     if (device != null)
                     {
@@ -185,7 +186,7 @@ namespace MiteVex
 
             public void InitializeChannels()
             {
-                foreach (AcquisitionDevice device in AppState.Boxes.DeviceList)
+                foreach (ChannelInfo device in AppState.Boxes.DeviceList)
                 {
                     if (device != null)
                     {
@@ -196,7 +197,7 @@ namespace MiteVex
 
             public void ResetChannel(int boxIndex)
             {
-                AcquisitionDevice device = AppState.Boxes.GetDevice(boxIndex);
+                ChannelInfo device = AppState.Boxes.GetDevice(boxIndex);
                 if (device != null)
                 {
                     device.ResetChannel(boxIndex);
@@ -205,7 +206,7 @@ namespace MiteVex
 
             public bool AnyChannelActive()
             {
-                foreach (AcquisitionDevice device in AppState.Boxes.DeviceList)
+                foreach (ChannelInfo device in AppState.Boxes.DeviceList)
                 {
                     if ((device != null) && device.IsCollecting)
                         return true;
@@ -220,7 +221,7 @@ namespace MiteVex
 
             public void SetVirtualUnit(VirtualUnitInfo unitInfo, ReferenceID reference)
             {
-                AcquisitionDevice device = AppState.Boxes.GetDevice(unitInfo.BoxIndex);
+                ChannelInfo device = AppState.Boxes.GetDevice(unitInfo.BoxIndex);
                 if (device != null)
                 {
                     device.SetVirtualUnit(unitInfo, reference);
@@ -229,7 +230,7 @@ namespace MiteVex
 
             public void StartAnalogChannels(bool parameterOnly = false, bool colListenerOnly = false)
             {
-                foreach (AcquisitionDevice device in AppState.Boxes.DeviceList)
+                foreach (ChannelInfo device in AppState.Boxes.DeviceList)
                 {
                     if (device != null)
                     {
@@ -240,7 +241,7 @@ namespace MiteVex
 
             public void ConfigureChannel(AppState.DataChannel dataChannel, int boxIndex, bool enable, double level = -1d, double gain = 1d)
             {
-                AcquisitionDevice device = AppState.Boxes.GetDevice(boxIndex);
+                ChannelInfo device = AppState.Boxes.GetDevice(boxIndex);
                 if (device != null)
                 {
                     device.ConfigureChannel(dataChannel, boxIndex, enable, level, gain);
@@ -249,7 +250,7 @@ namespace MiteVex
 
             public void StopAllChannels()
             {
-                foreach (AcquisitionDevice device in AppState.Boxes.DeviceList)
+                foreach (ChannelInfo device in AppState.Boxes.DeviceList)
                 {
                     if (device != null)
                     {
@@ -257,6 +258,22 @@ namespace MiteVex
                     }
                 }
             }
+
+            // The main window's names for the calls above.
+            public bool NoEphysExpected() { return !AnyChannelActive(); }
+            public void SyncSettings() { ApplyLatencyConfig(); }
+            public void StopAllInitializedDAQ() { StopAllChannels(); }
+            public void triggerConfigUpdate() { InitializeChannels(); }
+            public void SendModulesFilterInfoToDSPs_And_Reprogram() { InitializeChannels(); }
+
+            /// <summary>The channel manager shows the channel settings again.</summary>
+            public void updateSpikerConfigPanel()
+            {
+                if (AppState.Boxes.ConfigurationWindow != null)
+                    AppState.Boxes.ConfigurationWindow.SelectTestTypeRadio(AppState.Boxes.Config);
+            }
+
+            public void UpdateThirdPartyRecListFromChecks() { updateSpikerConfigPanel(); }
 
             public double GetChannelValue(int boxIndex, bool exactRate)
             {
@@ -392,7 +409,8 @@ namespace MiteVex
                 public readonly string Subtype;
                 public double MaxMultiChannelRate;
                 public List<double> SampleRates;
-                public double VoltageRangeMv;
+                /// <summary>Peak-to-peak input range, from the limits the device sets.</summary>
+                public double VoltageRangeMv { get { return VoltageLimits.Max() - VoltageLimits.Min(); } }
                 public int[] ChannelIndices;
                 private int inputChannelCount;
                 public int OutputChannelCount;
@@ -405,6 +423,16 @@ namespace MiteVex
                 private int saveFileOvervoltageBits;
 
                 public double[] VoltageLimits = new[] { -0.01, +0.01 };
+                public List<double> AvailableGains = new List<double> { 1 };
+                public bool isUseSoftwareReferencing;
+
+                /// <summary>Highest rate of one channel.</summary>
+                public double samplesPerSecond { get { return InputChannelCount > 0 ? MaxMultiChannelRate / InputChannelCount : MaxMultiChannelRate; } }
+                public float AdcSampleRate { get { return (float)(samplesPerSecond / 1000.0); } }
+                public int PpolTimestampResolutionMicroseconds { get { return 1; } }
+                public string ProductIDString { get { return Subtype.Length > 0 ? DeviceCategory + " " + Subtype : DeviceCategory; } }
+                public virtual bool SupportsLfp { get { return true; } }
+                public virtual bool IsSimulatingData() { return false; }
 
                 /// <summary>
                 /// An empty or null identifier is stored as an empty string and leaves the category

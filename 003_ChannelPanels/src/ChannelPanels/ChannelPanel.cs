@@ -198,7 +198,7 @@ namespace ChannelPanels
                 // Integer division maps a flat channel index to its trode; with a divisor of 4,
                 // channel 9 falls in trode 2. While ChannelIndex is -1 this gives 0, since C#
                 // division truncates toward zero.
-                return ChannelIndex / Context.cc7e08fd2852d1d1634a4b2f2c7e595ef;
+                return ChannelIndex / Context.ChannelsPerGroup;
             }
         }
 
@@ -211,7 +211,7 @@ namespace ChannelPanels
             {
                 // The remainder pairs with TrodeIndex; with a divisor of 4, channel 9 is position
                 // 1 in trode 2. While ChannelIndex is -1 the result is -1.
-                return ChannelIndex % Context.cc7e08fd2852d1d1634a4b2f2c7e595ef;
+                return ChannelIndex % Context.ChannelsPerGroup;
             }
         }
 
@@ -227,7 +227,7 @@ namespace ChannelPanels
         {
             get
             {
-                return Context.ce22e8951a86b6321b38f4ae14c1ca459.DataArray.TrodeArray[
+                return Context.DataStructures.DataArray.TrodeArray[
                     TrodeIndex].ChannelSortInfo;
             }
         }
@@ -333,7 +333,7 @@ namespace ChannelPanels
             {
                 // ChannelNumber is compared with the context's shared selection value, so at most
                 // one bound panel reports itself as current.
-                return Context != null && Context.c5063c656a3f68f677ddfd548d273daca == ChannelNumber;
+                return Context != null && Context.SelectedIndex == ChannelNumber;
             }
         }
         #region Public {
@@ -370,7 +370,7 @@ namespace ChannelPanels
 
             // The previous selection is read before it is overwritten, so that panel can be
             // redrawn without its highlight.
-            int current = Context.c5063c656a3f68f677ddfd548d273daca;
+            int current = Context.SelectedIndex;
             if (current != ChannelNumber)
             {   
                 if (redraw)          
@@ -385,7 +385,7 @@ namespace ChannelPanels
 
             // This is written even when redraw is false, so the selection always moves and only
             // the repaint is skipped.
-            Context.c5063c656a3f68f677ddfd548d273daca = ChannelNumber;
+            Context.SelectedIndex = ChannelNumber;
         }
         #endregion
         #region Virtual {
@@ -415,11 +415,11 @@ namespace ChannelPanels
             switch (cl)
             {
                 case ClickAction.Select:
-                        Context.cc4ab87f6dc33d1e455e1ee2772f547f5 = true;
+                        Context.ShowGroupOnly = true;
                         break;
 
                 case ClickAction.Deselect:
-                        Context.cc4ab87f6dc33d1e455e1ee2772f547f5 = false;
+                        Context.ShowGroupOnly = false;
                         break;
 
                 case ClickAction.Ignore:
@@ -505,14 +505,14 @@ namespace ChannelPanels
         {
             // The pixel is measured from the horizontal centre, scaled to data units, and then
             // shifted by the context offset. Width / 2 is integer division.
-            return FromPixelValue(Width, range, Context.c99ee09b51c704c099de03b7acfc52a72) * (pixel - Width / 2) - Context.c2441ae79bc2e06d5cf2a0e455d5a3399;
+            return FromPixelValue(Width, range, Context.UserScaleFactorX) * (pixel - Width / 2) - Context.UserCenterX;
         }
 
         protected double ComputeYCoordinate(int pixel, double range)
         {
             // The sign is flipped because screen Y grows downwards. A pixel above the centre gives
             // a positive value before the offset is subtracted.
-            return FromPixelValue(Height, range, Context.c67353fe229cd02bc3c20372352c66bbf) * (Height / 2 - pixel) - Context.c08873c77e47eae0e7caa6e38ae47c750;
+            return FromPixelValue(Height, range, Context.UserScaleFactorY) * (Height / 2 - pixel) - Context.UserCenterY;
         }
 
         /// <summary>

@@ -2,8 +2,8 @@ using System;
 using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
-using ClassLibraryShared.DataStructuresBase;
-using ClassLibraryShared.EphysDataArray;
+using static ClassLibraryShared.DataStructuresBase;
+using static ClassLibraryShared.EphysDataArray;
 using ClassLibraryShared;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
@@ -572,9 +572,13 @@ namespace ChannelPanels
 					this.BringToFront();
 					if (DrawingShape)
 						break;
-					// In any circle-cluster mode, a left press starts a new hand-drawn polygon.
-					// Existing polygons are deleted first, so only one is ever active.
-					if (EventAggregator.mouseStatusUpdateType == EventAggregator.UpdateType.StartAutoCircleCluster
+					// In the Add, Remove and Invalidate modes and any circle-cluster mode, a left
+					// press starts a new hand-drawn polygon. Existing polygons are deleted first, so
+					// only one is ever active.
+					if (EventAggregator.mouseStatusUpdateType == EventAggregator.UpdateType.Addition
+						|| EventAggregator.mouseStatusUpdateType == EventAggregator.UpdateType.Deletion
+						|| EventAggregator.mouseStatusUpdateType == EventAggregator.UpdateType.Invalidation
+						|| EventAggregator.mouseStatusUpdateType == EventAggregator.UpdateType.StartAutoCircleCluster
 						|| EventAggregator.mouseStatusUpdateType == EventAggregator.UpdateType.StartOutCircleCluster
 						|| EventAggregator.mouseStatusUpdateType == EventAggregator.UpdateType.StartInCircleCluster)
 					{

@@ -177,7 +177,7 @@ namespace ChannelPanels
 
 					double binMin = 0.0;
 					int binIndex = 0;
-					int sCount = currentHist.GetCountFromMillisecond(cursorMilliseconds, ref binMin, ref binIndex, default(HistogramMode));
+					int sCount = currentHist.GetCountFromMillisecond(cursorMilliseconds, out binMin, out binIndex, default(HistogramMode));
 					double binMax = binMin + currentHist.BinWidthMilliseconds;
 
 					int binTop = this.HistogramBinHeight(currentHist, binIndex, unit2, sortUnitTotal);

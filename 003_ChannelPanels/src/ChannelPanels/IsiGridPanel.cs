@@ -6,7 +6,11 @@ using GalmevanLibrary;
 
 namespace ChannelPanels
 {
-	internal class IsiGridPanel : ChannelPanel
+	/// <summary>
+	/// One ISI histogram of the selected trode group: the panel number is the sort unit (0 =
+	/// unsorted). Clicking a panel selects its unit for sorting.
+	/// </summary>
+	internal class IsiView : ChannelPanel
 	{
 		private int m_lastX;
 		private int m_lastY;
@@ -15,10 +19,10 @@ namespace ChannelPanels
 
 		private readonly StringBuilder cursorReadoutDescription = new StringBuilder(2048);
 
-		public IsiGridPanel()
+		public IsiView()
 		{
-			this.Paint += this.IsiGridPanel_Paint;
-			this.MouseMove += this.IsiGridPanel_MouseMove;
+			this.Paint += this.IsiView_Paint;
+			this.MouseMove += this.IsiView_MouseMove;
 			this.Overlay = true;
 			this.ShowSizeGrip = false;
 			this.toolTip1.Active = true;
@@ -30,7 +34,13 @@ namespace ChannelPanels
 		{
 		}
 
-		private void IsiGridPanel_Paint(object sender, PaintEventArgs e)
+		/// <summary>The trode group shown is the grid's selected group, not the panel's own index.</summary>
+		private new int TrodeIndex
+		{
+			get { return this.Context.SelectedTrodeGroup == null ? 0 : this.Context.SelectedTrodeGroup.TrodalGroupIndex; }
+		}
+
+		private void IsiView_Paint(object sender, PaintEventArgs e)
 		{
 			this.DrawMeGraphics(e.Graphics, false);
 		}
@@ -59,35 +69,18 @@ namespace ChannelPanels
 			borderRectangle.Width -= 2;
 			borderRectangle.Height -= 2;
 			EphysDataArray dataArray = this.Context.activeData.DataArray;
-			// A result of zero means no sorted units, so there is nothing to draw and the division
-			// by graphRange below never runs.
-			int graphRange = dataArray.TrodeArray[this.TrodeIndex].GetHighestSortUnit();
-			if (graphRange == 0)
+			if (dataArray.TrodeArray == null || this.TrodeIndex >= dataArray.TrodeArray.Length)
 			{
 				return;
 			}
-			// The grid is drawn only into the off-screen buffer after an erase; ordinary paints
+			EphysDataArray.SpikeChannel wire = dataArray.TrodeArray[this.TrodeIndex].WireList[0];
+			// The histogram is drawn only into the off-screen buffer after an erase; ordinary paints
 			// just redraw the border over it.
-			if (isOffScreenBuffer)
+			if (isOffScreenBuffer && this.ChannelNumber >= 0 && this.ChannelNumber < wire.ChannelRasterData.isiHistogram.Length)
 			{
-				for (int y = 1; y <= graphRange; y++)
-				{
-					// Rows span Height - 1 so the last row's bottom edge stays inside the panel;
-					// integer division spreads the remainder across cells.
-					int ymin = (y - 1) * (this.Height - 1) / graphRange;
-					int ymax = y * (this.Height - 1) / graphRange;
-					for (int x = 1; x <= graphRange; x++)
-					{
-						int xmin = (x - 1) * this.Width / graphRange;
-						int xmax = x * this.Width / graphRange;
-						// Only the upper triangle including the diagonal is outlined, so each
-						// unordered pair of units gets one cell.
-						if (x >= y)
-						{
-							gPanel.DrawRectangle(ChannelPanel.WhitePen, xmin, ymin, xmax - xmin, ymax - ymin);
-						}
-					}
-				}
+				Histogram isiHistogram = wire.ChannelRasterData.isiHistogram[this.ChannelNumber];
+				this.DrawHistogramBars(ref gPanel, this.ChannelNumber, ref isiHistogram, 0, 0, 1, PreferenceStore.GetBooleanPreference(PreferenceStore.PreferenceBoolean.FillHistograms));
+				gPanel.DrawString(DataStructuresBase.GetUnitName(this.ChannelNumber, true) + ": " + wire.NumCountedSpikes[this.ChannelNumber], ChannelPanel.LabelFont, ChannelPanel.WhiteBrush, 3, 2);
 			}
 			if (!this.Context.useISISameAxis)
 			{
@@ -97,20 +90,49 @@ namespace ChannelPanels
 
 		protected void DrawHistogramBars(ref Graphics gPanel, int sortUnit, ref Histogram isiHistogram, int yIndex, int angleIndex, int angleInterval, bool fill)
 		{
+			Pen pen = ChannelPanel.WhitePen;
+			Brush brush = ChannelPanel.WhiteBrush;
 			if (sortUnit != 0)
 			{
-				this.GetPen(sortUnit, false);
+				pen = this.GetPen(sortUnit, false);
 			}
 			if (fill)
 			{
 				if (sortUnit != 0)
 				{
-					this.GetBrush(sortUnit);
+					brush = this.GetBrush(sortUnit);
 				}
+			}
+			// The cell of (angleIndex, yIndex) in an angleInterval-square grid; bins start at its
+			// left edge and timeHistogramScale stretches them.
+			int xmin = angleIndex * this.Width / angleInterval;
+			int xmax = (angleIndex + 1) * this.Width / angleInterval;
+			int ymin = yIndex * (this.Height - 1) / angleInterval;
+			int ybottom = (yIndex + 1) * (this.Height - 1) / angleInterval;
+			double xIncrement = (xmax - xmin) * this.Context.timeHistogramScale / isiHistogram.NumBins;
+			int lastY = ybottom;
+			for (int i = 0; i < isiHistogram.NumBins; i++)
+			{
+				double x = xmin + i * xIncrement;
+				if (x >= xmax)
+				{
+					break;
+				}
+				int y = isiHistogram.MaxElementsInBin == 0 ? ybottom : ybottom - (int)(isiHistogram[i] * (ybottom - ymin) * 9 / isiHistogram.MaxElementsInBin / 10);
+				if (fill)
+				{
+					gPanel.FillRectangle(brush, (int)x, y, (int)(x + xIncrement) - (int)x + 1, ybottom - y);
+				}
+				else
+				{
+					gPanel.DrawLine(pen, (int)x, lastY, (int)x, y);
+					gPanel.DrawLine(pen, (int)x, y, (int)(x + xIncrement), y);
+				}
+				lastY = y;
 			}
 		}
 
-		private void IsiGridPanel_MouseMove(object sender, MouseEventArgs e)
+		private void IsiView_MouseMove(object sender, MouseEventArgs e)
 		{
 			// Both coordinates must change; a purely horizontal or vertical move skips the readout
 			// update.

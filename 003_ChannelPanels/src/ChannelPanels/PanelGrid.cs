@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 using ClassLibraryShared;
-using ClassLibraryShared.EphysDataArray;
+using static ClassLibraryShared.EphysDataArray;
 
 namespace ChannelPanels
 {
@@ -33,6 +33,11 @@ namespace ChannelPanels
 		private int fixedRowsSetting = 4;
 
 		public PanelGrid()
+		{
+		}
+
+		public PanelGrid(int panelCount, DataStructuresBase dataStructures, ContextMenuStrip channelMenu)
+			: this(panelCount, dataStructures, channelMenu, null, true)
 		{
 		}
 

@@ -32,7 +32,9 @@ namespace ChannelPanels
         public enum ProgramPreferenceCategory
         {
             None,
-            MainSettings
+            MainSettings,
+            // Preferences of no category get no tab in FormPreferences.
+            Hidden = None
         };
         public static Dictionary<ProgramPreferenceCategory, string> categoryTitles = new Dictionary<ProgramPreferenceCategory, string>
         {

@@ -206,7 +206,7 @@ namespace ChannelPanels {
             uint num = 100;
             BigNumber oddPart = BigNumber.Subtract(number, BigNumber.Convert(1U));
             uint shift;
-            for (shift = 0U; BigNumber.NotEqual(BigNumber.Modulo(oddPart, BigNumber.Convert(2U)), BigNumber.Convert(0U)); oddPart = BigNumber.Divide(oddPart, BigNumber.Convert(2U)))
+            for (shift = 0U; BigNumber.Equal(BigNumber.Modulo(oddPart, BigNumber.Convert(2U)), BigNumber.Convert(0U)); oddPart = BigNumber.Divide(oddPart, BigNumber.Convert(2U)))
                 ++shift;
             for (uint index = 1; index <= num; ++index) {
                 // Witness is drawn from 1..number.

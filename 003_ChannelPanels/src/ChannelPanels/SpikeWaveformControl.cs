@@ -453,7 +453,6 @@ namespace ChannelPanels
 					if (string.IsNullOrEmpty(hoverToolTip.GetToolTip(this)))
 					{
 						hoverToolTip.Show("Cursor " + (num6 + 1).ToString() + ", " + Tools.formatValue(num5, 0) + "s", this, e.X + 10, e.Y - 10);
-						spikesWindow.textBoxStatus.Text += "hey\r\n";
 					}
 				}
 				else

@@ -1,4 +1,4 @@
-using ClassLibraryShared.DataStructuresBase;
+using static ClassLibraryShared.DataStructuresBase;
 using System;
 using System.Linq;
 

@@ -342,6 +342,29 @@ namespace MiteVex.DataStructures {
             }
         }
 
+        /// <summary>
+        /// The two time cursors of the channel's spike window, in samples from the threshold
+        /// crossing (the sorter's cursors are per wire of a trode).
+        /// </summary>
+        [System.Xml.Serialization.XmlElement("ChannelTimeCursor")]
+        public new int[] TimeCursor = new int[2];
+
+        /// <summary>
+        /// Moves each cursor into the spike window of preSamples before and spikeSamples in all;
+        /// true when both already lay inside it.
+        /// </summary>
+        public bool CheckCursorBounds(int preSamples, int spikeSamples) {
+            bool inBounds = true;
+            int min = -preSamples, max = spikeSamples - preSamples - 1;
+            for (int i = 0; i < TimeCursor.Length; i++) {
+                if (TimeCursor[i] < min || TimeCursor[i] > max) {
+                    inBounds = false;
+                    TimeCursor[i] = System.Math.Max(min, System.Math.Min(max, TimeCursor[i]));
+                }
+            }
+            return inBounds;
+        }
+
         public void UpdateChannelManager() {
             ChannelHub.UpdateChannel(this.BoxIndex, this.VirtualChannelIndex);
         }

@@ -1,0 +1,53 @@
+using System;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace GalmevanLibrary
+{
+	public static partial class Tools
+	{
+		/// <summary>A message box that stays above every other window.</summary>
+		public static DialogResult MessageBoxTopMost(string text, string caption, MessageBoxButtons buttons = MessageBoxButtons.OK)
+		{
+			using (var owner = new Form { TopMost = true, ShowInTaskbar = false, FormBorderStyle = FormBorderStyle.None, Size = new Size(1, 1), StartPosition = FormStartPosition.CenterScreen })
+			{
+				owner.Show();
+				return MessageBox.Show(owner, text, caption, buttons);
+			}
+		}
+
+		/// <summary>
+		/// A message that does not block the caller: it opens on its own thread, stays on top, and
+		/// with a timeout (milliseconds, 0 for none) closes by itself.
+		/// </summary>
+		public static void ModelessMessageBox(string text, int timeoutMilliseconds, string caption)
+		{
+			var thread = new Thread(() =>
+			{
+				var form = new Form { Text = caption, TopMost = true, MinimizeBox = false, MaximizeBox = false, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen, ClientSize = new Size(420, 150) };
+				var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
+				var label = new Label { Text = text, Dock = DockStyle.Fill, Padding = new Padding(10) };
+				form.Controls.Add(label);
+				form.Controls.Add(ok);
+				form.AcceptButton = ok;
+				ok.Click += (s, e) => form.Close();
+				if (timeoutMilliseconds > 0)
+				{
+					var timer = new System.Windows.Forms.Timer { Interval = timeoutMilliseconds };
+					timer.Tick += (s, e) => { timer.Stop(); form.Close(); };
+					timer.Start();
+				}
+				Application.Run(form);
+			});
+			thread.IsBackground = true;
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
+		}
+
+		public static int GetNumberCpuCores()
+		{
+			return Environment.ProcessorCount;
+		}
+	}
+}

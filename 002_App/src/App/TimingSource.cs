@@ -1,0 +1,66 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace App
+{
+    /// <summary>
+    /// Timing-offset editor: shows a station's session clock, and that clock shifted by the
+    /// offset set here (milliseconds), for lining the station's events up with an outside record.
+    /// </summary>
+    internal class TimingSource : Form
+    {
+        public readonly NumericUpDown BoxNumber;
+        public readonly NumericUpDown OffsetUpDown;
+        private readonly Label clockLabel;
+        private readonly Timer refreshTimer;
+        private BasicParser[] boxes = new BasicParser[0];
+
+        public TimingSource()
+        {
+            Text = "Timing offset";
+            ClientSize = new Size(300, 130);
+            FormBorderStyle = FormBorderStyle.FixedToolWindow;
+            Controls.Add(new Label { Text = "Station", Location = new Point(10, 14), AutoSize = true });
+            BoxNumber = new NumericUpDown { Location = new Point(120, 10), Width = 80, Minimum = 1, Maximum = 1 };
+            Controls.Add(new Label { Text = "Offset (ms)", Location = new Point(10, 44), AutoSize = true });
+            OffsetUpDown = new NumericUpDown { Location = new Point(120, 40), Width = 100, Minimum = -3600000, Maximum = 3600000 };
+            clockLabel = new Label { Location = new Point(10, 74), Size = new Size(280, 50) };
+            Controls.AddRange(new Control[] { BoxNumber, OffsetUpDown, clockLabel });
+            refreshTimer = new Timer { Interval = 100 };
+            refreshTimer.Tick += (s, e) => ShowClock();
+            VisibleChanged += (s, e) => refreshTimer.Enabled = Visible;
+            FormClosing += OnFormClosing;
+        }
+
+        /// <summary>The stations whose clocks are shown.</summary>
+        public void Initialize(BasicParser[] stations)
+        {
+            boxes = stations ?? new BasicParser[0];
+            ShowClock();
+        }
+
+        private void ShowClock()
+        {
+            int index = ProgramPreferences.ToBoxIndex((int)BoxNumber.Value);
+            BasicParser parser = index >= 0 && index < boxes.Length ? boxes[index] : null;
+            if (parser == null)
+            {
+                clockLabel.Text = "No such station.";
+                return;
+            }
+            double seconds = Clock.GetBoxTimeSeconds(index);
+            double shifted = seconds + (double)OffsetUpDown.Value / 1000d;
+            clockLabel.Text = (parser.CurrentState.IsRunning ? "Session running" : "No session") +
+                "\r\nStation clock: " + seconds.ToString("F3") + " s\r\nWith offset: " + shifted.ToString("F3") + " s";
+        }
+
+        private void OnFormClosing(object sender, FormClosingEventArgs e)
+        {
+            if (Logger.IsShuttingDown)
+                return;
+            e.Cancel = true;
+            Hide();
+        }
+    }
+}
