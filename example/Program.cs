@@ -62,7 +62,7 @@ namespace SorterExample
 		/// <summary>Reads the file with the reader of its extension; the whole file is the selected time range.</summary>
 		public bool Open(string fileName)
 		{
-			Data = CreateReader(fileName);
+			Data = CreateReader(fileName, Headers);
 			if (Data == null || !Sorter.LoadFile(Data, Headers, fileName, new FileBase.SelectiveLoadParameters()))
 				return false;
 			EventAggregator.SelectedFileRegionTrackBarRange.SelectedMinIndex = 0;
@@ -71,14 +71,14 @@ namespace SorterExample
 			return true;
 		}
 
-		public static DataStructuresBase CreateReader(string fileName)
+		public static DataStructuresBase CreateReader(string fileName, RichTextBox text)
 		{
 			switch (Path.GetExtension(fileName).ToLowerInvariant())
 			{
-				case ".plx": return new DataFilesPlexon(null);
-				case ".nex": return new DataFilesNex(null);
-				case ".csv": return new DataFilesCSV(null);
-				case ".dat": return new DataJAGA_Dat(null);
+				case ".plx": return new DataFilesPlexon(text);
+				case ".nex": return new DataFilesNex(text);
+				case ".csv": return new DataFilesCSV(text);
+				case ".dat": return new DataJAGA_Dat(text);
 			}
 			MessageBox.Show("Unknown file type " + fileName);
 			return null;
@@ -114,9 +114,10 @@ namespace SorterExample
 			var form = new SorterForm();
 			form.Shown += (s, e) =>
 			{
-				form.Open(args[0]);
+				// The reader writes to the headers box while it scans, so its window is shown first.
 				form.Analysis.Show(form);
 				form.CrossCorr.Show(form);
+				form.Open(args[0]);
 			};
 			Application.Run(form);
 			return 0;

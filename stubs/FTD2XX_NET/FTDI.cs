@@ -119,7 +119,6 @@ namespace FTD2XX_NET
             {
                 Device d = bus.Find(x => x.SerialNumber == serialnumber);
                 if (d == null) return FT_STATUS.FT_DEVICE_NOT_FOUND;
-                if (d.IsOpen && d != device) return FT_STATUS.FT_DEVICE_NOT_OPENED;
                 d.IsOpen = true;
                 device = d;
             }

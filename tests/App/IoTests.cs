@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using App;
 using FTD2XX_NET;
 using MiteVex;
@@ -56,6 +58,27 @@ namespace Tests
             device.InputPins = 0;
             devices.CacheAndMapHardwareInputs();
             Assert.True(devices.VirtualInputsForAllBoxes.GetToggleOff(0, 3));
+        }
+
+        [Fact]
+        public void StationChosenInTheDeviceGridIsSavedAndReadAtTheNextScan()
+        {
+            FTDI.Plug("FT765432A", "Mixed box");
+            var devices = new FTDevices();
+            devices.ScanDevices(0, false);
+            FormUsbDeviceGrid form = devices.DeviceDictionaryForm;
+            form.Show();
+            DataGridView grid = form.Controls.OfType<DataGridView>().Single();
+            Assert.Equal("FT765432", grid.Rows[0].Cells[3].Value);
+            grid.Rows[0].Cells[0].Value = 7;
+            grid.Rows[0].Cells[2].Value = FTDevices.DeviceType.SmartCtrlMini.GetDescription();
+            form.Controls.OfType<Button>().Single(b => b.Text == "Save changes").PerformClick();
+            Assert.False(form.Visible);
+
+            devices.ScanDevices(0, false); // the rescan reads the saved map back
+            FTDevices.DeviceMap map = devices.DeviceDictionaryForm.GetDeviceMapFromBoxID(new BoxID(7));
+            Assert.NotNull(map);
+            Assert.Equal(FTDevices.DeviceType.SmartCtrlMini, map.deviceType);
         }
 
         [Fact]

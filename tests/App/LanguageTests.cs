@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using App;
 using ClassLibraryShared;
 using MiteVex;
+using MiteVex.DataStructures;
 using Xunit;
 
 namespace Tests
@@ -30,6 +31,8 @@ namespace Tests
 
         public LanguageTests()
         {
+            ProgramPreferences.Initialize();
+            if (Logger.Current2 == null) Logger.Current2 = LicenseState.FromStoredLicense();
             Directory.CreateDirectory(folder);
         }
 
@@ -105,15 +108,21 @@ namespace Tests
             box.CurrentState.SubjectName = "Rat1";
             box.CurrentState.ProgramName = "valid";
             box.CurrentState.Events.CreateLocalScriptEvents(LocalOrRemote.Integrated, false);
+            // The session's save options without the acquisition hardware behind them.
+            HardwareManager oldSession = ChannelHub.AppSession;
+            HardwareManager session = (HardwareManager)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(HardwareManager));
+            session.ChannelMap = new DaqMap { saveFileFormat = DataStructuresBase.FileFormats.Plexon };
             string oldDataFolder = ProgramPreferences.PathPreferences[ProgramPreferences.PathPreference.DataFolder].Value;
             ProgramPreferences.PathPreferences[ProgramPreferences.PathPreference.DataFolder].Value = folder;
+            ChannelHub.AppSession = session;
             try
             {
-                Assert.True(box.CurrentState.BeginSession(null, LocalOrRemote.Integrated, false, DataStructuresBase.FileFormats.Plexon, DateTime.Now, false));
+                Assert.True(box.CurrentState.BeginSession(null, LocalOrRemote.Integrated, false, session.SaveOptions.saveFileFormat, DateTime.Now, false));
             }
             finally
             {
                 ProgramPreferences.PathPreferences[ProgramPreferences.PathPreference.DataFolder].Value = oldDataFolder;
+                ChannelHub.AppSession = oldSession;
             }
             bool hasParameters;
             string error = "";

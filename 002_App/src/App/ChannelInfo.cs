@@ -162,6 +162,13 @@ namespace App
         protected bool IsDacqRunningFlag { get { return isAcquiring; } set { isAcquiring = value; } }
         protected bool _hasDaqBeenInitializedAndStarted;
         public bool IsCollecting { get { return isAcquiring; } }
+        /// <summary>Samples have arrived since the device started.</summary>
+        public bool DataReceived { get { return hasData; } }
+        public bool IsConnected() { return isAcquiring && hasData; }
+        /// <summary>How long the device has been acquiring.</summary>
+        public TimeSpan DisplayTime { get { return isAcquiring ? TimeSpan.FromSeconds(Clock.GetTimeSeconds(deviceId)) : TimeSpan.Zero; } }
+        /// <summary>Timestamp ticks per second of the box's data (its samples).</summary>
+        public double BoxClockMultiplier { get { return SampleRate; } }
 
         protected volatile bool stopRequested;
         protected bool _doStopAcquisition { get { return stopRequested; } set { stopRequested = value; } }
@@ -792,6 +799,12 @@ namespace App
         }
 
         public virtual void ResetCrosspoints(int boxIndex) { }
+
+        /// <summary>A preamplifier came back: its register lines are written afresh.</summary>
+        public void ClearAllLines(int boxIndex) { WriteBoxLines(boxIndex); }
+
+        /// <summary>The box's included channels changed: the displays follow.</summary>
+        public void RebuildChannelMap(int boxIndex) { ChannelHub.UpdateRecordingChannels(boxIndex, -1, true); }
         public virtual bool ApplyVirtualUnit(VirtualUnitInfo unit) { return true; }
         public virtual void RefreshAllBoxes() { }
         public virtual void WriteBoxLines(int boxIndex) { }

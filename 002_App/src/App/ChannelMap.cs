@@ -1088,6 +1088,8 @@ namespace App
 
 		public int GetChannelReference(VirtualUnitInfo vui) { return GetReferenceChannel(vui); }
 		public void setRecordSpikes(VirtualUnitInfo vui, bool record) { SetRecordSpikes(vui, record); }
+		/// <summary>References to channels that were excluded are cleared.</summary>
+		public bool UpdateExcludedChannels(UnitClearedHandler onCleared) { return PurgeStaleReferences(onCleared); }
 
 		// The settings file.
 		public bool LoadConfigFile(string path) { return ReadConfiguration(path); }

@@ -706,6 +706,12 @@ namespace App
         public ChannelMap VirtualChannelInfo { get { return Config; } }
         public ChannelMap Display { get { return Config; } }
 
+        public ChannelInfo[] BoxControllers { get { return DeviceHandlers; } }
+        public SpikeRecorder GetRecorder() { return EphysData; }
+        /// <summary>True until the constructor has built the channel settings.</summary>
+        public bool IsLoading { get { return Config == null; } }
+        public int ChannelCount { get { return TotalAssignedChannels; } }
+
         public int GetChannelCount(int iDaq) { return GetBoxChannelCount(iDaq); }
         public int getChannelCount(int iDaq) { return GetBoxChannelCount(iDaq); }
         public int nGet_MaxNumOfVirtualDAQsPerArray(int iDaq) { return GetBoxChannelCount(iDaq); }

@@ -47,7 +47,9 @@ namespace App
             findText.AutoSize = false;
             findText.Width = 150;
             findText.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { FindAll(findText.Text); e.SuppressKeyPress = true; } };
-            menu.Items.AddRange(new ToolStripItem[] { file, build, new ToolStripLabel("Find:"), findText, new ToolStripButton("Find all", null, (s, e) => FindAll(findText.Text)) });
+            menu.Items.AddRange(new ToolStripItem[] { file, build });
+            ToolStrip findBar = new ToolStrip();
+            findBar.Items.AddRange(new ToolStripItem[] { new ToolStripButton("Find all", null, (s, e) => FindAll(findText.Text)), findText });
             findReferencesItem.Click += (s, e) => FindReferences();
             editorMenu.Items.Add(findReferencesItem);
 
@@ -59,6 +61,7 @@ namespace App
             split.Panel1.Controls.Add(tabs);
             split.Panel2.Controls.Add(messages);
             Controls.Add(split);
+            Controls.Add(findBar);
             Controls.Add(menu);
             MainMenuStrip = menu;
             split.SplitterDistance = Math.Max(50, split.Height * 3 / 4);

@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -59,6 +60,9 @@ namespace App
     internal class ButtonCell : DataGridViewButtonCell
     {
         public bool Enabled = true;
+
+        /// <summary>Popup buttons; Mono's grid refuses Popup for button cells, so it gets Flat.</summary>
+        public static readonly FlatStyle PopupStyle = Type.GetType("Mono.Runtime") == null ? FlatStyle.Popup : FlatStyle.Flat;
 
         public override object Clone()
         {

@@ -103,11 +103,11 @@ namespace App
                 cells[colRaw].ReadOnly = !hasAcquisition;
                 DataGridViewButtonCell bcell = (DataGridViewButtonCell)cells[colStart];
                 bcell.UseColumnTextForButtonValue = true;
-                bcell.FlatStyle = FlatStyle.Popup;
+                bcell.FlatStyle = ButtonCell.PopupStyle;
                 bcell.Style.BackColor = Color.LightGreen;
                 bcell = (DataGridViewButtonCell)cells[colStop];
                 bcell.UseColumnTextForButtonValue = true;
-                bcell.FlatStyle = FlatStyle.Popup;
+                bcell.FlatStyle = ButtonCell.PopupStyle;
                 bcell.Style.BackColor = Color.Pink;
             }
             // Every Stop button starts disabled until ChannelHub reports the station as available.

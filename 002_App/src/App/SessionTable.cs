@@ -224,7 +224,12 @@ namespace App
         {
             DataGridViewColumnCollection columns = grid.Columns;
             DataGridViewColumn column = columns[columns.Add(name, header)];
-            column.Width = width;
+            // A grid column cannot be narrower than its MinimumWidth, so a zero-width placeholder
+            // is hidden instead; it still holds its index.
+            if (width > 0)
+                column.Width = width;
+            else
+                column.Visible = false;
             column.ReadOnly = readOnly;
         }
 
@@ -237,7 +242,7 @@ namespace App
             button.HeaderCell.Style.Alignment = DataGridViewContentAlignment.MiddleCenter;
             button.Text = text;
             button.Width = width;
-            button.FlatStyle = FlatStyle.Popup;
+            button.FlatStyle = ButtonCell.PopupStyle;
             button.DefaultCellStyle.BackColor = Color.LightGreen;
             button.UseColumnTextForButtonValue = true;
             columns.Add(button);
@@ -252,7 +257,7 @@ namespace App
             button.HeaderCell.Style.Alignment = DataGridViewContentAlignment.MiddleCenter;
             button.Text = text;
             button.Width = width;
-            button.FlatStyle = FlatStyle.Popup;
+            button.FlatStyle = ButtonCell.PopupStyle;
             button.DefaultCellStyle.BackColor = Color.Pink;
             button.UseColumnTextForButtonValue = true;
             columns.Add(button);

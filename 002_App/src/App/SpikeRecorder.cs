@@ -286,6 +286,33 @@ namespace App
             }
         }
 
+        // The diagnostic values the main window records, under its names.
+        public void AddEphysDatum(DaqDeviceId device, double value, bool accumulate) { AddBoxSample(device, value, accumulate); }
+        public void AddSliceGap(double milliseconds, bool accumulate) { AddBoxSample(DeviceOf(ChannelHub.SelectedBox), milliseconds, accumulate); }
+        public void AddProcessingTime(int box, double milliseconds, bool accumulate) { AddBoxSample(DeviceOf(box), milliseconds, accumulate); }
+
+        /// <summary>The device of a box (the first device when the box has none).</summary>
+        static DaqDeviceId DeviceOf(int box)
+        {
+            ChannelInfo handler = ChannelHub.AppSession == null ? null : ChannelHub.AppSession.GetHandler(box);
+            return handler == null ? new DaqDeviceId(0, 0) : handler.DeviceId;
+        }
+
+        /// <summary>The diagnostic values and latencies start again from empty.</summary>
+        public void ClearPairedDeltaSamples()
+        {
+            lock (diagnosticValues)
+                diagnosticValues.Clear();
+            lock (latencies)
+                latencies.Clear();
+        }
+
+        /// <summary>The recorder works on the devices' threads, so the main window's thread needs no raised priority.</summary>
+        public bool NeedsHighPriority() { return false; }
+
+        /// <summary>Conditioning trials (threshold updates of the conditioning dialog) are not run by the recorder.</summary>
+        public bool ConditioningActive;
+
         /// <summary>A latency the parallel-port thread measured, in timer ticks.</summary>
         public void AddLatency(double counter, int channel, double latencyTicks)
         {

@@ -328,6 +328,7 @@ namespace ChannelPanels
 			{
 				return;
 			}
+			spikeHeader = Context.Data.SpikeHeaderArray[ChannelIndex];
 			BringToFront();
 			// In the extend-duration modes a press starts the reclassification line at the mouse
 			// position. The threshold and cursor hit tests below still run afterwards.
@@ -362,6 +363,8 @@ namespace ChannelPanels
 
 		private void SpikeWaveformControl_MouseMove(object sender, MouseEventArgs e)
 		{
+			// The header is otherwise taken only in Paint; the mouse can reach a panel before it is painted.
+			spikeHeader = Context.Data.SpikeHeaderArray[ChannelIndex];
 			if (IsExtendDurationMode())
 			{
 				Cursor = Cursors.Cross;

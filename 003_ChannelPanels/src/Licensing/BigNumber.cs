@@ -136,7 +136,11 @@ namespace ChannelPanels
 
         public static bool GreaterThan(BigNumber a, BigNumber b) { return a.value > b.value; }
 
-        public static bool Exceeds(BigNumber a, BigNumber b) { return GreaterThan(a, b); }
+        /// <summary>
+        /// a at or above b: the trial division in PrimalityTester.FindPrimitivePolynomial ends on
+        /// reaching the cofactor left, which stays equal to it when 2^d - 1 is prime.
+        /// </summary>
+        public static bool Exceeds(BigNumber a, BigNumber b) { return a.value >= b.value; }
 
         public static bool Equal(BigNumber a, BigNumber b) { return a.value == b.value; }
 

@@ -14,7 +14,7 @@ namespace ChannelPanels
         public int HeaderBits = 0;
         public int DataBits = 45;
         public int SignatureBits = 80;
-        public int HashBits = 60;
+        public int HashBits = 51;
         public int GroupLength = 5;
         public int GroupCount = 5;
         public string Prefix = "";

@@ -14,7 +14,7 @@ namespace ChannelPanels
         // Found with PrimalityTester.TryCertify; Secondary and Tertiary are filled in on first use.
         private static readonly ExtendedWordBlock[] Certificates =
         {
-            new ExtendedWordBlock { Word0 = 5, Word1 = 13, Word2 = 1, Word3 = 5, Word4 = 1, Word5 = 0, Word6 = 1 },
+            new ExtendedWordBlock { Word0 = 5, Word1 = 11, Word2 = 2, Word3 = 5, Word4 = 2, Word5 = 8, Word6 = 1 },
         };
 
         private readonly ModularPolynomialRing ring;

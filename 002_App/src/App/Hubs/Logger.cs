@@ -220,11 +220,13 @@ namespace App
 		/// <summary>Application.ThreadException and AppDomain.UnhandledException come here.</summary>
 		public static void UnhandledExceptionHandler(object sender, System.Threading.ThreadExceptionEventArgs e)
 		{
-			UnhandledExceptionHandler("Unhandled error: " + e.Exception);
+			Console.Error.WriteLine("Unhandled error: " + e.Exception);
+			UnhandledExceptionHandler("Unhandled error: " + e.Exception.Message);
 		}
 
 		public static void UnhandledExceptionHandler(object sender, UnhandledExceptionEventArgs e)
 		{
+			Console.Error.WriteLine("Unhandled error: " + e.ExceptionObject);
 			LogError("Unhandled error: " + e.ExceptionObject);
 			Flush();
 		}

@@ -1,0 +1,180 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using App;
+using ClassLibraryShared;
+using MiteVex.DataStructures;
+using MiteVex.Library;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The live displays as the MainForm builds them (a host's Initialize into a tab control),
+    /// fed by the demo device: the spikes panel, the cluster plot and its sort polygon, the ISI
+    /// histograms, the raster and the LFP sweep.
+    /// </summary>
+    [Collection("Acquisition")]
+    public class DisplayTests : IDisposable
+    {
+        ParallelPortLatencyTester devices;
+
+        public DisplayTests()
+        {
+            if (Logger.Current2 == null) Logger.Current2 = new LicenseState();
+            ProgramPreferences.Initialize();
+            ProgramPreferences.BoxCount = 1;
+            DaqMap map = new DaqMap(1);
+            map.SetDevice(0, 0, 0, 0, 4, false);
+            Xml.WriteXml(map, ProgramPreferences.XmlDaqMapFile);
+            ChannelHub.AppSession = new HardwareManager(null, false);
+            devices = new ParallelPortLatencyTester();
+        }
+
+        public void Dispose()
+        {
+            devices.StopAllChannels();
+            File.Delete(ProgramPreferences.XmlDaqMapFile);
+        }
+
+        /// <summary>Builds a host's grids the way MainForm.RebuildStations does; returns box 0's grid.</summary>
+        static GridPanel<T> Show<T>(GraphTabControl<T> host, string title) where T : ChartControlBase, IPanelLayout, new()
+        {
+            TabControl tabs = new TabControl { Size = new Size(800, 600) };
+            GridPanel<T>[] grids;
+            host.Initialize(out grids, new TabDescriptor(null, tabs, title, new ContextMenuStrip(), new ContextMenuStrip(), true));
+            grids[0].Size = new Size(800, 600);
+            grids[0].cells[0].Size = new Size(300, 200);
+            return grids[0];
+        }
+
+        static void Paint(Control cell)
+        {
+            using (Bitmap bitmap = new Bitmap(cell.Width, cell.Height))
+                cell.DrawToBitmap(bitmap, new Rectangle(Point.Empty, cell.Size));
+        }
+
+        static void Mouse(Control cell, string handler, MouseButtons button, int x, int y, int clicks = 1)
+        {
+            typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(cell, new object[] { new MouseEventArgs(button, clicks, x, y, 0) });
+        }
+
+        static void WaitFor(Func<bool> condition, int milliseconds)
+        {
+            for (int waited = 0; waited < milliseconds && !condition(); waited += 20)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        static ChannelState Channel0 { get { return ChannelHub.AppSession.EphysData[0, 0]; } }
+
+        [Fact]
+        public void DemoSpikesReachTheSpikesPanel()
+        {
+            TraceChannelControl cell = Show(new SpikesControl(), "Spikes").cells[0];
+            devices.StartAnalogChannels(false, false);
+            WaitFor(() => Channel0.NumSamples >= 5, 5000);
+
+            Assert.Same(ChannelHub.AppSession.Config.VirtualUnits[0][0], cell.Unit);
+            Assert.True(Channel0.NumSamples >= 5);
+            Paint(cell);
+            Assert.False(Channel0.NewData);
+        }
+
+        [Fact]
+        public void DraggingTheThresholdChangesWhichSamplesAreSpikes()
+        {
+            TraceChannelControl cell = Show(new SpikesControl(), "Spikes").cells[0];
+            VirtualUnitInfo unit = cell.Unit;
+            double span = ChannelHub.AppSession.Config.GetEphysRange(unit) / ActiveRecording.EphysAcquisitionMaxAnalogVoltage;
+            int y = (int)(cell.Height / 2 - unit.ThresholdVoltage * cell.Height / span);
+            // Dragged to the bottom edge the threshold lies below every demo spike.
+            Mouse(cell, "OnMouseDown", MouseButtons.Left, 10, y);
+            Mouse(cell, "OnMouseMove", MouseButtons.Left, 10, cell.Height - 1);
+            Mouse(cell, "OnMouseUp", MouseButtons.Left, 10, cell.Height - 1);
+            Assert.True(unit.ThresholdVoltage < -span / 2 * 0.9);
+
+            devices.StartAnalogChannels(false, false);
+            Thread.Sleep(1000);
+            Assert.Equal(0, Channel0.SpikeCount);
+
+            // Back near zero, the noise and the spikes cross it.
+            Mouse(cell, "OnMouseDown", MouseButtons.Left, 10, cell.Height - 4);
+            Mouse(cell, "OnMouseMove", MouseButtons.Left, 10, cell.Height / 2 + 2);
+            Mouse(cell, "OnMouseUp", MouseButtons.Left, 10, cell.Height / 2 + 2);
+            WaitFor(() => Channel0.SpikeCount > 0, 3000);
+            Assert.True(Channel0.SpikeCount > 0);
+        }
+
+        [Fact]
+        public void SpikesInADrawnPolygonBecomeAUnitWithIntervals()
+        {
+            SortPolygonOverlay cell = Show(new ChannelView(), "Clusters").cells[0];
+            int w = cell.Width, h = cell.Height;
+            // Drag to start the polygon, a click arms it, two more corners, a double-click closes it.
+            Mouse(cell, "OnMouseDown", MouseButtons.Left, 2, 2);
+            Mouse(cell, "OnMouseMove", MouseButtons.None, w - 2, 2);
+            Mouse(cell, "OnMouseClick", MouseButtons.Left, w - 2, 2);
+            Mouse(cell, "OnMouseUp", MouseButtons.Left, w - 2, 2);
+            Mouse(cell, "OnMouseMove", MouseButtons.None, w - 2, h - 2);
+            Mouse(cell, "OnMouseClick", MouseButtons.Left, w - 2, h - 2);
+            Mouse(cell, "OnMouseMove", MouseButtons.None, 2, h - 2);
+            Mouse(cell, "OnMouseClick", MouseButtons.Left, 2, h - 2);
+            Mouse(cell, "OnMouseDoubleClick", MouseButtons.Left, 2, h - 2, 2);
+            VirtualUnitInfo unit = cell.Unit;
+            Assert.Single(unit.SortPolygonList);
+            Assert.True(unit.SortPolygonList[0].IsClosed);
+
+            devices.StartAnalogChannels(false, false);
+            WaitFor(() => Channel0.History.Histograms[1].TotalElements >= 3, 5000);
+            // Unit A's dots (slot 1) in the cluster plot, and its interval count.
+            Assert.Contains(Channel0.SpikeList.Dequeue().Unit, new[] { 1 });
+            Assert.True(Channel0.History.Histograms[1].TotalElements >= 3);
+            Assert.Equal(0, Channel0.History.Histograms[0].TotalElements);
+        }
+
+        [Fact]
+        public void AStimulusWindowBecomesARasterRow()
+        {
+            ChannelPlot cell = Show(new ControlRasters(), "Rasters").cells[0];
+            devices.StartAnalogChannels(false, false);
+            WaitFor(() => Channel0.SpikeCount >= 2, 5000);
+            SpikeIntervalRecorder history = Channel0.History;
+            long spike = history.GetEvent(0).Timestamp;
+            history.AddTimeWindow(spike, 0, 0);
+            history.AddTimeWindow(spike + 100000, 0, 0);
+            Assert.Equal(1, history.Buckets.Count);
+            Assert.True(history.GetFirstBucket().EventCount >= 1);
+
+            cell.Invalidate();
+            Paint(cell);
+            Assert.Equal(0, history.Buckets.Count);
+        }
+
+        [Fact]
+        public void TheLfpTimeZoomNarrowsTheSweep()
+        {
+            var host = new FieldPotentialsControl();
+            ChannelTraceControl cell = Show(host, "LFP").cells[0];
+            ChannelHub.SelectedBox = 0;
+            devices.StartAnalogChannels(false, false);
+            WaitFor(() => Channel0.Samples.Count > 100, 3000);
+            FieldInfo step = typeof(ChannelTraceControl).GetField("xStep", BindingFlags.NonPublic | BindingFlags.Instance);
+            Paint(cell);
+            double before = (double)step.GetValue(cell);
+
+            host.Controls.Find("buttonTimeZoomIn", true).OfType<Button>().Single().PerformClick();
+            Paint(cell);
+
+            Assert.Equal(2, (int)cell.Group.HorizontalZoom);
+            Assert.Equal(before * FieldPotentialsControl.TimeRanges[2], (double)step.GetValue(cell), 6);
+        }
+    }
+}

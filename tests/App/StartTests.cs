@@ -1,0 +1,45 @@
+using App;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// The program's start as Program.Main runs it: preferences, the licence state from the stored
+	/// licence, the splash, and the main window, whose constructor detects the hardware and builds
+	/// the stations.
+	/// </summary>
+	public class StartTests
+	{
+		[Fact]
+		public void StartBuildsMainWindowAndClosesSplash()
+		{
+			ProgramPreferences.Initialize();
+			// Not a first run: the first-run notices are modal boxes.
+			ProgramPreferences.FirstRun = false;
+			Logger.Current2 = LicenseState.FromStoredLicense();
+			var splash = new SplashForm();
+			Logger.SplashScreen = Logger.AuxForm = splash;
+			splash.Show();
+
+			using (var form = new MainForm())
+			{
+				Assert.False(form.restartRequired);
+				Assert.False(splash.ApplicationExiting);
+				Assert.NotNull(ChannelHub.AppSession);
+				// One parser per station, shared with the hub; the splash was closed at the end.
+				Assert.Equal(ProgramPreferences.BoxCount, ChannelHub.Parsers.Length);
+				Assert.Null(Logger.AuxForm);
+				Assert.True(splash.IsDisposed);
+				Assert.Equal(5, form.MainMenuStrip.Items.Count);
+			}
+		}
+
+		[Fact]
+		public void NoStoredLicenceIsNotValidAndNotFree()
+		{
+			LicenseState state = LicenseState.FromStoredLicense();
+			Assert.False(state.LicenseValid);
+			Assert.False(state.IsFreeVersion);
+		}
+	}
+}
