@@ -107,10 +107,17 @@ namespace NationalInstruments.DAQmx
     public class DigitalChannelCollection
     {
         public int Count;
+        /// <summary>The first line of the last channel made, e.g. 3 for "Dev1/port2/line3:5".</summary>
+        internal int FirstLine;
 
         public void CreateChannel(string lines, string name, ChannelLineGrouping grouping)
         {
             Count++;
+            int at = lines.LastIndexOf("line", StringComparison.Ordinal);
+            int end = at + 4;
+            while (at >= 0 && end < lines.Length && char.IsDigit(lines[end]))
+                end++;
+            int.TryParse(at < 0 ? "" : lines.Substring(at + 4, end - at - 4), out FirstLine);
         }
     }
 
@@ -354,11 +361,14 @@ namespace NationalInstruments.DAQmx
 
         public DigitalMultiChannelReader(DaqStream stream) { this.stream = stream; }
 
-        /// <summary>The status lines of a simulated board: all low.</summary>
+        /// <summary>
+        /// The status lines of a simulated board with its preamplifier on: the first line read
+        /// (the amplifier's power line) is high, the others low.
+        /// </summary>
         public int[] ReadSingleSamplePortInt32()
         {
             stream.Task.CheckDisposed();
-            return new int[stream.Task.DIChannels.Count > 0 ? stream.Task.DIChannels.Count : 1];
+            return new[] { 1 << stream.Task.DIChannels.FirstLine };
         }
     }
 }

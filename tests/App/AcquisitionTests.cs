@@ -65,6 +65,7 @@ namespace Tests
         {
             ProgramPreferences.SetPath(ProgramPreferences.PathPreference.EphysDataFolder, folder);
             parser.CurrentState.EphysRecording = true;
+            parser.CurrentState.Events.SetDefaultEphysEvents();
             ChannelHub.AppSession.EphysData.PrepareStation(0);
             Assert.True(parser.CurrentState.StartSession(ChannelHub.AppSession.Config, LocalOrRemote.Local, false, DataStructuresBase.FileFormats.PLX, DateTime.Now, false));
             parser.CurrentState.IsRunning = true;

@@ -33,6 +33,7 @@ namespace Tests
             Xml.WriteXml(map, ProgramPreferences.XmlDaqMapFile);
             ChannelHub.AppSession = new HardwareManager(null, false);
             devices = new ParallelPortLatencyTester();
+            ChannelHub.Initialize(0);
         }
 
         public void Dispose()
@@ -129,6 +130,7 @@ namespace Tests
             Mouse(cell, "OnMouseClick", MouseButtons.Left, 2, h - 2);
             Mouse(cell, "OnMouseDoubleClick", MouseButtons.Left, 2, h - 2, 2);
             VirtualUnitInfo unit = cell.Unit;
+            Console.WriteLine("DBG " + unit.SortPolygonList.Count + " " + string.Join(";", unit.SortPolygonList.Select(p => p.IsClosed + ":" + string.Join(",", p.Vertices.Select(v => v.X.ToString("G3") + "/" + v.Y.ToString("G3"))))));
             Assert.Single(unit.SortPolygonList);
             Assert.True(unit.SortPolygonList[0].IsClosed);
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using App;
 using FTD2XX_NET;
@@ -41,7 +43,7 @@ namespace Tests
         }
 
         [Fact]
-        public void InputPinReachesTheStationsVirtualInput()
+        public void InputPinReachesTheStationsVirtualInputAndTheScript()
         {
             FTDI.Device device = FTDI.Plug("FT123456A", "TTL232RG-VSW5V");
             SaveMap("FT123456", FTDevices.DeviceType.JingaHi);
@@ -49,15 +51,47 @@ namespace Tests
             Assert.True(devices.ScanDevices(0, false));
             Assert.True(devices.DeviceDictionaryForm.AreAllDevicesAssigned());
 
+            string script = Path.Combine(Path.GetTempPath(), "IoTests_" + Guid.NewGuid().ToString("N") + ".MPC");
+            File.WriteAllText(script, "S.S.1,\nS1,\n  #START: ---> S2\nS2,\n  #R3: ADD C ---> S2\n");
+            var box = new BasicParser();
+            box.LoadScript(script, null);
+            File.Delete(script);
+            box.CurrentState.Configure(devices, 0, ProgramPreferences.FirstBoxId, new RichTextBox());
+            bool hasParameters;
+            string error = "";
+            Assert.True(box.InputHandler.ValidateEntries(box.CurrentState, out hasParameters, ref error));
+            box.CurrentState.IsRunning = true;
+            Step(devices, box);
+            box.ClearPrimary(); // #START
+            Step(devices, box);
+
             device.InputPins = 0x04; // third input of the Jinga-Hi interface
-            Assert.True(devices.CacheAndMapHardwareInputs());
+            Assert.True(Step(devices, box));
             Assert.True(devices.VirtualInputsForAllBoxes.GetState(0, 3));
             Assert.False(devices.VirtualInputsForAllBoxes.GetState(0, 1));
-            Assert.True(devices.VirtualInputsForAllBoxes.GetToggleOn(0, 3));
+            Step(devices, box); // the response is taken at the script's next step
+            Assert.Equal(1m, box.CurrentState.Totals["C"]);
 
+            Step(devices, box); // held, not a new response
             device.InputPins = 0;
-            devices.CacheAndMapHardwareInputs();
+            Step(devices, box);
             Assert.True(devices.VirtualInputsForAllBoxes.GetToggleOff(0, 3));
+            Step(devices, box);
+            Assert.Equal(1m, box.CurrentState.Totals["C"]);
+        }
+
+        /// <summary>The hardware and script part of one tick, in ProcessChannels' order.</summary>
+        static bool Step(FTDevices devices, BasicParser box)
+        {
+            bool read = devices.CacheAndMapHardwareInputs();
+            box.CurrentState.PrepareTick();
+            box.CurrentState.UpdateInputs(0);
+            string message = "";
+            if (!box.CurrentState.Scheduler.IsBusy())
+                box.TryProcessPending(ref message);
+            box.CurrentState.TickCount++;
+            devices.WriteVirtualLinesToHardware();
+            return read;
         }
 
         [Fact]
@@ -79,6 +113,57 @@ namespace Tests
             FTDevices.DeviceMap map = devices.DeviceDictionaryForm.GetDeviceMapFromBoxID(new BoxID(7));
             Assert.NotNull(map);
             Assert.Equal(FTDevices.DeviceType.SmartCtrlMini, map.deviceType);
+        }
+
+        // What Med-PC sends, through the Med-PC side of the NS_Library stand-in.
+        [DllImport("NS_Library.dll")] static extern void MedPC_SetSession(int boxId, int subject, string program);
+        [DllImport("NS_Library.dll")] static extern void MedPC_SendTask(int boxId, int code, int param1, int param2);
+        [DllImport("NS_Library.dll")] static extern void MedPC_SendText(int boxId, string text);
+        [DllImport("NS_Library.dll")] static extern void MedPC_SendEvent(int boxId, short type, long timestamp);
+
+        /// <summary>
+        /// One tick as the 1 ms timer runs it once the licence check passes: the stations' scripts
+        /// and virtual lines, then the Med-PC queues.
+        /// </summary>
+        static void Tick(MainForm form)
+        {
+            foreach (string step in new[] { "ProcessChannels", "ProcessIncomingData" })
+                typeof(MainForm).GetMethod(step, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+        }
+
+        [Fact]
+        public void MedPcStartCodeStartsASessionAndItsEventsAreRecorded()
+        {
+            ProgramPreferences.FirstRun = false;
+            Logger.Current2 = LicenseState.FromStoredLicense();
+            var splash = new SplashForm();
+            Logger.SplashScreen = Logger.AuxForm = splash;
+            splash.Show();
+            using (var form = new MainForm())
+            {
+                Assert.True(Logger.IsConnected);
+                int station = ProgramPreferences.FirstBoxId.Value;
+                MedPC_SetSession(station, 42, "FR5");
+                MedPC_SendTask(station, 1, 0, 0);
+                Tick(form);
+                var state = ChannelHub.Parsers[0].CurrentState;
+                Assert.True(state.IsRunning);
+                Assert.Equal("42", state.SubjectName);
+
+                MedPC_SendText(station, "lever pressed");
+                MedPC_SendEvent(station, 7, HighResolutionTimer.CurrentTicks);
+                Tick(form);
+
+                MedPC_SendTask(station, 9, 0, 0);
+                Tick(form);
+                Tick(form); // the stop is taken by the station's next step
+                Assert.False(state.IsRunning);
+
+                var reader = new ClassLibraryShared.DataFilesPlexon(null);
+                Assert.True(reader.ReadDisplayAllHeaders(new ListBox(), new RichTextBox(), state.DataFileName, new ClassLibraryShared.FileBase.SelectiveLoadParameters()));
+                Assert.Single(reader.DataArray.EventTimestampList.Single(e => e.EventID == 7).Timestamps);
+                reader.CloseFile();
+            }
         }
 
         [Fact]

@@ -196,6 +196,7 @@ namespace Tests
             box.ClearPrimary();
             Tick(box, null);
             Assert.Equal(14m, box.CurrentState.Totals["C"]);
+            box.CurrentState.IsRunning = false;
         }
     }
 }

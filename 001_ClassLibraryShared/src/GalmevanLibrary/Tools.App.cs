@@ -18,31 +18,40 @@ namespace GalmevanLibrary
 		}
 
 		/// <summary>
-		/// A message that does not block the caller: it opens on its own thread, stays on top, and
-		/// with a timeout (milliseconds, 0 for none) closes by itself.
+		/// A message that does not block the caller: it stays on top and, with a timeout
+		/// (milliseconds, 0 for none), closes by itself. It opens on the thread of the program's
+		/// first window, or on a thread of its own when no window is open.
 		/// </summary>
 		public static void ModelessMessageBox(string text, int timeoutMilliseconds, string caption)
 		{
-			var thread = new Thread(() =>
+			Form owner = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
+			if (owner != null && owner.IsHandleCreated && !owner.IsDisposed)
 			{
-				var form = new Form { Text = caption, TopMost = true, MinimizeBox = false, MaximizeBox = false, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen, ClientSize = new Size(420, 150) };
-				var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
-				var label = new Label { Text = text, Dock = DockStyle.Fill, Padding = new Padding(10) };
-				form.Controls.Add(label);
-				form.Controls.Add(ok);
-				form.AcceptButton = ok;
-				ok.Click += (s, e) => form.Close();
-				if (timeoutMilliseconds > 0)
-				{
-					var timer = new System.Windows.Forms.Timer { Interval = timeoutMilliseconds };
-					timer.Tick += (s, e) => { timer.Stop(); form.Close(); };
-					timer.Start();
-				}
-				Application.Run(form);
-			});
+				owner.BeginInvoke(new Action(() => NewMessageForm(text, timeoutMilliseconds, caption).Show()));
+				return;
+			}
+			var thread = new Thread(() => Application.Run(NewMessageForm(text, timeoutMilliseconds, caption)));
 			thread.IsBackground = true;
 			thread.SetApartmentState(ApartmentState.STA);
 			thread.Start();
+		}
+
+		static Form NewMessageForm(string text, int timeoutMilliseconds, string caption)
+		{
+			var form = new Form { Text = caption, TopMost = true, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen, ClientSize = new Size(420, 150) };
+			var ok = new Button { Text = "OK", Dock = DockStyle.Bottom };
+			form.Controls.Add(new Label { Text = text, Dock = DockStyle.Fill, Padding = new Padding(10) });
+			form.Controls.Add(ok);
+			form.AcceptButton = ok;
+			ok.Click += (s, e) => form.Close();
+			if (timeoutMilliseconds > 0)
+			{
+				var timer = new System.Windows.Forms.Timer { Interval = timeoutMilliseconds };
+				timer.Tick += (s, e) => { timer.Stop(); form.Close(); };
+				form.FormClosed += (s, e) => timer.Dispose();
+				timer.Start();
+			}
+			return form;
 		}
 
 		public static int GetNumberCpuCores()

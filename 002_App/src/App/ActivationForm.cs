@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Windows.Forms;
+using Licensing;
 
 namespace App
 {
@@ -88,9 +89,9 @@ namespace App
             _activationLicenseFake = new LicenseActivator(activationWebservice,
                 license, productKey, data, productId);
             // tell it to call us back when it's complete or if there's an error
-            _activationLicenseFake.OnActivationError += new ErrorCallback(_activationLicenseFake_OnActivationError);
+            _activationLicenseFake.OnActivationError += _activationLicenseFake_OnActivationError;
 
-            _activationLicenseFake.OnActivationComplete += new ActionCallback(_activationLicenseFake_OnActivationComplete);
+            _activationLicenseFake.OnActivationComplete += _activationLicenseFake_OnActivationComplete;
 
             if (userInfoDelegate != null)
                 userInfoDelegate("Contacting server at URL " + activationWebservice + " to activate product ID " + productId

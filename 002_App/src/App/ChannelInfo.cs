@@ -484,7 +484,8 @@ namespace App
         {
             public bool AmpPoweredOn;
             public bool TtlInput;
-            public bool PulseDetected { get { return TtlInput; } }
+            /// <summary>The preamplifier answers (its power line is up).</summary>
+            public bool PulseDetected { get { return AmpPoweredOn; } }
 
             public BoardStatus(bool ampPoweredOn, bool ttlInput)
             {

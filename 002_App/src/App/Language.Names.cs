@@ -129,6 +129,8 @@ namespace App
 
         public partial class EventQueue
         {
+            /// <summary>The session's title on the main window's grid: the script or session name.</summary>
+            public string Title => Name;
             public void Enqueue(Statement command) { AddCommand(command); }
             public void Add(Statement command) { AddCommand(command); }
             public void BeginStateSet(string name, SourceLocation endLocation, SourceLocation location) { AddStateSet(name, endLocation, location); }

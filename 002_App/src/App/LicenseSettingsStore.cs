@@ -9,13 +9,19 @@ namespace App
     {
         private const string filename = "LicenseSettings.xml";
         private const string rootname = "Settings";
+        // Keys of the stored licence.
+        public const string CustomerNameKey = "CustomerName";
+        public const string LicenseKeyKey = "LicenseKey";
+        public const string ActivationTokenKey = "ActivationToken";
+        // "false" lets activation use the licensing service's own address; anything else keeps it on this machine.
+        public const string UseLocalHostKey = "UseLocalHost";
         XmlDocument doc;
         readonly string fullFilename;
         readonly OpenFileDialog openConfigDialog = new OpenFileDialog();
 
         public LicenseSettingsStore()
         {
-            fullFilename = ProgramPreferences.EnsureConfigFolder() + @"\" + filename;
+            fullFilename = Path.Combine(ProgramPreferences.EnsureConfigFolder(), filename);
             openConfigDialog.InitialDirectory = Path.GetFullPath(System.Environment.GetFolderPath(
                 System.Environment.SpecialFolder.Personal));
         }
@@ -112,6 +118,11 @@ namespace App
                 n.InnerText = value;
                 doc.DocumentElement.SelectSingleNode("/" + rootname).AppendChild(n);
             }
+        }
+
+        public bool UseLocalHost
+        {
+            get { return GetSetting(UseLocalHostKey) != "false"; }
         }
 
         // get the value of the specified XML tag

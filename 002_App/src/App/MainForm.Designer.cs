@@ -55,6 +55,9 @@ namespace App
 		{
 			this.components = new System.ComponentModel.Container();
 			this.SuspendLayout();
+			// The size comes first, so that the controls anchored to the right keep their places.
+			this.AutoScaleMode = AutoScaleMode.Font;
+			this.ClientSize = new Size(1280, 800);
 
 			// Viewers (the ephys controls; their grids go into the tab controls beside them).
 			this.recorder = new ControlRasters();
@@ -205,11 +208,11 @@ namespace App
 			this.deviceSelector.Items.AddRange(new object[] { "Tabbed", "Paneled", "Floating" });
 			this.deviceSelector.Anchor = AnchorStyles.Top | AnchorStyles.Right;
 			this.deviceSelector.Bounds = new Rectangle(1150, 26, 120, 21);
-			this.loopCheckBox = new CheckBox { Text = "On top", AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right, Location = new Point(1075, 28) };
+			this.loopCheckBox = new CheckBox { Text = "On top", AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right, Location = new Point(1065, 28) };
 			this.loopCheckBox.CheckedChanged += this.loopCheckBox_CheckedChanged;
-			this.autoScrollCheckBox = new CheckBox { Text = "Auto scroll", AutoSize = true, Checked = true, Anchor = AnchorStyles.Top | AnchorStyles.Right, Location = new Point(985, 28) };
+			this.autoScrollCheckBox = new CheckBox { Text = "Auto scroll", AutoSize = true, Checked = true, Anchor = AnchorStyles.Top | AnchorStyles.Right, Location = new Point(960, 28) };
 			this.autoScrollCheckBox.CheckedChanged += this.autoScrollCheckBox_CheckedChanged;
-			this.hiddenButton = new Button { Text = "Arrange", Anchor = AnchorStyles.Top | AnchorStyles.Right, Bounds = new Rectangle(900, 25, 80, 23) };
+			this.hiddenButton = new Button { Text = "Arrange", Anchor = AnchorStyles.Top | AnchorStyles.Right, Bounds = new Rectangle(870, 25, 80, 23) };
 			this.hiddenButton.Click += this.OnLayoutResized;
 			this.testButton = new Button { Text = "Test", Visible = false };
 
@@ -260,8 +263,6 @@ namespace App
 			this.gridContextMenu.Opening += this.lfeContextMenu_Opening;
 
 			// The form.
-			this.AutoScaleMode = AutoScaleMode.Font;
-			this.ClientSize = new Size(1280, 800);
 			this.Controls.Add(this.mainContentSplitter);
 			this.Controls.Add(this.hiddenButton);
 			this.Controls.Add(this.autoScrollCheckBox);

@@ -32,6 +32,7 @@ namespace App
 					splash.Close();
 				return;
 			}
+			LicenseStatusForm.ShowWhileUnlicensed(form);
 			Application.Run(form);
 		}
 	}

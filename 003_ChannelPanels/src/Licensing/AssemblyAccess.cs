@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
 
-// The program reads the licence through LicenseReader; the tests check the licence arithmetic.
+// The program reads the licence through LicenseReader.
 [assembly: InternalsVisibleTo("App")]
-[assembly: InternalsVisibleTo("Tests")]

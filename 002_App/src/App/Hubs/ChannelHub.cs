@@ -230,6 +230,8 @@ namespace App
 			if (InRange(scriptRunning, box))
 				scriptRunning[box] = running;
 			BoxEnabledChanged?.Invoke(running, box);
+			// The session launcher enables a station's Stop cell on this flag.
+			FlagChanged?.Invoke(running, box);
 			BoxUpdated?.Invoke(box, running);
 		}
 
@@ -364,6 +366,10 @@ namespace App
 			if (box < 0)
 				return;
 			bool boxChanged = box != selectedBox;
+			// Selecting the selected box again changes nothing (the Spikes tab answers
+			// ChannelChanged by pointing the audio at the box, which selects it again).
+			if (!boxChanged && channel < 0)
+				return;
 			selectedBox = box;
 			if (channel >= 0 && box < selectedChannels.Length)
 				selectedChannels[box] = channel;
