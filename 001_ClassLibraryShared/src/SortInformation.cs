@@ -14,6 +14,7 @@ namespace ClassLibraryShared
         public WaveInvalidationSegment IntersectionSegment;
 
         /// <summary>Cursor sample numbers (relative to the threshold crossing), [wire within trode, cursor].</summary>
+        [System.Xml.Serialization.XmlIgnore]
         public int[,] TimeCursor = new int[4, 2];
 
         /// <summary>Index of the polygon being panned or rotated, and its vertices when the drag began.</summary>
@@ -158,6 +159,7 @@ namespace ClassLibraryShared
             public class Vertex
             {
                 public double X, Y;
+                public Vertex() { }
                 public Vertex(double x, double y) { X = x; Y = y; }
             }
 

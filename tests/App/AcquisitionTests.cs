@@ -27,6 +27,8 @@ namespace Tests
         const int DemoGroup = 0, JagaGroup = 2;
 
         readonly string folder = Path.Combine(Path.GetTempPath(), "acq" + Guid.NewGuid().ToString("N"));
+        readonly string savedDataFolder;
+        readonly byte[] savedDaqMap;
         ParallelPortLatencyTester devices;
         BasicParser parser;
 
@@ -35,13 +37,20 @@ namespace Tests
             if (Logger.Current2 == null) Logger.Current2 = new LicenseState();
             ProgramPreferences.Initialize();
             Directory.CreateDirectory(folder);
+            savedDataFolder = ProgramPreferences.GetPath(ProgramPreferences.PathPreference.EphysDataFolder);
+            if (File.Exists(ProgramPreferences.XmlDaqMapFile))
+                savedDaqMap = File.ReadAllBytes(ProgramPreferences.XmlDaqMapFile);
         }
 
         public void Dispose()
         {
             if (devices != null)
                 devices.StopAllChannels();
-            File.Delete(ProgramPreferences.XmlDaqMapFile);
+            ProgramPreferences.SetPath(ProgramPreferences.PathPreference.EphysDataFolder, savedDataFolder);
+            if (savedDaqMap != null)
+                File.WriteAllBytes(ProgramPreferences.XmlDaqMapFile, savedDaqMap);
+            else
+                File.Delete(ProgramPreferences.XmlDaqMapFile);
             Directory.SetCurrentDirectory(Path.GetTempPath());
             try { Directory.Delete(folder, true); } catch (IOException) { }
         }

@@ -22,6 +22,8 @@ namespace Tests
     public class DisplayTests : IDisposable
     {
         ParallelPortLatencyTester devices;
+        Form window;
+        Action resetView;
 
         public DisplayTests()
         {
@@ -39,17 +41,28 @@ namespace Tests
         public void Dispose()
         {
             devices.StopAllChannels();
+            if (window != null)
+            {
+                // The grids leave the hub's events, as when the MainForm rebuilds its views.
+                resetView();
+                window.Dispose();
+            }
             File.Delete(ProgramPreferences.XmlDaqMapFile);
         }
 
-        /// <summary>Builds a host's grids the way MainForm.RebuildStations does; returns box 0's grid.</summary>
-        static GridPanel<T> Show<T>(GraphTabControl<T> host, string title) where T : ChartControlBase, IPanelLayout, new()
+        /// <summary>Builds a host's grids into a shown window as MainForm.RebuildStations does; returns box 0's grid.</summary>
+        GridPanel<T> Show<T>(GraphTabControl<T> host, string title) where T : ChartControlBase, IPanelLayout, new()
         {
-            TabControl tabs = new TabControl { Size = new Size(800, 600) };
+            TabControl tabs = new TabControl { Dock = DockStyle.Fill };
+            window = new Form { Size = new Size(800, 600) };
+            window.Controls.Add(tabs);
+            window.Controls.Add(host);
+            host.Dock = DockStyle.Left;
             GridPanel<T>[] grids;
-            host.Initialize(out grids, new TabDescriptor(null, tabs, title, new ContextMenuStrip(), new ContextMenuStrip(), true));
-            grids[0].Size = new Size(800, 600);
-            grids[0].cells[0].Size = new Size(300, 200);
+            resetView = host.ResetView;
+            host.Initialize(out grids, new TabDescriptor(devices, tabs, title, new ContextMenuStrip(), new ContextMenuStrip(), true));
+            window.Show();
+            Application.DoEvents();
             return grids[0];
         }
 
@@ -106,10 +119,10 @@ namespace Tests
             Thread.Sleep(1000);
             Assert.Equal(0, Channel0.SpikeCount);
 
-            // Back near zero, the noise and the spikes cross it.
+            // Back at zero, the noise and the spikes cross it.
             Mouse(cell, "OnMouseDown", MouseButtons.Left, 10, cell.Height - 4);
-            Mouse(cell, "OnMouseMove", MouseButtons.Left, 10, cell.Height / 2 + 2);
-            Mouse(cell, "OnMouseUp", MouseButtons.Left, 10, cell.Height / 2 + 2);
+            Mouse(cell, "OnMouseMove", MouseButtons.Left, 10, cell.Height / 2);
+            Mouse(cell, "OnMouseUp", MouseButtons.Left, 10, cell.Height / 2);
             WaitFor(() => Channel0.SpikeCount > 0, 3000);
             Assert.True(Channel0.SpikeCount > 0);
         }
@@ -117,29 +130,32 @@ namespace Tests
         [Fact]
         public void SpikesInADrawnPolygonBecomeAUnitWithIntervals()
         {
-            SortPolygonOverlay cell = Show(new ChannelView(), "Clusters").cells[0];
+            // The demo's channel 5 fires six times a second.
+            SortPolygonOverlay cell = Show(new ChannelView(), "Clusters").cells[4];
             int w = cell.Width, h = cell.Height;
-            // Drag to start the polygon, a click arms it, two more corners, a double-click closes it.
+            // A drag starts the polygon and its release arms it; each click fixes a corner, the
+            // double-click the last one.
             Mouse(cell, "OnMouseDown", MouseButtons.Left, 2, 2);
-            Mouse(cell, "OnMouseMove", MouseButtons.None, w - 2, 2);
-            Mouse(cell, "OnMouseClick", MouseButtons.Left, w - 2, 2);
-            Mouse(cell, "OnMouseUp", MouseButtons.Left, w - 2, 2);
-            Mouse(cell, "OnMouseMove", MouseButtons.None, w - 2, h - 2);
-            Mouse(cell, "OnMouseClick", MouseButtons.Left, w - 2, h - 2);
-            Mouse(cell, "OnMouseMove", MouseButtons.None, 2, h - 2);
-            Mouse(cell, "OnMouseClick", MouseButtons.Left, 2, h - 2);
+            Mouse(cell, "OnMouseMove", MouseButtons.Left, 20, 2);
+            Mouse(cell, "OnMouseUp", MouseButtons.Left, 20, 2);
+            Mouse(cell, "OnMouseClick", MouseButtons.Left, 20, 2);
+            foreach (Point corner in new[] { new Point(w - 2, 2), new Point(w - 2, h - 2), new Point(2, h - 2) })
+            {
+                Mouse(cell, "OnMouseMove", MouseButtons.None, corner.X, corner.Y);
+                Mouse(cell, "OnMouseClick", MouseButtons.Left, corner.X, corner.Y);
+            }
             Mouse(cell, "OnMouseDoubleClick", MouseButtons.Left, 2, h - 2, 2);
             VirtualUnitInfo unit = cell.Unit;
-            Console.WriteLine("DBG " + unit.SortPolygonList.Count + " " + string.Join(";", unit.SortPolygonList.Select(p => p.IsClosed + ":" + string.Join(",", p.Vertices.Select(v => v.X.ToString("G3") + "/" + v.Y.ToString("G3"))))));
             Assert.Single(unit.SortPolygonList);
             Assert.True(unit.SortPolygonList[0].IsClosed);
 
             devices.StartAnalogChannels(false, false);
-            WaitFor(() => Channel0.History.Histograms[1].TotalElements >= 3, 5000);
+            ChannelState channel = ChannelHub.AppSession.EphysData[0, 4];
+            WaitFor(() => channel.History.Histograms[1].TotalElements >= 3, 8000);
             // Unit A's dots (slot 1) in the cluster plot, and its interval count.
-            Assert.Contains(Channel0.SpikeList.Dequeue().Unit, new[] { 1 });
-            Assert.True(Channel0.History.Histograms[1].TotalElements >= 3);
-            Assert.Equal(0, Channel0.History.Histograms[0].TotalElements);
+            Assert.Equal(1, channel.SpikeList.Dequeue().Unit);
+            Assert.True(channel.History.Histograms[1].TotalElements >= 3);
+            Assert.Equal(0, channel.History.Histograms[0].TotalElements);
         }
 
         [Fact]

@@ -19,17 +19,31 @@ namespace Tests
     /// </summary>
     public class IoTests : IDisposable
     {
+        readonly byte[] savedDaqMap, savedDeviceMap;
+
         public IoTests()
         {
             if (Logger.Current2 == null) Logger.Current2 = new LicenseState();
             ProgramPreferences.Initialize();
             FTDI.UnplugAll();
+            savedDaqMap = Keep(ProgramPreferences.XmlDaqMapFile);
+            savedDeviceMap = Keep(ProgramPreferences.XmlDeviceMapFile);
+            File.Delete(ProgramPreferences.XmlDeviceMapFile);
         }
 
         public void Dispose()
         {
             FTDI.UnplugAll();
-            File.Delete(ProgramPreferences.XmlDeviceMapFile);
+            Restore(ProgramPreferences.XmlDaqMapFile, savedDaqMap);
+            Restore(ProgramPreferences.XmlDeviceMapFile, savedDeviceMap);
+        }
+
+        static byte[] Keep(string file) { return File.Exists(file) ? File.ReadAllBytes(file) : null; }
+
+        static void Restore(string file, byte[] content)
+        {
+            if (content != null) File.WriteAllBytes(file, content);
+            else File.Delete(file);
         }
 
         /// <summary>Saves a device map that gives the device of that serial to the first station.</summary>
@@ -60,16 +74,15 @@ namespace Tests
             bool hasParameters;
             string error = "";
             Assert.True(box.InputHandler.ValidateEntries(box.CurrentState, out hasParameters, ref error));
-            box.CurrentState.IsRunning = true;
             Step(devices, box);
             box.ClearPrimary(); // #START
             Step(devices, box);
+            Step(devices, box); // in S2
 
             device.InputPins = 0x04; // third input of the Jinga-Hi interface
             Assert.True(Step(devices, box));
             Assert.True(devices.VirtualInputsForAllBoxes.GetState(0, 3));
             Assert.False(devices.VirtualInputsForAllBoxes.GetState(0, 1));
-            Step(devices, box); // the response is taken at the script's next step
             Assert.Equal(1m, box.CurrentState.Totals["C"]);
 
             Step(devices, box); // held, not a new response
@@ -135,6 +148,7 @@ namespace Tests
         public void MedPcStartCodeStartsASessionAndItsEventsAreRecorded()
         {
             ProgramPreferences.FirstRun = false;
+            SaveDemoDaqMap();
             Logger.Current2 = LicenseState.FromStoredLicense();
             var splash = new SplashForm();
             Logger.SplashScreen = Logger.AuxForm = splash;
@@ -163,7 +177,70 @@ namespace Tests
                 Assert.True(reader.ReadDisplayAllHeaders(new ListBox(), new RichTextBox(), state.DataFileName, new ClassLibraryShared.FileBase.SelectiveLoadParameters()));
                 Assert.Single(reader.DataArray.EventTimestampList.Single(e => e.EventID == 7).Timestamps);
                 reader.CloseFile();
+                File.Delete(state.DataFileName);
+                File.Delete(Path.ChangeExtension(state.DataFileName, ".txt"));
             }
+        }
+
+        /// <summary>Saves a DAQ map giving the one station the demo device.</summary>
+        static void SaveDemoDaqMap()
+        {
+            ProgramPreferences.BoxCount = 1;
+            var map = new MiteVex.DataStructures.DaqMap(1);
+            map.SetDevice(0, 0, 0, 0, 4, false);
+            Xml.WriteXml(map, ProgramPreferences.XmlDaqMapFile);
+        }
+
+        static ParallelPortLatencyTester StartDemoHardware()
+        {
+            SaveDemoDaqMap();
+            ChannelHub.AppSession = new HardwareManager(null, false);
+            return new ParallelPortLatencyTester();
+        }
+
+        [Fact]
+        public void ParallelPortLatencyIsMeasuredWhileTheAcquisitionRuns()
+        {
+            ParallelPortLatencyTester devices = StartDemoHardware();
+            try
+            {
+                ChannelHub.ChangeAcquisitionStatus(this, -1, ChannelHub.ChannelChangeArgs.Started);
+                for (int waited = 0; waited < 3000 && ChannelHub.AppSession.EphysData.GetLatencies().Length == 0; waited += 20)
+                    System.Threading.Thread.Sleep(20);
+                Assert.NotEmpty(ChannelHub.AppSession.EphysData.GetLatencies());
+            }
+            finally
+            {
+                ChannelHub.ChangeAcquisitionStatus(this, -1, ChannelHub.ChannelChangeArgs.Stopped);
+                devices.StopAllChannels();
+            }
+            Assert.Equal(ChannelHub.PulseKind.Stopped, ChannelHub.RunState);
+        }
+
+        [Fact]
+        public void ConfigurationSavedAndReopenedGivesTheSameChannelSettings()
+        {
+            StartDemoHardware();
+            ChannelMap config = ChannelHub.AppSession.Config;
+            MiteVex.DataStructures.VirtualUnitInfo unit = config.VirtualUnits[0][1];
+            unit.DaqGain = 8;
+            unit.Exclude = true;
+            unit.LowCutFreq = 500;
+            unit.UseHighCutFilter = false;
+            unit.ThresholdVoltage = -40e-6;
+            string path = Path.Combine(Path.GetTempPath(), "IoTests_" + Guid.NewGuid().ToString("N") + ".xml");
+            Assert.True(config.SaveConfigFile(path, true));
+
+            config.ResetToDefaults(-1);
+            Assert.Equal(1, unit.DaqGain);
+            Assert.True(config.LoadConfigFile(path));
+            File.Delete(path);
+            Assert.Equal(8, unit.DaqGain);
+            Assert.True(unit.Exclude);
+            Assert.Equal(500, unit.LowCutFreq);
+            Assert.False(unit.UseHighCutFilter);
+            Assert.Equal(-40e-6, unit.ThresholdVoltage);
+            Assert.False(config.VirtualUnits[0][0].Exclude);
         }
 
         [Fact]

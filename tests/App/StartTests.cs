@@ -1,4 +1,6 @@
 using App;
+using MiteVex.DataStructures;
+using MiteVex.Library;
 using Xunit;
 
 namespace Tests
@@ -14,8 +16,14 @@ namespace Tests
 		public void StartBuildsMainWindowAndClosesSplash()
 		{
 			ProgramPreferences.Initialize();
-			// Not a first run: the first-run notices are modal boxes.
+			// A fresh start: no stations from an earlier window.
+			ChannelHub.BoxSessions = new BasicParser[0];
+			// Not a first run, and a saved hardware setup (one box on the simulated device): the
+			// first-run notices and the setup prompt are modal boxes.
 			ProgramPreferences.FirstRun = false;
+			var map = new DaqMap(1);
+			map.DaqBoxDescriptorArray[0] = new DaqMap.DaqBoxDescriptor(0, 0, 0, 32, false);
+			Xml.WriteXml(map, ProgramPreferences.XmlDaqMapFile);
 			Logger.Current2 = LicenseState.FromStoredLicense();
 			var splash = new SplashForm();
 			Logger.SplashScreen = Logger.AuxForm = splash;

@@ -268,6 +268,7 @@ namespace App
             cpuLag = 0;
             backloggedSeconds = 0;
             discardBacklogRequested = false;
+            scansDelivered = scansLostReported = 0;
             for (int i = 0; i < sampleCounts.Length; i++)
                 sampleCounts[i] = -1;
             for (int i = 0; i < _runningTotalOversampledPacketsLossSamples.Length; i++)
@@ -336,6 +337,7 @@ namespace App
                     UpdateTimeOffset();
                     long timestamp = GetSampleTimestamp(deviceSubunit) + (long)timeOffset;
                     ProcessSamples(numScans, GetChannelMap(deviceSubunit), timestamp);
+                    ReportLoss(numScans, deviceSubunit);
                     hasData = true;
                     _dataReadFromDevice = true;
                     if (timingStates != null && deviceSubunit < timingStates.Length)
@@ -347,6 +349,22 @@ namespace App
                 if (isAcquiring && !stopRequested)
                     BeginReadSamples();
             }
+        }
+
+        long scansDelivered, scansLostReported;
+
+        /// <summary>
+        /// Tells the data loss tracker of the block: the device's share of lost samples (the gaps
+        /// it filled) turned into the samples lost since the last block.
+        /// </summary>
+        void ReportLoss(int numScans, int deviceSubunit)
+        {
+            scansDelivered += numScans;
+            double lostShare = GetBufferFill(deviceSubunit, false);
+            long lost = double.IsNaN(lostShare) || lostShare <= 0 ? 0 : (long)(lostShare * scansDelivered);
+            long newlyLost = Math.Min(numScans, Math.Max(0, lost - scansLostReported));
+            scansLostReported += newlyLost;
+            ChannelHub.DataLossTracker.Record(numScans - newlyLost, newlyLost);
         }
 
         public void AcquireIntoBuffers(int skewMilliseconds, int deviceSubunit, double timeOffset) { ProcessBuffer(skewMilliseconds, deviceSubunit, timeOffset); }
@@ -394,17 +412,13 @@ namespace App
         public double PacketsToTicks(double samples) { return ToDeviceTime(samples); }
 
         /// <summary>
-        /// Seconds of data the device still holds, from the backlog the packets report: each
-        /// packet adds its duration and the elapsed wall time takes it off.
+        /// Seconds of data received ahead of the device's clock: each packet adds its duration
+        /// (RunningTotalJAGABacklog) and the elapsed time takes it off.
         /// </summary>
         protected double ComputeCpuLag(int oversampleRate)
         {
             TimingState state = timingStates == null ? null : timingStates[0];
-            if (state == null || bufferPlan == null || bufferPlan.SampleRate <= 0)
-                return 0;
-            double elapsed = Clock.GetTimeSeconds(deviceId);
-            double received = (sampleCounts[1] < 0 ? 0 : sampleCounts[1]) / bufferPlan.SampleRate;
-            return received - elapsed;
+            return state == null ? 0 : state.RunningTotalJAGABacklog - Clock.GetTimeSeconds(deviceId);
         }
 
         /// <summary>Scans the device is behind by, at the virtual rate.</summary>
@@ -436,16 +450,16 @@ namespace App
                 backloggedSeconds = timingStates[0].RunningTotalJAGABacklog - Clock.GetTimeSeconds(deviceId);
         }
 
-        /// <summary>Share of the expected samples that arrived (the loss tracker's figure).</summary>
-        protected void ReportDataRate(double rate)
+        /// <summary>Sets the samples counted in the current 30 s window (0 after a restart).</summary>
+        protected void ReportDataRate(double samples)
         {
-            sampleCounts[0] = (long)rate;
+            sampleCounts[0] = (long)samples;
         }
 
-        /// <summary>Publishes the samples received and lost to the data loss tracker.</summary>
+        /// <summary>Publishes the device's lag (seconds of data not yet processed) as the tracker's backlog.</summary>
         protected void UpdateStatus()
         {
-            ChannelHub.DataLossTracker.Record(sampleCounts[0] < 0 ? 0 : sampleCounts[0], 0);
+            ChannelHub.DataLossTracker.Backlog = cpuLag;
         }
 
         /// <summary>

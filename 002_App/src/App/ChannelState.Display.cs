@@ -22,7 +22,7 @@ namespace App
 		const int ShownWaveforms = 20;
 
 		/// <summary>LFP samples not yet drawn (the sweep dequeues them).</summary>
-		public RingBuffer<Sample> Samples = new RingBuffer<Sample>(1 << 17) { ContinuousWrite = true };
+		public RingBuffer<Sample> Samples = new RingBuffer<Sample>(1 << 16) { ContinuousWrite = true };
 		/// <summary>The latest waveforms, volts, newest first; NumSamples of them are valid.</summary>
 		public double[][] SampleVoltage = new double[ShownWaveforms][];
 		/// <summary>The unit of each waveform in SampleVoltage (0 = unsorted).</summary>
@@ -67,8 +67,27 @@ namespace App
 			}
 		}
 
+		readonly double[] wideband = new double[TraceLength];
+		long widebandAdded;
+
+		/// <summary>The last TraceLength unfiltered samples, oldest first (zeros before the first).</summary>
+		public double[] Wideband()
+		{
+			double[] points = new double[TraceLength];
+			lock (wideband)
+			{
+				long first = widebandAdded - TraceLength;
+				for (int i = 0; i < TraceLength; i++)
+					if (first + i >= 0)
+						points[i] = wideband[(first + i) % TraceLength];
+			}
+			return points;
+		}
+
 		partial void OnSampleAdded(double value, double filtered, long sample)
 		{
+			lock (wideband)
+				wideband[widebandAdded++ % TraceLength] = value;
 			// The LFP is what the spike band's high pass leaves.
 			Samples.Enqueue(new Sample { Value = value - filtered, HasSpiked = spikePending });
 			spikePending = false;

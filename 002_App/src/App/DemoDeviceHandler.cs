@@ -174,7 +174,5 @@ namespace App
         {
             return DataBuffer.ProcessBoxData(block, 0, numScans, DeviceId, channelMap, timestamp, true, DevInfo.VoltageRangeMv / AmplifierGain / 65536.0, true);
         }
-
-        public override double GetBufferFill(int boxIndex, bool measureRate) { return isAcquiring ? 1 : 0; }
     }
 }

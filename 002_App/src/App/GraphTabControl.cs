@@ -84,6 +84,12 @@ namespace App
 					}
 				}
 			}
+			if (tabs != null && pages.Count > 0)
+			{
+				// Mono's tab control would look for the selected page after it is gone, when the
+				// focused cell goes with it.
+				tabs.SelectedIndex = -1;
+			}
 			foreach (TabPage page in pages)
 			{
 				if (tabs != null)

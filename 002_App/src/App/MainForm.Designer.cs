@@ -7,9 +7,25 @@ namespace App
 	{
 		protected override void Dispose(bool disposing)
 		{
-			if (disposing && (components != null))
+			if (disposing)
 			{
-				components.Dispose();
+				// The hub is static: the window leaves it, so that no event reaches a disposed window.
+				ChannelHub.StationsRebuildRequested -= RebuildStations;
+				ChannelHub.BoxEnabledChanged -= SetBoxEnabled;
+				ChannelHub.ChannelChanged -= OnChannelChanged;
+				ChannelHub.RecordingStateChanged -= OnRecordingStateChanged;
+				ChannelHub.PlayerRequested -= OnPlayerRequested;
+				ChannelHub.DisplayRequested -= OnDisplayRequested;
+				ChannelHub.ChannelsRefreshed -= RefreshView;
+				ChannelHub.ExternalRecordingControl -= OnExternalRecordingControl;
+				ChannelHub.DataEventReceived -= HandleDataEvent;
+				ChannelHub.BoxUpdated -= HandleBoxUpdate;
+				ChannelHub.CheckboxesChanged -= RefreshCheckboxes;
+				if (ChannelHub.MainWindow == this)
+					ChannelHub.MainWindow = null;
+				periodicTimer.Stop();
+				if (components != null)
+					components.Dispose();
 			}
 			base.Dispose(disposing);
 		}
@@ -180,6 +196,13 @@ namespace App
 				this.menuSeparator10,
 				this.removeTabMenuItem });
 			var helpMenuItem = new ToolStripMenuItem("&Help");
+			helpMenuItem.DropDownItems.Add(Item("Licence...", (s, e) =>
+			{
+				if (Logger.LicenseStatusForm == null || Logger.LicenseStatusForm.IsDisposed)
+					Logger.LicenseStatusForm = new LicenseStatusForm();
+				Logger.LicenseStatusForm.Show();
+				Logger.LicenseStatusForm.BringToFront();
+			}));
 			helpMenuItem.DropDownItems.Add(this.helpAboutMenuItem);
 			this.mainMenu = new MenuStrip();
 			this.mainMenu.Items.AddRange(new ToolStripItem[] { this.fileMenuItem, this.viewMenuItem, this.toolsMenuItem, this.windowMenuItem, helpMenuItem });
@@ -207,12 +230,12 @@ namespace App
 			this.deviceSelector.DropDownStyle = ComboBoxStyle.DropDownList;
 			this.deviceSelector.Items.AddRange(new object[] { "Tabbed", "Paneled", "Floating" });
 			this.deviceSelector.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-			this.deviceSelector.Bounds = new Rectangle(1150, 26, 120, 21);
-			this.loopCheckBox = new CheckBox { Text = "On top", AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right, Location = new Point(1065, 28) };
+			this.deviceSelector.Bounds = new Rectangle(1110, 26, 160, 21);
+			this.loopCheckBox = new CheckBox { Text = "On top", Anchor = AnchorStyles.Top | AnchorStyles.Right, Bounds = new Rectangle(1025, 26, 75, 21) };
 			this.loopCheckBox.CheckedChanged += this.loopCheckBox_CheckedChanged;
-			this.autoScrollCheckBox = new CheckBox { Text = "Auto scroll", AutoSize = true, Checked = true, Anchor = AnchorStyles.Top | AnchorStyles.Right, Location = new Point(960, 28) };
+			this.autoScrollCheckBox = new CheckBox { Text = "Auto scroll", Checked = true, Anchor = AnchorStyles.Top | AnchorStyles.Right, Bounds = new Rectangle(925, 26, 95, 21) };
 			this.autoScrollCheckBox.CheckedChanged += this.autoScrollCheckBox_CheckedChanged;
-			this.hiddenButton = new Button { Text = "Arrange", Anchor = AnchorStyles.Top | AnchorStyles.Right, Bounds = new Rectangle(870, 25, 80, 23) };
+			this.hiddenButton = new Button { Text = "Arrange", Anchor = AnchorStyles.Top | AnchorStyles.Right, Bounds = new Rectangle(835, 25, 80, 23) };
 			this.hiddenButton.Click += this.OnLayoutResized;
 			this.testButton = new Button { Text = "Test", Visible = false };
 

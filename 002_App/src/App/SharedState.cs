@@ -1,13 +1,14 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using MiteVex.DataStructures;
 
 namespace App
 {
 	/// <summary>
 	/// The wideband viewer, opened from the session grid's wideband column: the selected box's
-	/// unfiltered samples as the recorder receives them, and per box whether its sessions record
-	/// the device's native streams instead of a raw data file.
+	/// unfiltered signal, channel by channel, and per box whether its sessions record the
+	/// device's native streams instead of a raw data file.
 	/// </summary>
 	internal class SharedState : Form
 	{
@@ -33,7 +34,6 @@ namespace App
 			};
 			plot = new WidebandPlot();
 			plot.Dock = DockStyle.Fill;
-			plot.ApplyLayout(new PageViewer(), null, 0);
 			Controls.Add(plot);
 			Controls.Add(nativeStreamsCheckBox);
 			refreshTimer = new Timer();
@@ -64,26 +64,39 @@ namespace App
 			return box >= 0 && box < nativeStreams.Length && nativeStreams[box];
 		}
 
-		/// <summary>The box's sample buffer, drawn up to the last sample written.</summary>
-		private class WidebandPlot : ChartControlBase
+		/// <summary>The box's channels one above the other, each over the span its spike panel shows.</summary>
+		private class WidebandPlot : Panel
 		{
 			public int Box = -1;
 
 			public WidebandPlot()
 			{
 				DoubleBuffered = true;
+				BackColor = Color.Black;
 			}
 
 			protected override void OnPaint(PaintEventArgs e)
 			{
-				e.Graphics.Clear(Color.Black);
-				e.Graphics.DrawLine(ZeroLinePen, 0, Height / 2, Width, Height / 2);
-				if (Box < 0 || ChannelHub.AppSession == null || ChannelHub.AppSession.GetDevice(Box) == null)
+				base.OnPaint(e);
+				HardwareManager session = ChannelHub.AppSession;
+				if (Box < 0 || session == null || session.EphysData == null || session.Config.GetChannelCount(Box) == 0)
 					return;
-				SpikeRecorder recorder = ChannelHub.AppSession.EphysData;
-				int index = ChannelHub.AppSession.GetDevice(Box).DeviceId.ArrayIndex;
-				double[] samples = recorder.boxSampleBuffers[index];
-				DrawTrace(e.Graphics, PrimaryTracePen, 0, samples, 0, (int)recorder.boxWriteIndex[index], samples.Length, 2000, 1, 0, true, true, false);
+				int channels = session.Config.GetChannelCount(Box);
+				float band = (float)Height / channels;
+				for (int c = 0; c < channels; c++)
+				{
+					ChannelState state = session.EphysData[Box, c];
+					VirtualUnitInfo unit = session.Config.VirtualUnits[Box][c];
+					double span = unit == null ? 0 : session.Config.GetEphysRange(unit) / ActiveRecording.EphysAcquisitionMaxAnalogVoltage;
+					if (state == null || span <= 0 || unit.Exclude)
+						continue;
+					double[] samples = state.Wideband();
+					PointF[] line = new PointF[samples.Length];
+					float mid = band * c + band / 2;
+					for (int i = 0; i < samples.Length; i++)
+						line[i] = new PointF((float)i * Width / samples.Length, mid - (float)(samples[i] / span * band));
+					e.Graphics.DrawLines(ChartControlBase.UnitPens[c % ChartControlBase.UnitPens.Length], line);
+				}
 			}
 		}
 	}

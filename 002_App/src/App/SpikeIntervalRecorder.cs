@@ -59,7 +59,7 @@ namespace App
         {
             Events.Enqueue(new SpikeEvent(sampleTick, channel));
             
-            double sampleTimeElapsedMs       = sampleTick * 1000.0 / samplingRateKiloHertz;
+            double sampleTimeElapsedMs       = sampleTick / samplingRateKiloHertz;
             // The channel indexes an eight-slot array, so a channel outside 0 to 7 throws here,
             // after the event has already been queued.
             Histograms[channel].AddTimestampMilliseconds(sampleTimeElapsedMs);

@@ -175,7 +175,6 @@ namespace App
 		public static bool ApplicationClosing { get { return Logger.IsShuttingDown; } }
 
 		static bool[] preampDisconnected = new bool[0];
-		static bool[] scriptRunning = new bool[0];
 		static bool[] laserOnset = new bool[0];
 
 		public static event Action<Action> StationsRebuildRequested;
@@ -207,7 +206,6 @@ namespace App
 			int boxes = Math.Max(parsers.Length, appSession != null ? appSession.BoxCount : 0);
 			Array.Resize(ref selectedChannels, boxes);
 			Array.Resize(ref preampDisconnected, boxes);
-			Array.Resize(ref scriptRunning, boxes);
 			Array.Resize(ref laserOnset, boxes);
 			if (OriginalChannelsPerHeadstage.Length != boxes)
 			{
@@ -227,17 +225,28 @@ namespace App
 		/// <summary>A box's script started or stopped.</summary>
 		public static void SetScriptRunning(bool running, int box)
 		{
-			if (InRange(scriptRunning, box))
-				scriptRunning[box] = running;
 			BoxEnabledChanged?.Invoke(running, box);
 			// The session launcher enables a station's Stop cell on this flag.
 			FlagChanged?.Invoke(running, box);
 			BoxUpdated?.Invoke(box, running);
 		}
 
-		public static bool IsSessionRunning(int box) { return InRange(scriptRunning, box) && scriptRunning[box]; }
+		/// <summary>A script runs in the box (its parser's state).</summary>
+		public static bool IsSessionRunning(int box)
+		{
+			BasicParser[] boxes = parsers;
+			return box >= 0 && box < boxes.Length && boxes[box] != null && boxes[box].CurrentState.IsRunning;
+		}
+
 		public static bool isBoxRunning(int box) { return IsSessionRunning(box); }
-		public static bool isAnyBoxRunning() { return Array.IndexOf(scriptRunning, true) >= 0; }
+
+		public static bool isAnyBoxRunning()
+		{
+			for (int box = 0; box < parsers.Length; box++)
+				if (IsSessionRunning(box))
+					return true;
+			return false;
+		}
 		public static bool IsRecording() { return isAnyBoxRunning(); }
 		public static bool IsBusy() { return isAnyBoxRunning(); }
 		public static bool IsBoxAcquiring(int box) { return DisplayRunning && IsSessionRunning(box); }
@@ -299,6 +308,9 @@ namespace App
 					if (!DisplayRunning)
 						DataLossTracker.Reset();
 					acquisitionStatus = ChannelChangeArgs.Started;
+					// The parallel-port latency thread runs while the acquisition runs.
+					if (RunState == PulseKind.Stopped)
+						SetRunState(PulseKind.Running, -1d);
 					break;
 				case ChannelChangeArgs.Stopped:
 				case ChannelChangeArgs.StartFailed:
@@ -308,6 +320,8 @@ namespace App
 					if (sender != null && DisplayRunning && LatencyTester != null)
 						LatencyTester.StopAllChannels();
 					acquisitionStatus = ChannelChangeArgs.Stopped;
+					if (RunState != PulseKind.Stopped)
+						SetRunState(PulseKind.Stopped, -1d);
 					break;
 				case ChannelChangeArgs.Idle:
 				case ChannelChangeArgs.Reset:
@@ -391,7 +405,8 @@ namespace App
 
 		public static void SetTimeCursor(int box, int channel) { ChannelInvalidated?.Invoke(box, channel); }
 		public static void RefreshChannel(int box, int channel) { ChannelInvalidated?.Invoke(box, channel); }
-		public static void UpdateChannel(int box, int channel) { ChannelInvalidated?.Invoke(box, channel); }
+		/// <summary>A unit not yet placed in a box (box -1, as a configuration file is read) has no view to redraw.</summary>
+		public static void UpdateChannel(int box, int channel) { if (box >= 0) ChannelInvalidated?.Invoke(box, channel); }
 		public static void NotifyChannelChanged(int box, int channel) { ChannelInvalidated?.Invoke(box, channel); }
 		public static void NotifyReferenceTargetChanged(int box, int channel) { ChannelInvalidated?.Invoke(box, channel); }
 
@@ -442,10 +457,15 @@ namespace App
 		{
 			Logger.Log(message + "\r\n");
 			MainForm form = MainWindow;
+			// Once the windows are refreshed the main screen counts as ready (Logger.CPPSpikeDetect),
+			// so a callback that asked for the refresh (the USB device grid) does not ask again.
 			if (form != null && form.IsHandleCreated)
-				form.BeginInvoke((Action)(() => { RequestStationsRebuild(null); onComplete?.Invoke(); }));
+				form.BeginInvoke((Action)(() => { RequestStationsRebuild(null); Logger.CPPSpikeDetect = true; onComplete?.Invoke(); }));
 			else
+			{
+				Logger.CPPSpikeDetect = true;
 				onComplete?.Invoke();
+			}
 		}
 
 		public static void LogError(string message, Action onComplete) { NotifyConfigurationChanged(message, onComplete); }

@@ -77,7 +77,14 @@ namespace App
 
 		public class LogDisplay
 		{
-			public RichTextBox MessagesTextBox = new RichTextBox();
+			RichTextBox box;
+
+			/// <summary>The box made by CreateLogBox; a box of its own (not shown) until then.</summary>
+			public RichTextBox MessagesTextBox
+			{
+				get { return box ?? (box = new RichTextBox()); }
+				set { box = value; }
+			}
 		}
 
 		/// <summary>Dialogs opened from the display while a session runs.</summary>
@@ -147,8 +154,15 @@ namespace App
 
 		static void AppendToBox(TextBoxBase box, string message)
 		{
-			if (box == null || !box.IsHandleCreated || box.IsDisposed || IsPaused)
+			if (box == null || box.IsDisposed || IsPaused)
 				return;
+			if (!box.IsHandleCreated)
+			{
+				// Not shown yet: the text is kept in the box until it is.
+				lock (box)
+					box.AppendText(message.Replace("\n", Environment.NewLine).Replace("\r\r", "\r"));
+				return;
+			}
 			try
 			{
 				box.BeginInvoke((Action)(() => box.AppendText(message.Replace("\n", Environment.NewLine).Replace("\r\r", "\r"))));
