@@ -182,6 +182,27 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void MainWindowStartsWithADeviceAndItsOutputsGridDrivesThePins()
+        {
+            FTDI.Device device = FTDI.Plug("MC000002", "SmartCtrl Mini");
+            SaveMap("MC000002", FTDevices.DeviceType.SmartCtrlMini);
+            ProgramPreferences.FirstRun = false;
+            SaveDemoDaqMap();
+            Logger.Current2 = LicenseState.FromStoredLicense();
+            var splash = new SplashForm();
+            Logger.SplashScreen = Logger.AuxForm = splash;
+            splash.Show();
+            using (var form = new MainForm())
+            {
+                Assert.NotNull(form.ftDevices.DeviceDictionaryForm.GetDeviceMapFromBoxID(ProgramPreferences.FirstBoxId));
+                var outputs = (SessionTable)typeof(MainForm).GetField("eventRelay", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                outputs.ShadowGrid.Rows[0].Cells[SessionTable.checkStartColumn].Value = true; // output 1, set by hand
+                Tick(form);
+                Assert.Equal(0x10, device.Pins & 0x17);
+            }
+        }
+
         /// <summary>Saves a DAQ map giving the one station the demo device.</summary>
         static void SaveDemoDaqMap()
         {

@@ -13,7 +13,7 @@ namespace Tests
 	public class StartTests
 	{
 		[Fact]
-		public void StartBuildsMainWindowAndClosesSplash()
+		public void StartBuildsMainWindowAndUnlicensedTickDoesNoWork()
 		{
 			ProgramPreferences.Initialize();
 			// A fresh start: no stations from an earlier window.
@@ -39,6 +39,13 @@ namespace Tests
 				Assert.Null(Logger.AuxForm);
 				Assert.True(splash.IsDisposed);
 				Assert.Equal(5, form.MainMenuStrip.Items.Count);
+
+				// Unlicensed, the 1 ms tick returns at the licence check: not even its slice-time
+				// bookkeeping runs.
+				Assert.False(Logger.Current2.LicenseValid || Logger.Current2.IsFreeVersion);
+				var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+				typeof(MainForm).GetMethod("OnSliceTick", flags).Invoke(form, new object[] { null, System.EventArgs.Empty });
+				Assert.Equal(0d, (double)typeof(MainForm).GetField("lastSliceTime", flags).GetValue(form));
 			}
 		}
 

@@ -52,6 +52,11 @@ namespace App {
             ChannelHub.OnSelectedIndexChanged -=
                 new ChannelHub.SelectedIndexChangedHandler(OnSelectedIndexChanged);
         }
+        /// <summary>A panel disposed with its window (the main window closing) leaves the hub too.</summary>
+        protected override void Dispose(bool disposing) {
+            if (disposing) Detach();
+            base.Dispose(disposing);
+        }
         /// <summary>The MainForm and the tab hosts name the cells and the layout after their own view.</summary>
         public T[] Panels { get { return cells; } }
         public T[] tempNeuronShapes { get { return cells; } }

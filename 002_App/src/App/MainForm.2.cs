@@ -278,6 +278,8 @@ namespace App
         }
 
 
+        bool runTimeLimitShown;
+
         private void OnSliceTick(object sender, System.EventArgs e)
         {
             if (Logger.IsShuttingDown == true)
@@ -314,9 +316,11 @@ namespace App
                         return;
                     }
 
-                    if (Logger.Current2.IsRunTimeExceeded(Clock.RunTimeTicks))
+                    if (Logger.Current2.IsRunTimeExceeded(Clock.RunTimeTicks) && !runTimeLimitShown)
                     {
-                        System.Windows.Forms.MessageBox.Show("Free version is limited to " + (-1d) + " minutes of continuous running. Please close program and relaunch.");
+                        // Shown once and modeless: the tick runs on the timer thread inside the lock.
+                        runTimeLimitShown = true;
+                        GalmevanLibrary.Tools.ModelessMessageBox("Free version is limited to " + (-1d) + " minutes of continuous running. Please close program and relaunch.", 0, "");
                     }
                     if (Logger.Current2.LicenseValid == false && Logger.Current2.IsFreeVersion == false)
                     {

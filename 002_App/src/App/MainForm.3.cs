@@ -55,10 +55,12 @@ namespace App
                         case 2:
                             // The hundredths parameter is scaled to a real number, so 250 becomes
                             // 2.5.
-                            preampReader.ConfigureChannel(ChannelHub.DataChannel.Recording, k, false, paramValue, paramHundredths / 100d);
+                            if (preampReader != null)
+                                preampReader.ConfigureChannel(ChannelHub.DataChannel.Recording, k, false, paramValue, paramHundredths / 100d);
                             break;
                         case 3:
-                            preampReader.ConfigureChannel(ChannelHub.DataChannel.Stimulation, k, false, paramValue, paramHundredths / 100d);
+                            if (preampReader != null)
+                                preampReader.ConfigureChannel(ChannelHub.DataChannel.Stimulation, k, false, paramValue, paramHundredths / 100d);
                             break;
                         case 9:
                             frameQueue.StopBox(k);

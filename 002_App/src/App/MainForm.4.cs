@@ -123,12 +123,10 @@ namespace App
                         secondaryTraces != null)
                     {
                         int tabIndex = channelTabs.SelectedIndex;
-                        // The bounds check covers both picture arrays, so they are assumed to have
-                        // the same length.
                         if (tabIndex >= 0 && secondaryTraces.Length > tabIndex && secondaryTraces[tabIndex] != null)
                         { secondaryTraces[tabIndex].UpdatePicture(); }
                         tabIndex = outputTabs.SelectedIndex;
-                        if (tabIndex >= 0 && secondaryTraces.Length > tabIndex && secondaryTraces[tabIndex] != null)
+                        if (tabIndex >= 0 && quaternaryTraces != null && quaternaryTraces.Length > tabIndex && quaternaryTraces[tabIndex] != null)
                         { quaternaryTraces[tabIndex].UpdatePicture(); }
                     }
                 }
@@ -339,9 +337,9 @@ namespace App
             }
             else if (hit.ColumnIndex == SessionTable.widebandColumn)
             {     // Electrophysiology button
-                // A right click, or any click on a data row, opens the wideband view for that
-                // station if its device is connected.
-                if (e.Button == MouseButtons.Right || hit.RowIndex >= 0)      // Not checkbox
+                // Any click on a data row opens the wideband view for that station if its
+                // device is connected.
+                if (hit.RowIndex >= 0)      // Not checkbox, not the header row
                 {
                     int row = hit.RowIndex;
                     if (eventRelay.GetWideband(row))
