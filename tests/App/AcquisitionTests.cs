@@ -77,7 +77,6 @@ namespace Tests
             parser.CurrentState.Events.SetDefaultEphysEvents();
             ChannelHub.AppSession.EphysData.PrepareStation(0);
             Assert.True(parser.CurrentState.StartSession(ChannelHub.AppSession.Config, LocalOrRemote.Local, false, DataStructuresBase.FileFormats.PLX, DateTime.Now, false));
-            parser.CurrentState.IsRunning = true;
         }
 
         /// <summary>Ends the session and reads its .plx back as the sorter does.</summary>

@@ -143,7 +143,8 @@ namespace App
             }
         }
         protected int packetBufferSize = JitterBuffer.DefaultPacketsPerFrame;
-        public int NumberOfAdcCardsInBox { get { return SubdeviceCount; } }
+        /// <summary>Native stream files a session opens: one per subdevice (headstage), at least one.</summary>
+        public int NumberOfAdcCardsInBox { get { return Math.Max(1, SubdeviceCount); } }
         public bool IsDiscoveryBoxConfiguration() { return isPacketDevice; }
 
         #endregion
@@ -819,7 +820,11 @@ namespace App
         public void ClearAllLines(int boxIndex) { WriteBoxLines(boxIndex); }
 
         /// <summary>The box's included channels changed: the displays follow.</summary>
-        public void RebuildChannelMap(int boxIndex) { ChannelHub.UpdateRecordingChannels(boxIndex, -1, true); }
+        public void RebuildChannelMap(int boxIndex)
+        {
+            if (ChannelRegistry != null)
+                ChannelRegistry.UpdateNumAcquiredChannelsInVirtualChannelsDict(boxIndex);
+        }
         public virtual bool ApplyVirtualUnit(VirtualUnitInfo unit) { return true; }
         public virtual void RefreshAllBoxes() { }
         public virtual void WriteBoxLines(int boxIndex) { }

@@ -1116,7 +1116,13 @@ namespace App
 		// A device has included or excluded its channels: the displays follow.
 		public void ResetVirtualChannels() { ChannelHub.Display.RefreshAll(); }
 		public void ResetChannels() { ChannelHub.Display.RefreshAll(); }
-		public void UpdateNumAcquiredChannelsInVirtualChannelsDict(int box) { ChannelHub.UpdateRecordingChannels(box, -1, true); }
+		public void UpdateNumAcquiredChannelsInVirtualChannelsDict(int box)
+		{
+			if (VirtualUnits == null || box < 0 || box >= VirtualUnits.Length || VirtualUnits[box] == null)
+				return;
+			for (int ch = 0; ch < VirtualUnits[box].Length; ch++)
+				ChannelHub.UpdateRecordingChannels(box, ch, ch == VirtualUnits[box].Length - 1);
+		}
 
 		#endregion
 

@@ -97,6 +97,12 @@ namespace App
 
             Config.ApplyPhysicalMapping(ChannelMap);
 
+            // A rebuild replaces the window: the old one leaves the hub's events first.
+            if (ConfigurationWindow != null)
+            {
+                ConfigurationWindow.DetachEvents();
+                ConfigurationWindow.Dispose();
+            }
             ConfigurationWindow = new ChannelManagerForm();
             ConfigurationWindow.LoadBoards(Config);
             ConfigurationWindow.SelectTestTypeRadio(Config);

@@ -11,8 +11,8 @@ namespace App
     /// <summary>
     /// The ephys data of the session (HardwareManager.EphysData; the devices call it DataBuffer):
     /// takes each block of samples from a device, keeps each channel's state, finds the threshold
-    /// crossings, hands the spikes and the signal to the displays and, while a session with ephys
-    /// runs on the box, writes spikes, LFP and the filtered signal into its data file.
+    /// crossings, hands the spikes and the signal to the displays and, while the box's session
+    /// with ephys has its data file open, writes spikes, LFP and the filtered signal into it.
     /// </summary>
     internal partial class SpikeRecorder
     {
@@ -191,7 +191,7 @@ namespace App
 
             BasicParser parser = box < ChannelHub.BoxParsers.Length ? ChannelHub.BoxParsers[box] : null;
             DataStructuresBase file = null;
-            if (parser != null && parser.CurrentState.IsRunning && parser.CurrentState.EphysRecording)
+            if (parser != null && parser.CurrentState.EphysRecording)
             {
                 file = parser.CurrentState.GetPrimaryFile();
                 if (file != null && !file.allowDataWriting)
