@@ -69,6 +69,7 @@ namespace MiteVex
         private void RefreshInLineEventHandler()
         {
             // Rescans with the arguments shown, then redraws with the current dictionaries.
+            if (globalThisUsb == null) return; //haven't initialized yet
             globalThisUsb.ScanDevices(0, false);
             PopulateGrid();
         }
