@@ -166,8 +166,10 @@ namespace Tests
             WaitFor(() => Channel0.SpikeCount >= 2, 5000);
             SpikeIntervalRecorder history = Channel0.History;
             long spike = history.GetEvent(0).Timestamp;
-            history.AddTimeWindow(spike, 0, 0);
-            history.AddTimeWindow(spike + 100000, 0, 0);
+            // Two stimulations marked on the unit, as the NI board's laser pulses do.
+            ChannelHub.AppSession.EphysData.SelectUnit(0, 0, 0);
+            ChannelHub.AppSession.EphysData.SetCurrentUnitValue(spike, -1, -1);
+            ChannelHub.AppSession.EphysData.SetCurrentUnitValue(spike + 100000, -1, -1);
             Assert.Equal(1, history.Buckets.Count);
             Assert.True(history.GetFirstBucket().EventCount >= 1);
 

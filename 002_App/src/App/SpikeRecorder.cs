@@ -346,6 +346,8 @@ namespace App
             state.LastPulseSample = pulseSample;
             state.PulseSpikeSample = spikeSample;
             state.TrialEndSample = trialEndSample;
+            // Each stimulation opens a raster row aligned on the pulse.
+            state.History.AddTimeWindow(pulseSample, 0, 0);
         }
 
         /// <summary>
