@@ -49,7 +49,7 @@ namespace App
 
             // if the ProductId hasn't been set in the license yet, then set it
             if (license.valueExists("ProductId") == false && productId > 0)
-                license.setValue("ProductId", ValueFormat.Integer, 32, 800);
+                license.setValue("ProductId", ValueFormat.Integer, 32, productId);
 
             LicenseValidator eaf;
 
