@@ -131,6 +131,10 @@ namespace App
 			}
 			Logger.GraphicsManager.
 				AttachDevice(preampReader, this);
+			// The station views are built now, so the USB devices are counted now too.
+			if (ftDevices != null)
+				ftDevices.ScanDevices(0, false);
+			Logger.HasBehavioralHardware = ftDevices != null && ftDevices.DeviceDictionaryForm.CountInstalledUSBDevices() > 0;
 			if (Logger.IsBehaviorAvailable() &&
 				Logger.HasBehavioralHardware)
 			{

@@ -913,8 +913,18 @@ namespace App
             }
 
             // In remote mode the program list is hidden, and the grid docks left to take up the
-            // space.
+            // space. Undocked, it takes back its own bounds.
+            if (dataGridViewSelectBoxes.Dock == DockStyle.None)
+                undockedGridBounds = dataGridViewSelectBoxes.Bounds;
             dataGridViewSelectBoxes.Dock = useIntegrated ? DockStyle.None : DockStyle.Left;
+            if (useIntegrated)
+            {
+                // Mono takes back the bounds without moving the window, so a change is forced.
+                dataGridViewSelectBoxes.Bounds = System.Drawing.Rectangle.Empty;
+                dataGridViewSelectBoxes.Bounds = undockedGridBounds;
+            }
         }
+
+        private System.Drawing.Rectangle undockedGridBounds;
     }
 }
