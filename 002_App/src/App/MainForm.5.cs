@@ -131,10 +131,23 @@ namespace App
 			}
 			Logger.GraphicsManager.
 				AttachDevice(preampReader, this);
-			// The station views are built now, so the USB devices are counted now too.
+			// The station views below need the installed USB devices, so they are counted first.
 			if (ftDevices != null)
+			{
 				ftDevices.ScanDevices(0, false);
-			Logger.HasBehavioralHardware = ftDevices != null && ftDevices.DeviceDictionaryForm.CountInstalledUSBDevices() > 0;
+			}
+
+			// Whether behavioral hardware is present depends on the installed USB device count
+			// after the scan above, and drives which tabs are kept.
+			if (ftDevices == null || ftDevices.DeviceDictionaryForm.CountInstalledUSBDevices() == 0)
+			{
+				Logger.HasBehavioralHardware = false;
+				// Remove Behavioral tab
+			}
+			else
+			{
+				Logger.HasBehavioralHardware = true; // Add Behavioral tab
+			}
 			if (Logger.IsBehaviorAvailable() &&
 				Logger.HasBehavioralHardware)
 			{
@@ -218,23 +231,7 @@ namespace App
 				pauseButton.Enabled = false;
 			}
 
-			if (ftDevices != null)
-			{
-				ftDevices.ScanDevices(0, false);
-			}
 			frameQueue.ConfigureBoxes(ProgramPreferences.BoxCount, this, ftDevices);
-
-			// Whether behavioral hardware is present depends on the installed USB device count
-			// after the scan above, and drives which tabs are kept.
-			if (ftDevices == null || ftDevices.DeviceDictionaryForm.CountInstalledUSBDevices() == 0)
-			{
-				Logger.HasBehavioralHardware = false;
-				// Remove Behavioral tab
-			}
-			else
-			{
-				Logger.HasBehavioralHardware = true; // Add Behavioral tab
-			}
 			#endregion
 
 			#region Behavioral tab (if any)
