@@ -114,6 +114,16 @@ namespace Tests
             var host = new Host();
             Assert.Contains("sorter sample", host.Headers.Text);
             Assert.Equal(new[] { "Choose channel to analyze", "Single channel 1, (450 waveforms)", "Single channel 2, (450 waveforms)" }, host.Sorter.ChannelList.Items.Cast<string>());
+
+            // The picked channel's cluster plot shows on the screen: its black background, not the grey beneath it.
+            host.PickChannel(1);
+            ClusterPlot plot = Field<PanelGrid<ClusterPlot>>(host.Sorter, "clusterGrid").Panels[1];
+            using (var bitmap = new Bitmap(plot.Width, plot.Height))
+            {
+                using (Graphics g = Graphics.FromImage(bitmap))
+                    g.CopyFromScreen(plot.PointToScreen(Point.Empty), Point.Empty, plot.Size);
+                Assert.Equal(Color.Black.ToArgb(), bitmap.GetPixel(plot.Width / 4, plot.Height / 4).ToArgb());
+            }
         }
 
         [Fact]

@@ -51,6 +51,10 @@ namespace ChannelPanels
 			this.Dock = DockStyle.Fill;
 			EventAggregator.ChangedTrackbarSelection += OnChangedTrackbarSelection;
 			EventAggregator.RefreshVisiblePlotPanels += OnRefreshVisiblePlotPanels;
+			// The panels make their windows when created. Under Mono a panel window is put in its
+			// grid's window only when added, or later only if it is visible then, so the grid's
+			// window is made first: a panel hidden before the grid is placed shows again.
+			CreateHandle();
 			InitializePanels(panelCount);
 			BindPanels();
 			ApplyLayout();
