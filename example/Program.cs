@@ -21,6 +21,8 @@ namespace SorterExample
 		FormPreferences preferences;
 		readonly FormSpikeDetectionParameters detection = new FormSpikeDetectionParameters();
 		readonly ProgressBar progress = new ProgressBar { Dock = DockStyle.Bottom, Height = 12 };
+		// The library's export reads the data blocks of the file again, as only a .plx file holds them.
+		readonly ToolStripMenuItem exportLfp = new ToolStripMenuItem("Export LFP to text...") { Enabled = false };
 
 		public SorterForm()
 		{
@@ -32,10 +34,11 @@ namespace SorterExample
 			var menu = new MenuStrip();
 			menu.Items.Add(new ToolStripMenuItem("File", null,
 				new ToolStripMenuItem("Save as...", null, (s, e) => SaveAs()),
-				new ToolStripMenuItem("Export LFP to text...", null, (s, e) => Data.ExportContinuousDataToTextFileThreaded()),
+				exportLfp,
 				new ToolStripMenuItem("Preferences...", null, (s, e) => (preferences = preferences ?? new FormPreferences()).Show()),
 				new ToolStripMenuItem("Spike detection parameters...", null, (s, e) => detection.Show())));
 			menu.Items.Add(new ToolStripMenuItem("Edit", null, undo, redo));
+			exportLfp.Click += (s, e) => Data.ExportContinuousDataToTextFileThreaded();
 
 			// What a host hands the library through EventAggregator.
 			EventAggregator.UndoMenuItem = undo;
@@ -68,6 +71,7 @@ namespace SorterExample
 			EventAggregator.SelectedFileRegionTrackBarRange.SelectedMinIndex = 0;
 			EventAggregator.SelectedFileRegionTrackBarRange.SelectedMaxIndex = (long)Data.CurrentReadHeader.LastTimestampTicks;
 			Text = "Spike sorter - " + Path.GetFileName(fileName);
+			exportLfp.Enabled = Data is DataFilesPlexon;
 			return true;
 		}
 

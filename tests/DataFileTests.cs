@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The sorter's data-file jobs: NEX, CSV (save and load) and JAGA .dat loads, and the LFP text export.
+    /// The sorter's data-file jobs: NEX, CSV (save and load) and JAGA .dat loads, .csv and .dat saved as .plx, and the LFP text export.
     /// </summary>
     public class DataFileTests : IDisposable
     {
@@ -133,6 +133,9 @@ namespace Tests
             Assert.Equal(new long[] { 200, 90000 }, wire2.Spikes.Take(2).Select(s => s.TimestampTicks));
             Assert.Equal(new short[] { 2, 2 }, wire2.Spikes.Take(2).Select(s => s.SortUnitID));
             Assert.Equal(new short[] { -1, -2, -3 }, wire2.Spikes[1].RawWaveform);
+            // The waveform panel draws over the point count, scaled to the voltage range at the electrode.
+            Assert.Equal(3, reader.SpikeHeaderArray[1].NumPointsWaves);
+            Assert.Equal(reader.CurrentReadHeader.GetVoltageRangeTwoSided(), reader.GetVoltageRangeAtElectrode(1));
             Assert.Equal(new long[] { 300, 400 }, data.EventTimestampList[0].Timestamps);
             Assert.Equal(new long[] { 500 }, data.EventTimestampList[1].Timestamps);
             Assert.Equal(new short[] { -4, -5, -6, -7 }, data.ContinuousChanArray[1].blockArray.Single().RawQuantizedValues);
@@ -215,6 +218,7 @@ namespace Tests
             Assert.Equal(saved.Select(s => s.TimestampTicks), loaded.Select(s => s.TimestampTicks));
             Assert.Equal(saved.Select(s => s.SortUnitID), loaded.Select(s => s.SortUnitID));
             Assert.Equal(saved[2].RawWaveform, loaded[2].RawWaveform);
+            Assert.Equal(3, csv.SpikeHeaderArray[0].NumPointsWaves);   // the waveforms are drawn over the file's point count
             Assert.Equal(new[] { "Lever", "Reward" }, csv.EventHeaderArray.Select(e => e.Name));
             Assert.Equal(new long[] { 6000 }, csv.DataArray.EventTimestampList.Single(e => e.EventID == 3).Timestamps);
             EphysDataArray.ContinuousBlockInfo block = csv.DataArray.ContinuousChanArray[0].blockArray.Single();
@@ -283,8 +287,7 @@ namespace Tests
         /// then the datagram (12-byte header, samples as offset binary). Two channels at 1000 Hz,
         /// 250 samples per channel a packet; the packet with sequence 1000 never arrived.
         /// </summary>
-        [Fact]
-        public void JagaDatLoadsChannelsSamplesAndDataGaps()
+        DataJAGA_Dat WriteAndLoadJagaDat()
         {
             string name = Path.Combine(dir, "jaga.dat");
             using (var w = new BinaryWriter(File.Create(name)))
@@ -308,14 +311,63 @@ namespace Tests
                 Assert.True(reader.ReadDisplayAllHeaders(new ListBox(), new RichTextBox(), name, new FileBase.SelectiveLoadParameters()));
                 Assert.Contains(answerer.Messages, m => m.StartsWith("There are some data gaps"));
             }
+            return reader;
+        }
 
-            Assert.Equal(new[] { 1500, 1500 }, reader.CurrentReadHeader.ContinuousCounts.Take(2));
+        [Fact]
+        public void JagaDatLoadsChannelsSamplesAndDataGaps()
+        {
+            DataJAGA_Dat reader = WriteAndLoadJagaDat();
+            Assert.Equal(new[] { 0, 1500, 1500 }, reader.CurrentReadHeader.ContinuousCounts.Take(3));   // by channel ID, 1 and 2
             List<EphysDataArray.ContinuousBlockInfo> blocks = reader.DataArray.ContinuousChanArray[0].blockArray;
             Assert.Equal(new long[] { 0, 250, 500, 750, 1250, 1500 }, blocks.Select(b => b.TimestampInDaqSamples));
             Assert.Equal(1250, blocks[4].RawQuantizedValues[0]);
             Assert.Equal(-249, reader.DataArray.ContinuousChanArray[1].blockArray[5].RawQuantizedValues[249]);
             Assert.Equal(new long[] { 1001 }, reader.DataArray.EventTimestampList[0].Timestamps);
             Assert.Equal(new long[] { 1250 }, reader.DataArray.EventTimestampList[1].Timestamps);
+        }
+
+        /// <summary>Saves a loaded file as .plx and loads the saved file.</summary>
+        DataFilesPlexon ResaveAsPlxAndLoad(DataStructuresBase data)
+        {
+            string name = Path.Combine(dir, "saved.plx");
+            var plx = new DataFilesPlexon(null);
+            using (var answerer = new Answerer())
+            {
+                Assert.True(data.Resave(name, new FileBase.SelectiveSaveParameters(), false, DataStructuresBase.FileFormats.PLX));
+                Assert.True(plx.ReadDisplayAllHeaders(new ListBox(), new RichTextBox(), name, new FileBase.SelectiveLoadParameters()));
+                Assert.Equal(new[] { "Successfully saved file: " + name }, answerer.Messages);
+            }
+            return plx;
+        }
+
+        [Fact]
+        public void CsvSavedAsPlxReopensWithTheSameSpikesAndUnits()
+        {
+            DataFilesCSV csv = ResaveAndLoadCsv(WriteAndLoadPlx(), new FileBase.SelectiveSaveParameters(), new List<string>());
+            DataFilesPlexon plx = ResaveAsPlxAndLoad(csv);
+
+            EphysDataArray.Spike[] saved = csv.DataArray.SingleWireArray[0].Spikes.Take(4).ToArray();
+            EphysDataArray.SpikeChannel wire = plx.DataArray.SingleWireArray[0];
+            Assert.Equal(4, wire.NumTotalReadSpikes);
+            Assert.Equal(saved.Select(s => s.TimestampTicks), wire.Spikes.Take(4).Select(s => s.TimestampTicks));
+            Assert.Equal(saved.Select(s => s.SortUnitID), wire.Spikes.Take(4).Select(s => s.SortUnitID));
+            Assert.Equal(saved[2].RawWaveform, wire.Spikes[2].RawWaveform);
+        }
+
+        [Fact]
+        public void JagaDatSavedAsPlxReopensWithItsLfpSamples()
+        {
+            DataJAGA_Dat dat = WriteAndLoadJagaDat();
+            DataFilesPlexon plx = ResaveAsPlxAndLoad(dat);
+
+            Assert.Equal(new[] { 1, 2 }, plx.ContinuousHeaderArray.Select(h => h.ChannelID));
+            for (int c = 0; c < 2; c++)
+            {
+                List<EphysDataArray.ContinuousBlockInfo> saved = dat.DataArray.ContinuousChanArray[c].blockArray, loaded = plx.DataArray.ContinuousChanArray[c].blockArray;
+                Assert.Equal(saved.Select(b => b.TimestampInDaqSamples), loaded.Select(b => b.TimestampInDaqSamples));
+                Assert.Equal(saved.SelectMany(b => b.RawQuantizedValues), loaded.SelectMany(b => b.RawQuantizedValues));
+            }
         }
     }
 }

@@ -208,6 +208,9 @@ namespace ClassLibraryShared
                                         }
                                     }
                                     ++NumWaveformChannels;
+                                    // The file header holds the waveform length as the PLX header does.
+                                    NumPointsWaveAuxiliary = newNexVar.nPointsWave;
+                                    NumPointsPreThresholdAuxiliary = (int)Math.Round(newNexVar.PreThresholdTimeInSeconds * newNexVar.WFrequency);
                                     break;
                                 case NexGlobals.NexTypePopulationVector:
                                     ++NumPopulationChannels;
@@ -361,6 +364,10 @@ namespace ClassLibraryShared
                         sch.ChannelID = nv.wireNumber;
                         sch.NexUnit = nv.unitNumber;
                         sch.Name = nv.name;
+                        // The gain is 1, as the reader scales no samples.
+                        sch.ChannelSpecificGain = 1;
+                        sch.NumPointsWaves = nfh.NumPointsWaveAuxiliary;
+                        sch.NumPointsPreThreshold = nfh.NumPointsPreThresholdAuxiliary;
 
                         spikeChannelIndex++;
                     }

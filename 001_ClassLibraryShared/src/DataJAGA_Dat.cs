@@ -209,11 +209,10 @@ using System.Text;
                 this.EventHeaderArray =  new EventHeader[] { new EventHeader("DataGapStart", 200),
 											 new EventHeader("DataGapEnd", 201)};
 
-                CurrentReadHeader.EVCounts = new int[202];
                 ContinuousHeaderArray = new ContinuousChannelHeader[CurrentReadHeader.NumContinuousChannels];
                 for (short i = 0; i < CurrentReadHeader.NumContinuousChannels; i++)
 				{
-					ContinuousHeaderArray[i] = new ContinuousChannelHeader((i + 1).ToString(), i, CurrentReadHeader.ADFrequency, 1, CurrentReadHeader.PreAmpGain);
+					ContinuousHeaderArray[i] = new ContinuousChannelHeader((i + 1).ToString(), i + 1, CurrentReadHeader.ADFrequency, 1, CurrentReadHeader.PreAmpGain);
 				}
 
                 
@@ -697,8 +696,11 @@ using System.Text;
             
             protected override void Init()
             {
-                Version = 0;
-                Init(0, 0, 256);
+                // The header is kept as a version-200 .plx header with its count tables, so a
+                // save as .plx writes the whole header; the packet format is not the version.
+                MagicNumber = 1480936528u;
+                Version = 200;
+                Init(DataFilesPlexon.PlxGlobals.MaxChansInTSCountArray, DataFilesPlexon.PlxGlobals.MaxEventTypesInEVCountArray, 256);
             }
 
             /// <summary>
@@ -722,8 +724,8 @@ using System.Text;
 
 
                         // This should let us read older JAGA dat files without choking:
-                        Version = br.ReadByte();
-                        if (Version < 3)
+                        int format = br.ReadByte();
+                        if (format < 3)
                         {
                             br.ReadByte();
                             NumContinuousChannels = br.ReadByte();
@@ -761,7 +763,7 @@ using System.Text;
                         }
 
                         br.ReadBytes(4);
-                        if (Version == 2) //crc + extended
+                        if (format == 2) //crc + extended
                         {
                             br.ReadInt16();
                         }

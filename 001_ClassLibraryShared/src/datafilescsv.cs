@@ -62,7 +62,8 @@ namespace ClassLibraryShared
                 ContinuousHeaderArray = new ContinuousChannelHeader[CurrentReadHeader.NumContinuousChannels];
                 EventHeaderArray = new EventHeader[CurrentReadHeader.NumEventChannels];
 
-                for (short i = 0; i < CurrentReadHeader.NumSpikeChannels; i++) SpikeHeaderArray[i] = new CSVSpikeChanHeader();
+                for (short i = 0; i < CurrentReadHeader.NumSpikeChannels; i++)
+                    SpikeHeaderArray[i] = new CSVSpikeChanHeader { NumPointsWaves = CurrentReadHeader.NumPointsWaveAuxiliary, NumPointsPreThreshold = CurrentReadHeader.NumPointsPreThresholdAuxiliary };
                 for (short i = 0; i < CurrentReadHeader.NumContinuousChannels; i++) ContinuousHeaderArray[i] = new ContinuousChannelHeader();
                 ReadChannelHeaders();
 
@@ -680,8 +681,9 @@ namespace ClassLibraryShared
             shah.ChannelID = chanID;
             if (!int.TryParse(a[5], out shah.RefID))
                 throw new Exception("Error: spike channel header for channel " + chanID + " has non-integer reference ID \"" + a[5] + "\"");
-            // The gain is fixed at 1 because no gain field is read from the line.
+            // The gain is fixed at 1 and the signal name is empty because the line holds neither.
             shah.ChannelSpecificGain = 1;
+            shah.SigName = "";
             if (!int.TryParse(a[7], out shah.Threshold))
                 throw new Exception("Error: spike channel header for channel " + chanID + " has non-integer threshold \"" + a[7] + "\"");
             return true;
