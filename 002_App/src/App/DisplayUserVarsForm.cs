@@ -42,6 +42,8 @@ namespace App {
 
         private void buttonOK_Click(object sender, EventArgs e) {
             // Hiding rather than closing keeps the form reusable for another LoadVariables call.
+            // Under Mono a dialog ended by Hide alone leaves the other windows disabled.
+            DialogResult = DialogResult.OK;
             this.Hide();
         }
 

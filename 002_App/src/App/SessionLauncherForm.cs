@@ -444,6 +444,9 @@ namespace App
                     }
                     else
                     {
+                        // Under Mono a form once shown modelessly (while loading) comes up disabled as a dialog.
+                        userVarsForm.Dispose();
+                        userVarsForm = new DisplayUserVarsForm();
                         userVarsForm.LoadVariables(ChannelHub.Parsers[box].CurrentState);
                         userVarsForm.Text = "Parameters for Station  " + ProgramPreferences.GetBoxIdAt(box);
                         userVarsForm.ShowDialog();
