@@ -926,6 +926,9 @@ namespace App
             // clamp to the end of the text.
             if ((long)start + (long)length > box.TextLength)
                 length = box.TextLength - start;
+            // Under Mono the old selection's length carried to the new start can leave the caret
+            // stale, and SelectionColor then throws on a range ending on '\n'.
+            box.SelectionLength = 0;
             box.SelectionStart = start;
             // A zero length after clamping still colours one character, so even a zero-width token
             // is shown.
