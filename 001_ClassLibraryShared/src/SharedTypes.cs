@@ -28,13 +28,13 @@ namespace ClassLibraryShared
         LeftJustify
     }
 
-    /// <summary>What drives a session: local with no script, local with a script (Integrated), a remote host, or Med-PC.</summary>
+    /// <summary>What drives a session: local with no script, local with a script (Integrated), or a remote host such as Med-PC.</summary>
     public enum LocalOrRemote
     {
         Local,
         Remote,
         Integrated,
-        MedPC,
+        MedPC = Remote,
         LocalScripted = Integrated,
         LocalNoScript = Local
     }

@@ -133,6 +133,7 @@ namespace Tests
         [DllImport("NS_Library.dll")] static extern void MedPC_SendTask(int boxId, int code, int param1, int param2);
         [DllImport("NS_Library.dll")] static extern void MedPC_SendText(int boxId, string text);
         [DllImport("NS_Library.dll")] static extern void MedPC_SendEvent(int boxId, short type, long timestamp);
+        [DllImport("NS_Library.dll")] static extern void MedPC_SetEventName(int boxId, int eventNumber, string name);
 
         /// <summary>
         /// One tick as the 1 ms timer runs it once the licence check passes: the stations' scripts
@@ -158,6 +159,7 @@ namespace Tests
                 Assert.True(Logger.IsConnected);
                 int station = ProgramPreferences.FirstBoxId.Value;
                 MedPC_SetSession(station, 42, "FR5");
+                MedPC_SetEventName(station, 7, "LeverPress");
                 MedPC_SendTask(station, 1, 0, 0);
                 Tick(form);
                 var state = ChannelHub.Parsers[0].CurrentState;
@@ -176,6 +178,7 @@ namespace Tests
                 var reader = new ClassLibraryShared.DataFilesPlexon(null);
                 Assert.True(reader.ReadDisplayAllHeaders(new ListBox(), new RichTextBox(), state.DataFileName, new ClassLibraryShared.FileBase.SelectiveLoadParameters()));
                 Assert.Single(reader.DataArray.EventTimestampList.Single(e => e.EventID == 7).Timestamps);
+                Assert.Equal("LeverPress", reader.EventHeaderArray.Single(h => h.EventID == 7).Name); // the name Med-PC sent
                 reader.CloseFile();
                 File.Delete(state.DataFileName);
                 File.Delete(Path.ChangeExtension(state.DataFileName, ".txt"));
@@ -297,6 +300,24 @@ namespace Tests
             devices.VirtualOutputsForAllBoxes.SetState(0, 4, true); // output 4 is pin 0
             devices.WriteVirtualLinesToHardware();
             Assert.Equal(0x01, device.Pins & 0x17);
+        }
+
+        [Fact]
+        public void NewJingaHiIsGivenOnlyAFreeStation()
+        {
+            FTDI.Plug("MC000001", "SmartCtrl Mini");
+            FTDI.Plug("FT123456A", "TTL232RG-VSW5V");
+            SaveMap("MC000001", FTDevices.DeviceType.SmartCtrlMini); // the first station is taken
+            var devices = new FTDevices();
+            devices.ScanDevices(0, false);
+            Timer closer = new Timer { Interval = 200 }; // closes the notice of the assignment or refusal
+            closer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList().ForEach(f => f.Close());
+            closer.Start();
+            devices.DeviceDictionaryForm.AreAllDevicesAssigned();
+            closer.Stop();
+            // The next station, or none (-1) when the first is the only one.
+            int expected = ProgramPreferences.BoxCount > 1 ? ProgramPreferences.FirstBoxId.Value + 1 : -1;
+            Assert.Contains("Device Type: JingaHi\tStation: " + expected + "\t", devices.DeviceDictionaryForm.GetDeviceMapString());
         }
 
         [Fact]

@@ -365,7 +365,7 @@ namespace MiteVex
         private void SortDetectedBoxIDs() //sort the detected complex dictionary by BoxID
         {
             boxidDic.Clear();
-            foreach (var kvp in DetectedDeviceDictionary)
+            foreach (var kvp in devDic.Where(d => DetectedDeviceDictionary.ContainsKey(d.Key)))
             {
                 // When two devices claim the same station, only the first one met is kept.
                 if (!boxidDic.ContainsKey(kvp.Value.DevBoxID.Value))
@@ -408,6 +408,7 @@ namespace MiteVex
                                     return false;
                                 }
                                 map.DevBoxID = new BoxID(unusedBoxID);
+                                boxidDic.Add(unusedBoxID, map);
                                 // The grid is refilled and the file saved at once, so the new
                                 // station survives even if the dialog is cancelled.
                                 PopulateGrid();
