@@ -97,6 +97,17 @@ namespace Tests
         }
 
         [Fact]
+        public void StationViewListsOnlyTheLastLoadedScriptsDiagnostics()
+        {
+            TabControl tabs = new TabControl();
+            StationLogView view = new StationLogView(tabs, null, null);
+            foreach (BasicParser parser in new[] { Load("errors.MPC", ScriptWithErrors), Load("valid.MPC", ValidScript) })
+                view.ShowReport(0, parser.SelectedKey, parser.CurrentState.State); // as the launcher's Load does
+            RichTextBox log = ((RichTextBox[])typeof(StationLogView).GetField("WarningRTBs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(view))[0];
+            Assert.Equal("", log.Text);
+        }
+
+        [Fact]
         public void ScriptRunsFromStartThroughTimerInputAndStopMode()
         {
             BasicParser box = Load("valid.MPC", ValidScript);

@@ -153,6 +153,7 @@ namespace App
             lastDiagnostics = diagnostics;
 
             // Set error log box values
+            WarningRTBs[index].Clear();
             foreach (Language.Diagnostic diagnostic in diagnostics)
             {
                 // StartLine and LineCount are used as a character offset and a character length.
