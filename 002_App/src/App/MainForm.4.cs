@@ -128,6 +128,12 @@ namespace App
                         tabIndex = outputTabs.SelectedIndex;
                         if (tabIndex >= 0 && quaternaryTraces != null && quaternaryTraces.Length > tabIndex && quaternaryTraces[tabIndex] != null)
                         { quaternaryTraces[tabIndex].UpdatePicture(); }
+                        tabIndex = settingsTabs.SelectedIndex;
+                        if (tabIndex >= 0 && tertiaryTraces != null && tertiaryTraces.Length > tabIndex && tertiaryTraces[tabIndex] != null)
+                        { tertiaryTraces[tabIndex].UpdatePicture(); }
+                        tabIndex = statusTabs.SelectedIndex;
+                        if (tabIndex >= 0 && quinaryTraces != null && quinaryTraces.Length > tabIndex && quinaryTraces[tabIndex] != null)
+                        { foreach (ChannelTraceControl trace in quinaryTraces[tabIndex].Traces) trace.InvalidateWithoutErase(); }
                     }
                 }
 
