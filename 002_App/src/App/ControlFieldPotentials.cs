@@ -47,9 +47,12 @@ namespace App
 
 		void OnChannelInvalidated(int panelIndex, int channelIndex)
 		{
-			// Channel events can arrive before the panels exist.
-			if (GraphPanels == null) return;
-			GraphPanels[panelIndex].Traces[channelIndex].InvalidateEraseRedraw();
+			// Channel events can arrive before the panels exist, or, during a rebuild, for boxes and
+			// channels the panels do not have yet.
+			if (GraphPanels == null || panelIndex < 0 || panelIndex >= GraphPanels.Length || GraphPanels[panelIndex] == null) return;
+			// Channel -1 stands for every channel of the box.
+			if (channelIndex < 0) GraphPanels[panelIndex].InvalidateEraseRedraw();
+			else if (channelIndex < GraphPanels[panelIndex].Traces.Length) GraphPanels[panelIndex].Traces[channelIndex].InvalidateEraseRedraw();
 		}
 
 		public void ApplyYZoom(int panelIndex)
