@@ -560,8 +560,12 @@ namespace App
 			if (e.Button == MouseButtons.Right)
 			{
 				Point pos = new Point(e.X, e.Y);
+				// Under Mono, Show leaves the menu's SourceControl null: its Tag names the clicked panel.
 				if(Group.PageContextMenu != null)
+				{
+					Group.PageContextMenu.Tag = this;
 					Group.PageContextMenu.Show(this, pos);
+				}
 			}
 			base.OnMouseUp(e);
 		}

@@ -299,7 +299,7 @@ namespace App {
 
 		private void lfeContextMenu_Opening(object sender, CancelEventArgs e) {
 			ContextMenuStrip c = (ContextMenuStrip)sender;
-			MiteVex.DataStructures.VirtualUnitInfo selected = virtualUnit = ((ChannelTraceControl)c.SourceControl).tag;
+			MiteVex.DataStructures.VirtualUnitInfo selected = virtualUnit = ((ChannelTraceControl)(c.SourceControl ?? c.Tag)).tag;
 
 			if (selected == null) {
 				return;
