@@ -24,7 +24,7 @@ namespace App
 		{
 			InitializeComponent();
 
-			// These handlers are registered on a static hub and are not removed in Dispose.
+			// The hub is static: Dispose removes these handlers, so that no event reaches a disposed host.
 			ChannelHub.ChannelInvalidated += new ChannelHub.ChannelInvalidatedHandler(OnChannelInvalidated);
 			ChannelHub.ChannelsRefreshed += new ChannelHub.ChannelsRefreshedHandler(OnChannelsRefreshed);
 		}
@@ -153,6 +153,11 @@ namespace App
 
 		protected override void Dispose(bool disposing)
 		{
+			if (disposing)
+			{
+				ChannelHub.ChannelInvalidated -= OnChannelInvalidated;
+				ChannelHub.ChannelsRefreshed -= OnChannelsRefreshed;
+			}
 			if (disposing && (components != null))
 			{
 				components.Dispose();
