@@ -103,6 +103,35 @@ namespace Tests
         }
 
         [Fact]
+        public void StatusLineAndSpikesStayLiveAfterTheStationsRebuild()
+        {
+            // The main window builds its stations, leaving the Spikes form with no station.
+            ProgramPreferences.FirstRun = false;
+            Logger.Current2 = LicenseState.FromStoredLicense();
+            var splash = new SplashForm();
+            Logger.SplashScreen = Logger.AuxForm = splash;
+            splash.Show();
+            using (var form = new MainForm())
+            {
+                form.Show();
+                ChannelHub.ChangeAcquisitionStatus(form, -1, ChannelHub.ChannelChangeArgs.Started);
+                SpinWait.SpinUntil(() => Channel0.NewData, 3000);
+                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                var traces = (GridPanel<TraceChannelControl>[])typeof(MainForm).GetField("primaryTraces", flags).GetValue(form);
+                int refreshes = 0;
+                traces[0].cells[0].Invalidated += (sender, e) => refreshes++;
+
+                // The display tick's work, which the 1 ms tick queues once past the licence check.
+                MethodInfo tick = typeof(MainForm).GetMethod("OnDisplayTick", flags);
+                for (int i = 1; i <= 500; i++)
+                    tick.Invoke(form, new object[] { i });
+
+                Assert.True(refreshes > 0);
+                Assert.Contains("Continuous display time", ((Control)typeof(MainForm).GetField("eventLog", flags).GetValue(form)).Text);
+            }
+        }
+
+        [Fact]
         public void DraggingTheThresholdChangesWhichSamplesAreSpikes()
         {
             TraceChannelControl cell = Show(new SpikesControl(), "Spikes").cells[0];
@@ -195,6 +224,38 @@ namespace Tests
 
             Assert.Equal(2, (int)cell.Group.HorizontalZoom);
             Assert.Equal(before * FieldPotentialsControl.TimeRanges[2], (double)step.GetValue(cell), 6);
+        }
+
+        [Fact]
+        public void TickingAnLfpPanelsBoxRecordsItsLfp()
+        {
+            ChannelTraceControl cell = Show(new FieldPotentialsControl(), "LFP").cells[1];
+            Assert.False(cell.Unit.RecordLfp);
+            // The box in the panel's top left corner; the whole box's traces are redrawn.
+            Mouse(cell, "OnMouseDown", MouseButtons.Left, 24, 8);
+            Assert.True(cell.Unit.RecordLfp);
+        }
+
+        [Fact]
+        public void TheLfpPanelsMenuActsOnTheClickedPanel()
+        {
+            ProgramPreferences.FirstRun = false;
+            Logger.Current2 = LicenseState.FromStoredLicense();
+            var splash = new SplashForm();
+            Logger.SplashScreen = Logger.AuxForm = splash;
+            splash.Show();
+            using (var form = new MainForm())
+            {
+                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                ChannelTraceControl cell = ((GridPanel<ChannelTraceControl>[])typeof(MainForm).GetField("quinaryTraces", flags).GetValue(form))[0].cells[2];
+                Mouse(cell, "OnMouseUp", MouseButtons.Right, 10, 10);
+                var menu = (ContextMenuStrip)typeof(MainForm).GetField("gridContextMenu", flags).GetValue(form);
+                menu.Close();
+
+                // "Record LFP" turns the clicked panel's LFP on.
+                menu.Items[0].PerformClick();
+                Assert.True(cell.Unit.RecordLfp);
+            }
         }
     }
 }
