@@ -124,11 +124,13 @@ namespace App
 		public static readonly DisplayRefresher Display = new DisplayRefresher();
 		public static string TestWaveformFilename;
 
-		// The selected box; the callers name it after their own view.
+		// The selected box (its device, its panels); the callers name it after their own view.
 		static int selectedBox;
 		public static int SelectedBox { get { return selectedBox; } set { selectedBox = value; } }
 		public static int SelectedBoxIndex { get { return selectedBox; } set { selectedBox = value; } }
-		public static int SelectedStation { get { return selectedBox; } set { selectedBox = value; } }
+		// The station chosen in the Spikes form: none (-1) after a rebuild, until a channel is selected.
+		static int selectedStation = -1;
+		public static int SelectedStation { get { return selectedStation; } set { selectedStation = value; } }
 		public static int ActiveBoxIndex { get { return selectedBox; } }
 		public static int CurrentPanelIndex { get { return selectedBox; } }
 		public static int CurrentHeadstageIndex { get { return selectedBox; } }
@@ -384,7 +386,7 @@ namespace App
 			// ChannelChanged by pointing the audio at the box, which selects it again).
 			if (!boxChanged && channel < 0)
 				return;
-			selectedBox = box;
+			selectedBox = selectedStation = box;
 			if (channel >= 0 && box < selectedChannels.Length)
 				selectedChannels[box] = channel;
 			if (boxChanged)
