@@ -973,6 +973,9 @@ namespace App
 			ChannelInfo device = ChannelHub.AppSession.GetDevice(boxIndex);
 			int channelCount = ChannelHub.AppSession.GetChannelCount(boxIndex);
 
+			// Leaving the current cell commits its edit (Mono keeps it open when the focus moves
+			// on), and under Mono clearing the columns while a cell is current throws.
+			gridView.CurrentCell = null;
 			IsUpdating = true;
 			ChannelManagerForm.IsTestAllowed = true;
 			gridView.AllowUserToResizeRows = false;
