@@ -13,8 +13,9 @@ namespace App
 
 		public double[] sampleBuffer = new double[DiagnosticLength];
 		public int sampleWriteIndex;
-		public double[][] boxSampleBuffers = new double[0][];
-		public long[] boxWriteIndex = new long[0];
+		/// <summary>Per device (DaqDeviceId.ArrayIndex, 128 per device index), made at its first value.</summary>
+		public double[][] boxSampleBuffers = new double[8 * 128][];
+		public long[] boxWriteIndex = new long[8 * 128];
 		/// <summary>Per trace of the latency graph, a full redraw is due.</summary>
 		public bool[] boxIsFiltered = new bool[2];
 		public bool dataWritten;
@@ -25,14 +26,8 @@ namespace App
 			lock (sampleBuffer)
 			{
 				int index = device.ArrayIndex;
-				if (index >= boxSampleBuffers.Length)
-				{
-					int old = boxSampleBuffers.Length;
-					Array.Resize(ref boxSampleBuffers, index + 1);
-					Array.Resize(ref boxWriteIndex, index + 1);
-					for (int i = old; i <= index; i++)
-						boxSampleBuffers[i] = new double[DiagnosticLength];
-				}
+				if (boxSampleBuffers[index] == null)
+					boxSampleBuffers[index] = new double[DiagnosticLength];
 				sampleBuffer[sampleWriteIndex] = value;
 				sampleWriteIndex = (sampleWriteIndex + 1) % DiagnosticLength;
 				boxSampleBuffers[index][boxWriteIndex[index]] = value;
