@@ -1,3 +1,6 @@
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using App;
 using MiteVex.DataStructures;
 using MiteVex.Library;
@@ -46,6 +49,43 @@ namespace Tests
 				var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
 				typeof(MainForm).GetMethod("OnSliceTick", flags).Invoke(form, new object[] { null, System.EventArgs.Empty });
 				Assert.Equal(0d, (double)typeof(MainForm).GetField("lastSliceTime", flags).GetValue(form));
+			}
+		}
+
+		[Fact]
+		public void TimingOffsetsOpenOnTheSelectedStationAgainstTheTimingSource()
+		{
+			ProgramPreferences.Initialize();
+			ChannelHub.BoxSessions = new BasicParser[0];
+			ProgramPreferences.FirstRun = false;
+			ProgramPreferences.BoxCount = 2;
+			var map = new DaqMap(2);
+			map.SetDevice(0, 0, 0, 0, 4, false);
+			Xml.WriteXml(map, ProgramPreferences.XmlDaqMapFile);
+			Logger.Current2 = LicenseState.FromStoredLicense();
+			Logger.SplashScreen = Logger.AuxForm = new SplashForm();
+			try
+			{
+				using (var form = new MainForm())
+				{
+					// The second station's session starts after the first's: its clock is behind.
+					Thread.Sleep(20);
+					Clock.ResetStation(1);
+					ChannelHub.SelectedBox = 1;
+					var view = (ToolStripMenuItem)form.MainMenuStrip.Items[1];
+					view.DropDownItems.OfType<ToolStripItem>().Single(i => i.Text == "Timing offsets...").PerformClick();
+					var timing = (TimingSource)typeof(MainForm).GetField("timingSource", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+					Assert.Equal(ProgramPreferences.FirstBoxId.Value + 1, (int)timing.OffsetUpDown.Value);
+					Assert.Equal(ProgramPreferences.FirstBoxId.Value, (int)timing.BoxNumber.Value);
+					Thread.Sleep(150);
+					Application.DoEvents(); // the window's clock refresh
+					Assert.Contains("Offset: -", timing.Controls[timing.Controls.Count - 1].Text);
+					timing.Hide();
+				}
+			}
+			finally
+			{
+				ProgramPreferences.BoxCount = 1;
 			}
 		}
 

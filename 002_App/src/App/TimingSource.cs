@@ -5,8 +5,9 @@ using System.Windows.Forms;
 namespace App
 {
     /// <summary>
-    /// Timing-offset editor: shows a station's session clock, and that clock shifted by the
-    /// offset set here (milliseconds), for lining the station's events up with an outside record.
+    /// Timing offsets: a station's session clock (OffsetUpDown, the selected station when the
+    /// window opens) beside the clock of the station taken as the timing source (BoxNumber), and
+    /// the offset between the two, for lining up the events of their data files.
     /// </summary>
     internal class TimingSource : Form
     {
@@ -19,13 +20,13 @@ namespace App
         public TimingSource()
         {
             Text = "Timing offset";
-            ClientSize = new Size(300, 130);
+            ClientSize = new Size(300, 150);
             FormBorderStyle = FormBorderStyle.FixedToolWindow;
-            Controls.Add(new Label { Text = "Station", Location = new Point(10, 14), AutoSize = true });
+            Controls.Add(new Label { Text = "Timing source", Location = new Point(10, 14), AutoSize = true });
             BoxNumber = new NumericUpDown { Location = new Point(120, 10), Width = 80, Minimum = 1, Maximum = 1 };
-            Controls.Add(new Label { Text = "Offset (ms)", Location = new Point(10, 44), AutoSize = true });
-            OffsetUpDown = new NumericUpDown { Location = new Point(120, 40), Width = 100, Minimum = -3600000, Maximum = 3600000 };
-            clockLabel = new Label { Location = new Point(10, 74), Size = new Size(280, 50) };
+            Controls.Add(new Label { Text = "Station", Location = new Point(10, 44), AutoSize = true });
+            OffsetUpDown = new NumericUpDown { Location = new Point(120, 40), Width = 80, Minimum = 1, Maximum = 1 };
+            clockLabel = new Label { Location = new Point(10, 74), Size = new Size(280, 70) };
             Controls.AddRange(new Control[] { BoxNumber, OffsetUpDown, clockLabel });
             refreshTimer = new Timer { Interval = 100 };
             refreshTimer.Tick += (s, e) => ShowClock();
@@ -37,12 +38,14 @@ namespace App
         public void Initialize(BasicParser[] stations)
         {
             boxes = stations ?? new BasicParser[0];
+            OffsetUpDown.Minimum = BoxNumber.Minimum;
+            OffsetUpDown.Maximum = BoxNumber.Maximum;
             ShowClock();
         }
 
         private void ShowClock()
         {
-            int index = ProgramPreferences.ToBoxIndex((int)BoxNumber.Value);
+            int index = ProgramPreferences.ToBoxIndex((int)OffsetUpDown.Value);
             BasicParser parser = index >= 0 && index < boxes.Length ? boxes[index] : null;
             if (parser == null)
             {
@@ -50,9 +53,10 @@ namespace App
                 return;
             }
             double seconds = Clock.GetBoxTimeSeconds(index);
-            double shifted = seconds + (double)OffsetUpDown.Value / 1000d;
+            double sourceSeconds = Clock.GetBoxTimeSeconds(ProgramPreferences.ToBoxIndex((int)BoxNumber.Value));
             clockLabel.Text = (parser.CurrentState.IsRunning ? "Session running" : "No session") +
-                "\r\nStation clock: " + seconds.ToString("F3") + " s\r\nWith offset: " + shifted.ToString("F3") + " s";
+                "\r\nStation clock: " + seconds.ToString("F3") + " s\r\nTiming source clock: " + sourceSeconds.ToString("F3") +
+                " s\r\nOffset: " + ((seconds - sourceSeconds) * 1000d).ToString("F1") + " ms";
         }
 
         private void OnFormClosing(object sender, FormClosingEventArgs e)
