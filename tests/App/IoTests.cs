@@ -220,20 +220,35 @@ namespace Tests
         }
 
         [Fact]
-        public void ParallelPortLatencyIsMeasuredWhileTheAcquisitionRuns()
+        public void ParallelPortLatencyIsMeasuredWhileTheAcquisitionRunsAndShownInTheDiagnostics()
         {
             ParallelPortLatencyTester devices = StartDemoHardware();
+            DiagnosticLogForm log = Logger.LogForm = new DiagnosticLogForm();
+            log.AttachDevice(devices, null);
+            Control page = log.LatencyGraph;
+            while (!(page is TabPage)) page = page.Parent;
+            ((TabControl)page.Parent).SelectedTab = (TabPage)page;
+            log.Show();
+            var shown = (int[])typeof(ZoomableTraceView).GetField("displayPositions", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(log.LatencyGraph);
+            SpikeRecorder recorder = ChannelHub.AppSession.EphysData;
             try
             {
                 ChannelHub.ChangeAcquisitionStatus(this, -1, ChannelHub.ChannelChangeArgs.Started);
-                for (int waited = 0; waited < 3000 && ChannelHub.AppSession.EphysData.GetLatencies().Length == 0; waited += 20)
+                for (int waited = 0; waited < 5000 && shown[0] < 10; waited += 20)
+                {
+                    Application.DoEvents();
                     System.Threading.Thread.Sleep(20);
-                Assert.NotEmpty(ChannelHub.AppSession.EphysData.GetLatencies());
+                }
+                // The graph drew the latencies as they came, while the window was open.
+                Assert.InRange(shown[0], 10, recorder.sampleWriteIndex);
+                // A latency is the delay from the write to its read-back, not the 50 ms between toggles.
+                Assert.InRange(recorder.sampleBuffer[0], 0, System.Diagnostics.Stopwatch.Frequency / 20d);
             }
             finally
             {
                 ChannelHub.ChangeAcquisitionStatus(this, -1, ChannelHub.ChannelChangeArgs.Stopped);
                 devices.StopAllChannels();
+                log.Hide();
             }
             Assert.Equal(ChannelHub.PulseKind.Stopped, ChannelHub.RunState);
         }

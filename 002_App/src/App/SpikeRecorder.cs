@@ -34,7 +34,6 @@ namespace App
         public int currentUnitSubIndex;
 
         readonly Dictionary<int, double> diagnosticValues = new Dictionary<int, double>();
-        readonly List<double> latencies = new List<double>();
 
         public SpikeRecorder(ChannelMap channelMap)
         {
@@ -298,13 +297,16 @@ namespace App
             return handler == null ? new DaqDeviceId(0, 0) : handler.DeviceId;
         }
 
-        /// <summary>The diagnostic values and latencies start again from empty.</summary>
+        /// <summary>The diagnostic values and the latency graph's traces start again from empty.</summary>
         public void ClearPairedDeltaSamples()
         {
             lock (diagnosticValues)
                 diagnosticValues.Clear();
-            lock (latencies)
-                latencies.Clear();
+            lock (sampleBuffer)
+            {
+                sampleWriteIndex = 0;
+                Array.Clear(boxWriteIndex, 0, boxWriteIndex.Length);
+            }
         }
 
         /// <summary>The recorder works on the devices' threads, so the main window's thread needs no raised priority.</summary>
@@ -313,21 +315,10 @@ namespace App
         /// <summary>Conditioning trials (threshold updates of the conditioning dialog) are not run by the recorder.</summary>
         public bool ConditioningActive;
 
-        /// <summary>A latency the parallel-port thread measured, in timer ticks.</summary>
+        /// <summary>A latency the parallel-port thread measured, in timer ticks: a value of the latency graph.</summary>
         public void AddLatency(double counter, int channel, double latencyTicks)
         {
-            lock (latencies)
-            {
-                latencies.Add(latencyTicks);
-                if (latencies.Count > 1000)
-                    latencies.RemoveAt(0);
-            }
-        }
-
-        public double[] GetLatencies()
-        {
-            lock (latencies)
-                return latencies.ToArray();
+            WriteDiagnosticSample(DeviceOf(ChannelHub.ParallelPortDeviceIndex), latencyTicks);
         }
 
         /// <summary>Chooses the unit that stimulation follows.</summary>

@@ -31,11 +31,19 @@ namespace App {
             this.Paint += OnTracePaint;
             this.MouseMove += OnTraceMouseMove;
             ChannelHub.ChannelChanged += OnChannelChanged;
+            ChannelHub.EventSignaled += OnEventSignaled;
             this.DoubleBuffered = true;
         }
 
         private void OnChannelChanged(int boxIndex, int channelIndex) {
             Invalidate();
+        }
+
+        /// <summary>The latency thread logged a value (on its own thread): the shown graph follows.</summary>
+        private void OnEventSignaled(int code) {
+            if (Visible) {
+                BeginInvoke(new Action(RefreshTraces));
+            }
         }
 
         public override void OnParentUserControlChanged(UserControl parent) {

@@ -329,6 +329,7 @@ namespace MiteVex
                     if (pollTime - lastPollTime > toggleIntervalMs)
                     {
                         outputBit = !outputBit;
+                        lastToggleCounter = Clock.GetRawTimer(0);
                         ParallelPort.ControlRegister = (short)(outputBit ? 1 : 0);
                     }
                     // The edge tests below work on this read-back bit, not on outputBit, so a
@@ -339,7 +340,7 @@ namespace MiteVex
                     double counterNow = Clock.GetRawTimer(0);
 
                     // A rising edge is logged only while Running, as a raw-counter difference from
-                    // the last seen transition.
+                    // the write that raised the output.
                     if (inputBit && (!previousBit) && (AppState.RunState == AppState.PulseKind.Running))
                     {
                         if (AppState.Boxes.DeviceList[boxIndex].IsCollecting)
@@ -370,8 +371,8 @@ namespace MiteVex
                         }
                     }
 
-                    // All three reference points move together on any change, so each next delay
-                    // is measured from this transition.
+                    // All three reference points move together on any change, so the next toggle
+                    // is timed from this transition (the delay counter is taken again at its write).
                     if (inputBit != previousBit)
                     {
                         lastComputationEnd = computationEnd;
