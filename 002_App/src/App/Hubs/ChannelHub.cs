@@ -486,8 +486,6 @@ namespace App
 
 		public static void WriteToRegistry() { SendAppGlobalSigDeviceAreaUpdated(); }
 
-		public static void ReportDataEvent(DataEvent dataEvent) { DataEventReceived?.Invoke(dataEvent); }
-
 		/// <summary>Stops every box's session (used when the program closes).</summary>
 		public static void RemoveSessions()
 		{
