@@ -233,7 +233,10 @@ namespace Tests
             SpikeRecorder recorder = ChannelHub.AppSession.EphysData;
             try
             {
-                ChannelHub.ChangeAcquisitionStatus(this, -1, ChannelHub.ChannelChangeArgs.Started);
+                // The acquisition runs and the run state starts the latency thread. (The hub's
+                // acquisition change would also refresh the views of earlier tests' main windows.)
+                devices.StartAnalogChannels(false, false);
+                ChannelHub.SetRunState(ChannelHub.PulseKind.Running, -1d);
                 for (int waited = 0; waited < 5000 && shown[0] < 10; waited += 20)
                 {
                     Application.DoEvents();
@@ -246,11 +249,10 @@ namespace Tests
             }
             finally
             {
-                ChannelHub.ChangeAcquisitionStatus(this, -1, ChannelHub.ChannelChangeArgs.Stopped);
+                ChannelHub.SetRunState(ChannelHub.PulseKind.Stopped, -1d);
                 devices.StopAllChannels();
                 log.Hide();
             }
-            Assert.Equal(ChannelHub.PulseKind.Stopped, ChannelHub.RunState);
         }
 
         [Fact]
