@@ -237,7 +237,7 @@ namespace Tests
         }
 
         [Fact]
-        public void TheLfpPanelsMenuActsOnTheClickedPanel()
+        public void EachPanelsMenuActsOnTheClickedPanel()
         {
             ProgramPreferences.FirstRun = false;
             Logger.Current2 = LicenseState.FromStoredLicense();
@@ -255,6 +255,16 @@ namespace Tests
                 // "Record LFP" turns the clicked panel's LFP on.
                 menu.Items[0].PerformClick();
                 Assert.True(cell.Unit.RecordLfp);
+
+                // The Spikes and Clusters panels' menus open on their clicked panels too.
+                TraceChannelControl spikes = ((GridPanel<TraceChannelControl>[])typeof(MainForm).GetField("primaryTraces", flags).GetValue(form))[0].cells[3];
+                Mouse(spikes, "OnMouseUp", MouseButtons.Right, 10, 10);
+                ((ContextMenuStrip)typeof(MainForm).GetField("tabContextMenu", flags).GetValue(form)).Close();
+                Assert.Same(spikes.tag, typeof(MainForm).GetField("virtualUnit", flags).GetValue(form));
+                SortPolygonOverlay clusters = ((GridPanel<SortPolygonOverlay>[])typeof(MainForm).GetField("secondaryTraces", flags).GetValue(form))[0].cells[4];
+                Mouse(clusters, "OnMouseUp", MouseButtons.Right, 10, 10);
+                ((ContextMenuStrip)typeof(MainForm).GetField("channelContextMenu", flags).GetValue(form)).Close();
+                Assert.Same(clusters.tag, typeof(MainForm).GetField("virtualUnit", flags).GetValue(form));
             }
         }
     }

@@ -266,7 +266,7 @@ namespace App {
 			ContextMenuStrip c = (ContextMenuStrip)sender;
 			// Stores the unit in virtualUnit for the menu click handlers that follow. The source
 			// control has to be a SortPolygonOverlay or the cast throws.
-			MiteVex.DataStructures.VirtualUnitInfo selected = virtualUnit = ((SortPolygonOverlay)c.SourceControl).tag;
+			MiteVex.DataStructures.VirtualUnitInfo selected = virtualUnit = ((SortPolygonOverlay)(c.SourceControl ?? c.Tag)).tag;
 
 			if (selected != null) {
 				bool isHovered;
@@ -279,7 +279,7 @@ namespace App {
 
 		private void shapeContextMenu_Opening(object sender, CancelEventArgs e) {
 			ContextMenuStrip c = (ContextMenuStrip)sender;
-			MiteVex.DataStructures.VirtualUnitInfo selected = virtualUnit = ((TraceChannelControl)c.SourceControl).tag;
+			MiteVex.DataStructures.VirtualUnitInfo selected = virtualUnit = ((TraceChannelControl)(c.SourceControl ?? c.Tag)).tag;
 
 			if (selected == null) {
 				return;

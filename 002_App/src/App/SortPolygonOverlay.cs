@@ -540,6 +540,8 @@ namespace App
                 else if (Group.ThumbnailContextMenu != null)
                 {
                     Point point = new Point(e.X, e.Y);
+                    // Under Mono, Show leaves the menu's SourceControl null: its Tag names the clicked panel.
+                    Group.ThumbnailContextMenu.Tag = this;
                     Group.ThumbnailContextMenu.Show(this, point);
                 }
             }

@@ -823,6 +823,8 @@ namespace App
 			if (e.Button == MouseButtons.Right)
 			{
 				System.Drawing.Point point = new System.Drawing.Point(e.X, e.Y);
+				// Under Mono, Show leaves the menu's SourceControl null: its Tag names the clicked panel.
+				Group.PageContextMenu.Tag = this;
 				Group.PageContextMenu.Show(this, point);
 			}
 			base.OnMouseUp(e);
