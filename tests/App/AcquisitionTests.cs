@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using App;
@@ -28,7 +29,7 @@ namespace Tests
 
         readonly string folder = Path.Combine(Path.GetTempPath(), "acq" + Guid.NewGuid().ToString("N"));
         readonly string savedDataFolder;
-        readonly byte[] savedDaqMap;
+        readonly byte[] savedDaqMap, savedConfig;
         ParallelPortLatencyTester devices;
         BasicParser parser;
 
@@ -40,6 +41,8 @@ namespace Tests
             savedDataFolder = ProgramPreferences.GetPath(ProgramPreferences.PathPreference.EphysDataFolder);
             if (File.Exists(ProgramPreferences.XmlDaqMapFile))
                 savedDaqMap = File.ReadAllBytes(ProgramPreferences.XmlDaqMapFile);
+            if (File.Exists(ProgramPreferences.ConfigFile))
+                savedConfig = File.ReadAllBytes(ProgramPreferences.ConfigFile);
         }
 
         public void Dispose()
@@ -51,6 +54,10 @@ namespace Tests
                 File.WriteAllBytes(ProgramPreferences.XmlDaqMapFile, savedDaqMap);
             else
                 File.Delete(ProgramPreferences.XmlDaqMapFile);
+            if (savedConfig != null)
+                File.WriteAllBytes(ProgramPreferences.ConfigFile, savedConfig);
+            else
+                File.Delete(ProgramPreferences.ConfigFile);
             Directory.SetCurrentDirectory(Path.GetTempPath());
             try { Directory.Delete(folder, true); } catch (IOException) { }
         }
@@ -69,13 +76,20 @@ namespace Tests
             devices = new ParallelPortLatencyTester();
         }
 
-        /// <summary>Starts the station's session with ephys; its .plx goes to the test folder.</summary>
-        void StartSession()
+        /// <summary>
+        /// Starts the station's session with ephys as the launcher does (station clock, then the
+        /// recorder); its .plx goes to the test folder. Unless told otherwise, the recorder's part
+        /// that lies behind the licence check is called as that check would once it passes.
+        /// </summary>
+        void StartSession(bool behindTheLicenceCheck = true)
         {
             ProgramPreferences.SetPath(ProgramPreferences.PathPreference.EphysDataFolder, folder);
             parser.CurrentState.EphysRecording = true;
             parser.CurrentState.Events.SetDefaultEphysEvents();
+            Clock.ResetStation(0);
             ChannelHub.AppSession.EphysData.PrepareStation(0);
+            if (behindTheLicenceCheck)
+                typeof(SpikeRecorder).GetMethod("BeginRecording", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ChannelHub.AppSession.EphysData, new object[] { 0 });
             Assert.True(parser.CurrentState.StartSession(ChannelHub.AppSession.Config, LocalOrRemote.Local, false, DataStructuresBase.FileFormats.PLX, DateTime.Now, false));
         }
 
@@ -121,8 +135,68 @@ namespace Tests
         }
 
         /// <summary>
+        /// Unlicensed, a session started on a running device gets its file, but the recorder puts
+        /// nothing in it: the samples still reach the channels.
+        /// </summary>
+        [Fact]
+        public void UnlicensedSessionRecordsNothing()
+        {
+            Assert.False(Logger.Current2.LicenseValid || Logger.Current2.IsFreeVersion);
+            StartHardware(DemoGroup, 4);
+            foreach (VirtualUnitInfo unit in ChannelHub.AppSession.Config.VirtualUnits[0])
+                unit.RecordLfp = true;
+            devices.StartAnalogChannels(false, false);
+            StartSession(false);
+            WaitFor(() => ChannelHub.AppSession.EphysData.TotalSpikeCount >= 20, 5000);
+            devices.StopAllChannels();
+
+            Assert.True(ChannelHub.AppSession.EphysData.TotalSpikeCount >= 20);
+            DataFilesPlexon file = EndSession();
+            Assert.Equal(0, file.DataArray.SingleWireArray.Sum(c => c.NumTotalReadSpikes));
+            Assert.All(file.DataArray.ContinuousChanArray, c => Assert.Empty(c.blockArray));
+            file.CloseFile();
+        }
+
+        [Fact]
+        public void AutoThresholdLiesOnThePreferencesSide()
+        {
+            StartHardware(DemoGroup, 4);
+            devices.StartAnalogChannels(false, false);
+            ChannelState channel = ChannelHub.AppSession.EphysData[0, 0];
+            WaitFor(() => channel.RecentFiltered(1000).Length == 1000, 3000);
+            // What the Spikes view's Auto threshold button does for each channel.
+            channel.Threshold.AutoThreshold();
+
+            Assert.True(ProgramPreferences.GetInteger(ProgramPreferences.PreferenceInteger.AutoThresholdStandardDeviationsTimeTen) < 0);
+            Assert.True(ChannelHub.AppSession.Config.VirtualUnits[0][0].ThresholdVoltage < 0);
+        }
+
+        /// <summary>A block with one spike on channel 1: its waveform holds the sample that crossed the threshold.</summary>
+        [Fact]
+        public void ASpikeWaveformHoldsItsThresholdCrossingSample()
+        {
+            StartHardware(DemoGroup, 4);
+            VirtualUnitInfo unit = ChannelHub.AppSession.Config.VirtualUnits[0][0];
+            unit.UseLowCutFilter = false;
+            unit.ThresholdVoltage = -50e-6;
+            double[] block = new double[200 * 4];
+            block[99 * 4] = -0.01;
+            block[100 * 4] = -0.1;
+            block[101 * 4] = -0.08;
+            ChannelInfo demo = ChannelHub.AppSession.DeviceHandlers[0];
+            ChannelHub.AppSession.EphysData.ProcessBoxData(block, 0, 200, demo.DeviceId, new[] { 0, 1, 2, 3 }, 1000, true, 1.0, true);
+
+            ChannelState.SpikeInformation spike = ChannelHub.AppSession.EphysData[0, 0].SpikeList.Dequeue();
+            int pre = demo.Buffers.PreSpikeWindowSamples;
+            Assert.Equal(1100, spike.Timestamp);
+            Assert.Equal(-1e-5, spike.Waveform[pre - 1], 12);
+            Assert.Equal(-1e-4, spike.Waveform[pre], 12);
+            Assert.Equal(-8e-5, spike.Waveform[pre + 1], 12);
+        }
+
+        /// <summary>
         /// JAGA16 datagrams (16 channels, 43 samples, 1000 Hz) sent to port 55000 on this machine;
-        /// after `skipAfter` packets one sequence is left out.
+        /// after `skipAfter` packets (-1: never) one sequence is left out.
         /// </summary>
         static Thread StartJagaSender(Func<bool> running, int skipAfter)
         {
@@ -157,17 +231,23 @@ namespace Tests
             return sender;
         }
 
+        /// <summary>
+        /// The session starts once the stream runs; the left-out sequence (packet 40, samples 1720
+        /// to 1762) is marked at its ticks in the file: counted, as the spikes and LFP are, from the
+        /// sample at which the session started, less the buffer lead all its samples carry.
+        /// </summary>
         [Fact]
         public void JagaLoopbackStreamBecomesSamplesAndAGapIsMarked()
         {
             bool sending = true;
             StartJagaSender(() => sending, 40);
             StartHardware(JagaGroup, 32);
-            StartSession();
             devices.StartAnalogChannels(false, false);
+            ChannelInfo jaga = ChannelHub.AppSession.DeviceHandlers[0];
+            WaitFor(() => jaga.DataReceived, 3000);
+            StartSession();
 
             // The lost share of the expected samples turns positive once the gap has been filled.
-            ChannelInfo jaga = ChannelHub.AppSession.DeviceHandlers[0];
             WaitFor(() => jaga.GetChannelValue(false, 0) > 0 && ChannelHub.AppSession.EphysData[0, 0].RecentFiltered(1000).Length == 1000, 8000);
             devices.StopAllChannels();
             sending = false;
@@ -177,9 +257,70 @@ namespace Tests
             Assert.True(ChannelHub.AppSession.Config.VirtualUnits[0][16].Exclude);
             DataFilesPlexon file = EndSession();
             var events = file.DataArray.EventTimestampList;
-            Assert.Single(events.First(e => e.EventID == 257).Timestamps);
-            Assert.Single(events.First(e => e.EventID == 258).Timestamps);
+            long gapStart = events.First(e => e.EventID == 257).Timestamps.Single();
+            long gapEnd = events.First(e => e.EventID == 258).Timestamps.Single();
+            double ticksPerSample = file.CurrentReadHeader.ADFrequency / 1000.0;
+            double expected = (1720 - JagaDevice.BufferSeconds * 1000) * ticksPerSample - ChannelHub.AppSession.EphysData.StationStart(0);
+            Assert.InRange(gapStart, expected - 1, expected + 1);
+            Assert.InRange(gapEnd - gapStart, 42 * ticksPerSample - 1, 42 * ticksPerSample + 1);
             file.CloseFile();
+        }
+
+        /// <summary>
+        /// JAGA16 samples at 1000 Hz, the rate the file's header gives: an event stamped on the
+        /// station's clock (as a virtual input's is) lands with the samples recorded at that moment.
+        /// </summary>
+        [Fact]
+        public void EventsCountTheFilesRateAsItsSamplesDo()
+        {
+            bool sending = true;
+            StartJagaSender(() => sending, -1);
+            StartHardware(JagaGroup, 32);
+            ChannelHub.AppSession.Config.VirtualUnits[0][0].RecordLfp = true;
+            devices.StartAnalogChannels(false, false);
+            ChannelInfo jaga = ChannelHub.AppSession.DeviceHandlers[0];
+            WaitFor(() => jaga.DataReceived, 3000);
+            StartSession();
+            Thread.Sleep(1500);
+            parser.CurrentState.RecordEvent(150, (long)Clock.GetTicks(0));
+            devices.StopAllChannels();
+            sending = false;
+
+            DataFilesPlexon file = EndSession();
+            double rate = file.CurrentReadHeader.ADFrequency;
+            Assert.Equal(jaga.SampleRate, rate);
+            EphysDataArray.ContinuousBlockInfo last = file.DataArray.ContinuousChanArray.First(c => c.ChannelID == 1).blockArray.Last();
+            long lfpEnd = last.TimestampInDaqSamples + last.NumSamples * jaga.LfpDownsampleFactor;
+            long eventTick = file.DataArray.EventTimestampList.First(e => e.EventID == 150).Timestamps.Single();
+            Assert.InRange(eventTick - lfpEnd, -0.1 * rate, rate);
+            file.CloseFile();
+        }
+
+        /// <summary>
+        /// Channel settings saved as the program saves them at exit come back when the main window
+        /// starts again.
+        /// </summary>
+        [Fact]
+        public void ChannelSettingsSavedAtExitComeBackAtTheNextStart()
+        {
+            StartHardware(DemoGroup, 4);
+            VirtualUnitInfo[] units = ChannelHub.AppSession.Config.VirtualUnits[0];
+            units[0].ThresholdVoltage = -42e-6;
+            units[1].RecordLfp = true;
+            units[3].Exclude = true;
+            devices.SyncSettings();
+
+            ProgramPreferences.FirstRun = false;
+            var splash = new SplashForm();
+            Logger.SplashScreen = Logger.AuxForm = splash;
+            splash.Show();
+            using (new MainForm())
+            {
+                units = ChannelHub.AppSession.Config.VirtualUnits[0];
+                Assert.Equal(-42e-6, units[0].ThresholdVoltage, 12);
+                Assert.True(units[1].RecordLfp);
+                Assert.True(units[3].Exclude);
+            }
         }
 
         [Fact]

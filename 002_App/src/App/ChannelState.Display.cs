@@ -196,7 +196,10 @@ namespace App
 				this.state = state;
 			}
 
-			/// <summary>A threshold <paramref name="stdDevs"/> standard deviations of the recent spike band below zero.</summary>
+			/// <summary>
+			/// A threshold <paramref name="stdDevs"/> standard deviations of the recent spike band from
+			/// zero, on the side of its sign (the preference's -25 gives -2.5 deviations).
+			/// </summary>
 			public double ComputeThreshold(double stdDevs)
 			{
 				double[] recent = state.RecentFiltered(TraceLength);
@@ -208,7 +211,7 @@ namespace App
 				mean /= recent.Length;
 				foreach (double v in recent)
 					squares += (v - mean) * (v - mean);
-				return -stdDevs * Math.Sqrt(squares / recent.Length);
+				return stdDevs * Math.Sqrt(squares / recent.Length);
 			}
 
 			/// <summary>Set the channel's threshold at the preferred number of standard deviations.</summary>

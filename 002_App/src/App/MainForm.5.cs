@@ -101,6 +101,9 @@ namespace App
 				// depends on preampReader being non-null.
 				preampReader = new ParallelPortLatencyTester();
 			}
+			// The new reader's channels start from the defaults; the settings saved at the last
+			// exit (or the file the preference names) are read back over them.
+			selectStartupConfigFile();
 
 			Clock.Reset();
 			statusReporter.Clear();

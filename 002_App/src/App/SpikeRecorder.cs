@@ -28,6 +28,8 @@ namespace App
         long[] stationStart = new long[0];
         /// <summary>Per box, the device sample after the last block.</summary>
         long[] lastSample = new long[0];
+        /// <summary>Per box, whether its session's file takes the samples (set behind the licence check).</summary>
+        bool[] recording = new bool[0];
 
         /// <summary>The unit chosen for stimulation (box, channel and sort unit).</summary>
         public VirtualUnitInfo currentUnit;
@@ -91,6 +93,7 @@ namespace App
                 }
                 Array.Resize(ref stationStart, units.Length);
                 Array.Resize(ref lastSample, units.Length);
+                Array.Resize(ref recording, units.Length);
                 detectors = newDetectors;
                 channelStates = states;
             }
@@ -102,7 +105,10 @@ namespace App
             return handler != null && handler.DeviceId.ArrayIndex == device.ArrayIndex;
         }
 
-        /// <summary>A session starts on the box: its file's ticks count from the box's current sample.</summary>
+        /// <summary>
+        /// A session starts on the box: its file's ticks count from the box's current sample.
+        /// Unlicensed the file takes no samples: recording stays behind the same check as the 1 ms tick.
+        /// </summary>
         public void PrepareStation(int box)
         {
             lock (this)
@@ -110,6 +116,26 @@ namespace App
                 if (box >= 0 && box < stationStart.Length)
                     stationStart[box] = lastSample[box];
             }
+            if (Logger.Current2.LicenseValid == false && Logger.Current2.IsFreeVersion == false)
+                return;
+            BeginRecording(box);
+        }
+
+        /// <summary>The box's session file takes its spikes, LFP and filtered samples from now on.</summary>
+        void BeginRecording(int box)
+        {
+            lock (this)
+            {
+                if (box >= 0 && box < recording.Length)
+                    recording[box] = true;
+            }
+        }
+
+        /// <summary>The device sample at which the box's session started (tick 0 of its file).</summary>
+        public long StationStart(int box)
+        {
+            long[] starts = stationStart;
+            return box >= 0 && box < starts.Length ? starts[box] : 0;
         }
 
         /// <summary>
@@ -191,7 +217,7 @@ namespace App
 
             BasicParser parser = box < ChannelHub.BoxParsers.Length ? ChannelHub.BoxParsers[box] : null;
             DataStructuresBase file = null;
-            if (parser != null && parser.CurrentState.EphysRecording)
+            if (parser != null && parser.CurrentState.EphysRecording && recording[box])
             {
                 file = parser.CurrentState.GetPrimaryFile();
                 if (file != null && !file.allowDataWriting)
@@ -221,10 +247,10 @@ namespace App
                 }
 
                 SpikeChannelWindow window = detector.Window;
+                if (!window.Capturing && window.Crosses(spikeBand, threshold))
+                    window.Begin(sample);
                 if (window.Capture(spikeBand))
                     RecordSpike(unit, state, window, sample, file, fileStart, countsPerVolt);
-                else if (!window.Capturing && window.Crosses(spikeBand, threshold))
-                    window.Begin(sample);
             }
             if (file != null && unit.RecordAllFilteredSamples)
             {
@@ -444,8 +470,8 @@ namespace App
 
     /// <summary>
     /// The spike window of a channel: the last samples before a threshold crossing, then the
-    /// samples after it until the window is full. A new crossing counts only once the window has
-    /// been recorded and the signal has gone back over the threshold.
+    /// crossing sample and the samples after it until the window is full. A new crossing counts
+    /// only once the window has been recorded and the signal has gone back over the threshold.
     /// </summary>
     internal class SpikeChannelWindow
     {

@@ -7,11 +7,11 @@ namespace App
 	/// <summary>
 	/// The program's clock: one Stopwatch since the stations were built, plus a start time per
 	/// station (reset when its session starts). Program time is in milliseconds; a station's time
-	/// is in its timestamp ticks (BoxTicksPerSecond, the rate written to its data file).
+	/// is in its timestamp ticks (SampleRateForBox, the rate written to its data file).
 	/// </summary>
 	internal static partial class Clock
 	{
-		/// <summary>Timestamp ticks per second of a station without ephys (Med-PC's 10 kHz clock).</summary>
+		/// <summary>Timestamp ticks per second of a station without an acquisition device (Med-PC's 10 kHz clock).</summary>
 		public const double BoxTicksPerSecond = 10000d;
 
 		static readonly Stopwatch watch = Stopwatch.StartNew();
@@ -68,7 +68,15 @@ namespace App
 		/// <summary>Starts a station's clock at zero (its session starts).</summary>
 		public static void ResetStation(int box) { SetStart(ref stationStart, box); }
 
-		public static double SampleRateForBox(int box) { return BoxTicksPerSecond; }
+		/// <summary>
+		/// Timestamp ticks per second of the station: its device's sample rate, at which the spikes and
+		/// LFP of its file count (BoxClockMultiplier, as the Med-PC events are scaled), else 10 kHz.
+		/// </summary>
+		public static double SampleRateForBox(int box)
+		{
+			ChannelInfo device = ChannelHub.AppSession == null ? null : ChannelHub.AppSession.GetHandler(box);
+			return device == null || device.BoxClockMultiplier <= 0 ? BoxTicksPerSecond : device.BoxClockMultiplier;
+		}
 
 		/// <summary>Seconds since the station's clock was reset.</summary>
 		public static double GetBoxTimeSeconds(int box)
@@ -114,12 +122,13 @@ namespace App
 		public static long Now() { return Ticks; }
 
 		/// <summary>
-		/// A device's time (in its seconds) as a timestamp on a station's clock.
+		/// A device's time (its samples in seconds) as a timestamp of the station's file: the sample
+		/// counted from the one at which the station's session started, as its spikes are.
 		/// </summary>
 		public static double ToGlobalTimestamp(int box, double deviceSeconds)
 		{
-			double offset = (StartOf(deviceOffset, box) - StartOf(stationStart, box)) / (double)Stopwatch.Frequency;
-			return (deviceSeconds + offset) * SampleRateForBox(box);
+			long start = ChannelHub.AppSession == null ? 0 : ChannelHub.AppSession.EphysData.StationStart(box);
+			return deviceSeconds * SampleRateForBox(box) - start;
 		}
 
 		public static double ToTimestamp(int box, double deviceSeconds) { return ToGlobalTimestamp(box, deviceSeconds); }
