@@ -118,11 +118,11 @@ namespace Tests
             // The picked channel's cluster plot shows on the screen: its black background, not the grey beneath it.
             host.PickChannel(1);
             ClusterPlot plot = Field<PanelGrid<ClusterPlot>>(host.Sorter, "clusterGrid").Panels[1];
-            using (var bitmap = new Bitmap(plot.Width, plot.Height))
+            using (var bitmap = new Bitmap(1, 1))
             {
                 using (Graphics g = Graphics.FromImage(bitmap))
-                    g.CopyFromScreen(plot.PointToScreen(Point.Empty), Point.Empty, plot.Size);
-                Assert.Equal(Color.Black.ToArgb(), bitmap.GetPixel(plot.Width / 4, plot.Height / 4).ToArgb());
+                    g.CopyFromScreen(plot.PointToScreen(new Point(plot.Width / 4, plot.Height / 4)), Point.Empty, bitmap.Size);
+                Assert.Equal(Color.Black.ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
             }
         }
 

@@ -33,6 +33,8 @@ namespace Tests
             DaqMap map = new DaqMap(1);
             map.SetDevice(0, 0, 0, 0, 4, false);
             Xml.WriteXml(map, ProgramPreferences.XmlDaqMapFile);
+            // A MainForm reads the channel settings saved at the last exit: these tests start from the defaults.
+            File.Delete(ProgramPreferences.ConfigFile);
             ChannelHub.AppSession = new HardwareManager(null, false);
             devices = new ParallelPortLatencyTester();
             ChannelHub.Initialize(0);
