@@ -108,18 +108,13 @@ namespace Tests
         public void StatusLineAndSpikesStayLiveAfterTheStationsRebuild()
         {
             // The main window builds its stations, leaving the Spikes form with no station.
-            ProgramPreferences.FirstRun = false;
-            Logger.Current2 = LicenseState.FromStoredLicense();
-            var splash = new SplashForm();
-            Logger.SplashScreen = Logger.AuxForm = splash;
-            splash.Show();
-            using (var form = new MainForm())
+            using (var form = MainWindow.Start())
             {
                 form.Show();
                 ChannelHub.ChangeAcquisitionStatus(form, -1, ChannelHub.ChannelChangeArgs.Started);
                 SpinWait.SpinUntil(() => Channel0.NewData, 3000);
                 var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-                var traces = (GridPanel<TraceChannelControl>[])typeof(MainForm).GetField("primaryTraces", flags).GetValue(form);
+                var traces = MainWindow.Field<GridPanel<TraceChannelControl>[]>(form, "primaryTraces");
                 int refreshes = 0;
                 traces[0].cells[0].Invalidated += (sender, e) => refreshes++;
 
@@ -129,7 +124,7 @@ namespace Tests
                     tick.Invoke(form, new object[] { i });
 
                 Assert.True(refreshes > 0);
-                Assert.Contains("Continuous display time", ((Control)typeof(MainForm).GetField("eventLog", flags).GetValue(form)).Text);
+                Assert.Contains("Continuous display time", MainWindow.Field<Control>(form, "eventLog").Text);
             }
         }
 
@@ -241,17 +236,11 @@ namespace Tests
         [Fact]
         public void EachPanelsMenuActsOnTheClickedPanel()
         {
-            ProgramPreferences.FirstRun = false;
-            Logger.Current2 = LicenseState.FromStoredLicense();
-            var splash = new SplashForm();
-            Logger.SplashScreen = Logger.AuxForm = splash;
-            splash.Show();
-            using (var form = new MainForm())
+            using (var form = MainWindow.Start())
             {
-                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-                ChannelTraceControl cell = ((GridPanel<ChannelTraceControl>[])typeof(MainForm).GetField("quinaryTraces", flags).GetValue(form))[0].cells[2];
+                ChannelTraceControl cell = MainWindow.Field<GridPanel<ChannelTraceControl>[]>(form, "quinaryTraces")[0].cells[2];
                 Mouse(cell, "OnMouseUp", MouseButtons.Right, 10, 10);
-                var menu = (ContextMenuStrip)typeof(MainForm).GetField("gridContextMenu", flags).GetValue(form);
+                var menu = MainWindow.Field<ContextMenuStrip>(form, "gridContextMenu");
                 menu.Close();
 
                 // "Record LFP" turns the clicked panel's LFP on.
@@ -259,14 +248,14 @@ namespace Tests
                 Assert.True(cell.Unit.RecordLfp);
 
                 // The Spikes and Clusters panels' menus open on their clicked panels too.
-                TraceChannelControl spikes = ((GridPanel<TraceChannelControl>[])typeof(MainForm).GetField("primaryTraces", flags).GetValue(form))[0].cells[3];
+                TraceChannelControl spikes = MainWindow.Field<GridPanel<TraceChannelControl>[]>(form, "primaryTraces")[0].cells[3];
                 Mouse(spikes, "OnMouseUp", MouseButtons.Right, 10, 10);
-                ((ContextMenuStrip)typeof(MainForm).GetField("tabContextMenu", flags).GetValue(form)).Close();
-                Assert.Same(spikes.tag, typeof(MainForm).GetField("virtualUnit", flags).GetValue(form));
-                SortPolygonOverlay clusters = ((GridPanel<SortPolygonOverlay>[])typeof(MainForm).GetField("secondaryTraces", flags).GetValue(form))[0].cells[4];
+                MainWindow.Field<ContextMenuStrip>(form, "tabContextMenu").Close();
+                Assert.Same(spikes.tag, MainWindow.Field<object>(form, "virtualUnit"));
+                SortPolygonOverlay clusters = MainWindow.Field<GridPanel<SortPolygonOverlay>[]>(form, "secondaryTraces")[0].cells[4];
                 Mouse(clusters, "OnMouseUp", MouseButtons.Right, 10, 10);
-                ((ContextMenuStrip)typeof(MainForm).GetField("channelContextMenu", flags).GetValue(form)).Close();
-                Assert.Same(clusters.tag, typeof(MainForm).GetField("virtualUnit", flags).GetValue(form));
+                MainWindow.Field<ContextMenuStrip>(form, "channelContextMenu").Close();
+                Assert.Same(clusters.tag, MainWindow.Field<object>(form, "virtualUnit"));
             }
         }
     }

@@ -148,13 +148,8 @@ namespace Tests
         [Fact]
         public void MedPcStartCodeStartsASessionAndItsEventsAreRecorded()
         {
-            ProgramPreferences.FirstRun = false;
             SaveDemoDaqMap();
-            Logger.Current2 = LicenseState.FromStoredLicense();
-            var splash = new SplashForm();
-            Logger.SplashScreen = Logger.AuxForm = splash;
-            splash.Show();
-            using (var form = new MainForm())
+            using (var form = MainWindow.Start())
             {
                 Assert.True(Logger.IsConnected);
                 int station = ProgramPreferences.FirstBoxId.Value;
@@ -190,13 +185,8 @@ namespace Tests
         {
             FTDI.Device device = FTDI.Plug("MC000002", "SmartCtrl Mini");
             SaveMap("MC000002", FTDevices.DeviceType.SmartCtrlMini);
-            ProgramPreferences.FirstRun = false;
             SaveDemoDaqMap();
-            Logger.Current2 = LicenseState.FromStoredLicense();
-            var splash = new SplashForm();
-            Logger.SplashScreen = Logger.AuxForm = splash;
-            splash.Show();
-            using (var form = new MainForm())
+            using (var form = MainWindow.Start())
             {
                 Assert.NotNull(form.ftDevices.DeviceDictionaryForm.GetDeviceMapFromBoxID(ProgramPreferences.FirstBoxId));
                 var outputs = (SessionTable)typeof(MainForm).GetField("eventRelay", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
