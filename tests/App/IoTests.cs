@@ -196,6 +196,47 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void ScriptOutputEventsCarryTheOutputsNameAndAStoppedSessionTurnsItOff()
+        {
+            FTDI.Device device = FTDI.Plug("MC000003", "SmartCtrl Mini");
+            SaveMap("MC000003", FTDevices.DeviceType.SmartCtrlMini);
+            SaveDemoDaqMap();
+            string script = Path.Combine(Path.GetTempPath(), "IoTests_" + Guid.NewGuid().ToString("N") + ".MPC");
+            File.WriteAllText(script, "S.S.1,\nS1,\n  #START: OFF 1; ON 1 ---> S2\nS2,\n  #R1: ADD C ---> S2\n");
+            using (var form = MainWindow.Start())
+            {
+                // What the session launcher's Load and Start do for a station.
+                BasicParser box = ChannelHub.Parsers[0];
+                box.LoadScript(script, null);
+                File.Delete(script);
+                box.Scope = ClassLibraryShared.LocalOrRemote.Integrated;
+                box.CurrentState.Events.CreateLocalScriptEvents(box.Scope, false);
+                Assert.True(box.CurrentState.BeginSession(null, box.Scope, false, ChannelHub.AppSession.SaveOptions.saveFileFormat, DateTime.Now, false));
+                bool hasParameters;
+                string error = "";
+                Assert.True(box.InputHandler.ValidateEntries(box.CurrentState, out hasParameters, ref error));
+                box.CurrentState.IsRunning = true;
+                box.ClearPrimary();
+                Tick(form);
+                Assert.Equal(0x10, device.Pins & 0x17); // output 1 on
+
+                box.ClearAll(); // the launcher's Stop
+                Tick(form);
+                Assert.False(box.CurrentState.IsRunning);
+                Assert.Equal(0, device.Pins & 0x17);
+
+                var reader = new ClassLibraryShared.DataFilesPlexon(null);
+                Assert.True(reader.ReadDisplayAllHeaders(new ListBox(), new RichTextBox(), box.CurrentState.DataFileName, new ClassLibraryShared.FileBase.SelectiveLoadParameters()));
+                var names = reader.DataArray.EventTimestampList.Where(e => e.Timestamps.Count > 0)
+                    .Select(e => reader.EventHeaderArray.Single(h => h.EventID == e.EventID).Name);
+                Assert.Equal(new[] { "TTL_Output_On_1", "TTL_Output_Off_1" }, names.Where(n => n.StartsWith("TTL_Output")).ToArray());
+                reader.CloseFile();
+                File.Delete(box.CurrentState.DataFileName);
+                File.Delete(Path.ChangeExtension(box.CurrentState.DataFileName, ".txt"));
+            }
+        }
+
         /// <summary>Saves a DAQ map giving the one station the demo device.</summary>
         static void SaveDemoDaqMap()
         {

@@ -170,8 +170,8 @@ namespace Tests
             DataFilesPlexon.PlxFileHeader header = new DataFilesPlexon.PlxFileHeader();
             using (BinaryReader reader = new BinaryReader(File.OpenRead(plx)))
                 Assert.True(header.ReadHeader(reader));
-            Assert.Equal(1, header.GetEventCount(51));  // ON 1
-            Assert.Equal(1, header.GetEventCount(101)); // OFF 1
+            Assert.Equal(1, header.GetEventCount(50));  // ON 1
+            Assert.Equal(1, header.GetEventCount(100)); // OFF 1
             Assert.Equal(1, header.GetEventCount(150)); // input 1 on
 
             string text = File.ReadAllText(Path.Combine(folder, Path.GetFileNameWithoutExtension(plx) + ".txt"));

@@ -17,9 +17,9 @@ namespace App {
                 }
                 double timeNow = Clock.GetTime(box.ThisBoxIndex);
                 if (!box.Trace) {
-                    // Event codes are offset by state: pin 3 switched on records 53, switched off
-                    // records 103.
-                    box.RecordEvent((short)(outputPin + ((op == Language.Keyword.On) ? 50 : 100)), (long)timeNow);
+                    // Event codes are offset by state, with pins numbered from 1 as in the event
+                    // names: pin 3 switched on records 52 (TTL_Output_On_3), switched off 102.
+                    box.RecordEvent((short)(outputPin - 1 + ((op == Language.Keyword.On) ? 50 : 100)), (long)timeNow);
                 }
             }
             private void PrintText(Language.BoxState box, string outputName) {

@@ -181,8 +181,10 @@ namespace App
             #endregion
 
             // Only the shadow grid commits checkbox edits immediately; the main grid keeps the
-            // default commit on leaving the cell.
+            // default commit on leaving the cell. Mono's grid raises no dirty-state change for a
+            // checkbox click, so the click commits too.
             ShadowGrid.CurrentCellDirtyStateChanged += new EventHandler(ShadowGrid_CurrentCellDirtyStateChanged);
+            ShadowGrid.CellContentClick += new DataGridViewCellEventHandler(ShadowGrid_CurrentCellDirtyStateChanged);
         }
 
         public void SetStopEnabled(int row, bool enabled)
@@ -423,7 +425,7 @@ namespace App
             DataGridViewCell cell = grid.CurrentCell;
             if (cell.ColumnIndex < checkStartColumn)
                 return;
-            if (grid.IsCurrentCellDirty)
+            if (grid.IsCurrentCellDirty || grid.IsCurrentCellInEditMode)
             {
                 grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
             }

@@ -153,6 +153,7 @@ namespace MiteVex
             }
             public void ClearAll(int boxIndex)
             {
+                committedChanges[boxIndex] = makeIntoToggles[boxIndex] = true;
                 for (int ii = 0; ii < 64; ii++)
                 {
                     currentStates[boxIndex][ii] = false;
