@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The sorter's data-file jobs: NEX, CSV (save and load) and JAGA .dat loads, .csv and .dat saved as .plx, and the LFP text export.
+    /// The sorter's data-file jobs: NEX, CSV (save and load) and JAGA .dat loads, .csv, .nex and .dat saved as .plx, and the LFP text export.
     /// </summary>
     public class DataFileTests : IDisposable
     {
@@ -353,6 +353,25 @@ namespace Tests
             Assert.Equal(saved.Select(s => s.TimestampTicks), wire.Spikes.Take(4).Select(s => s.TimestampTicks));
             Assert.Equal(saved.Select(s => s.SortUnitID), wire.Spikes.Take(4).Select(s => s.SortUnitID));
             Assert.Equal(saved[2].RawWaveform, wire.Spikes[2].RawWaveform);
+        }
+
+        [Fact]
+        public void NexSavedAsPlxReopensWithTheSameSpikesUnitsAndWaveforms()
+        {
+            var nex = new DataFilesNex(null);
+            using (new Answerer())
+                Assert.True(nex.ReadDisplayAllHeaders(new ListBox(), new RichTextBox(), WriteNex(), new FileBase.SelectiveLoadParameters()));
+            DataFilesPlexon plx = ResaveAsPlxAndLoad(nex);
+
+            Assert.Equal(new[] { 1, 2 }, plx.SpikeHeaderArray.Select(h => h.ChannelID));
+            for (int c = 0; c < 2; c++)
+            {
+                EphysDataArray.SpikeChannel saved = nex.DataArray.SingleWireArray[c], loaded = plx.DataArray.SingleWireArray[c];
+                Assert.Equal(saved.NumTotalReadSpikes, loaded.NumTotalReadSpikes);
+                Assert.Equal(saved.Spikes.Take(2).Select(s => s.TimestampTicks), loaded.Spikes.Take(2).Select(s => s.TimestampTicks));
+                Assert.Equal(saved.Spikes.Take(2).Select(s => s.SortUnitID), loaded.Spikes.Take(2).Select(s => s.SortUnitID));
+            }
+            Assert.Equal(new short[] { -1, -2, -3 }, plx.DataArray.SingleWireArray[1].Spikes[1].RawWaveform);
         }
 
         [Fact]

@@ -99,7 +99,9 @@ namespace ClassLibraryShared
             {
                 try
                 {
-                    MagicNumber = br.ReadUInt32();
+                    // The file's magic number and version stay out of the header, which keeps the .plx
+                    // ones of Init, so a save as .plx writes the whole header.
+                    uint magic = br.ReadUInt32();
                     NumSpikeChannels = 0;
                     NumEventChannels = 0;
                     NumContinuousChannels = 0;
@@ -110,9 +112,9 @@ namespace ClassLibraryShared
                     // Only this magic value leads to parsing of the file and variable headers. The
                     // other accepted value below skips that block, so NumVars and nexVarArray keep
                     // their previous values, and all channel counts stay zero.
-                    if (MagicNumber == 827868494) //start of NexFileHeader -------------------------
+                    if (magic == 827868494) //start of NexFileHeader -------------------------
                     {
-                        Version = br.ReadInt32();
+                        int version = br.ReadInt32();
                         Comment = ReadString(br, 256);
                         ExactAdFrequency = br.ReadDouble();
                         ADFrequency = (int)ExactAdFrequency;
@@ -225,9 +227,9 @@ namespace ClassLibraryShared
                             }
                         }
                     }
-                    else if (MagicNumber != 894977358)
+                    else if (magic != 894977358)
                     {
-                        throw new Exception("Wrong magic number " + MagicNumber + " for NEX file");
+                        throw new Exception("Wrong magic number " + magic + " for NEX file");
                     }//-end of NexFileHeader -------------------------
 
                     // Fixed acquisition settings are applied for this format whatever the file
@@ -364,9 +366,11 @@ namespace ClassLibraryShared
                         sch.ChannelID = nv.wireNumber;
                         sch.NexUnit = nv.unitNumber;
                         sch.Name = nv.name;
-                        // The gain is 1, as the reader scales no samples.
+                        // The gain is 1, as the reader scales no samples; the signal name is empty, as a
+                        // variable holds none; a neuron without a waveform variable has no waveform points.
                         sch.ChannelSpecificGain = 1;
-                        sch.NumPointsWaves = nfh.NumPointsWaveAuxiliary;
+                        sch.SigName = "";
+                        sch.NumPointsWaves = nv.partnerVariableIndex < 0 ? 0 : nfh.NumPointsWaveAuxiliary;
                         sch.NumPointsPreThreshold = nfh.NumPointsPreThresholdAuxiliary;
 
                         spikeChannelIndex++;

@@ -292,7 +292,7 @@ namespace ChannelPanels
 
     private void buttonDeleteWire_Click(object sender, EventArgs e)
     {
-      DeleteChannelSpikes(panelGrid.State.SelectedWireNumber);
+      DeleteChannelSpikes(panelGrid == null ? -1 : panelGrid.State.SelectedWireNumber);
     }
 
     /// <summary>
