@@ -129,6 +129,35 @@ namespace Tests
         }
 
         [Fact]
+        public void StartDisplayStartsTheAcquisitionAgainAfterTheStationsRebuild()
+        {
+            using (var form = MainWindow.Start())
+            {
+                var start = MainWindow.Field<ToolStripButton>(form, "pauseButton");
+                var stop = MainWindow.Field<ToolStripButton>(form, "resumeButton");
+                start.PerformClick();
+                ChannelHub.RequestStationsRebuild(null);
+                Assert.True(start.Enabled);
+                Assert.False(stop.Enabled);
+
+                start.PerformClick();
+                Assert.True(ChannelHub.LatencyTester.AnyChannelActive());
+            }
+        }
+
+        [Fact]
+        public void AChannelSettingChangedInThisRunIsKeptThroughTheStationsRebuild()
+        {
+            using (var form = MainWindow.Start())
+            {
+                // The LFP panel's box, which saves nothing itself.
+                Mouse(MainWindow.Field<GridPanel<ChannelTraceControl>[]>(form, "quinaryTraces")[0].cells[3], "OnMouseDown", MouseButtons.Left, 24, 8);
+                ChannelHub.RequestStationsRebuild(null);
+                Assert.True(ChannelHub.AppSession.Config.VirtualUnits[0][3].RecordLfp);
+            }
+        }
+
+        [Fact]
         public void DraggingTheThresholdChangesWhichSamplesAreSpikes()
         {
             TraceChannelControl cell = Show(new SpikesControl(), "Spikes").cells[0];

@@ -29,6 +29,7 @@ namespace App
 
 			switch (cv_status)
 			{
+				case ChannelHub.ChannelChangeArgs.Idle: // a rebuild's end: the old reader was shut down
 				case ChannelHub.ChannelChangeArgs.Stopped:
 					// Pausing is offered only when a DAQ reader exists and at least one box is
 					// configured.
