@@ -195,10 +195,39 @@ namespace Tests
         }
 
         /// <summary>
-        /// JAGA16 datagrams (16 channels, 43 samples, 1000 Hz) sent to port 55000 on this machine;
-        /// after `skipAfter` packets (-1: never) one sequence is left out.
+        /// A spike whose threshold crossing came just before the session started, its window filled
+        /// after, stays out of the session's file; the file's last timestamp is its last block's, that
+        /// of the filtered samples from the session start on.
         /// </summary>
-        static Thread StartJagaSender(Func<bool> running, int skipAfter)
+        [Fact]
+        public void NoBlockOfASessionFileLiesBeforeItsStart()
+        {
+            StartHardware(DemoGroup, 4);
+            VirtualUnitInfo unit = ChannelHub.AppSession.Config.VirtualUnits[0][0];
+            unit.UseLowCutFilter = false;
+            unit.ThresholdVoltage = -50e-6;
+            unit.RecordAllFilteredSamples = true;
+            ChannelInfo demo = ChannelHub.AppSession.DeviceHandlers[0];
+            double[] block = new double[200 * 4];
+            block[199 * 4] = -0.1;
+            ChannelHub.AppSession.EphysData.ProcessBoxData(block, 0, 200, demo.DeviceId, new[] { 0, 1, 2, 3 }, 1000, true, 1.0, true);
+            StartSession();
+            ChannelHub.AppSession.EphysData.ProcessBoxData(new double[200 * 4], 0, 200, demo.DeviceId, new[] { 0, 1, 2, 3 }, 1200, true, 1.0, true);
+
+            Assert.Equal(1, ChannelHub.AppSession.EphysData[0, 0].SpikeCount);
+            DataFilesPlexon file = EndSession();
+            Assert.Equal(0, file.DataArray.SingleWireArray.Sum(c => c.NumTotalReadSpikes));
+            Assert.Equal(199, file.CurrentReadHeader.LastTimestampTicks);
+            file.CloseFile();
+        }
+
+        /// <summary>
+        /// JAGA16 datagrams (16 channels, 43 samples, 1000 Hz) sent to port 55000 on this machine;
+        /// after `skipAfter` packets (-1: never) one sequence is left out. With `secondLead` a second
+        /// headstage (port 55001) sends the same samples at the same moments, its counter that many
+        /// samples ahead.
+        /// </summary>
+        static Thread StartJagaSender(Func<bool> running, int skipAfter, long secondLead = -1)
         {
             Thread sender = new Thread(() =>
             {
@@ -221,6 +250,11 @@ namespace Tests
                                 datagram[13 + (s * 16 + c) * 2] = (byte)(value >> 8);
                             }
                         client.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, 55000));
+                        long second = seq + secondLead;
+                        byte[] counter = { (byte)(second / 1000), (byte)(second / 1000 >> 8), (byte)(second % 1000), (byte)(second % 1000 >> 8) };
+                        Array.Copy(counter, 0, datagram, 8, counter.Length);
+                        if (secondLead >= 0)
+                            client.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, 55001));
                         seq += 43;
                         sent++;
                         Thread.Sleep(43);
@@ -293,6 +327,68 @@ namespace Tests
             long lfpEnd = last.TimestampInDaqSamples + last.NumSamples * jaga.LfpDownsampleFactor;
             long eventTick = file.DataArray.EventTimestampList.First(e => e.EventID == 150).Timestamps.Single();
             Assert.InRange(eventTick - lfpEnd, -0.1 * rate, rate);
+            file.CloseFile();
+        }
+
+        /// <summary>
+        /// JAGA16 at 1000 Hz: the file's header gives the waveform length and pre-threshold count of
+        /// the spike blocks it holds (the crossing sample follows the pre-threshold ones).
+        /// </summary>
+        [Fact]
+        public void HeaderWaveformLengthIsThatOfTheSpikeBlocks()
+        {
+            bool sending = true;
+            StartJagaSender(() => sending, -1);
+            StartHardware(JagaGroup, 32);
+            VirtualUnitInfo unit = ChannelHub.AppSession.Config.VirtualUnits[0][0];
+            unit.UseLowCutFilter = false;
+            unit.ThresholdVoltage = -1e-9;
+            devices.StartAnalogChannels(false, false);
+            WaitFor(() => ChannelHub.AppSession.DeviceHandlers[0].DataReceived, 3000);
+            StartSession();
+            WaitFor(() => ChannelHub.AppSession.EphysData[0, 0].SpikeCount >= 5, 5000);
+            devices.StopAllChannels();
+            sending = false;
+
+            DataFilesPlexon file = EndSession();
+            short[] waveform = file.DataArray.SingleWireArray.First(c => c.ChannelID == 1).Spikes[0].RawWaveform;
+            int pre = file.CurrentReadHeader.NumPointsPreThresholdAuxiliary;
+            Assert.Equal(waveform.Length, file.CurrentReadHeader.NumPointsWaveAuxiliary);
+            Assert.True(waveform[pre - 1] >= 0 && waveform[pre] < 0);
+            file.CloseFile();
+        }
+
+        /// <summary>
+        /// Two JAGA16 headstages on one station, their counters 5000 samples apart, sending the same
+        /// signal: channels 1 and 17 count from the same session start, so their filtered samples
+        /// end at the same tick (within a packet).
+        /// </summary>
+        [Fact]
+        public void TwoHeadstagesOfAStationShareItsTimeBase()
+        {
+            bool sending = true;
+            StartJagaSender(() => sending, -1, 5000);
+            StartHardware(JagaGroup, 32);
+            foreach (int channel in new[] { 0, 16 })
+                ChannelHub.AppSession.Config.VirtualUnits[0][channel].RecordAllFilteredSamples = true;
+            devices.StartAnalogChannels(false, false);
+            ChannelInfo jaga = ChannelHub.AppSession.DeviceHandlers[0];
+            // Both headstages' samples reach their channels before the session starts.
+            WaitFor(() => ChannelHub.AppSession.EphysData[0, 16].RecentFiltered(100).Length == 100, 5000);
+            StartSession();
+            Thread.Sleep(1500);
+            devices.StopAllChannels();
+            sending = false;
+
+            Assert.Equal(2, jaga.SubdeviceCount);
+            DataFilesPlexon file = EndSession();
+            Func<int, long> end = id =>
+            {
+                EphysDataArray.ContinuousBlockInfo last = file.DataArray.ContinuousChanArray.First(c => c.ChannelID == id).blockArray.Last();
+                return last.TimestampInDaqSamples + last.NumSamples;
+            };
+            int first = jaga.Buffers.ChannelCount + 1;
+            Assert.InRange(end(first) - end(first + 16), -43, 43);
             file.CloseFile();
         }
 

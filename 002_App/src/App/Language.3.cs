@@ -238,7 +238,6 @@ namespace App
                     int numChans = 0;
                     if (EphysRecording)
                     {
-                        BufferPlan plan = ChannelHub.AppSession.Devices[ThisBoxIndex].Buffers;
 
 
                         // 2.  count number of channels to save
@@ -270,7 +269,7 @@ namespace App
                         // 34 continuous channels.
                         dataStructures.WriteHeader(new DataFilesPlexon.PlxFileHeader(bc.SampleRateHz,
                                                                       numChans, numberEvents, numChans * 2 + videoTrackChannels,
-                                                                      plan.SpikeWindowSamples, plan.PreSpikeWindowSamples,
+                                                                      bc.Sampling.AnalogSamples, bc.Sampling.AlignmentSampleNumber,
                                                                       (byte)16, (ushort)(timestampPrecisionUs / bc.DevInfo.PpolTimestampResolutionMicroseconds),
                                                                       (ushort)(timestampPrecisionUs), (ushort)bc.SampleFrequencyHz,
                                                                       (byte)(bc.DisplayScaleFactorBits - bc.DevInfo.SaveFileOvervoltageBits), (byte)setupCollection.ChannelStride[ThisBoxIndex],

@@ -24,10 +24,13 @@ namespace App
         /// <summary>Per box and channel, the filters and the spike window of the detection.</summary>
         Detector[][] detectors = new Detector[0][];
 
-        /// <summary>Per box, the device sample at which the box's session started (tick 0 of its file).</summary>
-        long[] stationStart = new long[0];
-        /// <summary>Per box, the device sample after the last block.</summary>
-        long[] lastSample = new long[0];
+        /// <summary>
+        /// Per box and channel, the sample of the channel's device at which the box's session started
+        /// (tick 0 of its file): a station's headstages each count their own samples.
+        /// </summary>
+        long[][] stationStart = new long[0][];
+        /// <summary>Per box and channel, the sample of the channel's device after its last block.</summary>
+        long[][] lastSample = new long[0][];
         /// <summary>Per box, whether its session's file takes the samples (set behind the licence check).</summary>
         bool[] recording = new bool[0];
 
@@ -78,20 +81,25 @@ namespace App
                 VirtualUnitInfo[][] units = map.VirtualUnits ?? new VirtualUnitInfo[0][];
                 ChannelState[][] states = new ChannelState[units.Length][];
                 Detector[][] newDetectors = new Detector[units.Length][];
+                Array.Resize(ref stationStart, units.Length);
+                Array.Resize(ref lastSample, units.Length);
                 for (int box = 0; box < units.Length; box++)
                 {
                     int count = units[box] == null ? 0 : units[box].Length;
                     bool keep = device != null && !BelongsTo(box, device) && box < channelStates.Length && channelStates[box] != null && channelStates[box].Length == count;
                     states[box] = keep ? channelStates[box] : new ChannelState[count];
                     newDetectors[box] = keep ? detectors[box] : new Detector[count];
+                    if (lastSample[box] == null || lastSample[box].Length != count)
+                    {
+                        lastSample[box] = new long[count];
+                        stationStart[box] = new long[count];
+                    }
                     for (int ch = 0; ch < count; ch++)
                     {
                         if (states[box][ch] == null)
                             states[box][ch] = new ChannelState();
                     }
                 }
-                Array.Resize(ref stationStart, units.Length);
-                Array.Resize(ref lastSample, units.Length);
                 Array.Resize(ref recording, units.Length);
                 detectors = newDetectors;
                 channelStates = states;
@@ -105,7 +113,8 @@ namespace App
         }
 
         /// <summary>
-        /// A session starts on the box: its file's ticks count from the box's current sample.
+        /// A session starts on the box: its file's ticks count, on each channel, from the current
+        /// sample of the channel's device.
         /// Unlicensed the file takes no samples: recording stays behind the same check as the 1 ms tick.
         /// </summary>
         public void PrepareStation(int box)
@@ -113,7 +122,7 @@ namespace App
             lock (this)
             {
                 if (box >= 0 && box < stationStart.Length)
-                    stationStart[box] = lastSample[box];
+                    stationStart[box] = (long[])lastSample[box].Clone();
             }
             if (Logger.Current2.LicenseValid == false && Logger.Current2.IsFreeVersion == false)
                 return;
@@ -130,11 +139,11 @@ namespace App
             }
         }
 
-        /// <summary>The device sample at which the box's session started (tick 0 of its file).</summary>
+        /// <summary>The sample of the box's (first) device at which its session started (tick 0 of its file).</summary>
         public long StationStart(int box)
         {
-            long[] starts = stationStart;
-            return box >= 0 && box < starts.Length ? starts[box] : 0;
+            long[][] starts = stationStart;
+            return box >= 0 && box < starts.Length && starts[box].Length > 0 ? starts[box][0] : 0;
         }
 
         /// <summary>
@@ -152,6 +161,15 @@ namespace App
             int oversample = handler == null ? 1 : Math.Max(1, handler.OversampleRate);
             int width = channelMap.Length;
             double toVolts = inMillivolts ? scale / 1000.0 : scale;
+            // The block's channels move on together, so a session starting meanwhile has them all
+            // count from the same block.
+            lock (this)
+                foreach (int physical in channelMap)
+                {
+                    VirtualUnitInfo unit = map.GetVirtualUnit(device, physical);
+                    if (unit != null && unit.BoxIndex >= 0 && unit.BoxIndex < lastSample.Length && unit.VirtualChannelIndex < lastSample[unit.BoxIndex].Length)
+                        lastSample[unit.BoxIndex][unit.VirtualChannelIndex] = timestamp + numScans * oversample;
+                }
             for (int c = 0; c < width; c++)
             {
                 VirtualUnitInfo unit = map.GetVirtualUnit(device, channelMap[c]);
@@ -210,7 +228,6 @@ namespace App
                 detectors[box][channel] = detector = new Detector(rate, handler);
                 state.SetSampleRate(rate);
             }
-            lastSample[box] = timestamp + volts.Length;
             if (unit.Exclude)
                 return;
 
@@ -222,7 +239,7 @@ namespace App
                 if (file != null && !file.allowDataWriting)
                     file = null;
             }
-            long fileStart = stationStart[box];
+            long fileStart = stationStart[box][channel];
             double countsPerVolt = handler == null ? 32768 / 0.01 : handler.ScaleFactor(unit);
 
             double lowCut = unit.UseLowCutFilter ? unit.LowCutFreq : 0;
@@ -271,7 +288,7 @@ namespace App
             ChannelState.SpikeInformation spike = new ChannelState.SpikeInformation(spikeSample, waveform);
             spike.Classify(unit);
             state.AddSpike(spike, ChannelHub.AppSession == null || ChannelHub.AppSession.GetHandler(unit.BoxIndex) == null ? 1 : ChannelHub.AppSession.GetHandler(unit.BoxIndex).SampleRate / 1000.0);
-            if (file != null && map.IsSpikeRecordingEnabled(unit))
+            if (file != null && map.IsSpikeRecordingEnabled(unit) && spikeSample >= fileStart)
             {
                 short[] raw = new short[waveform.Length];
                 for (int i = 0; i < raw.Length; i++)
@@ -399,13 +416,7 @@ namespace App
             public Detector(double rate, ChannelInfo handler)
             {
                 Rate = rate;
-                int pre = 8, total = 32;
-                if (handler != null && handler.Buffers != null)
-                {
-                    pre = handler.Buffers.PreSpikeWindowSamples;
-                    total = Math.Max(handler.Buffers.SpikeWindowSamples, pre + 2);
-                }
-                Window = new SpikeChannelWindow(pre, total);
+                Window = handler == null ? new SpikeChannelWindow(8, 32) : new SpikeChannelWindow(handler.Sampling.AlignmentSampleNumber, handler.Sampling.AnalogSamples);
                 lfpFactor = handler == null ? 1 : handler.LfpDownsampleFactor;
             }
 
