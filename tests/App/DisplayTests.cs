@@ -152,8 +152,15 @@ namespace Tests
             {
                 // The LFP panel's box, which saves nothing itself.
                 Mouse(MainWindow.Field<GridPanel<ChannelTraceControl>[]>(form, "quinaryTraces")[0].cells[3], "OnMouseDown", MouseButtons.Left, 24, 8);
+                // Channel 2's LFP box ticked in the Channel manager, its cell not yet left.
+                ChannelHub.AppSession.ShowConfigurationWindow();
+                DataGridView grid = ((TabControl)ChannelHub.AppSession.ConfigurationWindow.Controls.Find("tabControlChannelManager", true)[0]).TabPages[0].Controls.OfType<DataGridView>().First();
+                grid.CurrentCell = grid.Rows[3].Cells[grid.Columns.Cast<DataGridViewColumn>().First(c => c.HeaderText.StartsWith("Enable\r\nLFP")).Index];
+                ((IDataGridViewEditingCell)grid.CurrentCell).EditingCellFormattedValue = true;
+                grid.NotifyCurrentCellDirty(true);
                 ChannelHub.RequestStationsRebuild(null);
                 Assert.True(ChannelHub.AppSession.Config.VirtualUnits[0][3].RecordLfp);
+                Assert.True(ChannelHub.AppSession.Config.VirtualUnits[0][2].RecordLfp);
             }
         }
 

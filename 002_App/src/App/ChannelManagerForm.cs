@@ -71,6 +71,18 @@ namespace App
         }
 
         /// <summary>
+        /// Commits a cell still being edited (not yet left) in every grid, so a save holds it.
+        /// </summary>
+        public void CommitEdits()
+        {
+            foreach (ChannelReferenceGrid grid in varEphysGridPerBox)
+            {
+                if (grid != null)
+                    grid.DataGridViewObject.EndEdit();
+            }
+        }
+
+        /// <summary>
         /// Selects the tab that belongs to the given box.
         /// </summary>
         /// <param name="BoxIndex">Index of the box.</param>

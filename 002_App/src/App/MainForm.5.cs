@@ -77,6 +77,8 @@ namespace App
 
 			if (preampReader != null)
 			{
+				// A Channel manager cell still being edited is committed, so the save holds it.
+				ChannelHub.AppSession.ConfigurationWindow.CommitEdits();
 				preampReader.ApplyLatencyConfig();
 				// note that this can take a second or so
 			}
