@@ -30,6 +30,7 @@ namespace Tests
         readonly string folder = Path.Combine(Path.GetTempPath(), "acq" + Guid.NewGuid().ToString("N"));
         readonly string savedDataFolder;
         readonly byte[] savedDaqMap, savedConfig;
+        readonly List<Form> formsOpenBefore = Application.OpenForms.Cast<Form>().ToList();
         ParallelPortLatencyTester devices;
         BasicParser parser;
 
@@ -49,6 +50,9 @@ namespace Tests
         {
             if (devices != null)
                 devices.StopAllChannels();
+            Application.DoEvents();
+            foreach (Form form in Application.OpenForms.Cast<Form>().Except(formsOpenBefore).ToList())
+                form.Dispose();
             ProgramPreferences.SetPath(ProgramPreferences.PathPreference.EphysDataFolder, savedDataFolder);
             if (savedDaqMap != null)
                 File.WriteAllBytes(ProgramPreferences.XmlDaqMapFile, savedDaqMap);
@@ -88,6 +92,9 @@ namespace Tests
             parser.CurrentState.Events.SetDefaultEphysEvents();
             Clock.ResetStation(0);
             ChannelHub.AppSession.EphysData.PrepareStation(0);
+            // The program starts a session with its window open: the large-file warning opens on that window's thread.
+            if (Application.OpenForms.Count == 0)
+                new Form { ShowInTaskbar = false }.Show();
             if (behindTheLicenceCheck)
                 typeof(SpikeRecorder).GetMethod("BeginRecording", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ChannelHub.AppSession.EphysData, new object[] { 0 });
             Assert.True(parser.CurrentState.StartSession(ChannelHub.AppSession.Config, LocalOrRemote.Local, false, DataStructuresBase.FileFormats.PLX, DateTime.Now, false));
