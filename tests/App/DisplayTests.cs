@@ -165,6 +165,31 @@ namespace Tests
         }
 
         [Fact]
+        public void AChannelIncludedAgainTakesAClickOnItsLfpBox()
+        {
+            using (var form = MainWindow.Start())
+            {
+                ChannelHub.AppSession.ShowConfigurationWindow();
+                DataGridView grid = ((TabControl)ChannelHub.AppSession.ConfigurationWindow.Controls.Find("tabControlChannelManager", true)[0]).TabPages[0].Controls.OfType<DataGridView>().First();
+                Action<string> click = header =>
+                {
+                    Rectangle cell = grid.GetCellDisplayRectangle(grid.Columns.Cast<DataGridViewColumn>().First(c => c.HeaderText.StartsWith(header)).Index, 3, false);
+                    foreach (string handler in new[] { "OnMouseDown", "OnMouseUp", "OnMouseClick" })
+                        Mouse(grid, handler, MouseButtons.Left, cell.X + cell.Width / 2, cell.Y + cell.Height / 2);
+                    // The cell left, as the next click elsewhere does; then the grid is drawn.
+                    grid.EndEdit();
+                    Paint(grid);
+                };
+                click("Exclude");
+                Assert.True(ChannelHub.AppSession.Config.VirtualUnits[0][2].Exclude);
+                click("Exclude");
+                click("Enable\r\nLFP");
+                Assert.False(ChannelHub.AppSession.Config.VirtualUnits[0][2].Exclude);
+                Assert.True(ChannelHub.AppSession.Config.VirtualUnits[0][2].RecordLfp);
+            }
+        }
+
+        [Fact]
         public void DraggingTheThresholdChangesWhichSamplesAreSpikes()
         {
             TraceChannelControl cell = Show(new SpikesControl(), "Spikes").cells[0];

@@ -1407,7 +1407,7 @@ namespace App
 
 		/// <summary>
 		/// Exclude is always editable. Every other cell of an excluded channel is made read-only
-		/// and reported as disabled.
+		/// and reported as disabled; once the channel is included again, it is as its column is.
 		/// </summary>
 		private bool IsCellDisabled(int column, int channel)
 		{
@@ -1430,6 +1430,7 @@ namespace App
 				pRowCell.ReadOnly = true;
 				return true;
 			}
+			pRowCell.ReadOnly = gridView.Columns[column].ReadOnly;
 			return false;
 		}
 

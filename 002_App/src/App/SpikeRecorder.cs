@@ -81,7 +81,9 @@ namespace App
                 VirtualUnitInfo[][] units = map.VirtualUnits ?? new VirtualUnitInfo[0][];
                 ChannelState[][] states = new ChannelState[units.Length][];
                 Detector[][] newDetectors = new Detector[units.Length][];
-                Array.Resize(ref stationStart, units.Length);
+                // A copy: a block being processed keeps the arrays it took (see ProcessChannel).
+                long[][] starts = (long[][])stationStart.Clone();
+                Array.Resize(ref starts, units.Length);
                 Array.Resize(ref lastSample, units.Length);
                 for (int box = 0; box < units.Length; box++)
                 {
@@ -92,7 +94,7 @@ namespace App
                     if (lastSample[box] == null || lastSample[box].Length != count)
                     {
                         lastSample[box] = new long[count];
-                        stationStart[box] = new long[count];
+                        starts[box] = new long[count];
                     }
                     for (int ch = 0; ch < count; ch++)
                     {
@@ -101,6 +103,7 @@ namespace App
                     }
                 }
                 Array.Resize(ref recording, units.Length);
+                stationStart = starts;
                 detectors = newDetectors;
                 channelStates = states;
             }
@@ -217,15 +220,27 @@ namespace App
         void ProcessChannel(VirtualUnitInfo unit, ChannelInfo handler, double[] volts, long timestamp)
         {
             int box = unit.BoxIndex, channel = unit.VirtualChannelIndex;
-            ChannelState[][] states = channelStates;
+            // One view of the per-station arrays: the stations can be rebuilt (ConfigureDevice)
+            // while a device's last block is still on its way here.
+            ChannelState[][] states;
+            Detector[][] boxDetectors;
+            long[][] starts;
+            bool[] boxRecording;
+            lock (this)
+            {
+                states = channelStates;
+                boxDetectors = detectors;
+                starts = stationStart;
+                boxRecording = recording;
+            }
             if (box < 0 || box >= states.Length || states[box] == null || channel >= states[box].Length)
                 return;
             ChannelState state = states[box][channel];
             double rate = handler == null || handler.SampleRate <= 0 ? 1000 : handler.SampleRate;
-            Detector detector = detectors[box][channel];
+            Detector detector = boxDetectors[box][channel];
             if (detector == null || detector.Rate != rate)
             {
-                detectors[box][channel] = detector = new Detector(rate, handler);
+                boxDetectors[box][channel] = detector = new Detector(rate, handler);
                 state.SetSampleRate(rate);
             }
             if (unit.Exclude)
@@ -233,13 +248,13 @@ namespace App
 
             BasicParser parser = box < ChannelHub.BoxParsers.Length ? ChannelHub.BoxParsers[box] : null;
             DataStructuresBase file = null;
-            if (parser != null && parser.CurrentState.EphysRecording && recording[box])
+            if (parser != null && parser.CurrentState.EphysRecording && boxRecording[box])
             {
                 file = parser.CurrentState.GetPrimaryFile();
                 if (file != null && !file.allowDataWriting)
                     file = null;
             }
-            long fileStart = stationStart[box][channel];
+            long fileStart = starts[box][channel];
             double countsPerVolt = handler == null ? 32768 / 0.01 : handler.ScaleFactor(unit);
 
             double lowCut = unit.UseLowCutFilter ? unit.LowCutFreq : 0;
