@@ -85,9 +85,8 @@ namespace ClassLibraryShared
         {
             lock (this)   // all multiple thread accesses are blocked
             {
-                // oldestUnplottedPtr is not reset; with numUnplottedElements at zero it is only
-                // used again after MarkAllItemsUnplotted or RestoreUnplottedStatus realigns it.
-                oldestPtr = nextItemPtr = numElements = numUnplottedElements = 0;
+                // All pointers, including oldestUnplottedPtr, return to the start of the array.
+                oldestPtr = oldestUnplottedPtr = nextItemPtr = numElements = numUnplottedElements = 0;
             }
         }
 
