@@ -261,7 +261,7 @@ namespace ClassLibraryShared
                     numWiresFull = i;
             // Counts groups up to the last wire that read any spikes, so empty wires before it
             // still count: wires 0..5 with spikes on wire 5 as tetrodes give 6 / 4 = 1.
-            return (numWiresFull + 1) / this.fhRef.Trodalness;
+            return (numWiresFull + 1) / this.Trodalness;
         }
 
         public void StoreEventTimestamp(int eventIndex, long timestamp)
@@ -648,9 +648,9 @@ namespace ClassLibraryShared
                     {
                         errorShown = true;
                     }
-                    // This path doubles the length instead, so a zero-length array stays at zero
-                    // and the write to Spikes[ts] that follows would go out of range.
-                    Array.Resize(ref Spikes, Spikes.Length * 2);
+                    // This path doubles the length instead, but always grows to at least ts + 1
+                    // so a zero-length array still gets a slot for the write to Spikes[ts].
+                    Array.Resize(ref Spikes, Math.Max(Spikes.Length * 2, ts + 1));
                 }
                 if (Spikes[ts] == null)
                     Spikes[ts] = new Spike();
@@ -680,12 +680,12 @@ namespace ClassLibraryShared
             }
 
             /// <summary>
-            /// Same pairing as AddSpikeForCrossCorr but over every element of Spikes, including
-            /// slots past the stored count, which hold default timestamps of 0.
+            /// Same pairing as AddSpikeForCrossCorr but over every stored spike, up to the stored
+            /// timestamp count.
             /// </summary>
             public void CalculateCrossCorr()
             {
-                for (int i = 0; i < Spikes.Length; i++)
+                for (int i = 0; i < numTotalStoredSpikeTimestamps; i++)
                 {
                     Spike spike = Spikes[i];
                     if (spike.SortUnitID <= 0)
@@ -844,9 +844,9 @@ namespace ClassLibraryShared
             {
                 if (Spikes == null || Spikes.Length == 0)
                     return 0;
-                // Assumes the first spike holds a waveform; a purged channel with spikes has none
-                // here.
-                int wordsPerWave = Spikes[0].RawWaveform.Length;
+                // A first spike without a waveform, such as in a purged channel, counts as zero
+                // samples per wave.
+                int wordsPerWave = (Spikes[0] == null || Spikes[0].RawWaveform == null) ? 0 : Spikes[0].RawWaveform.Length;
                 return this.numTotalStoredSpikeTimestamps * Spike.GetSize(wordsPerWave);
             }
         }
@@ -1060,6 +1060,8 @@ namespace ClassLibraryShared
                     if (WireList[wire].Spikes == null || index >= WireList[wire].Spikes.Length)
                         continue;
                     Spike spike = WireList[wire].Spikes[index];
+                    if (spike == null)
+                        continue;
                     Int16 sortUnit = spike.SortUnitID;
                     if (sortUnit >= 0 && sortUnit < WireList[wire].NumCountedSpikes.Length)
                     {
@@ -1149,13 +1151,12 @@ namespace ClassLibraryShared
                         bool updateSpike = true;
                         if (updateTimeRange != null)
                         {
-                            // Spikes before the range are skipped but still counted; the loop ends
-                            // at the first spike past the range, so any later spikes are neither
-                            // updated nor counted.
+                            // Spikes before or after the range are not updated but are still
+                            // counted.
                             if (spike.TimestampTicks < updateTimeRange.SelectedMinIndex)
                                 updateSpike = false;
                             else if (spike.TimestampTicks > updateTimeRange.SelectedMaxIndex)
-                                break;
+                                updateSpike = false;
                         }
                         if (updateSpike && updateRegion == EventAggregator.WaveformIdentificationMethod.Region)
                         {
