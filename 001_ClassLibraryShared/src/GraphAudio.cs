@@ -285,6 +285,11 @@ namespace ClassLibraryShared
                 if (!audioPlaybackStarted && circularBuffer.RemainingCapacity <= chunkSize * audioToEphysRatio * 2)
                 {
                     StartAudio();
+                    if (waveOutPlayer == null)
+                    {
+                        AudioButtonPlaying = false;
+                        return;
+                    }
                     audioPlaybackStarted = true;
                 }
                 if (!WaitCapacity((int)(chunkSize * audioToEphysRatio), drawAudioCursorDelegate, ref AudioButtonPlaying))
