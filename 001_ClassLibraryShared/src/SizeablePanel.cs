@@ -189,8 +189,6 @@ namespace ClassLibraryShared
                 return null;
             }
 
-            var tempBackBuffer = new Bitmap(this.Width, this.Height);
-
             var gripHeight = ShowSizeGrip ? cGripSize : 0;
 
             //only copy the back buffer in if it the amount we are shifting is smaller than the full panel
