@@ -279,6 +279,7 @@ namespace App
 			}
 			else
 				value=1;
+			int sign=value;
 		
 			if (!char.IsDigit(SelectedKey[Position]))
 			{
@@ -304,7 +305,7 @@ namespace App
 				if (!char.IsDigit(SelectedKey[Position]))
 					break;
 				value *=10;
-				value += (SelectedKey[Position]-48);
+				value += sign * (SelectedKey[Position]-48);
 			}
 			return true;
 		}
@@ -378,13 +379,19 @@ namespace App
 
 					Position++;
 					if (Position>=SelectedKey.Length)
+					{
+						value = sign * value;
 						return true;
+					}
 
 					c=SelectedKey[Position];
 					if (c=='.')
 						break;
 					if (!char.IsDigit(c))
+					{
+						value = sign * value;
 						return true;
+					}
 
 					value = value * (decimal)10.0;
 					value += (decimal)(c-48);
@@ -458,8 +465,8 @@ namespace App
 				return false;
 			}
 
-			// if enhanced code allowed and it looks like a double quoted string
-			if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.AllowEnhancedCode) && SelectedKey[Position]=='\"')
+			// if enhanced code allowed and it looks like a single quoted string
+			if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.AllowEnhancedCode) && SelectedKey[Position]=='\'')
 			{
 				return TryReadQuotedText(out text);
 			}
