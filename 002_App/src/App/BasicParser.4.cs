@@ -107,7 +107,7 @@ namespace App
 							}
 							listOfVars.Add(newvar);
 							listOfVars.Add(value);
-							StatementQueue.Push(new Statement(found, ParseContext.PositionFactory.GetLocation(instructionStart, Position - instructionStart)));
+							StatementQueue.Push(new Statement(found, listOfVars, ParseContext.PositionFactory.GetLocation(instructionStart, Position - instructionStart)));
 							break;
 						}
 
