@@ -21,10 +21,10 @@ namespace App
 
             SkipWhitespace();
 
-            // Inside brackets, running out of input counts as success. At top level it is a
-            // failure.
-            if (Position >= SelectedKey.Length)
-                return optional;   // no problem if reaching end of parsed string for some cases
+            // Running out of input fails, except where the pattern goes on with a bracket that
+            // closes this level or can be left out.
+            if (Position >= SelectedKey.Length && (optional || (pattern[0] != '[' && pattern[0] != ']')))
+                return false;
 
             char c = pattern[0]; pattern = pattern.Substring(1, pattern.Length - 1);
 
@@ -97,6 +97,13 @@ namespace App
                     string text;
                     if (TryReadQuotedText(out text))
                         arguments.Add(new Language.Expression(ParseContext.PositionFactory.GetLocation(Position), text));
+                    else
+                    {
+                        if (!optional)
+                            ReportError("Expected quoted text here");
+
+                        return false;
+                    }
 
                     break;
 
@@ -133,8 +140,13 @@ namespace App
 
                     if (TryParseArithmetic(out expression, out errorText, true))
                         arguments.Add(expression);
-                    else if (!optional)
-                        ReportError("Expected arithmetic expression here" + (errorText.Length > 0 ? ": " + errorText : ""));
+                    else
+                    {
+                        if (!optional)
+                            ReportError("Expected arithmetic expression here" + (errorText.Length > 0 ? ": " + errorText : ""));
+
+                        return false;
+                    }
 
                     break;
 
@@ -538,9 +550,12 @@ namespace App
                 ParseContext.DiagnosticLog.Add(ParseContext.PositionFactory.GetRange(operatorStart, Position), Language.HighlightKind.Operator, "Arithmetic or boolean operator \"" + Language.ShortcutNames[op] + "\"");
 
                 // Operators are consumed before their precedence is checked, so on a break here
-                // Position already sits past an operator that belongs to an outer chain level.
+                // Position is moved back before an operator that belongs to an outer chain level.
                 if (Language.ShortcutCodes[op] < minPrecedence)
+                {
+                    Position = operatorStart;
                     break;
+                }
 
                 Language.Expression right = ParseFactor(ref builder);
 
