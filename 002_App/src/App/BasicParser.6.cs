@@ -50,6 +50,7 @@ namespace App
             public ConstantTable(System.Collections.Generic.IEqualityComparer<TKey> comparer)
                 : base(comparer)
             {
+                entries = new System.Collections.Generic.Dictionary<TKey, SourceLocation>(comparer);
             }
 
             public bool TryAdd(TKey key, TValue value, Language.SourceLocation location)
