@@ -33,9 +33,9 @@ namespace App
             }
             // A lone "S" may start the state set form "S.S.n"; a name like "S12" is a state name,
             // not a variable.
-            if (name.Length == 1 && char.ToUpper(name[0]) == 'S')
+            if (char.ToUpper(name[0]) == 'S')
             {
-                if (TryConsume(".S."))
+                if (name.Length == 1 && TryConsume(".S."))
                 {
                     int number = -1;
                     int numberStart = Position;
@@ -405,13 +405,14 @@ namespace App
                         break;
                 }
             }
-            // Text that runs out without a separator moves Position to the end and returns an
-            // empty token. The characters read are not returned, yet the result is still true.
+            // Text that runs out without a separator moves Position to the end and returns the
+            // remaining characters as the token.
+            token = "";
             if (i == SelectedKey.Length)
             {
+                token = SelectedKey.Substring(Position, i - Position);
                 Position = i;
             }
-            token = "";
             return true;
         }
 
