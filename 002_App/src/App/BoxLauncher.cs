@@ -320,12 +320,12 @@ public partial class BoxState
             // Add underscores until we find a free file name
             string s2 = System.IO.Path.GetFileNameWithoutExtension(path);
             // Each candidate name is the bare file name plus underscores and the extension,
-            // without the original directory. For example, if "run.txt" exists, the next try is
+            // in the original directory. For example, if "run.txt" exists, the next try is
             // "run_" followed by the extension.
             while (System.IO.File.Exists(path))
             {
                 s2 += "_";
-                path = s2 + extension;
+                path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path), s2 + extension);
             }
 
             // Close the old stream if there is one
