@@ -44,6 +44,9 @@ namespace App
 
         public double GetChannelRate(int boxIndex)
         {
+            // Without a mapped device, use the same default rate as a device without channel info.
+            if (this.device == null)
+                return 10000;
             // USV mode ignores channel count and uses up to 125 kHz.
             if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode))
                 return Math.Min(125000, device.MaxMultiChannelRate);
