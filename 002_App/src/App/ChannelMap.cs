@@ -312,6 +312,10 @@ namespace App
 		public int GetBoardNum(int box)
 		{
 			PhysicalUnitInfo pui = this.GetFirstPhysicalUnit(box);
+			if (pui == null)
+			{
+				return -1;
+			}
 			return pui.BoardNum;
 		}
 
@@ -338,6 +342,11 @@ namespace App
 
 		public int FindFirstActiveChannel(int box)
 		{
+			if (this.VirtualUnits[box] == null)
+			{
+				return -1;
+			}
+
 			for (int i = 0; i < this.VirtualUnits[box].Length; i++)
 			{
 				if (this.VirtualUnits[box][i] != null
@@ -508,7 +517,8 @@ namespace App
 				return null;
 			}
 
-			if (channel < 0
+			if (this.VirtualUnits[boxIdx] == null
+				|| channel < 0
 				|| channel >= this.VirtualUnits[boxIdx].Length)
 			{
 				return null;
@@ -638,6 +648,7 @@ namespace App
 		{
 			if (this.VirtualUnits == null
 				|| box < 0 || box >= this.VirtualUnits.Length
+				|| this.VirtualUnits[box] == null
 				|| channel < 0 || channel >= this.VirtualUnits[box].Length)
 			{
 				return false;
@@ -1189,7 +1200,7 @@ namespace App
 						}
 					}
 
-					if (physicalUnit != null)
+					if (physicalUnit != null && newVui != null)
 					{
 						ChannelHub.NotifyReferenceTargetChanged(box, newVui.VirtualChannelIndex);
 					}
