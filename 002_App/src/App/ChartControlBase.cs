@@ -474,7 +474,7 @@ namespace App
 			// otherwise. No group framing is drawn for it.
 			if (IsSelected)
             {
-				if (ChannelHub.IsBoxActive(CurrentUnit.BoxIndex))
+				if (CurrentUnit != null && ChannelHub.IsBoxActive(CurrentUnit.BoxIndex))
 				{
 					graphics.DrawRectangle(WhiteHeavyPen, area);
 					return;
@@ -814,9 +814,9 @@ namespace App
 				OldPenHandle = IntPtr.Zero;
 			}
 			int count = 0;
-			// The buffer is sized for one point per pixel column from 0 to Width. In this branch
-			// xIncrement is at least 1, and the loop stops at the right edge.
-			int bufferSize = Width + 1;
+			// The buffer is sized for up to two points per visited sample, since extendLast adds a
+			// step point before each sample and points left of x = 0 are kept too.
+			int bufferSize = 2 * (end - first);
 
 			if (Group.ShowToolbar)
 			{
