@@ -101,12 +101,17 @@ namespace App
         {
             int channel = ChannelHub.CurrentChannel;
 
+            if (channel < 0 || GraphPanels == null ||
+                channel >= GraphPanels.Length || GraphPanels[channel] == null)
+            {
+                return;
+            }
+
             // reset display scale and zoom in config
             ResetZoom();
             ChannelHub.AppSession.Config.ResetDisplaySettings(channel);
 
-            // Reset assumes the current channel has a panel; unlike the other handlers there is no
-            // range check.
+            // The channel was checked above to have a panel.
             GraphPanels[channel].ActivateCurrent();
         }
 
