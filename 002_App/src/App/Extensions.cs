@@ -102,6 +102,7 @@ namespace App
         public WarningBoxForm()
         {
             InitializeComponent();
+            this.CreateHandle();
         }
 
         #endregion Constructors
@@ -133,8 +134,7 @@ namespace App
             {
                 this.BeginInvoke((MethodInvoker)delegate()
                 {
-                    text = text.Replace("\n", "\r\n");
-                    textBoxWarnings.Text += text;
+                    AppendWarning(text);
 
 
                 });
