@@ -251,7 +251,7 @@ namespace App {
 				}
 			}
 
-			UpdateGrid(sourceMap);
+			UpdateGrid(daqDeviceMap);
 			UpdateControls();
 		}
 
@@ -651,11 +651,9 @@ namespace App {
 
 			var device =
 				availableDevices[descriptor.DeviceIndex][descriptor.DeviceInstance];
-			// Removal uses the auto-configuration split rule. It clears the following rows too
-			// when that rule says the device was split, whichever device those rows hold.
-			useGroups = device.InputChannelCount == 32
-			            && device.IsExtendedDevice()
-			            && !checkBoxUseAllChannelsPerBox.Checked;
+			// Removal treats the device as split when the row holds fewer channels than the
+			// device has. It then clears the following rows that hold the same device instance.
+			useGroups = descriptor.NumChannels < device.InputChannelCount;
 
 			do {
 				daqDeviceMap.DaqBoxDescriptorArray[selectedRow] =
@@ -668,7 +666,10 @@ namespace App {
 				// jump down and clear box below, if it was a multi-box device
 				selectedRow++;
 			} while (selectedRow < dataGridViewChamberMap.Rows.Count &&
-			         bank < device.GroupCount);
+			         bank < device.GroupCount &&
+			         daqDeviceMap.DaqBoxDescriptorArray[selectedRow] != null &&
+			         daqDeviceMap.DaqBoxDescriptorArray[selectedRow].DeviceIndex == descriptor.DeviceIndex &&
+			         daqDeviceMap.DaqBoxDescriptorArray[selectedRow].DeviceInstance == descriptor.DeviceInstance);
 
 			UpdateGrid(daqDeviceMap);
 		}
