@@ -107,8 +107,9 @@ namespace App {
             if (layout.ShowScrollbars) {
                 UpdateLayout(index);
                 // Undocks the current cell so the bounds set by the paged layout take effect.
-                cells[layout.CurrentPage].Dock =
-                    DockStyle.None;
+                if (layout.CurrentPage >= 0)
+                    cells[layout.CurrentPage].Dock =
+                        DockStyle.None;
             }
             cells[index].SetSelected(true);
             // Only for ChannelPlot cells is the selection passed on to the session's unit data,
@@ -354,10 +355,11 @@ namespace App {
             base.OnResize(eventargs);
         }
         public void HandleCellEvent(ChartControlBase.RunState state) {
-            // With no current cell, the first cell is deselected; HandleRunState is still called
-            // with the negative index.
-            if (layout.CurrentPage < 0)
+            // With no current cell, the first cell is deselected and no cell gets the run state.
+            if (layout.CurrentPage < 0) {
                 cells[0].SetSelected(false);
+                return;
+            }
             cells[layout.CurrentPage].HandleSelectionAction(
                 state);
         }
