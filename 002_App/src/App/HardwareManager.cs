@@ -449,8 +449,11 @@ namespace App
                 else
                 {
                     MessageBox.Show("You will now be prompted to select which hardware acquisition device you wish to use.\r\n\r\nYou can change this later in the \"Tools\"->\"Basic setup\" menu");
-                    // DeviceSelector is static and created only in ShowDeviceSelection, so it is
-                    // null here unless that method has already run.
+                    // DeviceSelector is static and is created here if no earlier call has made it.
+                    if (DeviceSelector == null)
+                    {
+                        DeviceSelector = new FormAdvancedSetup(ChannelMap, DeviceGroups);
+                    }
                     DeviceSelector.SelectDevice(FindEnabledDevice());
                     DeviceSelector.ShowDialog();
                 }
