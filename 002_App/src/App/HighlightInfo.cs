@@ -456,7 +456,7 @@ namespace App
             /// inherited Add or indexer has none, and TryGetValueCounted and GetCount then throw
             /// KeyNotFoundException for it.
             /// </summary>
-            private Dictionary<K, int> hitCounts = new Dictionary<K, int>();
+            private Dictionary<K, int> hitCounts;
 
             /// <summary>
             /// Initializes a new instance of CountingDictionary.
@@ -464,6 +464,7 @@ namespace App
             public CountingDictionary(IEqualityComparer<K> comparer)
                 : base(comparer)
             {
+                hitCounts = new Dictionary<K, int>(comparer);
             }
 
             /// <summary>
@@ -536,9 +537,9 @@ namespace App
         public class CountingSortedDictionary<V> : SortedDictionary<string, V>
         {
             /// <summary>
-            /// The counts use the default string equality, while the entries use the comparer given
-            /// to the constructor. Keys that the comparer treats as equal but that differ in text,
-            /// such as different case under a case-insensitive comparer, have no count entry.
+            /// The counts use the default string equality, so each is kept under its key's text as
+            /// stored; a key that the comparer treats as equal but that differs in text, such as in
+            /// case, is counted under the stored key.
             /// </summary>
             private Dictionary<string, int> hitCounts = new Dictionary<string, int>();
 
@@ -563,7 +564,7 @@ namespace App
                 // text used when the entry was added through TryAddCounted.
                 if (ContainsKey(key))
                 {
-                    hitCounts[key]++;
+                    hitCounts[StoredKey(key)]++;
                     value = base[key];
                     return true;
                 }
@@ -583,9 +584,20 @@ namespace App
             {
                 // An unknown key reports 0 hits.
                 if (ContainsKey(key))
-                    return (hitCounts[key]);
+                    return (hitCounts[StoredKey(key)]);
                 else
                     return (0);
+            }
+
+            /// <summary>
+            /// Returns the key text as stored, for a key the comparer treats as present.
+            /// </summary>
+            private string StoredKey(string key)
+            {
+                foreach (string k in Keys)
+                    if (Comparer.Compare(k, key) == 0)
+                        return k;
+                return key;
             }
 
             /// <summary>
