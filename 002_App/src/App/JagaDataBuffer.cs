@@ -516,6 +516,9 @@ namespace App
 			public void Reset()
 			{
 				this.writeIndex = 0;
+				this.readIndex = 0;
+				this.numDatagramsStored = 0;
+				Array.Clear(this.present, 0, this.present.Length);
 				this.PendingCount = 0;
 				this.templatePacket = null;
 				this.lastPacketNumber = -1L;
