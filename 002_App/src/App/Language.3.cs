@@ -561,6 +561,9 @@ namespace App
 
 
 
+                if (!ephysRecording || !saveRawData)
+                    previousStructures = null;
+
                 // The summary names only the outputs still enabled after the failures above.
                 s = Logger.StopwatchTimeString() + ", Started script \"" + Operator + "\" for station " + ProgramPreferences.GetBoxIdAt(ThisBoxIndex) +
                  "\n ======================= Data folder is : " + saveDirectory +
