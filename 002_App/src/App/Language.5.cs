@@ -381,6 +381,11 @@ namespace App
 
             private void RollBucket()
             {
+                // A full queue keeps the writer in place so it never reaches the reader.
+                if (NextIndex(writeIndex) == readIndex)
+                {
+                    return;
+                }
                 // This stores the partial count before moving on, so readers see how many entries
                 // in the chunk are valid.
                 bucketCounts[writeIndex] = writeCount; // how many valid samples in current chunk?
@@ -526,6 +531,7 @@ namespace App
             public Expression(KeyBinding binding, string text, SourceLocation origin)
             {
                 Storage = Language.Channel.SystemVariable;
+                scope = binding;
                 Text = text;
                 Origin = origin;
             }

@@ -88,7 +88,7 @@ namespace App
 		public static double GetTime(int box) { return GetBoxTimeSeconds(box) * SampleRateForBox(box); }
 		public static double GetBoxTime(int box) { return GetTime(box); }
 		public static double GetTicks(int box) { return GetTime(box); }
-		public static double GetStationClock(int box) { return GetTime(box); }
+		public static double GetStationClock(int box) { return SampleRateForBox(box); }
 		public static double GetCurrentSample(int box) { return GetTime(box); }
 		public static double TimeToSample(int box, double seconds) { return seconds * SampleRateForBox(box); }
 
