@@ -39,11 +39,10 @@ namespace App
 				// Trace mode makes ProcessInstructions visit every instruction instead of stopping
 				// at the first mismatch, so a single pass reports against all of them.
 				box.Trace = true;
-				ProcessInstructions(box, ref error);
+				bool processed = ProcessInstructions(box, ref error);
 				box.Trace = false;
-				// Success is judged only by the timer list being empty, not by the value
-				// ProcessInstructions returns.
-				return box.Timers.Count == 0;
+				// Success needs ProcessInstructions to complete and the timer list to be empty.
+				return processed && box.Timers.Count == 0;
 			}
 
 			public bool ProcessInstructions(BoxState box, ref string error)
