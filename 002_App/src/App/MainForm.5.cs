@@ -300,31 +300,34 @@ namespace App
 					VirtualOutputsGridView_OnCellValueChanged;
 				// Each output gets two columns, a name column and a value column, so 64 outputs
 				// plus the station column give 129 columns.
-				eventGrid.Columns.Clear();
-				eventGrid.Columns.Add("Box", "Station ");
-				eventGrid.Columns[0].SortMode = DataGridViewColumnSortMode.NotSortable;
-
-				for (var n = 0; n < 64; n++)
+				if (eventGrid != null)
 				{
-					var n1 = n + 1;
-					string nn = n1.ToString();
-					int columnIx;
+					eventGrid.Columns.Clear();
+					eventGrid.Columns.Add("Box", "Station ");
+					eventGrid.Columns[0].SortMode = DataGridViewColumnSortMode.NotSortable;
 
-					columnIx = eventGrid.Columns.Add("ColumnOutput" + nn, nn);
-					// Disposing the column here follows the using block as written; the column
-					// stays in the grid's collection.
-					using (DataGridViewColumn column = eventGrid.Columns[columnIx])
+					for (var n = 0; n < 64; n++)
 					{
-						column.SortMode = DataGridViewColumnSortMode.NotSortable;
-						column.Width = 70;
-					}
+						var n1 = n + 1;
+						string nn = n1.ToString();
+						int columnIx;
 
-					columnIx = eventGrid.Columns.Add("ColumnValue" + nn, " ");
-					using (DataGridViewColumn column = eventGrid.Columns[columnIx])
-					{
-						column.SortMode = DataGridViewColumnSortMode.NotSortable;
-						column.Width = 50;
-						column.DefaultCellStyle.Format = "0.###";
+						columnIx = eventGrid.Columns.Add("ColumnOutput" + nn, nn);
+						// Disposing the column here follows the using block as written; the column
+						// stays in the grid's collection.
+						using (DataGridViewColumn column = eventGrid.Columns[columnIx])
+						{
+							column.SortMode = DataGridViewColumnSortMode.NotSortable;
+							column.Width = 70;
+						}
+
+						columnIx = eventGrid.Columns.Add("ColumnValue" + nn, " ");
+						using (DataGridViewColumn column = eventGrid.Columns[columnIx])
+						{
+							column.SortMode = DataGridViewColumnSortMode.NotSortable;
+							column.Width = 50;
+							column.DefaultCellStyle.Format = "0.###";
+						}
 					}
 				}
 			}
@@ -332,7 +335,10 @@ namespace App
 
 			#region Medstation tabs
 
-			ftDevices.UpdateCheckboxArray();
+			if (ftDevices != null)
+			{
+				ftDevices.UpdateCheckboxArray();
+			}
 
 			// Only pages from boxIndexOffset on are station pages; pages before it are kept.
 			while (analysisTabs.TabPages.Count > boxIndexOffset)
@@ -438,7 +444,7 @@ namespace App
 		public void SelectStation(int stationIndex)
 		{
 			// Without the station tab (no behavioral hardware) there is nothing to select.
-			if (!mainTabs.TabPages.Contains(boxTab))
+			if (boxTab == null || !mainTabs.TabPages.Contains(boxTab))
 				// there aren't any such tabs
 				return;
 
