@@ -348,7 +348,10 @@ namespace App {
 			ToolStripMenuItem tsmi = (ToolStripMenuItem)sender;
 
 			if (tsmi.Checked == false) {
-				ChannelHub.isBoxRunning(virtualUnit.BoxIndex);
+				if (ChannelHub.isBoxRunning(virtualUnit.BoxIndex)) {
+					MessageBox.Show("Can't change this setting while session is running.");
+					return;
+				}
 			}
 
 			// The menu item's check is toggled here by hand, and the new state is what gets
