@@ -179,9 +179,8 @@ namespace App
 			// Only as many cursor entries as each sibling module holds are copied. If the source
 			// array is shorter, indexing past its end would throw.
 			int[] savedTimeCursor = virtualUnit.TimeCursor;
-			// This bound comes from a session-wide maximum, while the threshold copy is bounded by
-			// the module array's length. The two can differ.
-			for (int channel = 0; channel < ChannelHub.AppSession.nGet_MaxNumOfVirtualDAQsPerArray(currentBox); channel++)
+			// This bound is the module array's length, the same bound the threshold copy uses.
+			for (int channel = 0; channel < ChannelHub.AppSession.Config.PointProcessingModules[currentBox].Length; channel++)
 			{
 				if (channel != virtualUnit.VirtualChannelIndex)
 				{
