@@ -993,7 +993,7 @@ namespace App
             if (!(start == lastPulseStart && width == lastPulseWidth && interval == lastPulseInterval
                 && pulseSamples != null && totalSamples == pulseSamples.Length))
             {
-                if (pulseSamples == null || pulseSamples.Length != firstEnd)
+                if (pulseSamples == null || pulseSamples.Length != totalSamples)
                 {
                     pulseSamples = new int[totalSamples];
                     pulseWaveform = new DigitalWaveform(totalSamples, lineCount);
@@ -1084,7 +1084,7 @@ namespace App
                     return;
                 case ChannelHub.StimulusMode.Idle:
                     bufferPlan.SetMode(BufferPlan.BufferMode.FullBuffer);
-                    break;
+                    return;
                 case ChannelHub.StimulusMode.Periodic:
                 case ChannelHub.StimulusMode.PairedPulse:
                     bufferPlan.SetMode(BufferPlan.BufferMode.FiveChunks);
