@@ -96,7 +96,9 @@ namespace App
 
                 // EndInvoke returns the UI thread's Rtf, or null when cancellation was seen there;
                 // null makes the method return false.
-                newBox.Rtf = (string)myRichTextBox.EndInvoke(ar);
+                string rtf = (string)myRichTextBox.EndInvoke(ar);
+                if (rtf == null) return false;
+                newBox.Rtf = rtf;
             }
             else
             {
