@@ -132,9 +132,10 @@ namespace App
 
         private void StopRippleDaq(bool doSkipSendingCommandDirectlyToStimulator)
         {
-            // Only clears the flag and announces the stop; the initialized flag stays set, so a
-            // later start returns false.
+            // Clears the flags and announces the stop, so a later start can run again.
             _doStopAcquisition = false;
+            IsDacqRunningFlag = false;
+            _isDeviceInitialized = false;
             ChannelHub.SetDeviceRunningMode(ChannelHub.ChannelChangeArgs.DAQStopping);
         }
 
