@@ -113,7 +113,7 @@ namespace App
                     return (((long)sequencePart1) * Divisor + sequencePart2);
                 else
                     // 1 32-bit value
-                    return (sequencePart1 + (sequencePart2 << 16));
+                    return (sequencePart1 + ((long)sequencePart2 << 16));
             }
             set
             {
@@ -223,7 +223,8 @@ namespace App
             {
                 senduShort(read, 0, type);
                 senduShort(read, 2, tag);
-                senduShort(read, 12, additionalInfo);
+                if (type == 2)
+                    senduShort(read, 12, additionalInfo);
             }
             senduShort(read, 4, flags);
             senduShort(read, 6, divisor);
