@@ -382,6 +382,8 @@ namespace App
         {
             DeleteCachedValues();
             companyKey.DeleteSubKey(ProgramPreferences.ProductFolderName, false);
+            productKey = companyKey.CreateSubKey(ProgramPreferences.ProductFolderName, RegistryKeyPermissionCheck.ReadWriteSubTree);
+            LoadCachedValues();
 
             foreach (KeyValuePair<PreferenceBoolean, PreferenceEntry> booleanPair in BooleanPreferences)
             {
@@ -1089,6 +1091,7 @@ namespace App
                 if (value.Value <= 0)
                     return;
                 productKey.SetValue("FirstBoxID", value.Value);
+                firstBoxIdCache = value.Value;
             }
         }
 
@@ -1123,6 +1126,7 @@ namespace App
             set
             {
                 productKey.SetValue("NumBoxes", value);
+                boxCountCache = value;
             }
         }
 
@@ -1138,6 +1142,7 @@ namespace App
             set
             {
                 productKey.SetValue("NumUsvBoxes", value);
+                usvBoxCountCache = value;
             }
         }
 
@@ -1156,6 +1161,7 @@ namespace App
                 if (value > MaxOutputs)
                     return;
                 productKey.SetValue("NumOutputs", value);
+                outputCountCache = value;
             }
         }
 
@@ -1200,6 +1206,7 @@ namespace App
                 if (value > 1000)
                     value = 1000;
                 productKey.SetValue("TickPeriod", value);
+                tickPeriodCache = value;
             }
         }
     }
