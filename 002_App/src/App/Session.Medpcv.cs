@@ -63,7 +63,7 @@ namespace App
         // example, A + B * C groups as A + (B * C) because 5 > 4. The terminal marker is 0 so that
         // it ranks below every real operator. Any operator added to ShortcutNames needs a value
         // here too, or a lookup by that operator will throw KeyNotFoundException.
-        ShortcutCodes = new System.Collections.Generic.Dictionary<Language.Operator, int>() { {Language.Operator.NoOp, 0}, {Language.Operator.LoadA, 4}, {Language.Operator.LoadB, 4}, {Language.Operator.StoreA, 5}, {Language.Operator.StoreB, 5}, {Language.Operator.Add2, 6}, {Language.Operator.Subtract, 2}, {Language.Operator.Multiply, 3}, {Language.Operator.Divide, 1}, {Language.Operator.Call, 1}, {Language.Operator.Return, 1}, {Language.Operator.Compare, 1}, {Language.Operator.JumpIf, 1}, {Language.Operator.Print, 1} };
+        ShortcutCodes = new System.Collections.Generic.Dictionary<Language.Operator, int>() { {Language.Operator.NoOp, 0}, {Language.Operator.LoadA, 4}, {Language.Operator.LoadB, 4}, {Language.Operator.StoreA, 5}, {Language.Operator.StoreB, 5}, {Language.Operator.Add2, 6}, {Language.Operator.Subtract, 3}, {Language.Operator.Multiply, 2}, {Language.Operator.Divide, 1}, {Language.Operator.Call, 1}, {Language.Operator.Return, 1}, {Language.Operator.Compare, 1}, {Language.Operator.JumpIf, 1}, {Language.Operator.Print, 1} };
         // Keyword spellings are stored in lower case. ListNext and List2 both map to "list", so
         // this table cannot be inverted into a dictionary keyed by text; that would throw on the
         // duplicate key. The transition arrow "--->" and "s.s." are symbolic keywords rather than
