@@ -306,9 +306,9 @@ namespace App
             // value reads the main grid.
             DataGridViewRow gridRow = kind == SessionTable.GridKind.Shadow ? ShadowGrid.Rows[row] : MainGrid.Rows[row];
 
-            // The loop writes values[0] to values[count - 1]; count must also be smaller than the
+            // The loop writes values[0] to values[count - 1]; count must also not exceed the
             // array length, or nothing is written.
-            if (checkStartColumn + count > gridRow.Cells.Count || count >= values.Length)
+            if (checkStartColumn + count > gridRow.Cells.Count || count > values.Length)
                 return;
 
             for (int i = 0; i < count; ++i)
@@ -403,9 +403,8 @@ namespace App
             gridRow = ShadowGrid.Rows[row];
             newColCount = gridRow.Cells.Count;
             maxStations = newColCount - checkStartColumn;
-            // When shadowCount covers every shadow column, the shadow row keeps its current
-            // read-only states.
-            if (shadowCount >= maxStations)
+            // A shadow row without program columns keeps its current read-only states.
+            if (maxStations <= 0)
                 return;
             for (int i = checkStartColumn; i < newColCount; ++i)
             {
