@@ -126,6 +126,10 @@ namespace App
         {
             int ind = ChannelHub.CurrentHeadstageIndex;
             ResetZoom();
+            if (ind < 0 || GraphPanels == null || ind >= GraphPanels.Length || GraphPanels[ind] == null)
+            {
+                return;
+            }
 
             ChannelHub.AppSession.Config.ResetGainZoom(ind);
             GraphPanels[ind].ActivateCurrent();
@@ -134,7 +138,7 @@ namespace App
         protected override void ApplyZoomToPanel()
         {
             int ind = ChannelHub.CurrentHeadstageIndex;
-            if (ind < 0 || GraphPanels == null || GraphPanels.Length == 0 || GraphPanels[ind] == null)
+            if (ind < 0 || GraphPanels == null || ind >= GraphPanels.Length || GraphPanels[ind] == null)
             {
                 return;
             }
@@ -240,7 +244,7 @@ namespace App
         private void checkBoxShowGrid_CheckedChanged(object sender, EventArgs e)
         {
             int ind = ChannelHub.CurrentHeadstageIndex;
-            if (ind < 0 || GraphPanels == null)
+            if (ind < 0 || GraphPanels == null || ind >= GraphPanels.Length || GraphPanels[ind] == null)
             {
                 return;
             }
