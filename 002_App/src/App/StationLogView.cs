@@ -44,7 +44,8 @@ namespace App
 
         // To highlight syntax errors in the little error log boxes, and allow switching
         // between viewing a program and seeing an error list for that program.
-        Language.DiagnosticCollection lastDiagnostics;
+        // The most recent diagnostics of each station, indexed like the tabs.
+        Language.DiagnosticCollection[] stationDiagnostics = new Language.DiagnosticCollection[ProgramPreferences.BoxCount];
 
         public StationLogView(TabControl UserInterface,
             Dictionary<Language.Keyword, String> _standard_int_file_map,
@@ -145,12 +146,12 @@ namespace App
             RTBs[index].Text = program;
 
             // A null program still clears the grid and the text, but leaves the error log and
-            // lastDiagnostics unchanged.
+            // the station's diagnostics unchanged.
             if (program == null) return;
 
-            // This is one field shared by all tabs, so clicking a log line always resolves against
-            // the most recent report, whichever station it was for.
-            lastDiagnostics = diagnostics;
+            // Each station keeps its own diagnostics, which clicking a log line on its tab resolves
+            // against.
+            stationDiagnostics[index] = diagnostics;
 
             // Set error log box values
             WarningRTBs[index].Clear();
@@ -389,13 +390,14 @@ namespace App
             int LineNumber = WarningRTBs[index].GetLineFromCharIndex(CharIndex);
 
             RestoreHighlight(index);
-            if (lastDiagnostics == null) return;
+            Language.DiagnosticCollection diags = stationDiagnostics[index];
+            if (diags == null) return;
             // Lines past the diagnostics, such as the length-mismatch report or the trailing empty
             // line, are ignored.
-            if (LineNumber < lastDiagnostics.Count)
+            if (LineNumber < diags.Count)
             {
-                HighlightRange(index, lastDiagnostics[LineNumber].StartLine,
-                    lastDiagnostics[LineNumber].LineCount, Color.LightBlue);
+                HighlightRange(index, diags[LineNumber].StartLine,
+                    diags[LineNumber].LineCount, Color.LightBlue);
                 RTBs[index].ScrollToCaret();
             }
         }
