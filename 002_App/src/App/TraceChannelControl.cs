@@ -87,6 +87,10 @@ namespace App
 			float spacingY = 0;
 			float spacingX = 0;
 			bool filtered = false;
+			if (ActiveView == null)
+			{
+				return;
+			}
 			bool isCluster = ActiveView.GetType() == typeof (ControlUSV);
 			bool DrawXGridLines_ = isCluster ?
 				((ControlUSV) ActiveView).ShowGridCheck.Checked && backgroundJustErased :
@@ -380,7 +384,7 @@ namespace App
 			bool useWindowsLineDraw = ActiveRecording.UseWindowsLineDraw;
 			// Interpolated mode inserts a held point before each sample to draw steps, so it needs
 			// up to twice as many vertices as there are samples.
-			int clipVertices = samples * (showInterpolatedPlot ? 2 : 1);
+			int clipVertices = showInterpolatedPlot ? Math.Max(samples * 2 - 1, 0) : samples;
 
 			if (useWindowsLineDraw)
 			{
