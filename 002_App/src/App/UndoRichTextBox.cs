@@ -303,7 +303,8 @@ namespace App
                         this.undoStack.Push(new UndoRichTextBox.UndoEntry(base.SelectionStart, base.SelectionLength,
                             base.SelectionStart, base.SelectedText, UndoRichTextBox.EditKind.Delete));
                     }
-                    this.RecordInsert("\n");
+                    this.undoStack.Push(new UndoRichTextBox.UndoEntry(base.SelectionStart, 0,
+                        base.SelectionStart, "\n", UndoRichTextBox.EditKind.Insert));
                     int lineFromCharIndex = base.GetLineFromCharIndex(base.SelectionStart);
                     // This is the width of the current line's leading whitespace before the caret.
                     // It is 0 when the caret sits inside or right after that whitespace, so no
@@ -311,7 +312,8 @@ namespace App
                     int num = this.CountLeadingWhitespace(base.GetFirstCharIndexFromLine(lineFromCharIndex), base.SelectionStart);
                     if (num > 0)
                     {
-                        this.RecordInsert(new string(' ', num));
+                        this.undoStack.Push(new UndoRichTextBox.UndoEntry(base.SelectionStart + 1, 0,
+                            base.SelectionStart + 1, new string(' ', num), UndoRichTextBox.EditKind.Insert));
                         // The newline and indent are inserted here and the key is marked handled,
                         // so the native Enter does not add a second line break. Undo treats them
                         // as two steps.
@@ -531,9 +533,9 @@ namespace App
                     e.Handled = true;
                     return;
                 }
-                // Codes above 0x1A are recorded as typed text. Other control characters are
-                // swallowed.
-                if (e.KeyChar > '\u001a')
+                // Codes above 0x1A, except Escape, are recorded as typed text. Other control
+                // characters are swallowed.
+                if (e.KeyChar > '\u001a' && e.KeyChar != '\u001b')
                 {
                     this.RecordInsert(e.KeyChar.ToString());
                     this.redoStack.Clear();
