@@ -165,9 +165,9 @@ namespace MiteVex
                 {
                     if ((device != null) && device.RequestRestartAnalogFlag && !device.IsCollecting)
                     {
-                        // The || short-circuits, so once a restart has returned true, the devices
-                        // after it are skipped.
-                        RestartNeeded = RestartNeeded || device.StartAnalogChannels(true, false);
+                        // The restart is called first, so every requesting device is restarted
+                        // even after an earlier one returned true.
+                        RestartNeeded = device.StartAnalogChannels(true, false) || RestartNeeded;
                     }
                 }
                 return RestartNeeded;
