@@ -227,9 +227,9 @@ namespace MiteVex
                 return -1;
             }
 
-            // Tests the count from the last InitializeFTDI, not the fresh newFtdiDeviceCount just
-            // read.
-            if (FtdiDeviceCount == 0)
+            // Tests the fresh newFtdiDeviceCount just read, not the count from the last
+            // InitializeFTDI.
+            if (newFtdiDeviceCount == 0)
             {
                 FtStatus = FTD2XX_NET.FTDI.FT_STATUS.FT_DEVICE_NOT_FOUND;
                 return 0;
