@@ -581,6 +581,8 @@ namespace MiteVex
         //   write them to the physical hardware.
         public void WriteVirtualLinesToHardware()
         {
+            // If ScanDevices has not completed at least once, there are no buffers yet.
+            if (VirtualOutputsForAllBoxes == null || outputStates == null) { FtStatus = FTDI.FT_STATUS.FT_OTHER_ERROR; return; }
             // Iterate over all boxes
             for (int boxnum = 0; boxnum < ProgramPreferences.BoxCount; boxnum++)
             {
