@@ -247,11 +247,12 @@ namespace MiteVex
 
             foreach (var kvp in devDic)
             {
-                // Without the show-all flag, only devices present now and not Ignored get a row,
-                // so Ignored devices drop out of the grid and out of
-                // WriteModifiedDictionarytoDeviceMap.
+                // Without the show-all flag, only devices present now get a row; Ignored devices
+                // are included only when the include-ignored flag is set, else they drop out of
+                // the grid and out of WriteModifiedDictionarytoDeviceMap.
                 if (IncludeAllDevices || (DetectedDeviceDictionary.ContainsKey(kvp.Key) &&
-                                          kvp.Value.deviceType != FTDevices.DeviceType.Ignored))
+                                          (IncludeIgnoredDevices ||
+                                           kvp.Value.deviceType != FTDevices.DeviceType.Ignored)))
                 {
                     // The channel column shows eight per sub-device, for example 2 sub-devices
                     // give 16 channels.
@@ -341,6 +342,7 @@ namespace MiteVex
                 if (devDic.ContainsKey(serialNum))
                 {
                     FTDevices.DeviceMap devMap = devDic[serialNum];
+                    if (devMap.deviceType == FTDevices.DeviceType.Ignored) continue;
                     // Station numbers become zero-based box indices, for example station 3 with
                     // first station 1 gives index 2.
                     int boxIndex = devMap.DevBoxID.Value - ProgramPreferences.FirstBoxId.Value;
