@@ -125,9 +125,8 @@ namespace ChannelPanels
         {
           if (panelGrid.State.BKDataFile.DataArray.TrodeArray != null)
           {
-            // Only the upper bound is checked here. A negative wireNumber would still reach the
-            // indexer.
-            if (panelGrid.State.BKDataFile.DataArray.TrodeArray.Length > wireNumber)
+            // Both bounds are checked here, so a negative wireNumber leaves trodalGroup null.
+            if (wireNumber >= 0 && panelGrid.State.BKDataFile.DataArray.TrodeArray.Length > wireNumber)
             {
               trodalGroup = panelGrid.State.BKDataFile.DataArray.TrodeArray[wireNumber];
             }
@@ -305,7 +304,7 @@ namespace ChannelPanels
         panelGrid.State.SelectedWireNumber < 0 ||
         fpWireChannel < 0) return;
       DialogResult dialogResult = MessageBox.Show(
-        "Are you sure you want to delete all spike information for channel \"" + panelGrid.State.BKDataFile.SpikeHeaderArray[fpWireChannel].Name + "\"? (Original file on disk will not be altered.)",
+        "Are you sure you want to delete all spike information for channel \"" + panelGrid.State.BKDataFile.SpikeHeaderArray[fpWireChannel * panelGrid.State.BKDataFile.CurrentReadHeader.Trodalness].Name + "\"? (Original file on disk will not be altered.)",
               "Warning",
               MessageBoxButtons.OKCancel);
       if (dialogResult == DialogResult.Cancel) return;
