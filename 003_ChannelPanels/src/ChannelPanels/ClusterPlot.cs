@@ -498,9 +498,9 @@ namespace ChannelPanels
 			for (int i = 0; i < ((SortInformationGeneric)SortInfo).NumValidSortPolygons; i++)
 			{
 				// The mouse is converted to data units relative to the panel centre. The user
-				// centre is not subtracted here, unlike in MouseDownHandler.
-				double x = FromPixelValue(Width, m_GraphDataScaling, Context.UserScaleFactorX) * (xPix - Width / 2);
-				double y = FromPixelValue(Height, m_GraphDataScaling, Context.UserScaleFactorY) * (Height / 2 - yPix);
+				// centre is subtracted here, as in MouseDownHandler.
+				double x = FromPixelValue(Width, m_GraphDataScaling, Context.UserScaleFactorX) * (xPix - Width / 2) - Context.UserCenterX;
+				double y = FromPixelValue(Height, m_GraphDataScaling, Context.UserScaleFactorY) * (Height / 2 - yPix) - Context.UserCenterY;
 
 				// The vertex tolerance is 5 pixels, converted to data units with the X scale, and
 				// is used for both axes.
