@@ -138,8 +138,8 @@ namespace ChannelPanels {
 			// The spike grid has to take the trodalness before ApplyLayout lays out its panels.
 			spikeGrid.State.Trodalness = dataSource.CurrentReadHeader.Trodalness;
 			spikeGrid.ApplyLayout();
-			// These subscriptions are added each time a load succeeds. ClearDisplays sets the
-			// grids to null but does not unsubscribe them.
+			// These subscriptions are added each time a load succeeds. ClearDisplays removes them
+			// before it sets the grids to null.
 			EventAggregator.ChangedSelectedChannel += spikeGrid.SelectTrodeGroup;
 			EventAggregator.ChangedSelectedChannel += clusterGrid.SelectTrodeGroup;
 			EventAggregator.ChooseNewSelectedChannel += OnChooseNewSelectedChannel;
@@ -170,6 +170,11 @@ namespace ChannelPanels {
 			panelISI.Controls.Clear();
 			ChannelList.Items.Clear();
 			controlClusters1.OnInterspikePanelFocusChanged(new ClassLibraryShared.EphysDataArray.TrodeGroupID(0), 0);
+			if (spikeGrid != null)
+				EventAggregator.ChangedSelectedChannel -= spikeGrid.SelectTrodeGroup;
+			if (clusterGrid != null)
+				EventAggregator.ChangedSelectedChannel -= clusterGrid.SelectTrodeGroup;
+			EventAggregator.ChooseNewSelectedChannel -= OnChooseNewSelectedChannel;
 			spikeGrid = null;
 			clusterGrid = null;
 			isiGrid = null;
@@ -360,8 +365,9 @@ namespace ChannelPanels {
 				// Row 0 is the prompt, so right-clicking it shows no menu.
 				int channelItem = rightClickedIndex - 1; //first item is which libbox displays
 				if (channelItem < 0) return;
+				int wireItem = channelItem * dataSource.CurrentReadHeader.Trodalness;
 
-				deleteAllDataInThisChannelToolStripMenuItem.Text = "Delete all spike data in channel " + dataSource.GetChannelIDfromIndex(channelItem).ToString() + " \"" + dataSource.SpikeHeaderArray[channelItem].Name + "\"";
+				deleteAllDataInThisChannelToolStripMenuItem.Text = "Delete all spike data in channel " + dataSource.GetChannelIDfromIndex(wireItem).ToString() + " \"" + dataSource.SpikeHeaderArray[wireItem].Name + "\"";
 
 				contextMenuStripChannelList.Show(ChannelList, clickPoint);
 			}
