@@ -61,7 +61,7 @@ namespace ChannelPanels
 		private void DrawMeGraphics(Graphics gPanel, bool isOffScreenBuffer)
 		{
 			Rectangle borderRectangle = this.ClientRectangle;
-			if (this.Context == null || this.Context.activeData.DataArray == null)
+			if (this.Context == null || this.Context.activeData == null || this.Context.activeData.DataArray == null)
 			{
 				return;
 			}
