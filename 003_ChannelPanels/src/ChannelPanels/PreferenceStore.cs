@@ -249,6 +249,7 @@ namespace ChannelPanels
             // Passing false means no exception is thrown when the product subkey is already
             // absent.
             vendorKey.DeleteSubKey(ProductFolderName, false);
+            productKey = vendorKey.CreateSubKey(ProductFolderName, RegistryKeyPermissionCheck.ReadWriteSubTree);
             foreach (KeyValuePair<PreferenceBoolean, PreferenceEntry> booleanPair in booleanPreferences)
             {
                 string valueName = booleanPair.Value.RegistryName;
