@@ -283,7 +283,10 @@ namespace ChannelPanels
 				{
 					// Polyline is given num points, so a buffer longer than num that was kept from
 					// an earlier paint still draws only the current waveform.
-					GDI.Polyline(LastHandle, gdiWaveformPoints, num);
+					if (pen.Color != transparent)
+					{
+						GDI.Polyline(LastHandle, gdiWaveformPoints, num);
+					}
 				}
 				else if (waveformPoints.Length >= 2)
 				{
