@@ -27,8 +27,11 @@ namespace MiteVex
         {
             // Cancelling the close keeps the form alive so it can be shown again and
             // ChanToDetectInto still reads the chosen value.
-            e.Cancel = true;
-            Hide();
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                e.Cancel = true;
+                Hide();
+            }
         }
     }
 }
