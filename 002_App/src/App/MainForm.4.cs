@@ -308,6 +308,8 @@ namespace App
             // Each ADC takes two adjacent columns after the first one: ADC n puts its name in
             // column 2n-1 and its voltage in 2n, so ADC 1 uses columns 1 and 2.
             if (adcNumber < 1 || adcNumber > 64) return;   // Only 64 ADCs per box recognized
+            // Without behavioral hardware the rebuild leaves no event grid.
+            if (eventGrid == null) return;
             eventGrid.Rows[boxIndex].Cells[adcNumber * 2 - 1].Value = adcName;
             eventGrid.Rows[boxIndex].Cells[adcNumber * 2].Value = adcVoltage;
         }
