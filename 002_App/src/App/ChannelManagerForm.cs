@@ -427,8 +427,10 @@ namespace App
         /// </summary>
         private void ChannelManagerForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Closing only hides the form. The instance, its grids and its AppState subscriptions
-            // stay alive until DetachEvents is called.
+            // A close by the user only hides the form. The instance, its grids and its AppState
+            // subscriptions stay alive until DetachEvents is called. Other closes, such as a system
+            // shutdown, go through.
+            if (e.CloseReason != CloseReason.UserClosing) return;
             e.Cancel = true; // Hide() versus Close()
             this.Hide();
         }
