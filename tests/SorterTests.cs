@@ -188,6 +188,18 @@ namespace Tests
         }
 
         [Fact]
+        public void RevalidatingInATimeRangeKeepsTheCountsOfLaterSpikes()
+        {
+            var host = new Host();
+            host.PickChannel(0);
+            host.Clusters.useTimeRangeCheckBox.Checked = true;
+            EventAggregator.SelectedFileRegionTrackBarRange.SelectedMaxIndex = (long)host.Data.CurrentReadHeader.LastTimestampTicks / 2;
+            host.Click("buttonRevalidate");
+            int n = SorterSample.SpikesPerUnit;
+            Assert.Equal(new[] { n, n, n }, new[] { host.Count(0), host.Count(1), host.Count(2) });
+        }
+
+        [Fact]
         public void DeletingAUnitAndAChannelCanBeUndone()
         {
             var host = new Host();

@@ -443,5 +443,23 @@ namespace Tests
             Assert.Equal(32, box.NumChannels);
             Assert.False(box.BankMode);
         }
+
+        [Fact]
+        public void AdvancedSetupShowsMoreStationsThanTheSavedMap()
+        {
+            StartHardware(DemoGroup, 4);
+            HardwareManager hardware = ChannelHub.AppSession;
+            ProgramPreferences.BoxCount = 2; // as when two NI boards are counted at setup
+            try
+            {
+                var setup = new FormAdvancedSetup(hardware.ChannelMap, hardware.DeviceGroups);
+                DataGridView grid = setup.Controls.Find("dataGridViewChamberMap", true).OfType<DataGridView>().Single();
+                Assert.Equal(2, grid.Rows.Count);
+            }
+            finally
+            {
+                ProgramPreferences.BoxCount = 1;
+            }
+        }
     }
 }

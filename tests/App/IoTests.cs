@@ -126,6 +126,14 @@ namespace Tests
             FTDevices.DeviceMap map = devices.DeviceDictionaryForm.GetDeviceMapFromBoxID(new BoxID(7));
             Assert.NotNull(map);
             Assert.Equal(FTDevices.DeviceType.SmartCtrlMini, map.deviceType);
+
+            // A device set to Ignored stays listed, so its type can be changed back.
+            SaveMap("FT765432", FTDevices.DeviceType.Ignored);
+            devices.ScanDevices(0, false);
+            form = devices.DeviceDictionaryForm;
+            form.Show();
+            Assert.Equal("FT765432", form.Controls.OfType<DataGridView>().Single().Rows[0].Cells[3].Value);
+            form.Hide();
         }
 
         // What Med-PC sends, through the Med-PC side of the NS_Library stand-in.

@@ -209,5 +209,28 @@ namespace Tests
             Assert.Equal(14m, box.CurrentState.Totals["C"]);
             box.CurrentState.IsRunning = false;
         }
+
+        [Fact]
+        public void SetAndIfEvaluateSignsAndPrecedence()
+        {
+            BasicParser box = Load("expr.MPC",
+                "S.S.1,\nS1,\n  #START: SET A = -53, B = 1 + 2 * 3 - 4 ---> S2\n" +
+                "S2,\n  1#T: IF 1 OR 1 AND 0 [@True, @False]\n    @True: SET C = 1 ---> S3\n    @False: SET C = 2 ---> S3\n" +
+                "S3,\n  1#T: ---> S3\n");
+            Assert.Equal(0, box.CurrentState.State.CountErrors());
+            box.CurrentState.Configure(null, 0, ProgramPreferences.FirstBoxId, new RichTextBox());
+            bool hasParameters;
+            string error = "";
+            Assert.True(box.InputHandler.ValidateEntries(box.CurrentState, out hasParameters, ref error));
+
+            box.CurrentState.IsRunning = true;
+            box.ClearPrimary();
+            for (int i = 0; i < 5; i++)
+                Tick(box, null);
+            Assert.Equal(-53m, box.CurrentState.Totals["A"]);
+            Assert.Equal(3m, box.CurrentState.Totals["B"]);
+            Assert.Equal(1m, box.CurrentState.Totals["C"]); // AND binds tighter than OR
+            box.CurrentState.IsRunning = false;
+        }
     }
 }
