@@ -45,7 +45,7 @@ namespace App {
 					CurrentState.Triggers.AddHighlight(CurrentState.Positions.GetSpan(lastPosition, Position), Language.HighlightKind.StateSetHeader, "State set definition"); // So we don't report it again
 					state_set_number_field++;
 					int bh;
-					if (TryReadSignedInteger(out bh)) { // If number is valid Issue 295
+					if (TryReadSignedInteger(out bh)) { // If number is valid
 						InputHandler.BeginStateSet(bh.ToString(), CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetLocation(Position - Language.KeyDescriptions[Language.Keyword.StateSet].Length));
 						// The line-by-itself check runs twice: before the comma, for text earlier
 						// on the line, and after skipping whitespace, for text later on the same
@@ -108,7 +108,7 @@ namespace App {
 						// Rewind so the "s" is handled as ordinary text later in the loop.
 						Position = bd;
 					}
-				} else if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.AllowEnhancedCode)) { // parse state name alias Issue 275
+				} else if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.AllowEnhancedCode)) { // parse state name alias
 					if (TryConsumeToken("_")) {
 						int subvv = Position-1; // the "_"
 						string state_name_this;
@@ -209,7 +209,7 @@ namespace App {
 							// With no "#", a ":" or "!" right after a parsed value marks a timed
 							// input and counts as Nop. A defaulted value is excluded so empty text
 							// is not mistaken for an input.
-							if (!providedinput && (this.MatchesAt(":") || this.MatchesAt("!"))) { // Issue 297, Support TIM inputs
+							if (!providedinput && (this.MatchesAt(":") || this.MatchesAt("!"))) { // Support TIM inputs
 								input_count++;
 								input_type_aa2 = Language.CommandCode.Nop;
 							} else {
@@ -293,7 +293,7 @@ namespace App {
 			InputHandler.Finish(CurrentState.Positions.GetLocation(Position));
 
 			List<string> daq_channel_available = new List<string>();
-			foreach (KeyValuePair<string, decimal> channel in CurrentState.Channels) {  // Issue 697
+			foreach (KeyValuePair<string, decimal> channel in CurrentState.Channels) {
 				if (CurrentState.Cancelled) return false;
 				daq_channel_available.Add(channel.Key);
             }
@@ -301,11 +301,11 @@ namespace App {
             // since it comes from no position in the source.
             InputHandler.Add(new Language.Statement(Language.Keyword.DaqChannels, daq_channel_available, CurrentState.Positions.GetSpan(0,0)));
 			InputHandler.Validate(CurrentState); // Handle constants never used etc.
-			// Process constants used and not used Issue 707
+			// Process constants used and not used
 			foreach (KeyValuePair<string, decimal> constant_iter in constants) {
 				// A use count of zero means the constant was defined but never referenced. This is
 				// only a warning and does not fail the compile.
-				if (constants.GetCount(constant_iter.Key) == 0) { // Issue 971
+				if (constants.GetCount(constant_iter.Key) == 0) {
 					CurrentState.ReportWarning(constants.Lookup(constant_iter.Key), "Constant ^" + constant_iter.Key + " is defined but never used");
 				}
 			}
