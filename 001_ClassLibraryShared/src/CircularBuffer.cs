@@ -165,8 +165,7 @@ namespace ClassLibraryShared
                 if (oldestPtr >= maxCapacity)
                     oldestPtr = 0;
                 numElements--;
-                double data = 32000 * Math.Sin(removeCount++ * 1000 * 2 * 3.14159 / sampleRate);
-                return data;
+                return 32000 * Math.Sin(removeCount++ * 1000 * 2 * 3.14159 / sampleRate);
             }
         }
 

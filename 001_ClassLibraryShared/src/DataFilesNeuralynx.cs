@@ -89,27 +89,27 @@ namespace ClassLibraryShared
             sph.Name = "Chan" + chan;
             sph.SigName = "";
             sph.ChannelID = chan;
-            sph.WFRate = (int)br.ReadInt32();
-            sph.Sig = (int)br.ReadInt32(); ;
-            sph.RefID = (int)br.ReadInt32();
-            sph.ChannelSpecificGain = (int)br.ReadInt32(); ;
-            sph.Filter = (int)br.ReadInt32();
-            sph.Threshold = (int)br.ReadInt32();
-            sph.Method = (int)br.ReadInt32();
-            sph.NUnitTypes = (int)br.ReadInt32();
+            sph.WFRate = br.ReadInt32();
+            sph.Sig = br.ReadInt32(); ;
+            sph.RefID = br.ReadInt32();
+            sph.ChannelSpecificGain = br.ReadInt32(); ;
+            sph.Filter = br.ReadInt32();
+            sph.Threshold = br.ReadInt32();
+            sph.Method = br.ReadInt32();
+            sph.NUnitTypes = br.ReadInt32();
             // The template is 5 × 64 Int16 values, which is 640 bytes.
             for (int j = 0; j < 5; ++j)
                 for (int i = 0; i < 64; ++i)
-                    sph.PLX_Template[j, i] = (Int16)br.ReadInt16();
+                    sph.PLX_Template[j, i] = br.ReadInt16();
             for (int j = 0; j < 5; ++j)
-                sph.PLX_Fit[j] = (int)br.ReadInt32();
-            sph.SortWidth = (int)br.ReadInt32();
+                sph.PLX_Fit[j] = br.ReadInt32();
+            sph.SortWidth = br.ReadInt32();
             // The boxes are 5 × 2 × 4 Int16 values, which is 80 bytes.
             for (int j = 0; j < 5; ++j)
                 for (int i = 0; i < 2; ++i)
                     for (int k = 0; k < 4; ++k)
-                        sph.PLX_Boxes[j, i, k] = (Int16)br.ReadInt16();
-            sph.SortBeg = (int)br.ReadInt32();
+                        sph.PLX_Boxes[j, i, k] = br.ReadInt16();
+            sph.SortBeg = br.ReadInt32();
             // Skips the trailing string fields so the reader stops at the end of this channel's
             // block.
             FileBase.ReadString(br, 128);

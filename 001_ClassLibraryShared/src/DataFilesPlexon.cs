@@ -556,11 +556,11 @@ namespace ClassLibraryShared
                                         {
                                             if (!reported)
                                             {
-                                                var resp1 = MessageBox.Show("Warning: Found spike data block with unit ID " + tmpReadDataBlockHeader.Unit +
+                                                var response = MessageBox.Show("Warning: Found spike data block with unit ID " + tmpReadDataBlockHeader.Unit +
                                                 ", which is not listed in allowed range (0-" + 7.ToString() +
                                                 ").  File may be corrupted. Stop, continue, or ignore error?", "Error", MessageBoxButtons.AbortRetryIgnore);
-                                                if (resp1 == DialogResult.Abort) reasonToStopScan = ReasonForStop.Error;
-                                                else if (resp1 == DialogResult.Ignore)  //Tolerate problem blocks
+                                                if (response == DialogResult.Abort) reasonToStopScan = ReasonForStop.Error;
+                                                else if (response == DialogResult.Ignore)  //Tolerate problem blocks
                                                     reported = true;
                                             }
                                         }
@@ -664,10 +664,10 @@ namespace ClassLibraryShared
                                                             short* slowPtr2 = slowPtr;
                                                             for (int i = 0; i < numToRead; i++)
                                                             {
-                                                                short tmp = br.ReadInt16();
-                                                                *slowPtr2++ = tmp;
-                                                                if (tmp > maxValueInBlock) maxValueInBlock = tmp;
-                                                                if (tmp < minValueInBlock) minValueInBlock = tmp;
+                                                                short sample = br.ReadInt16();
+                                                                *slowPtr2++ = sample;
+                                                                if (sample > maxValueInBlock) maxValueInBlock = sample;
+                                                                if (sample < minValueInBlock) minValueInBlock = sample;
                                                             }
                                                         }
                                                     }
@@ -770,10 +770,10 @@ namespace ClassLibraryShared
                         short* ptr2 = buf;
                         for (int j = 0; j < continuousBlockInfo.NumSamples; j++)
                         {
-                            short tmp = br.ReadInt16();
-                            *ptr2++ = tmp;
-                            if (tmp > *max) *max = tmp;
-                            if (tmp < *min) *min = tmp;
+                            short sample = br.ReadInt16();
+                            *ptr2++ = sample;
+                            if (sample > *max) *max = sample;
+                            if (sample < *min) *min = sample;
                         }
                     }
                 }

@@ -1817,10 +1817,10 @@ namespace ClassLibraryShared
             }
 
 
-            bool result2 = DataArray.TrodeArray[groupID.TrodalGroupIndex].Reclassify(sortUnit, updateType, updateRegion, updateTimeRange, wireNumber);
+            bool reclassified = DataArray.TrodeArray[groupID.TrodalGroupIndex].Reclassify(sortUnit, updateType, updateRegion, updateTimeRange, wireNumber);
             // A reclassification that changed nothing drops its snapshot, so Undo does not step
             // back through a no-op.
-            if (!result2 && couldMakeUndo)
+            if (!reclassified && couldMakeUndo)
                 undoRedoInfo.DiscardLatestUndo();
 
             CurrentReadHeader.UpdateHeaderCountsFromDataArray(DataArray);
@@ -3014,8 +3014,7 @@ namespace ClassLibraryShared
                             else if (quantizedValue > Int16.MaxValue)
                                 quantizedValue = Int16.MaxValue;
 
-                            short short1 = (short)Math.Round(quantizedValue);
-                            bw.Write(short1);
+                            bw.Write((short)Math.Round(quantizedValue));
                         }
                         WriteFileSize += chunkSize * 2;
                     }
@@ -3213,9 +3212,9 @@ namespace ClassLibraryShared
                 if (fh.Version >= 105)
                 {
                     /// Up to 130 spike channels
-                    for (int i = 0; i < 130; i++) // MAX_SPIKE_CHA NNELS
+                    for (int i = 0; i < DataFilesPlexon.PlxGlobals.MaxChansInTSCountArray; i++) // MAX_SPIKE_CHA NNELS
                     {
-                        for (int j = 0; j < 5; j++)
+                        for (int j = 0; j < DataFilesPlexon.PlxGlobals.PLX_MaxUnitTypesInTSCountArray; j++)
                         { /// Just unsorted (0)) and sort units a-d (1-4)
                             if (j == 0 && skipUnsorted != false)
                                 bw.Write(0);
@@ -3225,14 +3224,14 @@ namespace ClassLibraryShared
                     }
 
                     /// Up to 130 spike channels
-                    for (int i = 0; i < 130; i++)
+                    for (int i = 0; i < DataFilesPlexon.PlxGlobals.MaxChansInTSCountArray; i++)
                     {
-                        for (int j = 0; j < 5; j++)
+                        for (int j = 0; j < DataFilesPlexon.PlxGlobals.PLX_MaxUnitTypesInTSCountArray; j++)
                             bw.Write(fh.WFCounts[i, j]);
                     }
 
                     /// Up to 512 event types
-                    for (int i = 0; i < 512; i++)
+                    for (int i = 0; i < DataFilesPlexon.PlxGlobals.MaxEventTypesInEVCountArray; i++)
                     {
                         int count;
                         // Slots 300 and up hold continuous counts, offset by 300, so slot 301 is
@@ -3246,8 +3245,7 @@ namespace ClassLibraryShared
                             bw.Write(count);
                         else
                         {
-                            int tmp = 0;
-                            bw.Write(tmp);
+                            bw.Write(0);
                         }
                     }
                     // 2600 + 2600 + 2048 = 7248 bytes of tables, plus the 48 bytes above, gives
@@ -3689,9 +3687,9 @@ namespace ClassLibraryShared
         {
             lock (this)
             {
-                const int MaxChannels = 128;
+                const int InitialSampleCapacity = 128;
                 // The buffer grows when a block holds more than 128 samples and is never shrunk.
-                short[] tmpreadResults = new short[MaxChannels];
+                short[] tmpreadResults = new short[InitialSampleCapacity];
                 SaveFileDialog fileDialog = new SaveFileDialog();
                 StringBuilder tmpstr = new StringBuilder("");
                 int burstCount = 0;

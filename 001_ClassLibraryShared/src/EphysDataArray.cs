@@ -111,8 +111,8 @@ namespace ClassLibraryShared
 
                 for (int i = 0; i < this.TrodeArray.Length; i++)
                 {
-                    DataStructuresBase.SpikeChanHeader header2 = spikeHeaderArray[i * this.Trodalness];
-                    this.TrodeArray[i] = new TrodalGroup(this.Trodalness, i * this.Trodalness, this.SingleWireArray, header2.NumPointsPreThreshold, header2.NumPointsWaves);
+                    DataStructuresBase.SpikeChanHeader firstWireHeader = spikeHeaderArray[i * this.Trodalness];
+                    this.TrodeArray[i] = new TrodalGroup(this.Trodalness, i * this.Trodalness, this.SingleWireArray, firstWireHeader.NumPointsPreThreshold, firstWireHeader.NumPointsWaves);
                     double VoltsPerQuantum;
                     if (spikeHeaderArray != null)
                         VoltsPerQuantum = genVoltsPerQuantum / spikeHeaderArray[i * this.Trodalness].ChannelSpecificGain;

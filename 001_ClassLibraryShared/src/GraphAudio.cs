@@ -88,19 +88,19 @@ namespace ClassLibraryShared
                 int curSample = (int)circularBuffer.Remove();
                 // High byte of the 16-bit little-endian sample; values outside -128..127 mean the
                 // float exceeded the 16-bit range, so both bytes are clamped to the limit.
-                int delta = curSample >> 8;
-                if (delta > 127)
+                int highByte = curSample >> 8;
+                if (highByte > 127)
                 {
-                    delta = 127;
+                    highByte = 127;
                     curSample = 32767;
                 }
-                else if (delta < -128)
+                else if (highByte < -128)
                 {
-                    delta = -128;
+                    highByte = -128;
                     curSample = -32768;
                 }
                 buffer[byteCounter++] = (byte)(curSample & 0xFF);
-                buffer[byteCounter++] = (byte)(delta);
+                buffer[byteCounter++] = (byte)(highByte);
                 numAudioSamplesDone++;
                 samplesWritten++;
             }

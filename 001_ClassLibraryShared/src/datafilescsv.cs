@@ -660,32 +660,32 @@ namespace ClassLibraryShared
 
         public bool ReadSpikeChannelHeader(SpikeChanHeader[] sha, string s)
         {
-            string[] a = s.Split(',');
-            if (a[0].StartsWith("Spike channel name") == false)
+            string[] fields = s.Split(',');
+            if (fields[0].StartsWith("Spike channel name") == false)
             {
                 return false;
             }
             // A spike header line needs exactly 8 comma-separated fields: name at 1, ID at 3,
             // reference at 5 and threshold at 7.
-            if (a.Length != 8) throw new Exception("Error: spike channel header has " + a.Length + " elements instead of 8");
+            if (fields.Length != 8) throw new Exception("Error: spike channel header has " + fields.Length + " elements instead of 8");
             int chanID;
-            if (!int.TryParse(a[3], out chanID))
-                throw new Exception("Error: spike channel header has non-integer channel ID \"" + a[3] + "\"");
+            if (!int.TryParse(fields[3], out chanID))
+                throw new Exception("Error: spike channel header has non-integer channel ID \"" + fields[3] + "\"");
             // Channel IDs are 1-based. For example, ID 1 maps to element 0, and the largest valid
             // ID is the array length.
             if (chanID < 1 || chanID > sha.Length)
                 throw new Exception("Error: spike channel header has channel ID " + chanID + " outside the range of channels in the header");
             SpikeChanHeader shah = sha[chanID - 1];
 
-            shah.Name = a[1].Trim();
+            shah.Name = fields[1].Trim();
             shah.ChannelID = chanID;
-            if (!int.TryParse(a[5], out shah.RefID))
-                throw new Exception("Error: spike channel header for channel " + chanID + " has non-integer reference ID \"" + a[5] + "\"");
+            if (!int.TryParse(fields[5], out shah.RefID))
+                throw new Exception("Error: spike channel header for channel " + chanID + " has non-integer reference ID \"" + fields[5] + "\"");
             // The gain is fixed at 1 and the signal name is empty because the line holds neither.
             shah.ChannelSpecificGain = 1;
             shah.SigName = "";
-            if (!int.TryParse(a[7], out shah.Threshold))
-                throw new Exception("Error: spike channel header for channel " + chanID + " has non-integer threshold \"" + a[7] + "\"");
+            if (!int.TryParse(fields[7], out shah.Threshold))
+                throw new Exception("Error: spike channel header for channel " + chanID + " has non-integer threshold \"" + fields[7] + "\"");
             return true;
         }
 
@@ -701,18 +701,18 @@ namespace ClassLibraryShared
 
         public bool ReadContinuousChannelHeader(string s, ContinuousChannelHeader[] cchArray)
         {
-            string[] a = s.Split(',');
+            string[] fields = s.Split(',');
             // Headers are filled in the order of their lines: name, ID, approximate rate, exact rate.
             int index = Array.FindIndex(cchArray, h => h.Name == null);
-            if (a[0].StartsWith("EEG/LFP channel name") == false || a.Length < 8 || index < 0)
+            if (fields[0].StartsWith("EEG/LFP channel name") == false || fields.Length < 8 || index < 0)
             {
                 return false;
             }
             ContinuousChannelHeader cch = cchArray[index];
-            cch.Name = a[1].Trim();
-            cch.ChannelID = int.Parse(a[3]);
-            cch.AdSampleRateApproximate = int.Parse(a[5]);
-            cch.ExactAdFrequency = double.Parse(a[7]);
+            cch.Name = fields[1].Trim();
+            cch.ChannelID = int.Parse(fields[3]);
+            cch.AdSampleRateApproximate = int.Parse(fields[5]);
+            cch.ExactAdFrequency = double.Parse(fields[7]);
             cch.ChannelSpecificGain = 1;
             // default - assume all channels are enabled
             cch.Enabled = 1;
@@ -729,13 +729,13 @@ namespace ClassLibraryShared
             string s;
             while ((s = sr.ReadLine()) != null && !s.StartsWith("Data type"))
             {
-                string[] a = s.Split(',');
-                if (a[0].StartsWith("Spike channel name"))
+                string[] fields = s.Split(',');
+                if (fields[0].StartsWith("Spike channel name"))
                     ReadSpikeChannelHeader(SpikeHeaderArray, s);
-                else if (a[0].StartsWith("EEG/LFP channel name"))
+                else if (fields[0].StartsWith("EEG/LFP channel name"))
                     ReadContinuousChannelHeader(s, ContinuousHeaderArray);
-                else if (a[0].StartsWith("Event channel name") && a.Length >= 4)
-                    events.Add(new EventHeader(a[1].Trim(), int.Parse(a[a.Length - 1])));
+                else if (fields[0].StartsWith("Event channel name") && fields.Length >= 4)
+                    events.Add(new EventHeader(fields[1].Trim(), int.Parse(fields[fields.Length - 1])));
             }
             for (int id = 0; id < CurrentReadHeader.EVCounts.Length; id++)
                 if (CurrentReadHeader.EVCounts[id] > 0 && !events.Exists(e => e.EventID == id))
@@ -757,35 +757,35 @@ namespace ClassLibraryShared
         {
             try
             {
-                string[] a;
+                string[] fields;
                 do
                 {
                     string s = sr.ReadLine();
                     reachedEnd = (s == null);
                     if (reachedEnd)
                         return false;
-                    a = s.Split(',');
-                } while (a.Length < 3 || (a[0] != "Spike" && a[0] != "Event" && a[0] != "EEG/LFP"));
+                    fields = s.Split(',');
+                } while (fields.Length < 3 || (fields[0] != "Spike" && fields[0] != "Event" && fields[0] != "EEG/LFP"));
 
-                tmpReadDataBlockHeader.Type = (a[0] == "Spike") ? DataType.SpikeWaveform : (a[0] == "Event") ? DataType.Event : DataType.ContinuousWaveform;
-                string time = a[1].Trim();
+                tmpReadDataBlockHeader.Type = (fields[0] == "Spike") ? DataType.SpikeWaveform : (fields[0] == "Event") ? DataType.Event : DataType.ContinuousWaveform;
+                string time = fields[1].Trim();
                 tmpReadDataBlockHeader.SetTimestamp(time.Contains(".") ? (long)Math.Round(double.Parse(time) * CurrentReadHeader.ADFrequency) : long.Parse(time));
-                tmpReadDataBlockHeader.ChannelID = short.Parse(a[2]);
+                tmpReadDataBlockHeader.ChannelID = short.Parse(fields[2]);
                 tmpReadDataBlockHeader.Unit = 0; // 0 = unsorted
                 int firstSample = 3;
                 if (tmpReadDataBlockHeader.Type == DataType.SpikeWaveform)
                 {
-                    string unit = a[3].Trim();
+                    string unit = fields[3].Trim();
                     tmpReadDataBlockHeader.Unit = (short)((unit == "unsorted") ? 0 : (unit == "invalidated") ? -1 : unit[0] - 'a' + 1);
                     firstSample = 4;
                 }
                 else if (tmpReadDataBlockHeader.Type == DataType.Event)
-                    firstSample = a.Length; // the rest is the event name
-                int numSamples = Math.Max(0, a.Length - firstSample);
+                    firstSample = fields.Length; // the rest is the event name
+                int numSamples = Math.Max(0, fields.Length - firstSample);
                 if (numSamples > lineValues.Length)
                     lineValues = new short[numSamples];
                 for (int i = 0; i < numSamples; i++)
-                    lineValues[i] = short.Parse(a[firstSample + i]);
+                    lineValues[i] = short.Parse(fields[firstSample + i]);
                 tmpReadDataBlockHeader.NumberOfWaveforms = (short)(numSamples > 0 ? 1 : 0);
                 tmpReadDataBlockHeader.NumberOfWordsInWaveform = numSamples;
             }
@@ -908,11 +908,11 @@ namespace ClassLibraryShared
                             continue;
                         }
 
-                        string[] a = s.Split(',');
-                        if (a == null) continue;
-                        if (a.Length < 2) continue;
-                        string recordType = a[0];
-                        string value = a[1];
+                        string[] fields = s.Split(',');
+                        if (fields == null) continue;
+                        if (fields.Length < 2) continue;
+                        string recordType = fields[0];
+                        string value = fields[1];
                         if (recordType.StartsWith("Sample rate"))
                         { WaveformFreq = ADFrequency = GetInt(value); }
                         else if (recordType.StartsWith("Number of spike channels")) // check smaller first, some sub-strings of larger ones (and this avoids extra comparison for common ones)
@@ -930,34 +930,34 @@ namespace ClassLibraryShared
                             // The date is month/day/year, as the writer puts it. Parts that fail to
                             // parse default to 1, 1 and 1900. Any count other than 3 parts leaves
                             // the date as it was.
-                            string[] b = value.Split('/');
-                            if (b.Length == 3)
+                            string[] dateParts = value.Split('/');
+                            if (dateParts.Length == 3)
                             {
-                                Month = GetInt(b[0], 1);
-                                Day = GetInt(b[1], 1);
-                                Year = GetInt(b[2], 1900);
+                                Month = GetInt(dateParts[0], 1);
+                                Day = GetInt(dateParts[1], 1);
+                                Year = GetInt(dateParts[2], 1900);
                             }
                         }
                         else if (recordType.StartsWith("Recording Time"))
                         {
                             // hours:minutes:seconds.milliseconds
-                            string[] b = value.Split(':', '.');
-                            if (b.Length >= 3)
+                            string[] timeParts = value.Split(':', '.');
+                            if (timeParts.Length >= 3)
                             {
-                                Hour = GetInt(b[0], 0);
-                                Minute = GetInt(b[1], 0);
-                                Second = GetInt(b[2], 0);
+                                Hour = GetInt(timeParts[0], 0);
+                                Minute = GetInt(timeParts[1], 0);
+                                Second = GetInt(timeParts[2], 0);
                                 // A fourth part is optional milliseconds, cast to ushort.
-                                if (b.Length >= 4) // again, these mat not be included
-                                    StartTimeMilliseconds = (ushort)GetInt(b[3], 0);
+                                if (timeParts.Length >= 4) // again, these mat not be included
+                                    StartTimeMilliseconds = (ushort)GetInt(timeParts[3], 0);
                             }
                         }
                         else if (recordType.StartsWith("Event channel"))
                         {
                             // "Event channel, ID, total items, count"
                             int id = GetInt(value, -1);
-                            if (id >= 0 && id < EVCounts.Length && a.Length >= 4)
-                                EVCounts[id] = GetInt(a[3]);
+                            if (id >= 0 && id < EVCounts.Length && fields.Length >= 4)
+                                EVCounts[id] = GetInt(fields[3]);
                         }
                         else if (recordType.StartsWith("Last timestamp in ticks"))
                         { 
