@@ -504,7 +504,7 @@ namespace ChannelPanels
 
 				// The vertex tolerance is 5 pixels, converted to data units with the X scale, and
 				// is used for both axes.
-				if (((SortInformationGeneric)SortInfo).SortPolygonList[i].IsNearVertex(x, y, FromPixelValue(Width, m_GraphDataScaling, Context.UserScaleFactorX) * 5.0, ref foundVertex, ref foundLine))
+				if (((SortInformationGeneric)SortInfo).SortPolygonList[i].IsNearVertex(x, y, FromPixelValue(Width, m_GraphDataScaling, Context.UserScaleFactorX) * NearTolerance, ref foundVertex, ref foundLine))
 				{
 					polygonIndex = i;
 					nearLine = foundLine;

@@ -82,7 +82,7 @@ namespace ChannelPanels
 			int ymin = (yIndex + 1) * (this.Height - 1) / angleInterval;
 			// Pixels per bin grow with the zoom: Width 800, scale 2, 100 bins, 4 units gives
 			// 800*2/100/4 = 4 px per bin.
-			double xIncrement = (double)(this.Width * this.Context.timeHistogramScale / corrHist.NumBins / angleInterval);
+			double xIncrement = this.Width * this.Context.timeHistogramScale / corrHist.NumBins / angleInterval;
 			Pen autoCorrPen = ((sortUnit == 0) ? ChannelPanel.WhitePen : this.GetPen(sortUnit, false));
 			Brush autoCorrBrush = null;
 			if (fill)
@@ -169,7 +169,7 @@ namespace ChannelPanels
 				{
 					Histogram currentHist = currentHistArr[unit2 + 1, unit1 + 1];
 					double xmax = unit1 * this.Width / sortUnitTotal + this.Width / sortUnitTotal / 2;
-					double xIncrement = (double)(this.Width * this.Context.timeHistogramScale / currentHist.NumBins / sortUnitTotal);
+					double xIncrement = this.Width * this.Context.timeHistogramScale / currentHist.NumBins / sortUnitTotal;
 
 					// Inverts the bar layout: pixel offset from the cell centre divided by pixels
 					// per bin gives bins, times bin width gives milliseconds of lag.
@@ -211,8 +211,8 @@ namespace ChannelPanels
 			{
 				this.cursorReadoutDescription.Length = 0;
 				this.cursorReadoutDescription.Append("Channel " + (this.ChannelIndex + 1) + "\r\n\r\n");
-				double dateUnits = (double)xScaled * ((Histogram)this.Context.activeData.DataArray.TrodeArray[this.TrodeIndex].WireList[0].ChannelRasterData.isiHistogram[0]).MaxBinMilliseconds / this.Context.timeHistogramScale / (double)this.Width;
-				this.cursorReadoutDescription.Append("X: " + GalmevanLibrary.Tools.formatValue(dateUnits / 1000.0, 2, false) + "s\r\n");
+				double cursorMilliseconds = (double)xScaled * ((Histogram)this.Context.activeData.DataArray.TrodeArray[this.TrodeIndex].WireList[0].ChannelRasterData.isiHistogram[0]).MaxBinMilliseconds / this.Context.timeHistogramScale / (double)this.Width;
+				this.cursorReadoutDescription.Append("X: " + GalmevanLibrary.Tools.formatValue(cursorMilliseconds / 1000.0, 2, false) + "s\r\n");
 			}
 		}
 

@@ -158,8 +158,8 @@ namespace ChannelPanels
 				this.cursorReadoutDescription.Append("Channel " + (this.ChannelIndex + 1) + "\r\n\r\n");
 				// Maps pixel X to milliseconds: with MaxBinMilliseconds 500, scale 2 and Width
 				// 500, x = 100 gives 100*500/2/500 = 50 ms.
-				double dateUnits = (double)xScaled * ((Histogram)this.Context.activeData.DataArray.TrodeArray[this.TrodeIndex].WireList[0].ChannelRasterData.isiHistogram[0]).MaxBinMilliseconds / this.Context.timeHistogramScale / (double)this.Width;
-				this.cursorReadoutDescription.Append("X: " + GalmevanLibrary.Tools.formatValue(dateUnits / 1000.0, 2, false) + "s\r\n");
+				double cursorMilliseconds = (double)xScaled * ((Histogram)this.Context.activeData.DataArray.TrodeArray[this.TrodeIndex].WireList[0].ChannelRasterData.isiHistogram[0]).MaxBinMilliseconds / this.Context.timeHistogramScale / (double)this.Width;
+				this.cursorReadoutDescription.Append("X: " + GalmevanLibrary.Tools.formatValue(cursorMilliseconds / 1000.0, 2, false) + "s\r\n");
 			}
 		}
 

@@ -141,14 +141,11 @@ namespace ChannelPanels
 
 		private void CreatePanel(int index)
 		{
-			TPanel[] array = Panels;
-			int num = index;
-			TPanel val = new TPanel();
-			TPanel val2 = (array[num] = val);
-			val2.ChannelIndex = index;
-			val2.BorderStyle = BorderStyle.None;
-			val2.BackColor = Color.Black;
-			base.Controls.Add(val2);
+			TPanel panel = (Panels[index] = new TPanel());
+			panel.ChannelIndex = index;
+			panel.BorderStyle = BorderStyle.None;
+			panel.BackColor = Color.Black;
+			base.Controls.Add(panel);
 		}
 
 		public void BindPanels()
@@ -177,11 +174,11 @@ namespace ChannelPanels
 			{
 				// Index of the first channel of the group. Only that panel is selected, and only
 				// when it is in range and differs from the current selection.
-				int num = groupId.TrodalGroupIndex * State.ChannelsPerGroup;
-				if (num >= 0 && num < Panels.Length && State.SelectedIndex != num)
+				int firstIndex = groupId.TrodalGroupIndex * State.ChannelsPerGroup;
+				if (firstIndex >= 0 && firstIndex < Panels.Length && State.SelectedIndex != firstIndex)
 				{
-					Panels[num].BringToFront();
-					Panels[num].SelectChannel(true);
+					Panels[firstIndex].BringToFront();
+					Panels[firstIndex].SelectChannel(true);
 					ApplyLayout();
 				}
 			}
@@ -191,10 +188,10 @@ namespace ChannelPanels
 		{
 			int width = base.Width;
 			int height = base.Height;
-			// num counts rows and num2 counts columns. Both start at 1 so the divisions below have
+			// rowCount counts rows and columnCount counts columns. Both start at 1 so the divisions below have
 			// a nonzero divisor even when no case sets them.
-			int num = 1;
-			int num2 = 1;
+			int rowCount = 1;
+			int columnCount = 1;
 			switch (layoutMode)
 			{
 			case LayoutMode.Auto:
@@ -204,46 +201,46 @@ namespace ChannelPanels
 					{
 						// Groups larger than 3 are split into two columns. Example: 5 channels
 						// gives 3 rows by 2 columns.
-						num = (int)Math.Ceiling((double)State.ChannelsPerGroup / 2.0);
-						num2 = 2;
+						rowCount = (int)Math.Ceiling((double)State.ChannelsPerGroup / 2.0);
+						columnCount = 2;
 					}
 					else
 					{
-						num = 1;
-						num2 = State.ChannelsPerGroup;
+						rowCount = 1;
+						columnCount = State.ChannelsPerGroup;
 					}
 				}
 				else if (panelCount > 16)
 				{
 					// Above 16 panels the grid is 5 columns wide. Example: 18 panels gives 4 rows
 					// by 5 columns.
-					num = (int)Math.Ceiling((double)panelCount / 5.0);
-					num2 = 5;
+					rowCount = (int)Math.Ceiling((double)panelCount / 5.0);
+					columnCount = 5;
 				}
 				else if (panelCount > 4)
 				{
-					num = (int)Math.Ceiling((double)panelCount / 4.0);
-					num2 = 4;
+					rowCount = (int)Math.Ceiling((double)panelCount / 4.0);
+					columnCount = 4;
 				}
 				else
 				{
-					num = (int)Math.Ceiling((double)panelCount / 2.0);
-					num2 = ((panelCount <= 1) ? 1 : 2);
+					rowCount = (int)Math.Ceiling((double)panelCount / 2.0);
+					columnCount = ((panelCount <= 1) ? 1 : 2);
 				}
 				break;
 			case LayoutMode.SingleRow:
-				num2 = panelCount;
+				columnCount = panelCount;
 				break;
 			case LayoutMode.FixedRows:
 				// FixedRows keeps the setting as the column count and derives the row count.
 				// FixedColumns below does the reverse. The setting must be positive, or the
 				// divisions fail.
-				num = (int)Math.Ceiling((double)panelCount / (double)fixedRowsSetting);
-				num2 = fixedRowsSetting;
+				rowCount = (int)Math.Ceiling((double)panelCount / (double)fixedRowsSetting);
+				columnCount = fixedRowsSetting;
 				break;
 			case LayoutMode.FixedColumns:
-				num2 = (int)Math.Ceiling((double)panelCount / (double)fixedColumnsSetting);
-				num = fixedColumnsSetting;
+				columnCount = (int)Math.Ceiling((double)panelCount / (double)fixedColumnsSetting);
+				rowCount = fixedColumnsSetting;
 				break;
 			}
 			// A negative selection is replaced by 0 before the range is computed, so layout always
@@ -264,17 +261,17 @@ namespace ChannelPanels
 					continue;
 				}
 				panel.Visible = true;
-				int num3 = i - first;
-				int num4 = num3 / num2;
-				int num5 = num3 % num2;
+				int slot = i - first;
+				int row = slot / columnCount;
+				int column = slot % columnCount;
 				// Edges come from integer products rather than a fixed cell size, so rounding
 				// leftovers spread across cells and the last cell ends exactly at the container
 				// edge. Example: width 100 over 3 columns gives lefts 0, 33, 66 and widths 33, 33,
 				// 34.
-				panel.Left = num5 * width / num2;
-				panel.Width = (num5 + 1) * width / num2 - num5 * width / num2;
-				panel.Top = num4 * height / num;
-				panel.Height = (num4 + 1) * height / num - num4 * height / num;
+				panel.Left = column * width / columnCount;
+				panel.Width = (column + 1) * width / columnCount - column * width / columnCount;
+				panel.Top = row * height / rowCount;
+				panel.Height = (row + 1) * height / rowCount - row * height / rowCount;
 				panel.InvalidateEraseRedraw();
 			}
 		}

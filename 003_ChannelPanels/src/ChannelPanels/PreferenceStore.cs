@@ -334,7 +334,7 @@ namespace ChannelPanels
             if (!booleanPreferences.ContainsKey(preference)) return false;
             lock (preferenceLock)
             {
-                int newValue = (value ? (int)1 : (int)0);
+                int newValue = (value ? 1 : 0);
                 // The in-memory Value is the baseline here, so setting the value it already holds
                 // writes nothing and returns false.
                 if (newValue == booleanPreferences[preference].Value) return false;

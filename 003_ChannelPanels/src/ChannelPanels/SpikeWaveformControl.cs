@@ -91,38 +91,38 @@ namespace ChannelPanels
 			clientRectangle.Height--;
 			// The horizontal zero-volt line sits at half the height, the same origin the voltage
 			// and pixel conversions use.
-			float num = Height / 2;
-			graphics.DrawLine(ChannelPanel.DimGridPen, 0f, num, (float)Width, num);
-			int num2 = 0;
+			float midY = Height / 2;
+			graphics.DrawLine(ChannelPanel.DimGridPen, 0f, midY, (float)Width, midY);
+			int zeroSampleX = 0;
 			if (spikeHeader.NumPointsWaves == 0)
 			{
-				num2 = 0;
+				zeroSampleX = 0;
 			}
 			else
 			{
 				// The vertical line marks sample 0, the threshold crossing. It is offset from the
 				// left edge by the pre-threshold samples.
-				num2 = SampleToPixel(0);
+				zeroSampleX = SampleToPixel(0);
 			}
-			graphics.DrawLine(ChannelPanel.DimGridPen, num2, 0, num2, Height);
-			double num3 = Context.Data.GetVoltageRangeAtElectrode(ChannelIndex);
-			if (num3 > 0.0 && spikeHeader.NumPointsWaves != 0)
+			graphics.DrawLine(ChannelPanel.DimGridPen, zeroSampleX, 0, zeroSampleX, Height);
+			double voltageRange = Context.Data.GetVoltageRangeAtElectrode(ChannelIndex);
+			if (voltageRange > 0.0 && spikeHeader.NumPointsWaves != 0)
 			{
 				if (spikeChannel.NumTotalReadSpikes > 0 && spikeChannel.HaveStoredSpikeTimestamps)
 				{
-					DrawWavesSpikeChannel(graphics, ChannelIndex, spikeChannel.NumTotalReadSpikes, ref spikeChannel.Spikes, num3, Context.DisplayGain, (float)spikeChannel.ElectrodeVoltsPerQuantum);
+					DrawWavesSpikeChannel(graphics, ChannelIndex, spikeChannel.NumTotalReadSpikes, ref spikeChannel.Spikes, voltageRange, Context.DisplayGain, (float)spikeChannel.ElectrodeVoltsPerQuantum);
 				}
 				// The threshold line is kept at least 3 pixels inside the edges so it stays
 				// visible and can still be grabbed when the voltage is out of range.
-				int num5 = ClampToEdges(VoltageToPixel(((SortInformationGeneric)SortInfo).ThresholdVoltage, num3), Height);
-				graphics.DrawLine(ChannelPanel.DottedPens[0], 0, num5, Width, num5);
-				for (int num7 = 0; num7 < 2; num7++)
+				int thresholdY = ClampToEdges(VoltageToPixel(((SortInformationGeneric)SortInfo).ThresholdVoltage, voltageRange), Height);
+				graphics.DrawLine(ChannelPanel.DottedPens[0], 0, thresholdY, Width, thresholdY);
+				for (int cursor = 0; cursor < 2; cursor++)
 				{
 					// Cursor bounds are checked against the current read header before each cursor
 					// is turned into a pixel position.
 					SortInfo.CheckCursorBounds(Context.Data.CurrentReadHeader);
-					int num8 = SampleToPixel(SortInfo.TimeCursor[ChannelWithinTrode, num7]);
-					graphics.DrawLine(ChannelPanel.DottedPens[num7], num8, 0, num8, Height);
+					int cursorX = SampleToPixel(SortInfo.TimeCursor[ChannelWithinTrode, cursor]);
+					graphics.DrawLine(ChannelPanel.DottedPens[cursor], cursorX, 0, cursorX, Height);
 				}
 				int qmax = Context.Data.GetMaxQuanta();
 				if (((SortInformationGeneric)SortInfo).IntersectionSegment != null && drawingIntersection)
@@ -138,35 +138,34 @@ namespace ChannelPanels
 			{
 				graphics.DrawRectangle(ChannelPanel.DashedGridPen, clientRectangle);
 			}
-			Graphics graphics2 = graphics;
 			string text = "Channel " + Context.Data.GetChannelIDfromIndex(ChannelIndex).ToString();
-			graphics2.DrawString(text, ChannelPanel.LabelFont, ChannelPanel.WhiteBrush, 3f, 2f);
+			graphics.DrawString(text, ChannelPanel.LabelFont, ChannelPanel.WhiteBrush, 3f, 2f);
 		}
 
-		private void DrawWavesSpikeChannel(Graphics g, int schanInd, int NumSpikeEvents, ref EphysDataArray.Spike[] Spikes, double gain, double qmax, float scaleFactor)
+		private void DrawWavesSpikeChannel(Graphics g, int schanInd, int NumSpikeEvents, ref EphysDataArray.Spike[] Spikes, double voltageRange, double displayGain, float scaleFactor)
 		{
 			if (Spikes == null || Spikes.Length == 0 || Spikes[0].RawWaveform == null)
 			{
 				return;
 			}
-			int num = spikeHeader.NumPointsWaves;
-			int num2 = Height / 2;
-			float num3 = (float)ToPixelValue(Height, gain, qmax) * scaleFactor;
-			float num4 = (float)ToPixelValue(Width, num, 1.0);
-			float num5 = num4 / 2f;
-			int num6 = 0;
-			int num7 = 0;
+			int pointCount = spikeHeader.NumPointsWaves;
+			int midY = Height / 2;
+			float yScale = (float)ToPixelValue(Height, voltageRange, displayGain) * scaleFactor;
+			float xStep = (float)ToPixelValue(Width, pointCount, 1.0);
+			float x = xStep / 2f;
+			int unsortedCount = 0;
+			int sortedCount = 0;
 			bool useGdi = Context.UseGdiDrawing;
 			if (useGdi)
 			{
-				if (gdiWaveformPoints == null || gdiWaveformPoints.Length < num)
+				if (gdiWaveformPoints == null || gdiWaveformPoints.Length < pointCount)
 				{
-					gdiWaveformPoints = new GDI.POINT[num];
+					gdiWaveformPoints = new GDI.POINT[pointCount];
 				}
 			}
-			else if (waveformPoints == null || waveformPoints.Length != num)
+			else if (waveformPoints == null || waveformPoints.Length != pointCount)
 			{
-				waveformPoints = new System.Drawing.Point[num];
+				waveformPoints = new System.Drawing.Point[pointCount];
 			}
 			if (useGdi)
 			{
@@ -174,17 +173,17 @@ namespace ChannelPanels
 				UserHandle = System.IntPtr.Zero;
 			}
 			System.Drawing.Color transparent = System.Drawing.Color.Transparent;
-			// Every num8-th spike is drawn so at most about MaxDrawnSpikes waveforms are overlaid;
+			// Every stride-th spike is drawn so at most about MaxDrawnSpikes waveforms are overlaid;
 			// e.g. 7,600 spikes give a stride of 4 and 1,900 drawn. Zero spikes give a stride of
 			// 0, but the caller only draws when the count is above zero.
-			int num8 = (int)Math.Ceiling((double)NumSpikeEvents / 2500.0);
-			// The loop runs one stride past the last spike so that the pass with num9 >=
+			int stride = (int)Math.Ceiling((double)NumSpikeEvents / (double)MaxDrawnSpikes);
+			// The loop runs one stride past the last spike so that the pass with spikeIndex >=
 			// NumSpikeEvents draws the highlighted spike of this channel on top of the others.
-			for (int num9 = 0; num9 < NumSpikeEvents + num8; num9 += num8)
+			for (int spikeIndex = 0; spikeIndex < NumSpikeEvents + stride; spikeIndex += stride)
 			{
 				EphysDataArray.Spike spike;
-				bool flag;
-				if (num9 >= NumSpikeEvents)
+				bool isHighlighted;
+				if (spikeIndex >= NumSpikeEvents)
 				{
 					// A null highlighted spike ends the loop, because that pass is always the last
 					// one.
@@ -193,12 +192,12 @@ namespace ChannelPanels
 					{
 						break;
 					}
-					flag = true;
+					isHighlighted = true;
 				}
 				else
 				{
-					spike = Spikes[num9];
-					flag = false;
+					spike = Spikes[spikeIndex];
+					isHighlighted = false;
 				}
 				if (spike.RawWaveform == null)
 				{
@@ -213,31 +212,31 @@ namespace ChannelPanels
 				// The file-region filter applies only to recorded spikes, never to the highlighted
 				// one. Spikes are taken to be in timestamp order, so the first spike past the
 				// region's maximum ends the scan.
-				if (!flag && spikesWindow.checkBoxShowInRange.Checked)
+				if (!isHighlighted && spikesWindow.checkBoxShowInRange.Checked)
 				{
-					long timestampTicks = Spikes[num9].TimestampTicks;
+					long timestampTicks = Spikes[spikeIndex].TimestampTicks;
 					if (timestampTicks < EventAggregator.SelectedFileRegionTrackBarRange.SelectedMinIndex)
 					{
 						continue;
 					}
 					if (timestampTicks > EventAggregator.SelectedFileRegionTrackBarRange.SelectedMaxIndex)
 					{
-						// This jumps num9 to the last slot before the highlighted pass, so the
+						// This jumps spikeIndex to the last slot before the highlighted pass, so the
 						// next step reaches the highlighted spike and skips the rest of the
 						// recorded spikes.
-						num9 = NumSpikeEvents - num8;
+						spikeIndex = NumSpikeEvents - stride;
 						continue;
 					}
 				}
 				if (sortUnitID == 0)
 				{
-					num6++;
+					unsortedCount++;
 				}
 				else
 				{
-					num7++;
+					sortedCount++;
 				}
-				System.Drawing.Pen pen = GetPen(sortUnitID, flag);
+				System.Drawing.Pen pen = GetPen(sortUnitID, isHighlighted);
 				// With GDI drawing a native pen is made only when the colour changes from
 				// transparent. The pen selected before is first put back and deleted, so only one
 				// pen that this method created is held by the device context at a time.
@@ -259,33 +258,33 @@ namespace ChannelPanels
 				}
 				// The first sample is drawn at one fifth of a sample step from the left edge, and
 				// each following sample one full step further right.
-				num5 = num4 / 5f;
-				for (int i = 0; i < num; i++)
+				x = xStep / 5f;
+				for (int i = 0; i < pointCount; i++)
 				{
 					// Screen Y grows downward, so positive samples are drawn above the midline.
-					float num11 = (float)num2 - (float)(num3 * spike.RawWaveform[i]);
+					float y = (float)midY - (float)(yScale * spike.RawWaveform[i]);
 					if (i > 0)
 					{
-						num5 += num4;
+						x += xStep;
 					}
 					if (useGdi)
 					{
-						gdiWaveformPoints[i].X = (int)num5;
-						gdiWaveformPoints[i].Y = (int)num11;
+						gdiWaveformPoints[i].X = (int)x;
+						gdiWaveformPoints[i].Y = (int)y;
 					}
 					else
 					{
-						waveformPoints[i].X = (int)num5;
-						waveformPoints[i].Y = (int)num11;
+						waveformPoints[i].X = (int)x;
+						waveformPoints[i].Y = (int)y;
 					}
 				}
 				if (useGdi)
 				{
-					// Polyline is given num points, so a buffer longer than num that was kept from
+					// Polyline is given pointCount points, so a buffer longer than pointCount that was kept from
 					// an earlier paint still draws only the current waveform.
 					if (pen.Color != transparent)
 					{
-						GDI.Polyline(LastHandle, gdiWaveformPoints, num);
+						GDI.Polyline(LastHandle, gdiWaveformPoints, pointCount);
 					}
 				}
 				else if (waveformPoints.Length >= 2)
@@ -314,9 +313,9 @@ namespace ChannelPanels
 				double voltageRangeAtElectrode = Context.Data.GetVoltageRangeAtElectrode(ChannelIndex);
 				statusText.Append("Channel " + (ChannelIndex + 1).ToString() + "\r\n");
 				statusText.Append("Gain " + Tools.formatValue((double)Context.Data.SpikeHeaderArray[ChannelIndex].ChannelSpecificGain, 0) + "\r\n\r\n");
-				double num2 = -Context.Data.GetPreSpikeDurationSeconds(ChannelIndex);
-				double num3 = Context.Data.GetSpikeDurationSeconds(ChannelIndex) - Context.Data.GetPreSpikeDurationSeconds(ChannelIndex);
-				statusText.Append("Time range:\r\n " + Tools.formatValue(num2, 2) + "s to " + Tools.formatValue(num3, 2) + "s\r\n\r\n");
+				double startSeconds = -Context.Data.GetPreSpikeDurationSeconds(ChannelIndex);
+				double endSeconds = Context.Data.GetSpikeDurationSeconds(ChannelIndex) - Context.Data.GetPreSpikeDurationSeconds(ChannelIndex);
+				statusText.Append("Time range:\r\n " + Tools.formatValue(startSeconds, 2) + "s to " + Tools.formatValue(endSeconds, 2) + "s\r\n\r\n");
 				statusText.Append(string.Concat("Voltage range:\r\n  ", Tools.formatValue(-voltageRangeAtElectrode / 2.0 / Context.DisplayGain, 2), "V - ", Tools.formatValue(voltageRangeAtElectrode / 2.0 / Context.DisplayGain, 2), "V\r\n\r\nX = ", Tools.formatValue(PixelToSeconds(x), 2), "s\r\nY = ", Tools.formatValue(PixelToVoltage(y, voltageRangeAtElectrode), 2), "V\r\n\r\n"));
 				if (spikesWindow != null)
 				{
@@ -349,10 +348,10 @@ namespace ChannelPanels
 				Resize(e.X, e.Y);
 				return;
 			}
-			int num;
-			if (IsOverCursor(SortInfo, e.X, out num))
+			int cursorIndex;
+			if (IsOverCursor(SortInfo, e.X, out cursorIndex))
 			{
-				draggingCursor[num] = true;
+				draggingCursor[cursorIndex] = true;
 				Resize(e.X, e.Y);
 				return;
 			}
@@ -392,26 +391,26 @@ namespace ChannelPanels
 			}
 			else if (draggingCursor[0])
 			{
-				int num = PixelToSample(e.X);
+				int sample = PixelToSample(e.X);
 				DataStructuresBase.SpikeChanHeader spikeChanHeader = Context.Data.SpikeHeaderArray[ChannelIndex];
 				int numPointsWaves = spikeChanHeader.NumPointsWaves;
 				int numPointsPreThreshold = spikeChanHeader.NumPointsPreThreshold;
 				// The cursor is limited to the samples of one waveform. With 8 pre-threshold
 				// points out of 32, the range is -8 to 23.
-				if (num + numPointsPreThreshold < 0)
+				if (sample + numPointsPreThreshold < 0)
 				{
-					num = -numPointsPreThreshold;
+					sample = -numPointsPreThreshold;
 				}
-				if (num + numPointsPreThreshold >= numPointsWaves)
+				if (sample + numPointsPreThreshold >= numPointsWaves)
 				{
-					num = numPointsWaves - numPointsPreThreshold - 1;
+					sample = numPointsWaves - numPointsPreThreshold - 1;
 				}
-				SortInfo.TimeCursor[ChannelWithinTrode, 0] = num;
+				SortInfo.TimeCursor[ChannelWithinTrode, 0] = sample;
 				if (e.X != lastTipX)
 				{
 					// Cursor positions are in samples, so dividing by the A/D rate gives seconds.
-					double num2 = (double)SortInfo.TimeCursor[ChannelWithinTrode, 0] / (double)Context.Data.CurrentReadHeader.ADFrequency;
-					hoverToolTip.Show("Cursor 1, " + Tools.formatValue(num2, 0) + "s", this, e.X + 10, e.Y - 10, 1000);
+					double seconds = (double)SortInfo.TimeCursor[ChannelWithinTrode, 0] / (double)Context.Data.CurrentReadHeader.ADFrequency;
+					hoverToolTip.Show("Cursor 1, " + Tools.formatValue(seconds, 0) + "s", this, e.X + 10, e.Y - 10, 1000);
 					lastTipX = e.X;
 					lastTipY = e.Y;
 				}
@@ -419,23 +418,23 @@ namespace ChannelPanels
 			}
 			else if (draggingCursor[1])
 			{
-				int num3 = PixelToSample(e.X);
+				int sample = PixelToSample(e.X);
 				DataStructuresBase.SpikeChanHeader spikeChanHeader2 = Context.Data.SpikeHeaderArray[ChannelIndex];
 				int numPointsWaves2 = spikeChanHeader2.NumPointsWaves;
 				int numPointsPreThreshold2 = spikeChanHeader2.NumPointsPreThreshold;
-				if (num3 + numPointsPreThreshold2 < 0)
+				if (sample + numPointsPreThreshold2 < 0)
 				{
-					num3 = -numPointsPreThreshold2;
+					sample = -numPointsPreThreshold2;
 				}
-				if (num3 + numPointsPreThreshold2 >= numPointsWaves2)
+				if (sample + numPointsPreThreshold2 >= numPointsWaves2)
 				{
-					num3 = numPointsWaves2 - numPointsPreThreshold2 - 1;
+					sample = numPointsWaves2 - numPointsPreThreshold2 - 1;
 				}
-				SortInfo.TimeCursor[ChannelWithinTrode, 1] = num3;
+				SortInfo.TimeCursor[ChannelWithinTrode, 1] = sample;
 				if (e.X != lastTipX)
 				{
-					double num4 = (double)SortInfo.TimeCursor[ChannelWithinTrode, 1] / (double)Context.Data.CurrentReadHeader.ADFrequency;
-					hoverToolTip.Show("Cursor 2, " + Tools.formatValue(num4, 0) + "s", this, e.X + 10, e.Y - 10, 1000);
+					double seconds = (double)SortInfo.TimeCursor[ChannelWithinTrode, 1] / (double)Context.Data.CurrentReadHeader.ADFrequency;
+					hoverToolTip.Show("Cursor 2, " + Tools.formatValue(seconds, 0) + "s", this, e.X + 10, e.Y - 10, 1000);
 					lastTipX = e.X;
 					lastTipY = e.Y;
 				}
@@ -451,14 +450,14 @@ namespace ChannelPanels
 			}
 			else
 			{
-				int num6;
-				if (IsOverCursor(SortInfo, e.X, out num6) && !IsExtendDurationMode())
+				int cursorIndex;
+				if (IsOverCursor(SortInfo, e.X, out cursorIndex) && !IsExtendDurationMode())
 				{
 					Cursor = Cursors.VSplit;
-					double num5 = (double)SortInfo.TimeCursor[ChannelWithinTrode, num6] / (double)Context.Data.CurrentReadHeader.ADFrequency;
+					double seconds = (double)SortInfo.TimeCursor[ChannelWithinTrode, cursorIndex] / (double)Context.Data.CurrentReadHeader.ADFrequency;
 					if (string.IsNullOrEmpty(hoverToolTip.GetToolTip(this)))
 					{
-						hoverToolTip.Show("Cursor " + (num6 + 1).ToString() + ", " + Tools.formatValue(num5, 0) + "s", this, e.X + 10, e.Y - 10);
+						hoverToolTip.Show("Cursor " + (cursorIndex + 1).ToString() + ", " + Tools.formatValue(seconds, 0) + "s", this, e.X + 10, e.Y - 10);
 					}
 				}
 				else
@@ -602,9 +601,9 @@ namespace ChannelPanels
 
 		private double PixelToSeconds(int x)
 		{
-			double preSpikeDurationSeconds = -Context.Data.GetPreSpikeDurationSeconds(ChannelIndex);
-			double num = Context.Data.GetSpikeDurationSeconds(ChannelIndex) - Context.Data.GetPreSpikeDurationSeconds(ChannelIndex);
-			return (double)x * FromPixelValue(Width, num - preSpikeDurationSeconds, 1.0) + preSpikeDurationSeconds;
+			double startSeconds = -Context.Data.GetPreSpikeDurationSeconds(ChannelIndex);
+			double endSeconds = Context.Data.GetSpikeDurationSeconds(ChannelIndex) - Context.Data.GetPreSpikeDurationSeconds(ChannelIndex);
+			return (double)x * FromPixelValue(Width, endSeconds - startSeconds, 1.0) + startSeconds;
 		}
 
 		private int PixelToSample(int x)
@@ -618,14 +617,14 @@ namespace ChannelPanels
 		{
 			// Integer division means that for an odd height the midline is rounded down, which
 			// matches the drawing code.
-			double num = (double)(Height / 2);
-			return (num - (double)y) * FromPixelValue(Height, range, Context.DisplayGain);
+			double midY = (double)(Height / 2);
+			return (midY - (double)y) * FromPixelValue(Height, range, Context.DisplayGain);
 		}
 
 		private int VoltageToPixel(double voltage, double range)
 		{
-			double num = (double)(Height / 2);
-			return (int)(num - ToPixelValue(Height, range, Context.DisplayGain) * voltage);
+			double midY = (double)(Height / 2);
+			return (int)(midY - ToPixelValue(Height, range, Context.DisplayGain) * voltage);
 		}
 
 		private bool IsOverCursor(SortInformationTrodalGroup sortInfo, int x, out int cursorIndex)

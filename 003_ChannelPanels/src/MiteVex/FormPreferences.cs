@@ -50,7 +50,7 @@ namespace MiteVex
 
         public void Populate()
         {
-            int num = 0;
+            int row = 0;
             // Controls are built only once, because the window is hidden rather than closed and
             // Populate runs on every visibility change. Building them again would stack duplicate
             // rows on top of the first ones.
@@ -77,18 +77,18 @@ namespace MiteVex
                             item.AutoSize = true;
                             if (page.Tag == null)
                             {
-                                num = 0;
+                                row = 0;
                             }
                             else
                             {
-                                num = (int) page.Tag;
+                                row = (int) page.Tag;
                             }
                             // Rows are 26 pixels apart, below a 12-pixel top margin: the third row
                             // on a page (count 2) sits at y = 2 * 26 + 12 = 64. The page's Tag
                             // carries the row count, so check boxes and number fields on the same
                             // page share one column without overlapping.
-                            item.Location = new Point(0x0F, ((num * 0x1a) + 12) + 0);
-                            page.Tag = num + 1;
+                            item.Location = new Point(0x0F, ((row * checkBoxHeight) + borderSize) + 0);
+                            page.Tag = row + 1;
                             // Controls[0] is the scrolling panel the constructor added to each
                             // tab, so long lists scroll inside the tab.
                             page.Controls[0].Controls.Add(item);
@@ -120,21 +120,21 @@ namespace MiteVex
                             label.AutoSize = true;
                             if (page2.Tag == null)
                             {
-                                num = 0;
+                                row = 0;
                             }
                             else
                             {
-                                num = (int) page2.Tag;
+                                row = (int) page2.Tag;
                             }
                             // Number fields continue the row count left by the check boxes, so on
                             // each page they always come after all of that page's check boxes.
-                            item.Location = new Point(0x0F, ((num * 0x1a) + 12) + 0);
+                            item.Location = new Point(0x0F, ((row * checkBoxHeight) + borderSize) + 0);
                             // The label starts 10 pixels right of the 100-pixel field: x = 25 +
                             // 100 = 125, while the field starts at 15.
-                            label.Location = new Point(0x19 + item.Width, ((num * 0x1a) + 12) + 0);
+                            label.Location = new Point(0x19 + item.Width, ((row * checkBoxHeight) + borderSize) + 0);
                             page2.Controls[0].Controls.Add(item);
                             page2.Controls[0].Controls.Add(label);
-                            page2.Tag = num + 1;
+                            page2.Tag = row + 1;
                             this.list_numericUpDowns.Add(item);
                         }
                     }

@@ -51,7 +51,7 @@ namespace MiteVex.DataStructures {
             this.MinDaqVoltage = -10; //volts
 
             //for USV mode, recordAllFilteredSamples defaults to true, for all other modes it is false
-            if ((bool) ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode)) {
+            if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode)) {
                 this.recordSpikesCore = false;
                 this.RecordAllFilteredSamples = true;
             }
@@ -73,7 +73,7 @@ namespace MiteVex.DataStructures {
             this.ThresholdVoltage = -1E-5;
 
             //for USV mode, recordAllFilteredSamples defaults to true, for all other modes it is false
-            if ((bool) ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode)) {
+            if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode)) {
                 this.recordSpikesCore = false;
                 this.RecordAllFilteredSamples = true;
             }
@@ -256,7 +256,7 @@ namespace MiteVex.DataStructures {
             // Only On and Off set the record flags; any other state leaves the current flags
             // unchanged.
             ProgramPreferences.SwitchState experimentTypeCore = (ProgramPreferences.SwitchState) ProgramPreferences.GetInteger(ProgramPreferences.PreferenceInteger.DefaultExperimentType);
-            if ((bool) ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode)) {
+            if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode)) {
                 this.RecordSpikes = false;
                 this.RecordLfp = false;
                 this.RecordAllFilteredSamples = true;
@@ -323,14 +323,14 @@ namespace MiteVex.DataStructures {
             this.excludeCore = src.excludeCore;
             // When this preference is on, the LFP filter settings keep the values already on this
             // instance instead of taking the source's.
-            if (!(bool) ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.ResetLfpFilterSettingsUponLaunch)) {
+            if (!ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.ResetLfpFilterSettingsUponLaunch)) {
                 this.UseLowCutFilterLfp = src.UseLowCutFilterLfp;
                 this.UseHighCutFilterLfp = src.UseHighCutFilterLfp;
                 this.LowCutFreqLfp = src.LowCutFreqLfp;
                 this.HighCutFreqLfp = src.HighCutFreqLfp;
             }
             // In USV mode, spike and LFP recording are forced off whatever the source had.
-            if ((bool) ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode)) {
+            if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode)) {
                 this.recordSpikesCore = false;
                 this.recordLfpCore = false;
                 //leave AllFiltered at true
