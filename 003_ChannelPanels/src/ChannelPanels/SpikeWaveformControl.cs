@@ -582,8 +582,7 @@ namespace ChannelPanels
 
 		private bool IsNear(int value, int target)
 		{
-			// The 5-pixel tolerance has the same value as HitTolerance.
-			return Math.Abs(value - target) <= 5;
+			return Math.Abs(value - target) <= HitTolerance;
 		}
 
 		private bool IsOverThreshold(SortInformationTrodalGroup sortInfo, int y)
