@@ -14,7 +14,7 @@ namespace App
         /// <summary>Scan position in SelectedKey, and where the last statement began.</summary>
         private int Position, lastPosition, statementStart;
         /// <summary>Line counter, advanced by every newline the scanner passes.</summary>
-        private int LastStart;
+        private int lineCount;
         /// <summary>First non-blank position of the current line.</summary>
         private int lineStart;
         private StringBuilder buffer = new StringBuilder();

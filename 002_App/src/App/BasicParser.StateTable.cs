@@ -9,17 +9,17 @@ namespace App {
 	internal partial class BasicParser : Language {
 
 		private bool CompileStateTable(IFileLoader loader) {
-			string bb = ""; // Forward declaration
+			string errorText = ""; // Forward declaration
 
 			// Directives are read in a first pass over the whole text. Position and the line count
 			// are then reset so the main pass starts again from the top.
 			Position = 0;
 			lastPosition = 0; // reset line offset
 			statementStart = 0; // reset word offset
-			LastStart = 1; // reset line number
+			lineCount = 1; // reset line number
 			ParseDirectives(loader);
 			Position = 0;
-			LastStart = 0;
+			lineCount = 0;
 
 			if (!ParsePreamble()) return false;
 
@@ -41,17 +41,17 @@ namespace App {
 				statementStart = Position; // New word
 
 				if (TryConsumeToken(Language.KeyDescriptions[Language.Keyword.StateSet])) { // parse state set
-					int this_line_number = lineStart;
+					int headerLineStart = lineStart;
 					CurrentState.Triggers.AddHighlight(CurrentState.Positions.GetSpan(lastPosition, Position), Language.HighlightKind.StateSetHeader, "State set definition"); // So we don't report it again
 					state_set_number_field++;
-					int bh;
-					if (TryReadSignedInteger(out bh)) { // If number is valid
-						InputHandler.BeginStateSet(bh.ToString(), CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetLocation(Position - Language.KeyDescriptions[Language.Keyword.StateSet].Length));
+					int stateSetNumber;
+					if (TryReadSignedInteger(out stateSetNumber)) { // If number is valid
+						InputHandler.BeginStateSet(stateSetNumber.ToString(), CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetLocation(Position - Language.KeyDescriptions[Language.Keyword.StateSet].Length));
 						// The line-by-itself check runs twice: before the comma, for text earlier
 						// on the line, and after skipping whitespace, for text later on the same
 						// line.
 						if (statementStart != lineStart) { // If S.S. is on same line at another word
-							CurrentState.ReportError(statementStart, Position, "STATE SET declaration S.S." + bh.ToString() + " is not on a line by itself. Although MedEdit can interpret this, TRANS may give a cryptic error.");
+							CurrentState.ReportError(statementStart, Position, "STATE SET declaration S.S." + stateSetNumber.ToString() + " is not on a line by itself. Although MedEdit can interpret this, TRANS may give a cryptic error.");
 						}
 
 						if (!TryConsumeToken(",")) { // Fixup the comma needed for next parse
@@ -59,8 +59,8 @@ namespace App {
 						}
 						SkipWhitespace(); // Error reporting resets...
 
-						if (lineStart == this_line_number) {
-							CurrentState.ReportError(statementStart, Position, "STATE SET declaration S.S." + bh.ToString() + " is not on a line by itself. Although MedEdit can interpret this, TRANS may give a cryptic error.");
+						if (lineStart == headerLineStart) {
+							CurrentState.ReportError(statementStart, Position, "STATE SET declaration S.S." + stateSetNumber.ToString() + " is not on a line by itself. Although MedEdit can interpret this, TRANS may give a cryptic error.");
 						}
 
 					} else {
@@ -72,91 +72,91 @@ namespace App {
 
 				statementStart = Position; // set new word offset on line
 				if (TryConsumeToken("s")) { // parse state declaration
-					// bd points at the "s" just consumed. If no number follows, Position is
+					// stateStart points at the "s" just consumed. If no number follows, Position is
 					// restored here so the "s" can be reparsed as an input or statement.
-					int bd = Position-1; // ISSUE 233
-					CurrentState.State.TokenStart = bd; // ISSUE 233
+					int stateStart = Position-1;
+					CurrentState.State.TokenStart = stateStart;
 					int this_state_number_field;
 					if (TryReadSignedInteger(out this_state_number_field)) {
-						int eend = Position;
-						int this_line_number = lineStart;
+						int numberEnd = Position;
+						int headerLineStart = lineStart;
 						if (!TryConsumeToken(",")) { // So that statement can begin
-							CurrentState.ReportError(bd, eend, "Need comma after state name");
+							CurrentState.ReportError(stateStart, numberEnd, "Need comma after state name");
 						}
 
 						// A state number of zero or below is reported, but the state is still
 						// registered.
 						if (this_state_number_field <= 0) {
-							ReportError(bd, eend, "State number cannot be zero or negative");
+							ReportError(stateStart, numberEnd, "State number cannot be zero or negative");
 						}
-						if (bd != lineStart) {
-							CurrentState.ReportError(bd, Position, "STATE declaration S" + this_state_number_field.ToString() + " is not on a line by itself. Although MedEdit can interpret this, TRANS may give a cryptic error.");
+						if (stateStart != lineStart) {
+							CurrentState.ReportError(stateStart, Position, "STATE declaration S" + this_state_number_field.ToString() + " is not on a line by itself. Although MedEdit can interpret this, TRANS may give a cryptic error.");
 						}
 
 						CurrentState.Triggers.AddHighlight(CurrentState.Positions.GetSpan(statementStart, Position - 1), Language.HighlightKind.StateHeader, "Beginning of state S" + this_state_number_field.ToString()); // So we don't report it again
 
-						if (!InputHandler.TryBeginState("S" + this_state_number_field.ToString(), CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetSpan(bd, Position), out bb)) {
-							ReportError(statementStart, Position, bb);
+						if (!InputHandler.TryBeginState("S" + this_state_number_field.ToString(), CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetSpan(stateStart, Position), out errorText)) {
+							ReportError(statementStart, Position, errorText);
 						}
 						SkipWhitespace();
 
-						if (lineStart == this_line_number) {
+						if (lineStart == headerLineStart) {
 							CurrentState.ReportError(statementStart, Position, "STATE declaration S" + this_state_number_field.ToString() + " is not on a line by itself. Although MedEdit can interpret this, TRANS may give a cryptic error.");
 						}
 						ScanPercentSection();
 					} else { // not a state declaration, so we skip
 						// Rewind so the "s" is handled as ordinary text later in the loop.
-						Position = bd;
+						Position = stateStart;
 					}
 				} else if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.AllowEnhancedCode)) { // parse state name alias
 					if (TryConsumeToken("_")) {
-						int subvv = Position-1; // the "_"
+						int underscoreStart = Position-1; // the "_"
 						string state_name_this;
 
 						if (TryReadIdentifier(out state_name_this)) {
 							CurrentState.Triggers.AddHighlight(CurrentState.Positions.GetSpan(statementStart, Position), Language.HighlightKind.StateHeader, "Beginning of state _" + state_name_this); // So we don't report it again
-							if (!InputHandler.TryBeginState(state_name_this, CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetSpan(subvv, Position), out bb)) {
-								ReportError(statementStart, Position, bb);
+							if (!InputHandler.TryBeginState(state_name_this, CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetSpan(underscoreStart, Position), out errorText)) {
+								ReportError(statementStart, Position, errorText);
 							}
 							ScanPercentSection();
 						} else { // not a state name, so we skip
 							// Rewind to the "_" when no identifier follows it.
-							Position = subvv; // rewind
+							Position = underscoreStart; // rewind
 						}
 					}
 				}
 
-				int bf_35_begin = Position;
+				int inputsStart = Position;
 				int input_count = 0;
-				List<Language.Expression> input_args_val_aa2 = new List<Language.Expression>();
-				List<Language.CommandCode> input_types_aa2 = new List<Language.CommandCode>();
-				List<Language.Expression> input_condition_args_val_aa2 = new List<Language.Expression>();
+				List<Language.Expression> conditionValues = new List<Language.Expression>();
+				List<Language.CommandCode> inputTypes = new List<Language.CommandCode>();
+				List<Language.Expression> inputArguments = new List<Language.Expression>();
 				// If a register name can be read where an input was expected, the state is treated
 				// as empty. Position is rewound so the outer loop reparses that text.
 				if (this.ReadRegisterName()!=null) { // ISSUE: Changed to cope with Enhanced state machine
-					this.ReportError(bf_35_begin, Position, "Previous state appears to be empty.");
-					Position=bf_35_begin;
+					this.ReportError(inputsStart, Position, "Previous state appears to be empty.");
+					Position=inputsStart;
 				} else {
 					while (true) { // Parse input descriptions separated by equal signs
 						if (CurrentState.Cancelled) return false;
-						bool providedinput = false;
+						bool valueDefaulted = false;
 						if (TryConsumeToken("%")) {
 							Position++; // Skip %
 							string input_mnemonic;
 							this.ReadUntil("%", out input_mnemonic);
 						}
 						// A leading %...% mnemonic is skipped. If no arithmetic value follows, the
-						// condition value defaults to 1 and providedinput is set, so a bare ":" or
+						// condition value defaults to 1 and valueDefaulted is set, so a bare ":" or
 						// "!" is then not taken as a timed input.
-						Language.Expression this_input_condition_value;
-						if (!TryParseArithmetic(out this_input_condition_value, out bb, true)) { // Might not be an argument such as %CLOCK% which is an alias to #K0%L
-							this_input_condition_value = new Language.Expression(1.0m, null);
-							providedinput = true;
+						Language.Expression conditionValue;
+						if (!TryParseArithmetic(out conditionValue, out errorText, true)) { // Might not be an argument such as %CLOCK% which is an alias to #K0%L
+							conditionValue = new Language.Expression(1.0m, null);
+							valueDefaulted = true;
 						}
 						this.SkipWhitespace();
 						// Halt means "no valid input". Only non-Halt inputs are added to the three
 						// lists, so the lists always stay the same length.
-						Language.CommandCode input_type_aa2 = Language.CommandCode.Halt;
+						Language.CommandCode inputType = Language.CommandCode.Halt;
 						this.statementStart = this.Position; // ISSUE: fixup location of input
 						if (this.TryConsumeToken("#")) {
 							if (this.Position >= this.SelectedKey.Length) break;
@@ -168,19 +168,19 @@ namespace App {
 							inputDescription.Clear();
 							switch (input_symbol) {
 								case 'T':
-									input_type_aa2 = Language.CommandCode.Nop;
+									inputType = Language.CommandCode.Nop;
 									inputDescription.Append("Respond after specified time in ticks");
 									break;
 								case 'R':
-									input_type_aa2 = Language.CommandCode.Start;
+									inputType = Language.CommandCode.Start;
 									inputDescription.Append("Respond to a hardware input");
 									break;
 								case 'Z':
-									input_type_aa2 = Language.CommandCode.Get;
+									inputType = Language.CommandCode.Get;
 									inputDescription.Append("Respond to Z pulse");
 									break;
 								case 'K':
-									input_type_aa2 = Language.CommandCode.Set;
+									inputType = Language.CommandCode.Set;
 									inputDescription.Append("Respond to K pulse");
 									break;
 								case 'S':
@@ -189,19 +189,19 @@ namespace App {
 									// keeps the Halt type.
 									this.Position--;
 									if (this.TryConsume("START")) {
-										input_type_aa2 = Language.CommandCode.Jump;
+										inputType = Language.CommandCode.Jump;
 										inputDescription.Append("Input condition that is met when START command is issued");
 									} else {
 										ReportError(statementStart, this.Position, "Unrecognized input type");
 									}
 									break;
 								default:
-									input_type_aa2 = Language.CommandCode.Halt;
+									inputType = Language.CommandCode.Halt;
 									ReportError(statementStart, this.Position, "Unrecognized input type");
 									break;
 							}
 							// Let's tag it
-							if (input_type_aa2 != Language.CommandCode.Halt) {
+							if (inputType != Language.CommandCode.Halt) {
 								this.CurrentState.Triggers.AddHighlight(this.CurrentState.Positions.GetSpan(this.statementStart, this.Position), Language.HighlightKind.InputCondition, inputDescription.ToString());
 							}
 						} else {
@@ -209,36 +209,36 @@ namespace App {
 							// With no "#", a ":" or "!" right after a parsed value marks a timed
 							// input and counts as Nop. A defaulted value is excluded so empty text
 							// is not mistaken for an input.
-							if (!providedinput && (this.MatchesAt(":") || this.MatchesAt("!"))) { // Support TIM inputs
+							if (!valueDefaulted && (this.MatchesAt(":") || this.MatchesAt("!"))) { // Support TIM inputs
 								input_count++;
-								input_type_aa2 = Language.CommandCode.Nop;
+								inputType = Language.CommandCode.Nop;
 							} else {
 								if (this.Position >= this.SelectedKey.Length) break;
-								input_type_aa2 = Language.CommandCode.Halt; // Error
+								inputType = Language.CommandCode.Halt; // Error
 								ReportError(statementStart, this.Position, "Expected an input designation here (e.g. #R, #Z, #K, or time designation) followed by a colon.  Are you missing a pound \"#\" symbol?  This error may also indicate that previous line is malformed.");
 							}
 						}
 
-						if (input_type_aa2 != Language.CommandCode.Halt) {
+						if (inputType != Language.CommandCode.Halt) {
 							this.CurrentState.State.TokenStart = this.Position; // New input token begins
-							Language.Expression input_arg_val_aa2 = null;
-							switch (input_type_aa2) {
+							Language.Expression inputArgument = null;
+							switch (inputType) {
 								case Language.CommandCode.Start: // Fall through
 								case Language.CommandCode.Set: // Fall through
 								case Language.CommandCode.Get:
-									if (!TryParseArithmetic(out input_arg_val_aa2, out bb, true)) {
-										ReportError(statementStart, Position, "Input statement " + Language.KeyNames[input_type_aa2] + " lacks numerical argument: " + bb);
+									if (!TryParseArithmetic(out inputArgument, out errorText, true)) {
+										ReportError(statementStart, Position, "Input statement " + Language.KeyNames[inputType] + " lacks numerical argument: " + errorText);
 									}
 									break;
 							}
 							// Timers, START and timed inputs take no argument, and a failed parse
 							// leaves null, so -1 stands for "not provided" and keeps the lists
 							// aligned.
-							if (input_arg_val_aa2 == null)
-								input_arg_val_aa2 = new Language.Expression(-1.0, null); // not provided
-							input_types_aa2.Add(input_type_aa2);
-							input_args_val_aa2.Add(this_input_condition_value);
-							input_condition_args_val_aa2.Add(input_arg_val_aa2);
+							if (inputArgument == null)
+								inputArgument = new Language.Expression(-1.0, null); // not provided
+							inputTypes.Add(inputType);
+							conditionValues.Add(conditionValue);
+							inputArguments.Add(inputArgument);
 						}
 						this.SkipWhitespace(); // reset on error
 						// Inputs chained with "!" loop for another condition. Anything else ends
@@ -246,20 +246,20 @@ namespace App {
 						if (!this.TryConsume("!")) break; // Not a TIM input, so we finish
 					}
 
-					if (input_types_aa2.Count > 0) { // Can be zero
-						if (!InputHandler.TryAddInputs(input_args_val_aa2, input_types_aa2, input_condition_args_val_aa2, CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetLocation(bf_35_begin), out bb)) {
-							ReportError(lastPosition, Position, bb);
+					if (inputTypes.Count > 0) { // Can be zero
+						if (!InputHandler.TryAddInputs(conditionValues, inputTypes, inputArguments, CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetLocation(inputsStart), out errorText)) {
+							ReportError(lastPosition, Position, errorText);
 						}
 					} else { // Normally not okay
 						// With no inputs, an empty input set is still registered so the state is
 						// not lost. At end of text the span end is pulled back by one so it stays
 						// inside the source.
-						int fff = Position;
-						if (Position == SelectedKey.Length) fff--;
-						if (fff >= 0) {
-							ReportError(bf_35_begin, fff, "Input statement(s) expected, e.g. #K, #R, #T, #Z, but none were found.  Either you omitted an input, or previous line ended unintentionally with --->");
-							if (!InputHandler.TryAddInputs(null, null, null, CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetLocation(bf_35_begin), out bb)) {
-								ReportError(lastPosition, Position, bb);
+						int errorEnd = Position;
+						if (Position == SelectedKey.Length) errorEnd--;
+						if (errorEnd >= 0) {
+							ReportError(inputsStart, errorEnd, "Input statement(s) expected, e.g. #K, #R, #T, #Z, but none were found.  Either you omitted an input, or previous line ended unintentionally with --->");
+							if (!InputHandler.TryAddInputs(null, null, null, CurrentState.Positions.GetLocation(lastPosition), CurrentState.Positions.GetLocation(inputsStart), out errorText)) {
+								ReportError(lastPosition, Position, errorText);
 							}
 						}
 					}
@@ -270,7 +270,7 @@ namespace App {
 					this.CurrentState.State.TokenStart = this.Position; // Statements begin
 					// The colon is only required when at least one input was parsed. Otherwise the
 					// missing-input error above already covers the line.
-					if (input_types_aa2.Count > 0 && !this.TryConsumeToken(":")) { // HARDWARE INPUTS: Warn if missing colon
+					if (inputTypes.Count > 0 && !this.TryConsumeToken(":")) { // HARDWARE INPUTS: Warn if missing colon
 						this.ReportError(this.CurrentState.State.TokenStart, this.Position, "Missing colon after input and before statements");
 					}
 					if (this.Position >= this.SelectedKey.Length) {
@@ -279,11 +279,11 @@ namespace App {
 					}
 					this.lastPosition = this.Position;
 					this.CurrentState.State.TokenStart = this.Position;
-					string bf3_op_code;
+					string skippedText;
 					// If statement parsing fails, one raw statement is consumed so the loop makes
 					// progress instead of stalling at the same position.
 					if (!this.ParseStatements(0,false)) { // Begin actual statements
-						this.ReadStatement(out bf3_op_code);
+						this.ReadStatement(out skippedText);
 					}
 					// lastPosition marks where the next state, input or error span begins.
 					this.lastPosition = Position; // Update in case of syntax error
@@ -328,7 +328,7 @@ namespace App {
 				Position++; // increment first since newline might come later
 			}
 			Position++;
-			LastStart++;
+			lineCount++;
 			CurrentState.State.TokenStart = Position;
 			return true;
 		}

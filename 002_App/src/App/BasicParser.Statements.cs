@@ -7,13 +7,13 @@ namespace App
 	{
 		/// <summary>
 		/// Parses statements until input ends, a ---&gt; transition is read, or (when
-		/// needOutputSection is true) a closing ']' ends a bracketed IF output section. loops is
+		/// needOutputSection is true) a closing ']' ends a bracketed IF output section. depth is
 		/// the nesting depth stamped on THEN/ELSE markers. Returns false only when a stop is
 		/// requested, a bracketed IF lacks its transition, or a bracketed section ends without ']'.
 		/// </summary>
-		public bool ParseStatements(int loops, bool needOutputSection)
+		public bool ParseStatements(int depth, bool needOutputSection)
 		{
-			string taux = "";
+			string errorText = "";
 			while (Position < SelectedKey.Length)
 			{
 				// Checked once per statement so a long script can be cancelled between
@@ -26,7 +26,7 @@ namespace App
 				SkipWhitespace();
 
 				int instructionStart = Position;
-				int tempcntr = 0;
+				int argumentCount = 0;
 
 				// Reset per statement; the check after the switch reads it to decide whether to
 				// demand ';' or skip the rest of a bad statement.
@@ -39,8 +39,8 @@ namespace App
 				// instructionStart..Position spans the keyword text.
 				if (TryFindFirstMatchingKeyAhead<Keyword>(Language.KeyDescriptions, out found))
 				{
-					string found2 = Language.KeyDescriptions[found].ToUpper();
-					ParseContext.DiagnosticLog.Add(ParseContext.PositionFactory.FromRange(instructionStart, Position), HighlightKind.Command, found2.ToUpper() + " " + Language.KeyLimitsTable[found]);
+					string keywordText = Language.KeyDescriptions[found].ToUpper();
+					ParseContext.DiagnosticLog.Add(ParseContext.PositionFactory.FromRange(instructionStart, Position), HighlightKind.Command, keywordText.ToUpper() + " " + Language.KeyLimitsTable[found]);
 					SourceLocation location = ParseContext.PositionFactory.FromRange(instructionStart, Position);
 					SourceLocation noLocation = null;
 
@@ -51,7 +51,7 @@ namespace App
 						case Keyword.AlertOn:
 						case Keyword.AlertOff:
 						{
-							StatementQueue.Push(new Statement(found, ParseContext.PositionFactory.GetLocation(instructionStart, found2.Length)));
+							StatementQueue.Push(new Statement(found, ParseContext.PositionFactory.GetLocation(instructionStart, keywordText.Length)));
 							break;
 						}
 
@@ -65,22 +65,22 @@ namespace App
 								// arguments.
 								if (!TryParseVariable(out newvar, null))
 								{
-									if (tempcntr == 0)
+									if (argumentCount == 0)
 									{
-										ParseContext.ReportError(location, found2 + " command must have at least one argument");
+										ParseContext.ReportError(location, keywordText + " command must have at least one argument");
 										break;
 									}
-									ParseContext.ReportError(location, found2 + " command is missing argument after comma");
+									ParseContext.ReportError(location, keywordText + " command is missing argument after comma");
 									break;
 								}
 								listOfVars.Add(newvar);
-								tempcntr++;
+								argumentCount++;
 							}
 							while (TryConsumeToken(","));
 
-							// tempcntr counts parsed arguments; with none the error is already
+							// argumentCount counts parsed arguments; with none the error is already
 							// reported and nothing is queued.
-							if (tempcntr <= 0)
+							if (argumentCount <= 0)
 							{
 								break;
 							}
@@ -90,9 +90,9 @@ namespace App
 
 						case Keyword.Clear2:
 						{
-							if (!TryParseArithmetic(out newvar, out taux, true))
+							if (!TryParseArithmetic(out newvar, out errorText, true))
 							{
-								ParseContext.ReportError(instructionStart, Position, "Error parsing first argument of CLEAR command: " + taux);
+								ParseContext.ReportError(instructionStart, Position, "Error parsing first argument of CLEAR command: " + errorText);
 								break;
 							}
 							if (!TryConsumeToken(","))
@@ -100,9 +100,9 @@ namespace App
 								ParseContext.ReportError(instructionStart, Position, "CLEAR command lacks comma after first argument");
 								break;
 							}
-							if (!TryParseArithmetic(out value, out taux, true))
+							if (!TryParseArithmetic(out value, out errorText, true))
 							{
-								ParseContext.ReportError(instructionStart, Position, "Error parsing second argument of CLEAR command: " + taux);
+								ParseContext.ReportError(instructionStart, Position, "Error parsing second argument of CLEAR command: " + errorText);
 								break;
 							}
 							listOfVars.Add(newvar);
@@ -125,16 +125,16 @@ namespace App
 
 						case Keyword.If:
 						{
-							if (!TryParse(out newvar, ref taux, true))
+							if (!TryParse(out newvar, ref errorText, true))
 							{
-								ReportError(instructionStart, Position, "Missing or mal-formed boolean expression after IF keyword: " + taux);
+								ReportError(instructionStart, Position, "Missing or mal-formed boolean expression after IF keyword: " + errorText);
 								// Resync to the likely start of the output clause so one bad
 								// condition does not cascade into more errors.
 								SkipUntilAny(new char[] { '[', '@', '\r', '\n' }, false);
 							}
 							// The first IF argument always holds the nesting depth; the condition,
 							// when parsed, comes second.
-							listOfVars.Add(new Expression(loops, ParseContext.PositionFactory.GetLocation(Position)));
+							listOfVars.Add(new Expression(depth, ParseContext.PositionFactory.GetLocation(Position)));
 							if (newvar != null)
 							{
 								listOfVars.Add(newvar);
@@ -156,8 +156,8 @@ namespace App
 									// Bracketed form: the THEN marker is queued before the body is
 									// parsed recursively with needOutputSection set, so the body
 									// ends at ']'.
-									StatementQueue.Push(new Statement(Keyword.Then, new Expression(loops, ParseContext.PositionFactory.GetLocation(Position)), ParseContext.PositionFactory.FromRange(argumentStart, Position)));
-									if (!ParseStatements(loops + 1, true))
+									StatementQueue.Push(new Statement(Keyword.Then, new Expression(depth, ParseContext.PositionFactory.GetLocation(Position)), ParseContext.PositionFactory.FromRange(argumentStart, Position)));
+									if (!ParseStatements(depth + 1, true))
 									{
 										ReportError(argumentStart, Position, "IF statement's OUTPUT section doesn't exist, or doesn't end with required closing bracket ']'");
 									}
@@ -193,8 +193,8 @@ namespace App
 							}
 							ReadUntil(":", out rest);
 							int outputStart = Position;
-							StatementQueue.Push(new Statement(Keyword.Then, new Expression(loops, ParseContext.PositionFactory.GetLocation(Position)), ParseContext.PositionFactory.FromRange(outputStart, Position)));
-							if (!ParseStatements(loops + 1, false))
+							StatementQueue.Push(new Statement(Keyword.Then, new Expression(depth, ParseContext.PositionFactory.GetLocation(Position)), ParseContext.PositionFactory.FromRange(outputStart, Position)));
+							if (!ParseStatements(depth + 1, false))
 							{
 								ReportError(outputStart, Position, "IF statement's OUTPUT section doesn't exist, or doesn't end with required --->");
 							}
@@ -209,8 +209,8 @@ namespace App
 							// IF statement can find its else branch.
 							ifStatement.AddArgument(new Expression((decimal)StatementQueue.NextIndex(), noLocation));
 							int elseStart = Position;
-							StatementQueue.Push(new Statement(Keyword.Else, new Expression(loops, noLocation), ParseContext.PositionFactory.FromRange(elseStart, Position)));
-							if (!ParseStatements(loops + 1, false))
+							StatementQueue.Push(new Statement(Keyword.Else, new Expression(depth, noLocation), ParseContext.PositionFactory.FromRange(elseStart, Position)));
+							if (!ParseStatements(depth + 1, false))
 							{
 								ReportError(elseStart, Position, "IF statement needs second OUTPUT section here, which must end with '--->' command");
 							}
@@ -224,7 +224,7 @@ namespace App
 						{
 							if (!TryParseVariable(out newvar, null))
 							{
-								ParseContext.ReportError(location, found2 + " command must be followed by variable to assign result to");
+								ParseContext.ReportError(location, keywordText + " command must be followed by variable to assign result to");
 								SkipUntilAny(new char[] { '=', ',', ';', '\r', '\n' }, false);
 								// Placeholder variable lets parsing continue past the missing
 								// target so later errors in the line are still found.
@@ -233,7 +233,7 @@ namespace App
 							listOfVars.Add(newvar);
 							if (!TryConsumeToken("="))
 							{
-								ReportError(found2 + " expected equals sign after variable name here");
+								ReportError(keywordText + " expected equals sign after variable name here");
 							}
 							// List2 is treated as ListNext from here on, so both queue a ListNext
 							// statement.
@@ -247,13 +247,13 @@ namespace App
 								{
 									if (!value.IsSequence())
 									{
-										ReportError(found2 + " command requires array variable here");
+										ReportError(keywordText + " command requires array variable here");
 									}
 									listOfVars.Add(value);
 									StatementQueue.Push(new Statement(found, listOfVars, ParseContext.PositionFactory.GetLocation(Position)));
 									break;
 								}
-								ReportError(found2 + " command requires array variable here");
+								ReportError(keywordText + " command requires array variable here");
 								break;
 							}
 							if (TryParseVariable(out value, null))
@@ -261,25 +261,25 @@ namespace App
 								if (!value.IsString())
 								{
 									// Plain array names without a subscript are expected here.
-									ReportError("Array name \"" + value.GetName() + "\" used in " + found2 + " command must not contain subscript");
+									ReportError("Array name \"" + value.GetName() + "\" used in " + keywordText + " command must not contain subscript");
 								}
 								listOfVars.Add(value);
 								StatementQueue.Push(new Statement(found, listOfVars, ParseContext.PositionFactory.GetLocation(Position)));
 								break;
 							}
-							ReportError(found2 + " expected array variable name here");
+							ReportError(keywordText + " expected array variable name here");
 							break;
 						}
 
 						case Keyword.KPulse:
 						case Keyword.ZPulse:
 						{
-							if (TryParseArithmetic(out newvar, out taux, true))
+							if (TryParseArithmetic(out newvar, out errorText, true))
 							{
 								StatementQueue.Push(new Statement(found, newvar, ParseContext.PositionFactory.FromRange(instructionStart, Position)));
 								break;
 							}
-							ReportError(Language.KeyDescriptions[found] + " lack valid numerical expression: " + taux);
+							ReportError(Language.KeyDescriptions[found] + " lack valid numerical expression: " + errorText);
 							break;
 						}
 
@@ -289,7 +289,7 @@ namespace App
 							{
 								ReportError("WITHPI must be followed by '='");
 							}
-							if (!TryParseArithmetic(out newvar, out taux, true))
+							if (!TryParseArithmetic(out newvar, out errorText, true))
 							{
 								ReportError("\"WITHPI =\" must be followed by an arithmetic expression evaluating to 0-10000");
 								SkipUntilAny(new char[] { '[', '@', '\r', '\n' }, false);
@@ -314,8 +314,8 @@ namespace App
 								break;
 							}
 							ReadUntil(":", out rest);
-							StatementQueue.Push(new Statement(Keyword.Then, new Expression(loops, noLocation), ParseContext.PositionFactory.FromRange(resultStart, Position)));
-							if (!ParseStatements(loops + 1, false))
+							StatementQueue.Push(new Statement(Keyword.Then, new Expression(depth, noLocation), ParseContext.PositionFactory.FromRange(resultStart, Position)));
+							if (!ParseStatements(depth + 1, false))
 							{
 								ReportError("WITHPI statement's THEN clause doesn't exist, or doesn't end with required --->");
 							}
@@ -330,8 +330,8 @@ namespace App
 								return true;
 							}
 							ReadUntil(":", out rest);
-							StatementQueue.Push(new Statement(Keyword.Else, new Expression(loops, noLocation), ParseContext.PositionFactory.FromRange(elseStart, Position)));
-							if (!ParseStatements(loops + 1, false))
+							StatementQueue.Push(new Statement(Keyword.Else, new Expression(depth, noLocation), ParseContext.PositionFactory.FromRange(elseStart, Position)));
+							if (!ParseStatements(depth + 1, false))
 							{
 								ReportError("WITHPI statement's ELSE clause doesn't exist, or doesn't end with required --->");
 							}
@@ -345,7 +345,7 @@ namespace App
 							{
 								// A bad arithmetic item just ends the list; nothing is reported
 								// unless no outputs were read at all.
-								if (ParseContext.StopRequested || !TryParseArithmetic(out newvar, out taux, true))
+								if (ParseContext.StopRequested || !TryParseArithmetic(out newvar, out errorText, true))
 								{
 									break;
 								}
@@ -376,9 +376,9 @@ namespace App
 								{
 									ReportError("SET statement, variable " + newvar.ToString() + " needs to be followed by '='");
 								}
-								if (!TryParseArithmetic(out value, out taux, true))
+								if (!TryParseArithmetic(out value, out errorText, true))
 								{
-									ReportError("SET statement, variable " + newvar.ToString() + " is lacking valid assignment expression: " + taux);
+									ReportError("SET statement, variable " + newvar.ToString() + " is lacking valid assignment expression: " + errorText);
 									break;
 								}
 								listOfVars.Add(newvar);
@@ -400,15 +400,15 @@ namespace App
 							List<string> otherStrings = new List<string>();
 							do
 							{
-								if (!TryParseArithmetic(out newvar, out taux, true))
+								if (!TryParseArithmetic(out newvar, out errorText, true))
 								{
 									// A bad location expression after a trailing comma ends the
 									// list quietly; on the first item it is an error.
-									if (tempcntr != 0)
+									if (argumentCount != 0)
 									{
 										break;
 									}
-									ReportError("Expected location expression for SHOW command: " + taux);
+									ReportError("Expected location expression for SHOW command: " + errorText);
 									break;
 								}
 								listOfVars.Add(newvar);
@@ -432,9 +432,9 @@ namespace App
 								}
 								SkipWhitespace();
 								Expression displayValue;
-								if (!TryParseArithmetic(out displayValue, out taux, true))
+								if (!TryParseArithmetic(out displayValue, out errorText, true))
 								{
-									ReportError("SHOW statement lacks valid display value: " + taux);
+									ReportError("SHOW statement lacks valid display value: " + errorText);
 									break;
 								}
 								listOfVars.Add(displayValue);
@@ -462,7 +462,7 @@ namespace App
 								continue;
 							}
 							string argumentPattern = Language.KeyLimitsTable.GetSourceText(found);
-							if (!MatchPattern(found2, argumentPattern, ref listOfVars))
+							if (!MatchPattern(keywordText, argumentPattern, ref listOfVars))
 							{
 								continue;
 							}
@@ -479,7 +479,7 @@ namespace App
 						int statementNameStart = Position;
 						SkipWhitespace();
 						int nameStart = Position;
-						int previousStart = LastStart;
+						int previousLineCount = lineCount;
 						string stateName;
 						if (TryReadIdentifier(out stateName))
 						{
@@ -524,9 +524,9 @@ namespace App
 						}
 
 						SkipWhitespace();
-						// An unchanged LastStart after the skip means the next statement starts on
+						// An unchanged lineCount after the skip means the next statement starts on
 						// the same line as the transition.
-						if (LastStart == previousStart && Position < SelectedKey.Length)
+						if (lineCount == previousLineCount && Position < SelectedKey.Length)
 						{
 							ReportError(Position, Position + 1, "TRANS will complain if new statements begin on same line as previous. Adding a newline here will probably prevent TRANS from complaining.");
 						}

@@ -51,10 +51,10 @@ namespace App
 			return SkipWhitespaceTracked(true);
 		}
 
-		// This version also reports line continuations when bActivateToken is set
-		private bool SkipWhitespaceTracked (bool bActivateToken)
+		// This version also reports line continuations when reportContinuations is set
+		private bool SkipWhitespaceTracked (bool reportContinuations)
 		{
-			return SkipWhitespaceCore(ref Position, ref LastStart, SelectedKey.Length, bActivateToken);
+			return SkipWhitespaceCore(ref Position, ref lineCount, SelectedKey.Length, reportContinuations);
 		}
 
 		// INPUTS:
@@ -63,7 +63,7 @@ namespace App
 		// ioPosition = start position
 		// ioLine = start line
 		// endIndex = end index
-		// bActivateToken = report line continuations when found?
+		// reportContinuations = report line continuations when found?
 		//
 		// OUTPUTS:
 		// returns false if the end of the requested segment was reached, true if a
@@ -72,7 +72,7 @@ namespace App
 		// ioLine = ending line
 		// lineStart = start position of the current line
 
-		private bool SkipWhitespaceCore (ref int ioPosition, ref int ioLine, int endIndex, bool bActivateToken)
+		private bool SkipWhitespaceCore (ref int ioPosition, ref int ioLine, int endIndex, bool reportContinuations)
 		{
 			bool bRet=true;
 
@@ -123,15 +123,15 @@ namespace App
 
 					// A backslash and the rest of its line are skipped as a continuation. The
 					// diagnostic log is told where the continuation starts and where scanning
-					// resumes only when bActivateToken is set.
+					// resumes only when reportContinuations is set.
 					case '\\':
-						if (bActivateToken)
+						if (reportContinuations)
 							ParseContext.DiagnosticLog.MarkContinuation(ioPosition);
 
 						// Line continuation
 						bIsNewLine= SkipLine(ref ioPosition, ref ioLine);
 
-						if (bActivateToken)
+						if (reportContinuations)
 							ParseContext.DiagnosticLog.ResumeAt(ioPosition, ParseContext.PositionFactory);
 						continue;
 				}

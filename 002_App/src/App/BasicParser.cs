@@ -50,38 +50,38 @@ namespace App {
                 if (c == '^') {
                     // define new Constant
                     Position += 1;
-                    decimal x = 0.0m;
-                    string L;
-                    if (!TryReadSpacedIdentifier(out L)) {
+                    decimal constantValue = 0.0m;
+                    string constantName;
+                    if (!TryReadSpacedIdentifier(out constantName)) {
                         SyntaxError(statementStart, Position, "'^' must be followed by constant name");
                         SkipLine();
                     }
                     else {
                         if (!ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.CaseSensitiveVariables)) {
-                            L = L.ToUpper();
+                            constantName = constantName.ToUpper();
                         }
-                        int l2 = Position;
-                        SourceLocation l3 = CurrentState.PositionFactory.Create(statementStart, l2);
+                        int nameEnd = Position;
+                        SourceLocation nameLocation = CurrentState.PositionFactory.Create(statementStart, nameEnd);
                         // Marks the one character on each side of the end of the name, pointing
                         // the error at the spot where '=' was expected.
-                        SourceLocation l4 = CurrentState.PositionFactory.Create(l2 - 1, l2 + 1);
+                        SourceLocation equalsLocation = CurrentState.PositionFactory.Create(nameEnd - 1, nameEnd + 1);
                         if (!TryConsumeToken("=")) {
-                            CurrentState.SyntaxError(l4, "Constant \"^" + L + "\" not followed by '='.");
-                            CurrentState.DiagnosticLog.Add(l3, HighlightKind.Constant, "\"" + L + "\" is a constant with unknown value");
+                            CurrentState.SyntaxError(equalsLocation, "Constant \"^" + constantName + "\" not followed by '='.");
+                            CurrentState.DiagnosticLog.Add(nameLocation, HighlightKind.Constant, "\"" + constantName + "\" is a constant with unknown value");
                             SkipLine();
                         }
-                        else if (!TryReadDistance(out x)) {
-                            CurrentState.SyntaxError(l4, "Constant \"^" + L + "\" lacks valid number to assign to it.");
-                            CurrentState.DiagnosticLog.Add(l3, HighlightKind.Constant, "\"" + L + "\" is a constant with unknown value");
+                        else if (!TryReadDistance(out constantValue)) {
+                            CurrentState.SyntaxError(equalsLocation, "Constant \"^" + constantName + "\" lacks valid number to assign to it.");
+                            CurrentState.DiagnosticLog.Add(nameLocation, HighlightKind.Constant, "\"" + constantName + "\" is a constant with unknown value");
                             SkipLine();
                         }
                         else {
-                            CurrentState.DiagnosticLog.Add(l3, HighlightKind.Constant, "\"" + L + "\" is a constant, value = " + x.ToString());
+                            CurrentState.DiagnosticLog.Add(nameLocation, HighlightKind.Constant, "\"" + constantName + "\" is a constant, value = " + constantValue.ToString());
                             // The highlight entry is added before the duplicate check, so a
                             // redefined constant is still shown with its new value even though the
                             // add is rejected.
-                            if (!constants.TryAdd(L, x, l3)) {
-                                CurrentState.SyntaxError(l3, "Constant \"^" + L + "\" was already defined earlier in program.");
+                            if (!constants.TryAdd(constantName, constantValue, nameLocation)) {
+                                CurrentState.SyntaxError(nameLocation, "Constant \"^" + constantName + "\" was already defined earlier in program.");
                             }
                         }
                     }
@@ -106,7 +106,7 @@ namespace App {
                     }
                     List<Expression> arguments = new List<Expression>();
                     string sText;
-                    int l1;
+                    int nameStart;
                     switch (category) {
                         case Keyword.DefineMacro:
                             ReadUntil('}', out sText, true);
@@ -132,43 +132,43 @@ namespace App {
                             break;
                         case Keyword.Dim:
                             // Array is created with the given size, all elements zero
-                            int l5;
+                            int arraySize;
                             SkipWhitespace();
 
-                            l1 = Position;
-                            string l6;
-                            if (!TryReadKeyword(out l6)) {
+                            nameStart = Position;
+                            string arrayName;
+                            if (!TryReadKeyword(out arrayName)) {
                                 SyntaxError(statementStart, Position, "failed to find identifier in DIM statement");
                                 SkipLine();
                             }
                             else {
                                 if (!TryConsumeToken("=")) {
-                                    SyntaxError(l1, Position, "DIM statement requires \"=\" symbol after array name");
+                                    SyntaxError(nameStart, Position, "DIM statement requires \"=\" symbol after array name");
                                     SkipLine();
                                 }
-                                else if (!TryReadUnsignedNumber(out l5, false)) {
-                                    SyntaxError(l1, Position, "DIM statement requires positive integer size parameter");
+                                else if (!TryReadUnsignedNumber(out arraySize, false)) {
+                                    SyntaxError(nameStart, Position, "DIM statement requires positive integer size parameter");
                                     SkipLine();
                                 }
                                 else {
                                     // DIM n creates n+1 cells, so indices 0 through n are valid.
                                     // For example, DIM A = 5 yields six zero cells, and the size
                                     // enqueued below is 6, not 5.
-                                    l5 += 1;
+                                    arraySize += 1;
 
-                                    List<ArrayCell> tokenElements = new List<ArrayCell>(new ArrayCell[l5]);
-                                    for (int li = 0; li < tokenElements.Count; ++li) {
-                                        tokenElements[li] = new ArrayCell(0.0m);
+                                    List<ArrayCell> cells = new List<ArrayCell>(new ArrayCell[arraySize]);
+                                    for (int li = 0; li < cells.Count; ++li) {
+                                        cells[li] = new ArrayCell(0.0m);
                                     }
                                     // Array names are always upper-cased, unlike constants, which
                                     // are upper-cased only when case-sensitive variables are off.
-                                    l6 = l6.ToUpper();
-                                    if (!CurrentState.Samples.TryAddCounted(l6, tokenElements)) {
-                                        SyntaxError(l1, Position, "Array \"" + l6 + "\" was already defined earlier");
+                                    arrayName = arrayName.ToUpper();
+                                    if (!CurrentState.Samples.TryAddCounted(arrayName, cells)) {
+                                        SyntaxError(nameStart, Position, "Array \"" + arrayName + "\" was already defined earlier");
                                     }
                                     // name and size of the array
-                                    arguments.Add(new Expression(l6, CurrentState.PositionFactory.Create(l1, Position)));
-                                    arguments.Add(new Expression(l5, CurrentState.PositionFactory.Create(l1, Position)));
+                                    arguments.Add(new Expression(arrayName, CurrentState.PositionFactory.Create(nameStart, Position)));
+                                    arguments.Add(new Expression(arraySize, CurrentState.PositionFactory.Create(nameStart, Position)));
                                     // enter statement
                                     InputHandler.Enqueue(new Statement(Keyword.Dim, arguments, CurrentState.PositionFactory.Create(statementStart, Position)));
                                 }
@@ -179,29 +179,29 @@ namespace App {
                             // List is fully populated
                             List<ArrayCell> lValues = new List<ArrayCell>();
                             SkipWhitespace();
-                            l1 = Position;
+                            nameStart = Position;
                             string sVariableName;
                             if (!TryReadKeyword(out sVariableName) || !TryConsumeToken("=")) {
                                 SyntaxError(statementStart, Position, "LIST keyword must be followed by identifier and =");
                                 SkipLine();
                             }
                             else {
-                                int lTemp;
-                                lTemp = Position;
+                                int valuesStart;
+                                valuesStart = Position;
                                 decimal val;
                                 if (!TryReadDistance(out val)) {
-                                    SyntaxError(l1, Position, "LIST statement must have at least one value assigned");
+                                    SyntaxError(nameStart, Position, "LIST statement must have at least one value assigned");
                                     SkipLine();
                                 }
                                 else {
                                     lValues.Add(new ArrayCell(val));
                                     for (;;) {
-                                        int llIdx = Position;
+                                        int commaStart = Position;
                                         if (!TryConsumeToken(",")) {
                                             break;
                                         }
                                         else if (!TryReadDistance(out val)) {
-                                            SyntaxError(llIdx, Position, "LIST statement comma is not followed by value");
+                                            SyntaxError(commaStart, Position, "LIST statement comma is not followed by value");
                                             // A dangling comma still adds a zero cell, so the list
                                             // length matches the number of commas plus one.
                                             // Parsing continues with the next comma instead of
@@ -217,7 +217,7 @@ namespace App {
                                     // is still enqueued. The same holds for DIM, where the Dim
                                     // statement is queued after the duplicate report.
                                     if (!CurrentState.Samples.TryAddCounted(sVariableName, lValues)) {
-                                        SyntaxError(l1, lTemp, "List \"" + sVariableName + "\" was already defined earlier");
+                                        SyntaxError(nameStart, valuesStart, "List \"" + sVariableName + "\" was already defined earlier");
                                     }
 
                                     InputHandler.Enqueue(new Statement(Keyword.List2, sVariableName, lValues, CurrentState.PositionFactory.Create(statementStart, Position)));
@@ -291,11 +291,11 @@ namespace App {
                     }
                 }
                 else {
-                    string sAssumption;
-                    ReadStatement(out sAssumption);
+                    string unrecognizedText;
+                    ReadStatement(out unrecognizedText);
                     // Newlines are flattened so the quoted code fits on one line of the message.
-                    sAssumption = sAssumption.Replace('\n', ' ');
-                    SyntaxError(statementStart, Position, "Unrecognized code in preamble: \"" + sAssumption + "\"");
+                    unrecognizedText = unrecognizedText.Replace('\n', ' ');
+                    SyntaxError(statementStart, Position, "Unrecognized code in preamble: \"" + unrecognizedText + "\"");
                 }
 
                 // A state-set keyword ends the preamble. It is matched like any keyword but gets
@@ -320,17 +320,17 @@ namespace App {
         private string ReadRegisterName() {
             if (TryConsumeToken("s")) {
                 int i = Position - 1;
-                int jump;
-                if (TryReadSignedInteger(out jump)) {
+                int registerNumber;
+                if (TryReadSignedInteger(out registerNumber)) {
                     // Zero and negative numbers after 's' are rejected, and the 's' is given back
                     // to the caller by rewinding.
-                    if (jump <= 0) {
+                    if (registerNumber <= 0) {
                         // s0 is not allowed
                         Position = i;
                         return null;
                     }
                     else {
-                        return "S" + jump.ToString();
+                        return "S" + registerNumber.ToString();
                     }
                 }
                 else {
@@ -340,9 +340,9 @@ namespace App {
             }
             else if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.AllowEnhancedCode) && TryConsumeToken("_")) {
                 int i = Position - 1;
-                string sHover;
-                if (TryReadIdentifier(out sHover)) {
-                    return "_" + sHover;
+                string identifier;
+                if (TryReadIdentifier(out identifier)) {
+                    return "_" + identifier;
                 }
                 else {
                     Position = i;

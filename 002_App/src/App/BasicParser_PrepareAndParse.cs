@@ -142,7 +142,7 @@ namespace App
             bool errorDetected = false;
             Position = 0;
             CurrentState.Timers.ErrorPosition = 0;
-            LastStart = 0;
+            lineCount = 0;
 
             while (Position < SelectedKey.Length)
             {
@@ -153,7 +153,7 @@ namespace App
                     return false;
                 }
                 SkipWhitespaceTracked(false);
-                int pos0 = Position;
+                int directiveStart = Position;
 
                 string token;
                 // The "library" check goes through TryConsume, so unlike the other directives it
@@ -162,11 +162,11 @@ namespace App
                 if (TryConsume("library"))
                 {
                     SkipWhitespaceTracked(false);
-                    int libpos = Position;
+                    int libraryNameStart = Position;
                     string filename;
                     if (!TryReadLibraryName(out filename))
                     {
-                        CurrentState.SetLabel(CurrentState.Store.CreateBlock(libpos, Position), "LIBRARY keyword must be followed by library filename ending in \".LIB\"");
+                        CurrentState.SetLabel(CurrentState.Store.CreateBlock(libraryNameStart, Position), "LIBRARY keyword must be followed by library filename ending in \".LIB\"");
                         errorDetected = true;
                     }
                     else
@@ -183,7 +183,7 @@ namespace App
                                 libText = fileLoader.RetrieveFileFromCache(filename, out errorText);
                                 if (errorText.Length > 0)
                                 {
-                                    CurrentState.SetLabel(CurrentState.Store.CreateBlock(libpos, Position), "Error: \"" + errorText + "\" while attempting to read library file \"" + filename + "\"");
+                                    CurrentState.SetLabel(CurrentState.Store.CreateBlock(libraryNameStart, Position), "Error: \"" + errorText + "\" while attempting to read library file \"" + filename + "\"");
                                     errorDetected = true;
                                     // After a cache error, continue goes on from Position just
                                     // after the library name, so the rest of that line is scanned
@@ -209,12 +209,11 @@ namespace App
                             // span so locations inside it map back to the library file.
                             SelectedKey = SelectedKey.Insert(Position, libText);
                             CurrentState.Store.AddRegion(Position, libText.Length, filename);
-                            SourceLocation erLIB = CurrentState.Store.CreateBlock(pos0, Position);
-                            CurrentState.Triggers.SetTokenAttributes(erLIB, HighlightKind.Library, "Specifies file containing macro definitions");
+                            CurrentState.Triggers.SetTokenAttributes(CurrentState.Store.CreateBlock(directiveStart, Position), HighlightKind.Library, "Specifies file containing macro definitions");
                         }
                         catch (Exception ex)
                         {
-                            CurrentState.SetLabel(CurrentState.Store.CreateBlock(libpos, Position), "Error: \"" + ex.Message + "\" while attempting to read library file \"" + filename + "\"");
+                            CurrentState.SetLabel(CurrentState.Store.CreateBlock(libraryNameStart, Position), "Error: \"" + ex.Message + "\" while attempting to read library file \"" + filename + "\"");
                             errorDetected = true;
                         }
                     }
@@ -222,50 +221,49 @@ namespace App
                 else if (TryConsumeToken("DefineMacro"))
                 {
                     SkipWhitespaceTracked(false);
-                    int pos1 = Position;
+                    int macroNameStart = Position;
 
                     if (!TryReadIdentifier(out token))
                     {
-                        CurrentState.SetLabel(pos0, Position, "DEFINEMACRO keyword must be followed by identifier.");
+                        CurrentState.SetLabel(directiveStart, Position, "DEFINEMACRO keyword must be followed by identifier.");
                         errorDetected = true;
                     }
                     else
                     {
-                        int pos2 = Position;
+                        int macroNameEnd = Position;
                         if (!TryConsumeToken("="))
                         {
-                            CurrentState.SetLabel(pos0, Position, "DEFINEMACRO identifier must be followed by \"=\" sign.");
+                            CurrentState.SetLabel(directiveStart, Position, "DEFINEMACRO identifier must be followed by \"=\" sign.");
                             errorDetected = true;
                         }
                         else if (!TryConsumeToken("{"))
                         {
-                            CurrentState.SetLabel(pos0, Position, "DEFINEMACRO identifier must be followd by definition within curly braces: { and }");
+                            CurrentState.SetLabel(directiveStart, Position, "DEFINEMACRO identifier must be followd by definition within curly braces: { and }");
                             errorDetected = true;
                         }
                         else
                         {
-                            int pos3 = Position;
+                            int bodyStart = Position;
                             string definition;
                             // The body may span several lines. When case sensitivity is off,
                             // ReadUntil returns it in upper case.
                             if (!ReadUntil('}', out definition, true))
                             {
-                                CurrentState.SetLabel(pos0, Position, "DEFINEMACRO identifier must be followd by definition within curly braces: { and }");
+                                CurrentState.SetLabel(directiveStart, Position, "DEFINEMACRO identifier must be followd by definition within curly braces: { and }");
                                 errorDetected = true;
                             }
                             else if (macroDefinitions.ContainsKey(token))
                             {
-                                CurrentState.SetLabel(pos0, Position, "Macro name \"" + token + "\" already exists");
+                                CurrentState.SetLabel(directiveStart, Position, "Macro name \"" + token + "\" already exists");
                                 errorDetected = true;
                             }
                             else
                             {
                                 // The macro keeps the file name and column where its body starts,
                                 // so errors in expanded text can point back to the definition.
-                                SourceLocation erDef = CurrentState.Store.LocationAt(pos3);
-                                macroDefinitions.Add(token, new MacroDefinition(definition, erDef.Name, erDef.Column));
-                                SourceLocation erId = CurrentState.Store.CreateBlock(pos1, pos2);
-                                CurrentState.Triggers.SetTokenAttributes(erId, HighlightKind.MacroName, "Macro name \"" + token + "\"");
+                                SourceLocation bodyLocation = CurrentState.Store.LocationAt(bodyStart);
+                                macroDefinitions.Add(token, new MacroDefinition(definition, bodyLocation.Name, bodyLocation.Column));
+                                CurrentState.Triggers.SetTokenAttributes(CurrentState.Store.CreateBlock(macroNameStart, macroNameEnd), HighlightKind.MacroName, "Macro name \"" + token + "\"");
                             }
                         }
                     }
@@ -274,17 +272,17 @@ namespace App
                 else if (TryConsumeToken("%"))
                 { // read macro expansion b/w % signs
                     // Back up one so the error and highlight span include the opening '%'.
-                    pos0 = Position - 1;
+                    directiveStart = Position - 1;
                     if (!ReadUntil('%', out token, true))
                     {
-                        CurrentState.SetLabel(pos0, Position, "% must be followed by macro name and closing %");
+                        CurrentState.SetLabel(directiveStart, Position, "% must be followed by macro name and closing %");
                     }
                     // If no closing '%' is found, token is empty and the lookup below fails as
                     // well, so the "not previously defined" label replaces the one above.
                     if (!macroDefinitions.ContainsKey(token))
                     {
-                        CurrentState.Timers.ErrorPosition = pos0;
-                        CurrentState.SetLabel(pos0, Position, "Macro \"" + token + "\" was not previously defined.  It must be defined using DEFINEMACRO.");
+                        CurrentState.Timers.ErrorPosition = directiveStart;
+                        CurrentState.SetLabel(directiveStart, Position, "Macro \"" + token + "\" was not previously defined.  It must be defined using DEFINEMACRO.");
                     }
                     else
                     {
@@ -293,8 +291,7 @@ namespace App
                         // next and any nested %name% or directives in it are expanded too.
                         SelectedKey = SelectedKey.Insert(Position, md.Text);
                         CurrentState.Store.AddMacroRegion(Position, md.Text.Length, md.Kind, md.Position, 0);
-                        SourceLocation erLib = CurrentState.Store.CreateBlock(pos0, Position);
-                        CurrentState.Triggers.SetTokenAttributes(erLib, HighlightKind.MacroExpansion, "Macro - this text will be replaced by macro definition from file \"" + md.Kind + "\"", md);
+                        CurrentState.Triggers.SetTokenAttributes(CurrentState.Store.CreateBlock(directiveStart, Position), HighlightKind.MacroExpansion, "Macro - this text will be replaced by macro definition from file \"" + md.Kind + "\"", md);
                         // md is a MacroDefinition object containing the definition of the macro
                     }
                 }
@@ -332,27 +329,27 @@ namespace App
         }
 
         /// <summary>
-        /// Reads up to the next identifer character and moves Position just past it. With multiLine
+        /// Reads up to the next terminator character and moves Position just past it. With multiLine
         /// false the search stops at the next newline. If the text at Position is a newline or no
         /// newline follows, the search runs to the end of the text.
         /// </summary>
-        private bool ReadUntil(char identifer, out string token, bool multiLine = true)
+        private bool ReadUntil(char terminator, out string token, bool multiLine = true)
         {
             int posEnd;
             if (multiLine)
             {
-                posEnd = SelectedKey.IndexOf(identifer, Position);
+                posEnd = SelectedKey.IndexOf(terminator, Position);
             }
             else
             {
                 int posEoln = SelectedKey.IndexOf('\n', Position);
                 if (posEoln > Position)
                 {
-                    posEnd = SelectedKey.IndexOf(identifer, Position, posEoln - Position);
+                    posEnd = SelectedKey.IndexOf(terminator, Position, posEoln - Position);
                 }
                 else
                 {
-                    posEnd = SelectedKey.IndexOf(identifer, Position);
+                    posEnd = SelectedKey.IndexOf(terminator, Position);
                 }
             }
             if (posEnd < 0)

@@ -18,10 +18,10 @@ public partial class BoxState
         // "2.5 MB".
         if (dataStructures.WriteFileSize < 1000000) { s = "file size " + (dataStructures.WriteFileSize / 1000).ToString() + " kB"; }
         else { s = "file size " + ((double)dataStructures.WriteFileSize / 1000000.0).ToString("F1") + " MB"; }
-        if (previousStructures != null && previousStructures.IsOpenForWriting())
+        if (rawDataStructures != null && rawDataStructures.IsOpenForWriting())
         {
-            if (previousStructures.WriteFileSize < 1000000) { s += ", raw file size " + (previousStructures.WriteFileSize / 1000).ToString() + " kB"; }
-            else { s += ", raw file size " + ((double)previousStructures.WriteFileSize / 1000000.0).ToString("F1") + " MB"; }
+            if (rawDataStructures.WriteFileSize < 1000000) { s += ", raw file size " + (rawDataStructures.WriteFileSize / 1000).ToString() + " kB"; }
+            else { s += ", raw file size " + ((double)rawDataStructures.WriteFileSize / 1000000.0).ToString("F1") + " MB"; }
         }
         // Only the first native file is checked for being open. Files must hold at least one
         // element, or indexing it throws.
@@ -54,9 +54,9 @@ public partial class BoxState
         catch { }
         try
         {
-            if (previousStructures != null)
+            if (rawDataStructures != null)
             {
-                previousStructures.ReWriteHeaderForCurrentlyOpenFile(true, null);
+                rawDataStructures.ReWriteHeaderForCurrentlyOpenFile(true, null);
             }
         }
         catch { }
@@ -163,24 +163,24 @@ public partial class BoxState
     private bool WriteContinuousRecords()
     {
         // Get the data structure
-        ClassLibraryShared.DataStructuresBase dbOut = GetPrimaryFile();
-        ClassLibraryShared.DataStructuresBase dbOut2 = GetSecondaryFile();
+        ClassLibraryShared.DataStructuresBase primaryFile = GetPrimaryFile();
+        ClassLibraryShared.DataStructuresBase secondaryFile = GetSecondaryFile();
 
         // Get the next batch to write
-        short[] sVlX = null, sVlY = null;
-        long s0 = 0;
-        int numr = 0;
+        short[] xValues = null, yValues = null;
+        long bucketStart = 0;
+        int sampleCount = 0;
         // Drains every completed bucket, not only one, so the queue is empty after each call.
-        while (Summary.TryDequeue(ref s0, ref sVlX, ref sVlY, ref numr))
+        while (Summary.TryDequeue(ref bucketStart, ref xValues, ref yValues, ref sampleCount))
         {
             // Write out the data to the file
-            dbOut.WriteContinuousRawData((short)(trackerCount + 1), s0, sVlX, (int)(short)numr, (short)0, (short)512);
-            dbOut.WriteContinuousRawData((short)(trackerCount + 2), s0, sVlY, (int)(short)numr, (short)0, (short)512);
+            primaryFile.WriteContinuousRawData((short)(spikeVideoChannelOffset + 1), bucketStart, xValues, sampleCount, (short)0, ClassLibraryShared.DataStructuresBase.MAX_SLOW_BLOCK_SAMPLES);
+            primaryFile.WriteContinuousRawData((short)(spikeVideoChannelOffset + 2), bucketStart, yValues, sampleCount, (short)0, ClassLibraryShared.DataStructuresBase.MAX_SLOW_BLOCK_SAMPLES);
 
-            if (dbOut2 != null)
+            if (secondaryFile != null)
             {
-                dbOut2.WriteContinuousRawData((short)(lastFrame + 1), s0, sVlX, (int)(short)numr, (short)0, (short)512);
-                dbOut2.WriteContinuousRawData((short)(lastFrame + 2), s0, sVlY, (int)(short)numr, (short)0, (short)512);
+                secondaryFile.WriteContinuousRawData((short)(rawVideoChannelOffset + 1), bucketStart, xValues, sampleCount, (short)0, ClassLibraryShared.DataStructuresBase.MAX_SLOW_BLOCK_SAMPLES);
+                secondaryFile.WriteContinuousRawData((short)(rawVideoChannelOffset + 2), bucketStart, yValues, sampleCount, (short)0, ClassLibraryShared.DataStructuresBase.MAX_SLOW_BLOCK_SAMPLES);
             }
         }
 
@@ -195,7 +195,7 @@ public partial class BoxState
 
     public ClassLibraryShared.DataStructuresBase GetSecondaryFile()
     {
-        return previousStructures;
+        return rawDataStructures;
     }
 
     public void ResetSampleCount()
@@ -318,14 +318,14 @@ public partial class BoxState
             if (path == null || path.Length == 0) { path = FilePath; }
 
             // Add underscores until we find a free file name
-            string s2 = System.IO.Path.GetFileNameWithoutExtension(path);
+            string baseName = System.IO.Path.GetFileNameWithoutExtension(path);
             // Each candidate name is the bare file name plus underscores and the extension,
             // in the original directory. For example, if "run.txt" exists, the next try is
             // "run_" followed by the extension.
             while (System.IO.File.Exists(path))
             {
-                s2 += "_";
-                path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path), s2 + extension);
+                baseName += "_";
+                path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path), baseName + extension);
             }
 
             // Close the old stream if there is one

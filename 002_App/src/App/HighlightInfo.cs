@@ -38,12 +38,12 @@ namespace App
                 string ErrorTextClean = ErrorText.Replace('\n', ' '); // get rid of newlines
 
                 // Only Error and Warning are counted. Any other level is still stored and reported
-                // but changes neither counter. columnOffset holds the warning count that
+                // but changes neither counter. warningCount holds the warning count that
                 // GetWarningCount returns.
                 switch (ErrorType)
                 {
                     case ExportFormats.Error: errorCount++; break;
-                    case ExportFormats.Warning: columnOffset++; break;
+                    case ExportFormats.Warning: warningCount++; break;
                 }
 
                 // A null location is reported as unknown and then replaced by a default
@@ -71,7 +71,7 @@ namespace App
                 // The counters are taken over from c's own counters rather than recounted from its
                 // entries. c's Report text is not copied.
                 errorCount += c.GetErrorCount();
-                columnOffset += c.GetWarningCount();
+                warningCount += c.GetWarningCount();
                 AddRange(c);
             }
 
@@ -82,22 +82,22 @@ namespace App
             /// <returns>The error; NULL if there is no such error.</returns>
             public Diagnostic FindByIndex(int index)
             {
-                // ColCounter is the position in the whole list, while ErrorLine counts only the
+                // listIndex is the position in the whole list, while errorsPassed counts only the
                 // errors passed so far. With levels [Warning, Error, Error], index 1 skips the
                 // warning and the first error and returns the entry at position 2.
-                int ColCounter = 0;
-                int ErrorLine = 0;
+                int listIndex = 0;
+                int errorsPassed = 0;
                 foreach (Diagnostic x in this)
                 {
                     // Non-error entries never match, so a negative index or an index at or above
                     // the error count returns null.
-                    if (index == ErrorLine && x.Level == ExportFormats.Error)
-                        return (base[ColCounter]);
+                    if (index == errorsPassed && x.Level == ExportFormats.Error)
+                        return (base[listIndex]);
 
-                    ColCounter++;
+                    listIndex++;
 
                     if (x.Level == ExportFormats.Error)
-                        ErrorLine++;
+                        errorsPassed++;
                 }
                 return (null);
             }
@@ -113,7 +113,7 @@ namespace App
                 base.Clear();
                 Report = "";
                 errorCount = 0;
-                columnOffset = 0;
+                warningCount = 0;
             }
 
             /// <summary>
@@ -154,7 +154,7 @@ namespace App
             /// <returns>The number of warnings.</returns>
             public int GetWarningCount()
             {
-                return columnOffset;
+                return warningCount;
             }
         }
 
@@ -238,9 +238,9 @@ namespace App
             /// The stored value is later passed as the line argument of ResolveRange in
             /// AddHighlightAt. Until it is set it is 0.
             /// </summary>
-            public void SetBaseOffset(int RefInt)
+            public void SetBaseOffset(int offset)
             {
-                this.baseOffset = RefInt;
+                this.baseOffset = offset;
             }
 
             public void AddHighlight(SourceLocation Location, HighlightKind Type, string Desc)
@@ -370,8 +370,7 @@ namespace App
             {
                 // Enumerates KeyValuePair<T, string> entries of the labels only, not the
                 // descriptions.
-                IEnumerator e = labels.GetEnumerator();
-                return e;
+                return labels.GetEnumerator();
             }
         }
 
@@ -439,8 +438,7 @@ namespace App
             public IEnumerator GetEnumerator()
             {
                 // Enumerates KeyValuePair<Keyword, string> entries of the display names only.
-                IEnumerator e = displayNames.GetEnumerator();
-                return e;
+                return displayNames.GetEnumerator();
             }
         }
 

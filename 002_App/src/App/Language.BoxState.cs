@@ -77,8 +77,8 @@ namespace App
             protected string FileExtension = "";
             private StringBuilder pendingText = new StringBuilder();
             public FTDevices Devices;
-            private int trackerCount;
-            private int lastFrame;
+            private int spikeVideoChannelOffset;
+            private int rawVideoChannelOffset;
             private BoxID thisBoxId;
             private int thisBoxIndex;
             /// <summary>
@@ -97,7 +97,7 @@ namespace App
                 get { return thisBoxIndex; }
                 private set { thisBoxIndex = value; }
             }
-            private DataStructuresBase dataStructures, previousStructures;
+            private DataStructuresBase dataStructures, rawDataStructures;
             public FileBase[] Files;
 
             /// <summary>

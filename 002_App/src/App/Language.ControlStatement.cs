@@ -375,7 +375,7 @@ namespace App {
 
       public partial class DiagnosticCollection : List<Diagnostic> {
         public Int32 CurrentLine;
-        private Int32 errorCount, columnOffset;
+        private Int32 errorCount, warningCount;
         public String Report = "";
 
         public Boolean IsSorted = true;

@@ -14,18 +14,18 @@ namespace App
 			public bool ValidateEntries(BoxState box, out bool foundAssignment, ref string error)
 			{
 				foundAssignment = false;
-				foreach (Statement ci in Statements)
+				foreach (Statement statement in Statements)
 				{
 					string message;
 					int line;
-					if (!ci.Execute(box, out message, out line))
+					if (!statement.Execute(box, out message, out line))
 					{
 						// Assumes a failed statement has left at least one timer on the box; an
 						// empty timer list throws here.
 						error = box.Timers[0].Message;
 						return false;
 					}
-					if (ci.IsAssignment())
+					if (statement.IsAssignment())
 					{
 						foundAssignment = true;
 					}
@@ -75,12 +75,12 @@ namespace App
 			{
 				// Joins the instructions with no separator, so an empty list gives an empty
 				// string.
-				string ret = "";
+				string text = "";
 				foreach (var action in this.Instructions)
 				{
-					ret += action.ToString();
+					text += action.ToString();
 				}
-				return ret;
+				return text;
 			}
 		}
 

@@ -68,13 +68,13 @@ namespace App
                     case Channel.Array:
                         if (!state.Samples.ContainsKey(Name))
                             return false;
-                        List<ArrayCell> VarList = state.Samples[Name];
+                        List<ArrayCell> cells = state.Samples[Name];
                         // The subscript is truncated toward zero by the cast, so 2.9 addresses
                         // cell 2. A value outside 0 to Count-1 throws even in trace mode.
-                        int v1 = (int)(Operands[0].Evaluate(state));
-                        if ((v1 < 0) || (v1 >= VarList.Count))
-                            throw (new Exception("subscript value " + v1 + " for array \"" + Name + "\" is outside allowed range 0 - " + (VarList.Count - 1)));
-                        VarList[v1].Value = value;
+                        int subscript = (int)(Operands[0].Evaluate(state));
+                        if ((subscript < 0) || (subscript >= cells.Count))
+                            throw (new Exception("subscript value " + subscript + " for array \"" + Name + "\" is outside allowed range 0 - " + (cells.Count - 1)));
+                        cells[subscript].Value = value;
                         state.Verbose = true;
                         return true;
                     default:
@@ -120,9 +120,9 @@ namespace App
                             index = 0;
                             return false;
                         }
-                        List<ArrayCell> VarList = state.Samples[Name];
+                        List<ArrayCell> cells = state.Samples[Name];
                         arrayName = Name;
-                        if ((index < 0) || (index >= VarList.Count))
+                        if ((index < 0) || (index >= cells.Count))
                         {
                             // In trace mode index is forced to 0 and the range message is labelled
                             // only if the subscript expression read no stored values. Outside
@@ -132,7 +132,7 @@ namespace App
                             {
                                 if (state.echoToConsole)
                                 {
-                                    state.SetLabel(Operands[0].Origin, "Array subscript " + index + " is outside allowable range 0 - " + (VarList.Count - 1));
+                                    state.SetLabel(Operands[0].Origin, "Array subscript " + index + " is outside allowable range 0 - " + (cells.Count - 1));
                                     index = 0;
                                     return false;
                                 }
@@ -142,7 +142,7 @@ namespace App
                                     return false;
                                 }
                             }
-                            state.SetLabel(Operands[0].Origin, "Subscript value " + index + " for array \"" + Name + "\" is outside allowable range 0 - " + (VarList.Count - 1));
+                            state.SetLabel(Operands[0].Origin, "Subscript value " + index + " for array \"" + Name + "\" is outside allowable range 0 - " + (cells.Count - 1));
                             return false;
                         }
                         return true;
@@ -164,8 +164,7 @@ namespace App
                 // EvaluateCore. Callers such as TryResolveIndex read it afterwards to tell whether
                 // the expression touched any stored value.
                 state.echoToConsole = true;
-                decimal result = EvaluateCore(state);
-                return result;
+                return EvaluateCore(state);
             }
             private decimal EvaluateCore(BoxState state)
             {
@@ -179,10 +178,10 @@ namespace App
                         return Operands[0].EvaluateCore(state) * Operands[1].EvaluateCore(state);
                     case Operator.Divide2:
                         {
-                            decimal tmp = Operands[1].EvaluateCore(state);
+                            decimal divisor = Operands[1].EvaluateCore(state);
                             // In trace mode a zero divisor gives 0 instead of stopping the run, so
                             // tracing can continue past it.
-                            if (tmp == 0.0M) //Operands[1] is 0
+                            if (divisor == 0.0M) //Operands[1] is 0
                             {
                                 if (state.Trace)
                                     return 0.0M;
@@ -257,7 +256,7 @@ namespace App
                                     throw (new Exception("Variable " + Name + " but no statement assigns a value to it"));
                             case Channel.Array:
                                 state.echoToConsole = true;
-                                int v1 = (int)(Operands[0].EvaluateCore(state));
+                                int subscript = (int)(Operands[0].EvaluateCore(state));
                                 // The subscript was just evaluated with the flag set to true. Any
                                 // plain variable or array read inside it clears the flag, so an
                                 // out-of-range warning is labelled in trace mode only when the
@@ -265,25 +264,25 @@ namespace App
                                 // arithmetic.
                                 bool errorIfSubscriptIsOutOfRange = state.echoToConsole;
                                 state.echoToConsole = false;
-                                List<ArrayCell> VarList;
-                                if (state.Samples.TryGetValueCounted(Name, out VarList))
+                                List<ArrayCell> cells;
+                                if (state.Samples.TryGetValueCounted(Name, out cells))
                                 {
-                                    if ((v1 >= VarList.Count) || (v1 < 0))
+                                    if ((subscript >= cells.Count) || (subscript < 0))
                                     {
                                         if (state.Trace)
                                         {
                                             if (errorIfSubscriptIsOutOfRange)
                                             {
-                                                state.SetLabel(Operands[0].Origin, "Array subscript " + v1 + " is outside bounds 0 - " + (VarList.Count - 1));
+                                                state.SetLabel(Operands[0].Origin, "Array subscript " + subscript + " is outside bounds 0 - " + (cells.Count - 1));
                                                 return 0.0M;
                                             }
                                             return 0.0M;
                                         }
                                         else
-                                            throw (new Exception("Array subscript " + v1 + " is outside bounds 0 - " + (VarList.Count - 1)));
+                                            throw (new Exception("Array subscript " + subscript + " is outside bounds 0 - " + (cells.Count - 1)));
                                     }
                                     state.echoToConsole = false;
-                                    return VarList[v1].Value;
+                                    return cells[subscript].Value;
                                 }
                                 else
                                 {

@@ -32,7 +32,7 @@ namespace App
                 // Writer references are cleared first so nothing from an earlier session is
                 // reused. RecordEvent and Flush2 skip whichever writers are null.
                 dataStructures = null;
-                previousStructures = null;
+                rawDataStructures = null;
                 Files = null;
 
                 // get saving options
@@ -138,30 +138,30 @@ namespace App
                     Notes = fileNameBase + "_raw." + FileExtension;
                     // The raw writer exists only when raw data is wanted. RecordEvent and Flush2
                     // rely on it being null otherwise.
-                    previousStructures = new DataFilesPlexon(null);
+                    rawDataStructures = new DataFilesPlexon(null);
                 }
                 else
                 {
                     Notes = "";
                 }
 
-                ChannelInfo bc;
+                ChannelInfo channelInfo;
 
                 // now if enabled, create native streams writers - one stream per basestation.
                 if (saveNativeStreams)
                 {
-                    bc = ChannelHub.AppSession.Devices[ThisBoxIndex];
+                    channelInfo = ChannelHub.AppSession.Devices[ThisBoxIndex];
                     // A box that isn't a discovery configuration gets no native streams, even when
                     // the shared state reports that it uses them.
-                    if (!bc.IsDiscoveryBoxConfiguration())
+                    if (!channelInfo.IsDiscoveryBoxConfiguration())
                     {
                         Notes = "";
                         saveNativeStreams = false;
                     }
                     else
                     {
-                        Files = new FileBase[bc.NumberOfAdcCardsInBox];
-                        for (Int32 stream = 0; stream < bc.NumberOfAdcCardsInBox; stream++)
+                        Files = new FileBase[channelInfo.NumberOfAdcCardsInBox];
+                        for (Int32 stream = 0; stream < channelInfo.NumberOfAdcCardsInBox; stream++)
                         {
                             // One file per ADC card, numbered from 1: "_native1.dat",
                             // "_native2.dat", and so on.
@@ -210,11 +210,11 @@ namespace App
                 // device info for all file types
                 if (setupCollection != null)
                 {
-                    bc = ChannelHub.AppSession.Devices[ThisBoxIndex];
+                    channelInfo = ChannelHub.AppSession.Devices[ThisBoxIndex];
                 }
                 else
                 {
-                    bc = null;
+                    channelInfo = null;
                 }
 
                 // two extra continuous channels hold the X and Y video tracking positions
@@ -249,30 +249,30 @@ namespace App
 
                         // A mismatch only warns. Headers are still written with the counted
                         // channels.
-                        if (numChans != bc.Buffers.ChannelCount)
+                        if (numChans != channelInfo.Buffers.ChannelCount)
                         {
                             MessageBox.Show("Number of active channels " + numChans + " does not equal setting in configuration object, " +
-                                bc.Buffers.ChannelCount + ".  Something is very wrong - please contact support@vendor.example");
+                                channelInfo.Buffers.ChannelCount + ".  Something is very wrong - please contact support@vendor.example");
                         }
 
 
                         // 3.  write MAIN HEADER for spike file
-                        string creator = bc.DevInfo.ProductIDString + "\t" + sessionFileTime.ToString("yyyy-MM-dd HH:mm:ss.fff");  // create/modify time info
+                        string creator = channelInfo.DevInfo.ProductIDString + "\t" + sessionFileTime.ToString("yyyy-MM-dd HH:mm:ss.fff");  // create/modify time info
 
                         // Half the ADC sample rate times 1000. For example, an AdcSampleRate of 40
                         // gives 20000.
-                        int timestampPrecisionUs = (int)((bc.DevInfo.AdcSampleRate / 2f) * 1000);
+                        int timestampPrecisionUs = (int)((channelInfo.DevInfo.AdcSampleRate / 2f) * 1000);
 
 
                         // Each saved channel has one LFP and one filtered continuous channel, plus
                         // two channels for video X/Y. For example, 16 channels with tracking gives
                         // 34 continuous channels.
-                        dataStructures.WriteHeader(new DataFilesPlexon.PlxFileHeader(bc.SampleRateHz,
+                        dataStructures.WriteHeader(new DataFilesPlexon.PlxFileHeader(channelInfo.SampleRateHz,
                                                                       numChans, numberEvents, numChans * 2 + videoTrackChannels,
-                                                                      bc.Sampling.AnalogSamples, bc.Sampling.AlignmentSampleNumber,
-                                                                      (byte)16, (ushort)(timestampPrecisionUs / bc.DevInfo.PpolTimestampResolutionMicroseconds),
-                                                                      (ushort)(timestampPrecisionUs), (ushort)bc.SampleFrequencyHz,
-                                                                      (byte)(bc.DisplayScaleFactorBits - bc.DevInfo.SaveFileOvervoltageBits), (byte)setupCollection.ChannelStride[ThisBoxIndex],
+                                                                      channelInfo.Sampling.AnalogSamples, channelInfo.Sampling.AlignmentSampleNumber,
+                                                                      (byte)16, (ushort)(timestampPrecisionUs / channelInfo.DevInfo.PpolTimestampResolutionMicroseconds),
+                                                                      (ushort)(timestampPrecisionUs), (ushort)channelInfo.SampleFrequencyHz,
+                                                                      (byte)(channelInfo.DisplayScaleFactorBits - channelInfo.DevInfo.SaveFileOvervoltageBits), (byte)setupCollection.ChannelStride[ThisBoxIndex],
                                                                       creator, sessionFileTime), new FileBase.SelectiveSaveParameters());
 
 
@@ -287,7 +287,7 @@ namespace App
                                 // gaps stay visible.
                                 dataStructures.WriteSpikeChannelHeader(new DataFilesPlexon.PlxSpikeChanHeader("Spike" + (channelNo + 1).ToString(), channelNo + 1,
                                      (int)thisCh.DaqGain,
-                                     (int)(((SortInformationGeneric)thisCh).ThresholdVoltage * bc.ScaleFactor(thisCh)),
+                                     (int)(((SortInformationGeneric)thisCh).ThresholdVoltage * channelInfo.ScaleFactor(thisCh)),
                                       null, setupCollection.GetReferenceChannel(thisCh) + 1));
                             }
                         }                    
@@ -326,7 +326,7 @@ namespace App
                         // LFP channels take numbers 1..chanCount. The filtered channels below take
                         // chanCount+1..2*chanCount. For example, with 16 channels the filtered
                         // ones are 17..32.
-                        int chanCount = bc.Buffers.ChannelCount;
+                        int chanCount = channelInfo.Buffers.ChannelCount;
                         for (int channelNo = 0; channelNo < chanCount; channelNo++)
                         {
                             var thisCh = setupCollection.VirtualUnits[ThisBoxIndex][channelNo];
@@ -334,7 +334,7 @@ namespace App
                             {
                                 dataStructures.WriteContinuousChannelHeader(new DataFilesPlexon.PlxContinuousChannelHeader("LFP" + (channelNo + 1).ToString(),
                                                                                                                         channelNo + 1,
-                                                                                                                    bc.LfpSampleRateHz, (int)thisCh.DaqGain, (int)bc.SampleFrequencyHz));
+                                                                                                                    channelInfo.LfpSampleRateHz, (int)thisCh.DaqGain, (int)channelInfo.SampleFrequencyHz));
 
                             }
                         }
@@ -349,7 +349,7 @@ namespace App
 
                         Int32 numFilterSavedChannels = 0;
                         // The filtered gain is scaled by the timestamp resolution.
-                        int smp = bc.DevInfo.PpolTimestampResolutionMicroseconds;
+                        int timestampResolution = channelInfo.DevInfo.PpolTimestampResolutionMicroseconds;
                         for (int adcChannel = 0; adcChannel < chanCount; adcChannel++)
                         {
                             var thisCh = setupCollection.VirtualUnits[ThisBoxIndex][adcChannel];
@@ -357,7 +357,7 @@ namespace App
                             {
                                 dataStructures.WriteContinuousChannelHeader(new DataFilesPlexon.PlxContinuousChannelHeader(sampleNamer + (adcChannel + 1).ToString(),
                                                                                                                         chanCount + adcChannel + 1,
-                                                                                                                    bc.SampleRateHz, (int)thisCh.DaqGain * smp, (int)bc.SampleFrequencyHz));
+                                                                                                                    channelInfo.SampleRateHz, (int)thisCh.DaqGain * timestampResolution, (int)channelInfo.SampleFrequencyHz));
 
                                 if (thisCh.RecordAllFilteredSamples)
                                 {
@@ -376,11 +376,11 @@ namespace App
                     if (recordVideoTracking)
                     {
                         // write video tracking headers
-                        trackerCount = 2 * numChans; 
+                        spikeVideoChannelOffset = 2 * numChans; 
                         for (Int32 trackCh = 0; trackCh < videoTrackChannels; trackCh++)
                         {
                             dataStructures.WriteContinuousChannelHeader(new DataFilesPlexon.PlxContinuousChannelHeader("VideoTrack" + (trackCh == 0 ? "X" : "Y"),
-                                                                                                                    trackerCount + trackCh + 1,
+                                                                                                                    spikeVideoChannelOffset + trackCh + 1,
                                                                                                                     Summary.BucketWidth, 1, 1));
                         }
 
@@ -448,14 +448,14 @@ namespace App
 
                         // The short-circuit means the raw file is never opened when raw saving was
                         // turned off above.
-                        if (saveRawData && previousStructures.OpenForWriting(Notes, false, true, fileFormat))
+                        if (saveRawData && rawDataStructures.OpenForWriting(Notes, false, true, fileFormat))
                         {
                             // get number of unique event types.
                             Int32 numberEvents = EventNames.HighestDefinedEventNumber;
 
                             // count number of channels to save
                             int numChans = 0;
-                            for (int channelNo = 0; channelNo < bc.Buffers.ChannelCount; channelNo++)
+                            for (int channelNo = 0; channelNo < channelInfo.Buffers.ChannelCount; channelNo++)
                             {
                                 if (setupCollection.VirtualUnits[ThisBoxIndex][channelNo] != null)
                                     numChans++;
@@ -464,17 +464,17 @@ namespace App
 
                             // Same precision as the spike file, so both files agree on timestamp
                             // units.
-                            int timestampPrecisionUs = (int)((bc.DevInfo.AdcSampleRate / 2f) * 1000);
+                            int timestampPrecisionUs = (int)((channelInfo.DevInfo.AdcSampleRate / 2f) * 1000);
 
 
 
                             // write MAIN HEADER
-                            previousStructures.WriteHeader(new DataFilesPlexon.PlxFileHeader(bc.SampleRateHz,
+                            rawDataStructures.WriteHeader(new DataFilesPlexon.PlxFileHeader(channelInfo.SampleRateHz,
                                                                             0, numberEvents, numChans + videoTrackChannels,
-                                                                            bc.Buffers.SpikeWindowSamples, bc.Buffers.PreSpikeWindowSamples,
-                                                                            (byte)16, (ushort)(timestampPrecisionUs / bc.DevInfo.PpolTimestampResolutionMicroseconds),
-                                                                            (ushort)(timestampPrecisionUs), (ushort)bc.SampleFrequencyHz,
-                                                                            (byte)(bc.DisplayScaleFactorBits - bc.DevInfo.SaveFileOvervoltageBits), (byte)setupCollection.ChannelStride[ThisBoxIndex],
+                                                                            channelInfo.Buffers.SpikeWindowSamples, channelInfo.Buffers.PreSpikeWindowSamples,
+                                                                            (byte)16, (ushort)(timestampPrecisionUs / channelInfo.DevInfo.PpolTimestampResolutionMicroseconds),
+                                                                            (ushort)(timestampPrecisionUs), (ushort)channelInfo.SampleFrequencyHz,
+                                                                            (byte)(channelInfo.DisplayScaleFactorBits - channelInfo.DevInfo.SaveFileOvervoltageBits), (byte)setupCollection.ChannelStride[ThisBoxIndex],
                                                                             "", sessionFileTime), null);
 
                             // write HEADERS FOR EVENTS
@@ -482,24 +482,24 @@ namespace App
                             {
                                 if (evn < EventNames.HighestDefinedEventNumber)
                                 {
-                                    previousStructures.WriteEventHeader(new DataStructuresBase.EventHeader(EventNames.EventNameArray[evn].ToString(), evn));
+                                    rawDataStructures.WriteEventHeader(new DataStructuresBase.EventHeader(EventNames.EventNameArray[evn].ToString(), evn));
                                 }
                                 else // if these events were never defined as particular TLL conditions, then just call them "UserEvent" + number. 
                                 {
-                                    previousStructures.WriteEventHeader(new DataStructuresBase.EventHeader("UserEvent" + evn.ToString(), evn));
+                                    rawDataStructures.WriteEventHeader(new DataStructuresBase.EventHeader("UserEvent" + evn.ToString(), evn));
                                 }
                             }
 
 
                             // write HEADERS FOR RAW DATA CHANNELS
 
-                            for (int channelNo = 0; channelNo < bc.Buffers.ChannelCount; channelNo++)
+                            for (int channelNo = 0; channelNo < channelInfo.Buffers.ChannelCount; channelNo++)
                             {
                                 var thisCh = setupCollection.VirtualUnits[ThisBoxIndex][channelNo];
                                 if (thisCh != null)
                                 {
-                                    previousStructures.WriteContinuousChannelHeader(new DataFilesPlexon.PlxContinuousChannelHeader("Raw" + (channelNo + 1).ToString(), channelNo + 1,
-                                                                                                                                bc.SampleRateHz,
+                                    rawDataStructures.WriteContinuousChannelHeader(new DataFilesPlexon.PlxContinuousChannelHeader("Raw" + (channelNo + 1).ToString(), channelNo + 1,
+                                                                                                                                channelInfo.SampleRateHz,
                                                                                                                                 (int)thisCh.DaqGain, 1));
                                 }
                             }
@@ -508,23 +508,23 @@ namespace App
                             {
                                 // In the raw file, video channels follow directly after the raw
                                 // channels. For example, with 16 channels they are 17 and 18.
-                                lastFrame = numChans;
+                                rawVideoChannelOffset = numChans;
                                 for (Int32 trackCh = 0; trackCh < videoTrackChannels; trackCh++)
                                 {
-                                    previousStructures.WriteContinuousChannelHeader(new DataFilesPlexon.PlxContinuousChannelHeader("VideoTrack" + (trackCh == 0 ? "X" : "Y"),
-                                                                                                                            lastFrame + trackCh + 1,
+                                    rawDataStructures.WriteContinuousChannelHeader(new DataFilesPlexon.PlxContinuousChannelHeader("VideoTrack" + (trackCh == 0 ? "X" : "Y"),
+                                                                                                                            rawVideoChannelOffset + trackCh + 1,
                                                                                                                             Summary.BucketWidth, 1, 1));
                                 }
                             }
-                            lastFrame = numChans;
-                            previousStructures.SignalHeadersFinished();
+                            rawVideoChannelOffset = numChans;
+                            rawDataStructures.SignalHeadersFinished();
                         }
                         else
                         {
                             // Reached both when raw saving was off and when the open failed.
                             // Either way, raw output stays off for the session.
-                            if (previousStructures != null)
-                                previousStructures.CloseForWriting();
+                            if (rawDataStructures != null)
+                                rawDataStructures.CloseForWriting();
                             saveRawData = false;
                         }
 
@@ -562,7 +562,7 @@ namespace App
 
 
                 if (!ephysRecording || !saveRawData)
-                    previousStructures = null;
+                    rawDataStructures = null;
 
                 // The summary names only the outputs still enabled after the failures above.
                 s = Logger.StopwatchTimeString() + ", Started script \"" + Operator + "\" for station " + ProgramPreferences.GetBoxIdAt(ThisBoxIndex) +
@@ -604,8 +604,8 @@ namespace App
                 if (dataStructures != null)
                     dataStructures.WriteEvent(channel, timestampMs, null);  
 
-                if (previousStructures != null)
-                    previousStructures.WriteEvent(channel, timestampMs, null);
+                if (rawDataStructures != null)
+                    rawDataStructures.WriteEvent(channel, timestampMs, null);
             }
 
 
@@ -617,8 +617,8 @@ namespace App
                 if (dataStructures != null)
                     dataStructures.Flush();
 
-                if (previousStructures != null)
-                    previousStructures.Flush();
+                if (rawDataStructures != null)
+                    rawDataStructures.Flush();
             }
 
 

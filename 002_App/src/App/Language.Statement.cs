@@ -22,17 +22,17 @@ namespace App {
                     box.RecordEvent((short)(outputPin - 1 + ((op == Language.Keyword.On) ? 50 : 100)), (long)timeNow);
                 }
             }
-            private void PrintText(Language.BoxState box, string outputName) {
-                box.Log2(outputName, false);
+            private void PrintText(Language.BoxState box, string text) {
+                box.Log2(text, false);
             }
-            private void PrintValue(Language.BoxState box, decimal outputName) {
-                box.Log2(outputName.ToString(), false);
+            private void PrintValue(Language.BoxState box, decimal value) {
+                box.Log2(value.ToString(), false);
             }
             private void SendPulse(Language.BoxState box, short outPin) {
                 box.RecordEvent(outPin, (long)Clock.GetTime(box.ThisBoxIndex));
             }
-            private void SetEvent(Language.BoxState box, int ev, string n) {
-                box.EventNames.SetEventName(ev, n);
+            private void SetEvent(Language.BoxState box, int eventNumber, string name) {
+                box.EventNames.SetEventName(eventNumber, name);
             }
             public bool IsAssignment() {
                 return keyword == Language.Keyword.VarAlias;

@@ -10,7 +10,7 @@ namespace App
 
         private CodeTextBox myRichTextBox;
 
-        private CodeTextBox newBox;
+        private CodeTextBox snapshotBox;
 
         public NumberedEditorControl()
         {
@@ -18,8 +18,8 @@ namespace App
             SetStyle(ControlStyles.UserPaint, true);
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             SetStyle(ControlStyles.ResizeRedraw, true);
-            myRichTextBox.SelectionChanged += HandleLineNumberChangeScroll;
-            myRichTextBox.VScroll += HandleLineNumberChangeClick;
+            myRichTextBox.SelectionChanged += HandleSelectionChanged;
+            myRichTextBox.VScroll += HandleVScroll;
         }
 
         private void InitializeComponent()
@@ -52,7 +52,7 @@ namespace App
         {
             get
             {
-                return newBox;
+                return snapshotBox;
             }
         }
 
@@ -75,9 +75,9 @@ namespace App
         {
             // A fresh, unparented CodeTextBox receives the copy each call, so Snapshot always
             // refers to the latest capture.
-            newBox = new CodeTextBox();
-            newBox.WordWrap = false;
-            newBox.Rtf = "";
+            snapshotBox = new CodeTextBox();
+            snapshotBox.WordWrap = false;
+            snapshotBox.Rtf = "";
 
             // Rtf must be read on the thread that owns the editor, so a caller off that thread
             // marshals the read through BeginInvoke.
@@ -98,23 +98,23 @@ namespace App
                 // null makes the method return false.
                 string rtf = (string)myRichTextBox.EndInvoke(ar);
                 if (rtf == null) return false;
-                newBox.Rtf = rtf;
+                snapshotBox.Rtf = rtf;
             }
             else
             {
-                newBox.Rtf = myRichTextBox.Rtf;
+                snapshotBox.Rtf = myRichTextBox.Rtf;
             }
 
-            return (newBox.Rtf != null);
+            return (snapshotBox.Rtf != null);
         }
 
         /// <summary>
         /// Copies the Snapshot content back into the editor on the UI thread; needs a prior
-        /// TryCaptureRtf, since newBox is null before it.
+        /// TryCaptureRtf, since snapshotBox is null before it.
         /// </summary>
         public void SetRtfOnUiThread()
         {
-            string rtfText = newBox.Rtf;
+            string rtfText = snapshotBox.Rtf;
 
             IAsyncResult ar = myRichTextBox.BeginInvoke(new Action(() => SetTextBack(rtfText)));
 
@@ -138,7 +138,7 @@ namespace App
             myRichTextBox.ignoreSelectionChanged = false;
         }
 
-        private void HandleLineNumberChangeScroll(object sender, EventArgs e)
+        private void HandleSelectionChanged(object sender, EventArgs e)
         {
             if (!myRichTextBox.IsDisposing)
             {
@@ -166,16 +166,16 @@ namespace App
             SizeF charSize = gfx.MeasureString("A", Font);
             int first = myRichTextBox.GetLineFromCharIndex(firstVisibleCharIndex);
             firstLineFraction = 0.0;
-            const int nib = 10;
-            for (int fraction = 1; fraction < nib; fraction++)
+            const int probeSteps = 10;
+            for (int fraction = 1; fraction < probeSteps; fraction++)
             {
-                firstVisibleCharIndex = myRichTextBox.GetCharIndexFromPosition(new Point(1, (int)(1 + charSize.Height * fraction / nib)));
+                firstVisibleCharIndex = myRichTextBox.GetCharIndexFromPosition(new Point(1, (int)(1 + charSize.Height * fraction / probeSteps)));
                 int line = myRichTextBox.GetLineFromCharIndex(firstVisibleCharIndex);
                 if (line > first)
                 {
                     // Example: if the next line first appears at probe 3 of 10, firstLineFraction
                     // is 0.7.
-                    firstLineFraction = 1.0 - (double)fraction / nib;
+                    firstLineFraction = 1.0 - (double)fraction / probeSteps;
                     break;
                 }
             }
@@ -186,10 +186,10 @@ namespace App
         {
             gfx.Clear(BackColor);
 
-            int t = myRichTextBox.firstLineToDraw + 1;
+            int lineNumber = myRichTextBox.firstLineToDraw + 1;
             // Measuring at least "999" keeps the margin width steady for numbers up to three
             // digits, so the editor does not shift as numbers change.
-            SizeF charSize = gfx.MeasureString(Math.Max(t, 999).ToString(), Font);
+            SizeF charSize = gfx.MeasureString(Math.Max(lineNumber, 999).ToString(), Font);
             // Starts above the top by the hidden fraction of the first line so the numbers stay
             // level with partially scrolled text.
             int y = 2 - (int)(charSize.Height * myRichTextBox.myFractionalLineToStart);
@@ -200,9 +200,9 @@ namespace App
             int x = 3;
             while (y < (ClientRectangle.Height - 15))
             {
-                charSize = gfx.MeasureString(Math.Max(t, 999).ToString(), Font);
-                gfx.DrawString(t.ToString(), Font, brush, new Point(x, y));
-                t += 1;
+                charSize = gfx.MeasureString(Math.Max(lineNumber, 999).ToString(), Font);
+                gfx.DrawString(lineNumber.ToString(), Font, brush, new Point(x, y));
+                lineNumber += 1;
                 y = y + (int)charSize.Height;
                 if (width < charSize.Width) width = (int)charSize.Width;
             }
@@ -222,7 +222,7 @@ namespace App
             base.OnPaint(e);
         }
 
-        private void HandleLineNumberChangeClick(object sender, EventArgs e)
+        private void HandleVScroll(object sender, EventArgs e)
         {
             if (!myRichTextBox.IsDisposing)
             {

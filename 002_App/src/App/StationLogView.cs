@@ -340,7 +340,7 @@ namespace App
         {
             // This function handles the process of highlighting the blocks of code
             // that are currently active
-            string line = "";
+            string error = "";
 
             // This stops the box from repainting while it is cleared and re-highlighted. It must
             // be released at the end of the method, or the box stays frozen.
@@ -351,11 +351,11 @@ namespace App
 
             ClearSelection(index);
 
-            bool selected = true;
+            bool isFirstBlock = true;
 
             foreach (Language.Instruction instruction in inputEvent.Instructions)
             {
-                Language.State state = instruction.GetActiveState(ref line);
+                Language.State state = instruction.GetActiveState(ref error);
                 // The walk stops at the first instruction with no active state, so later
                 // instructions are not highlighted.
                 if (state == null) break;
@@ -364,13 +364,13 @@ namespace App
 
                 // Only the first active block may scroll into view. Later blocks are highlighted
                 // without moving the view.
-                if (selected)
+                if (isFirstBlock)
                 {
                     if (seekErrLine)
                     {
                         RTBs[index].ScrollToCaret();
                     }
-                    selected = false;
+                    isFirstBlock = false;
                 }
             }
             // Selecting one character at the remembered top position scrolls the box back to where

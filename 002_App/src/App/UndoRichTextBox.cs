@@ -205,27 +205,27 @@ namespace App
             pageRect.Bottom = (int)(e.PageBounds.Bottom * HundredthInchToTwips);
             pageRect.Left = (int)(e.PageBounds.Left * HundredthInchToTwips);
             pageRect.Right = (int)(e.PageBounds.Right * HundredthInchToTwips);
-            IntPtr intPtr = e.Graphics.GetHdc();
+            IntPtr hdc = e.Graphics.GetHdc();
             UndoRichTextBox.PrintContext printContext;
             printContext.Range.ToPage = toPage;
             printContext.Range.FromPage = fromPage;
-            printContext.DeviceContext = intPtr;
-            printContext.TargetDeviceContext = intPtr;
+            printContext.DeviceContext = hdc;
+            printContext.TargetDeviceContext = hdc;
             printContext.MarginRect = marginRect;
             printContext.PageRect = pageRect;
-            IntPtr intPtr2 = IntPtr.Zero;
+            IntPtr nextCharIndex = IntPtr.Zero;
             // A nonzero wParam makes EM_FORMATRANGE draw, not just measure.
             IntPtr renderFlag = new IntPtr(1);
-            IntPtr intPtr3 = IntPtr.Zero;
+            IntPtr contextPointer = IntPtr.Zero;
             // The structure is copied to unmanaged memory for the message. It is freed only after
             // SendMessage, which runs synchronously.
-            intPtr3 = Marshal.AllocCoTaskMem(Marshal.SizeOf(printContext));
-            Marshal.StructureToPtr(printContext, intPtr3, false);
-            intPtr2 = SendMessage(base.Handle, EM_FORMATRANGE, renderFlag, intPtr3);
-            Marshal.FreeCoTaskMem(intPtr3);
+            contextPointer = Marshal.AllocCoTaskMem(Marshal.SizeOf(printContext));
+            Marshal.StructureToPtr(printContext, contextPointer, false);
+            nextCharIndex = SendMessage(base.Handle, EM_FORMATRANGE, renderFlag, contextPointer);
+            Marshal.FreeCoTaskMem(contextPointer);
             // The HDC from GetHdc must be released before the Graphics is used again.
-            e.Graphics.ReleaseHdc(intPtr);
-            return intPtr2.ToInt32();
+            e.Graphics.ReleaseHdc(hdc);
+            return nextCharIndex.ToInt32();
         }
 
         public void ClearHistory()
@@ -237,12 +237,12 @@ namespace App
         protected override void OnKeyDown(KeyEventArgs e)
         {
             bool lockTaken = false;
-            object obj = null;
+            object lockObject = null;
             try
             {
                 // Monitor is reentrant, so the RestoreColumnSelection calls below can take the
                 // same SyncRoot on this thread without blocking.
-                Monitor.Enter(obj = LockSource.SyncRoot, ref lockTaken);
+                Monitor.Enter(lockObject = LockSource.SyncRoot, ref lockTaken);
                 if (e.KeyCode == Keys.ShiftKey)
                 {
                     this.RestoreColumnSelection(false);
@@ -309,15 +309,15 @@ namespace App
                     // This is the width of the current line's leading whitespace before the caret.
                     // It is 0 when the caret sits inside or right after that whitespace, so no
                     // indent is copied there.
-                    int num = this.CountLeadingWhitespace(base.GetFirstCharIndexFromLine(lineFromCharIndex), base.SelectionStart);
-                    if (num > 0)
+                    int indentWidth = this.CountLeadingWhitespace(base.GetFirstCharIndexFromLine(lineFromCharIndex), base.SelectionStart);
+                    if (indentWidth > 0)
                     {
                         this.undoStack.Push(new UndoRichTextBox.UndoEntry(base.SelectionStart + 1, 0,
-                            base.SelectionStart + 1, new string(' ', num), UndoRichTextBox.EditKind.Insert));
+                            base.SelectionStart + 1, new string(' ', indentWidth), UndoRichTextBox.EditKind.Insert));
                         // The newline and indent are inserted here and the key is marked handled,
                         // so the native Enter does not add a second line break. Undo treats them
                         // as two steps.
-                        base.SelectedText = "\n" + new string(' ', num);
+                        base.SelectedText = "\n" + new string(' ', indentWidth);
                         this.redoStack.Clear();
                         e.Handled = true;
                         return;
@@ -328,28 +328,28 @@ namespace App
                 }
                 if (e.KeyCode == Keys.X && e.Control)
                 {
-                    int num;
-                    int num2;
+                    int cutStart;
+                    int cutLength;
                     string text;
                     // While a column selection is suspended, the live selection is not the one the
                     // user sees, so the cut is recorded from the saved one.
                     if (this.IsSelectionSuspended)
                     {
-                        num = this.savedSelectionStart;
-                        num2 = this.savedSelectionLength;
-                        text = base.Text.Substring(num, num2);
+                        cutStart = this.savedSelectionStart;
+                        cutLength = this.savedSelectionLength;
+                        text = base.Text.Substring(cutStart, cutLength);
                     }
                     else
                     {
-                        num = base.SelectionStart;
-                        num2 = base.SelectionLength;
+                        cutStart = base.SelectionStart;
+                        cutLength = base.SelectionLength;
                         text = base.SelectedText;
                     }
-                    if (num2 > 0)
+                    if (cutLength > 0)
                     {
                         this.changeHandler();
-                        this.undoStack.Push(new UndoRichTextBox.UndoEntry(num, num2,
-                            num, text, UndoRichTextBox.EditKind.Delete));
+                        this.undoStack.Push(new UndoRichTextBox.UndoEntry(cutStart, cutLength,
+                            cutStart, text, UndoRichTextBox.EditKind.Delete));
                         this.redoStack.Clear();
                         base.OnKeyDown(e);
                         return;
@@ -401,7 +401,7 @@ namespace App
             {
                 if (lockTaken)
                 {
-                    Monitor.Exit(obj);
+                    Monitor.Exit(lockObject);
                 }
             }
         }
@@ -416,10 +416,10 @@ namespace App
                 return;
             }
             bool lockTaken = false;
-            object obj = null;
+            object lockObject = null;
             try
             {
-                Monitor.Enter(obj = LockSource.SyncRoot, ref lockTaken);
+                Monitor.Enter(lockObject = LockSource.SyncRoot, ref lockTaken);
                 if (this.IsSelectionSuspended)
                 {
                     this.RestoreColumnSelection(false);
@@ -467,34 +467,34 @@ namespace App
                 {
                     if (this.redoStack.Count > 0)
                     {
-                        UndoRichTextBox.UndoEntry entry2 = this.redoStack.Pop();
-                        switch (entry2.Kind)
+                        UndoRichTextBox.UndoEntry redoEntry = this.redoStack.Pop();
+                        switch (redoEntry.Kind)
                         {
                             case UndoRichTextBox.EditKind.Insert:
                                 {
-                                    base.SelectionStart = entry2.CaretPosition;
+                                    base.SelectionStart = redoEntry.CaretPosition;
                                     base.SelectionLength = 0;
-                                    base.SelectedText = entry2.Text;
+                                    base.SelectedText = redoEntry.Text;
                                     // After a single typed character the caret goes past it.
                                     // Longer inserts restore the stored selection instead.
-                                    if (entry2.Text.Length == 1)
+                                    if (redoEntry.Text.Length == 1)
                                     {
                                         base.SelectionStart += 1;
                                         base.SelectionLength = 0;
                                         break;
                                     }
-                                    base.SelectionStart = entry2.SelectionStart;
-                                    base.SelectionLength = entry2.SelectionLength;
+                                    base.SelectionStart = redoEntry.SelectionStart;
+                                    base.SelectionLength = redoEntry.SelectionLength;
                                     break;
                                 }
                             case UndoRichTextBox.EditKind.Delete:
-                                base.SelectionStart = entry2.CaretPosition;
-                                base.SelectionLength = entry2.Text.Length;
+                                base.SelectionStart = redoEntry.CaretPosition;
+                                base.SelectionLength = redoEntry.Text.Length;
                                 base.SelectedText = string.Empty;
                                 base.SelectionLength = 0;
                                 break;
                         }
-                        this.undoStack.Push(entry2);
+                        this.undoStack.Push(redoEntry);
                     }
                     e.Handled = true;
                     return;
@@ -508,7 +508,7 @@ namespace App
                 }
                 if (e.KeyChar == '\t')
                 {
-                    int num = 0;
+                    int indentWidth = 0;
                     int lineFromCharIndex = base.GetLineFromCharIndex(base.SelectionStart);
                     int firstCharIndexOfCurrentLine = base.GetFirstCharIndexOfCurrentLine();
                     // At the start of any line but the first, Tab copies the previous line's
@@ -516,19 +516,19 @@ namespace App
                     // x" gives 2 spaces, and a blank previous line gives 6.
                     if (lineFromCharIndex > 0 && base.SelectionStart == firstCharIndexOfCurrentLine)
                     {
-                        num = this.CountLeadingWhitespace(base.GetFirstCharIndexFromLine(lineFromCharIndex - 1), firstCharIndexOfCurrentLine);
+                        indentWidth = this.CountLeadingWhitespace(base.GetFirstCharIndexFromLine(lineFromCharIndex - 1), firstCharIndexOfCurrentLine);
                     }
-                    if (num == 0)
+                    if (indentWidth == 0)
                     {
-                        num = 6;
+                        indentWidth = 6;
                     }
-                    // The entry stores num as its selection length, so a multi-space redo
+                    // The entry stores indentWidth as its selection length, so a multi-space redo
                     // reselects the inserted spaces.
-                    this.undoStack.Push(new UndoRichTextBox.UndoEntry(base.SelectionStart, num,
-                        base.SelectionStart, new string(' ', num), UndoRichTextBox.EditKind.Insert));
+                    this.undoStack.Push(new UndoRichTextBox.UndoEntry(base.SelectionStart, indentWidth,
+                        base.SelectionStart, new string(' ', indentWidth), UndoRichTextBox.EditKind.Insert));
                     // Any selection is collapsed rather than replaced, so no text is removed.
                     base.SelectionLength = 0;
-                    base.SelectedText = new string(' ', num);
+                    base.SelectedText = new string(' ', indentWidth);
                     this.redoStack.Clear();
                     e.Handled = true;
                     return;
@@ -553,7 +553,7 @@ namespace App
             {
                 if (lockTaken)
                 {
-                    Monitor.Exit(obj);
+                    Monitor.Exit(lockObject);
                 }
             }
         }
@@ -563,17 +563,17 @@ namespace App
         /// </summary>
         private int CountLeadingWhitespace(int start, int end)
         {
-            int num = 0;
+            int count = 0;
             while (start < end && char.IsWhiteSpace(this.Text[start]))
             {
-                num++;
+                count++;
                 start++;
             }
             if (start >= end)
             {
                 return 0;
             }
-            return num;
+            return count;
         }
 
         /// <summary>
@@ -666,18 +666,18 @@ namespace App
         /// </summary>
         private void ExtendSelection(int charIndex)
         {
-            int num = charIndex - this.anchorIndex;
+            int distance = charIndex - this.anchorIndex;
             this.BeginColumnSelection(false);
-            if (num < 0)
+            if (distance < 0)
             {
-                num = -num;
-                base.SelectionStart = this.anchorIndex - num;
+                distance = -distance;
+                base.SelectionStart = this.anchorIndex - distance;
             }
             else
             {
                 base.SelectionStart = this.anchorIndex;
             }
-            base.SelectionLength = num;
+            base.SelectionLength = distance;
             this.EndColumnSelection();
         }
 
@@ -701,10 +701,10 @@ namespace App
         public void BeginColumnSelection(bool useLocalLock = false)
         {
             bool lockTaken = false;
-            object obj = null;
+            object lockObject = null;
             try
             {
-                Monitor.Enter(obj = (useLocalLock ? localLock : LockSource.SyncRoot), ref lockTaken);
+                Monitor.Enter(lockObject = (useLocalLock ? localLock : LockSource.SyncRoot), ref lockTaken);
                 if (!this.IsSelectionSuspended)
                 {
                     this.IsSelectionSuspended = true;
@@ -726,7 +726,7 @@ namespace App
             {
                 if (lockTaken)
                 {
-                    Monitor.Exit(obj);
+                    Monitor.Exit(lockObject);
                 }
             }
         }
@@ -738,10 +738,10 @@ namespace App
         public void EndColumnSelection()
         {
             bool lockTaken = false;
-            object obj = null;
+            object lockObject = null;
             try
             {
-                Monitor.Enter(obj = LockSource.SyncRoot, ref lockTaken);
+                Monitor.Enter(lockObject = LockSource.SyncRoot, ref lockTaken);
                 if (this.IsSelectionSuspended)
                 {
                     UndoRichTextBox.SendMessage(base.Handle, UndoRichTextBox.EM_SETSCROLLPOS, 0, ref this.savedScrollPosition);
@@ -758,7 +758,7 @@ namespace App
             {
                 if (lockTaken)
                 {
-                    Monitor.Exit(obj);
+                    Monitor.Exit(lockObject);
                 }
             }
         }
@@ -766,10 +766,10 @@ namespace App
         public void RestoreColumnSelection(bool useLocalLock = false)
         {
             bool lockTaken = false;
-            object obj = null;
+            object lockObject = null;
             try
             {
-                Monitor.Enter(obj = (useLocalLock ? localLock : LockSource.SyncRoot), ref lockTaken);
+                Monitor.Enter(lockObject = (useLocalLock ? localLock : LockSource.SyncRoot), ref lockTaken);
                 if (this.IsSelectionSuspended)
                 {
                     // Puts back the selection saved by BeginColumnSelection, dropping whatever was
@@ -788,7 +788,7 @@ namespace App
             {
                 if (lockTaken)
                 {
-                    Monitor.Exit(obj);
+                    Monitor.Exit(lockObject);
                 }
             }
         }
