@@ -51,35 +51,35 @@ namespace App
             if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode))
                 return Math.Min(125000, device.MaxMultiChannelRate);
 
-            double num1 = 0;
-            int num2 = ChannelHub.AppSession.DaqMap.GetConfiguredChannelCount(boxIndex);
-            if (num2 == 0)
-                num2 = 1;
+            double perChannelRate = 0;
+            int channelCount = ChannelHub.AppSession.DaqMap.GetConfiguredChannelCount(boxIndex);
+            if (channelCount == 0)
+                channelCount = 1;
             // Split the device's aggregate rate across the configured channels; a zero channel
             // count is treated as one to avoid dividing by zero.
-            if ((double)this.device.InputChannelCount > 0.0 && num2 > 0)
-                num1 = this.device.MaxMultiChannelRate / (double)num2;
+            if ((double)this.device.InputChannelCount > 0.0 && channelCount > 0)
+                perChannelRate = this.device.MaxMultiChannelRate / (double)channelCount;
             else
-                num1 = 10000;
+                perChannelRate = 10000;
             // Extended devices are capped by the user's target rate as well as the device limit.
             if (this.device.IsExtendedDevice())
-                return Math.Min((double)ProgramPreferences.GetInteger(ProgramPreferences.PreferenceInteger.TargetEphysSampleRate), num1);
-            if (num2 > 0)
-                return this.device.MaxMultiChannelRate / (double)num2;
+                return Math.Min((double)ProgramPreferences.GetInteger(ProgramPreferences.PreferenceInteger.TargetEphysSampleRate), perChannelRate);
+            if (channelCount > 0)
+                return this.device.MaxMultiChannelRate / (double)channelCount;
             return this.device.MaxMultiChannelRate;
         }
 
         public void Configure(double sampleRate, int channelsPerScan)
         {
             this.SampleRate = sampleRate;
-            double num1 = this.SampleRate * (double)channelsPerScan;
-            double num2 = 1.0;
+            double interleavedRate = this.SampleRate * (double)channelsPerScan;
+            double chunkMs = 1.0;
             if (this.HighResolution)
-                num2 *= 10.0;
+                chunkMs *= 10.0;
             // A chunk is one millisecond of interleaved samples, or ten in high-resolution mode.
             // Example: 40000 Hz with 4 channels per scan gives 160000 samples/s, so 160 per chunk,
             // or 1600.
-            this.ChunkSize = (int)(num1 * num2 / 1000.0);
+            this.ChunkSize = (int)(interleavedRate * chunkMs / 1000.0);
             if (this.ChunkSize < 5)
                 this.ChunkSize = 5;
             // Round up to a whole number of scans so a chunk never splits a scan across channels;
@@ -87,10 +87,10 @@ namespace App
             this.ChunkSize = (int)Math.Ceiling(this.ChunkSize / (double)channelsPerScan) * channelsPerScan;
             // Recompute the real chunk duration in milliseconds after rounding, so the display
             // buffer holds whole chunks.
-            num2 = (double)this.ChunkSize * 1000.0 / num1;
-            this.BufferSamples = this.ChunkSize * (int)((double)StationDefaults.DisplayBufferDuration / num2);
+            chunkMs = (double)this.ChunkSize * 1000.0 / interleavedRate;
+            this.BufferSamples = this.ChunkSize * (int)((double)StationDefaults.DisplayBufferDuration / chunkMs);
             // Below 5000 samples/s the display buffer is doubled.
-            if (num1 < 5000)
+            if (interleavedRate < 5000)
                 this.BufferSamples *= 2;
             // A chunk longer than the display duration truncates to zero chunks; fall back to one
             // chunk.
@@ -99,22 +99,22 @@ namespace App
             this.BufferLength = this.BufferSamples;
             // Spike windows scale with the interleaved rate, not the per-channel rate, and never
             // fall below 2 samples.
-            this.SpikeWindowSamples = Math.Max((int)((double)ProgramPreferences.GetInteger(ProgramPreferences.PreferenceInteger.SpikeWaveMicroseconds) * num1 / 1000000.0), 2);
-            this.PreSpikeWindowSamples = Math.Max((int)((double)ProgramPreferences.GetInteger(ProgramPreferences.PreferenceInteger.PreSpikeWaveMicroseconds) * num1 / 1000000.0), 2);
+            this.SpikeWindowSamples = Math.Max((int)((double)ProgramPreferences.GetInteger(ProgramPreferences.PreferenceInteger.SpikeWaveMicroseconds) * interleavedRate / 1000000.0), 2);
+            this.PreSpikeWindowSamples = Math.Max((int)((double)ProgramPreferences.GetInteger(ProgramPreferences.PreferenceInteger.PreSpikeWaveMicroseconds) * interleavedRate / 1000000.0), 2);
         }
 
         public bool AllUnitsInBounds(int boxIndex, MiteVex.DataStructures.VirtualUnitInfo[][] units)
         {
-            bool flag = false;
+            bool anyOutOfBounds = false;
             // Checks every channel rather than stopping at the first failure; returns true only if
             // all cursors fit.
             for (int index = 0; index < this.ChannelCount; ++index)
             {
                 MiteVex.DataStructures.VirtualUnitInfo virtualUnitInfo = units[boxIndex][index];
                 if (!virtualUnitInfo.CheckCursorBounds(this.PreSpikeWindowSamples, this.SpikeWindowSamples))
-                    flag = true;
+                    anyOutOfBounds = true;
             }
-            return !flag;
+            return !anyOutOfBounds;
         }
 
         public void SetMode(BufferPlan.BufferMode newMode)

@@ -26,8 +26,8 @@ namespace App
         /// <summary>Position of the cell's value in its list, or -1.</summary>
         public int GetSelectedIndex(DataGridViewCell cell)
         {
-            DataGridViewComboBoxCell list = cell as DataGridViewComboBoxCell;
-            return list == null || list.Value == null ? -1 : list.Items.IndexOf(list.Value);
+            DataGridViewComboBoxCell comboCell = cell as DataGridViewComboBoxCell;
+            return comboCell == null || comboCell.Value == null ? -1 : comboCell.Items.IndexOf(comboCell.Value);
         }
 
         /// <summary>The channel (0-based) the cell's value names, or -1 when it names none.</summary>

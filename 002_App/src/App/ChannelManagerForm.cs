@@ -543,11 +543,11 @@ namespace App
 
         public void ApplyReferencingSetting()
         {
-            var tmp = checkBoxAdvancedReferencing.Checked;
+            var useAdvancedReferencing = checkBoxAdvancedReferencing.Checked;
             // Writes to the globally selected device, not necessarily the box on the visible tab.
-            AppState.Boxes.varEphysDevicesControlV[AppState.CurrentSelectedDeviceControlNumber].IsUseAdvancedReferencing = tmp;
+            AppState.Boxes.varEphysDevicesControlV[AppState.CurrentSelectedDeviceControlNumber].IsUseAdvancedReferencing = useAdvancedReferencing;
 
-            AppState.SetInvertWaveVariableInCurrentBoxControl(tmp);
+            AppState.SetInvertWaveVariableInCurrentBoxControl(useAdvancedReferencing);
             if (varEphysGridPerBox == null)
             {
                 return;

@@ -321,7 +321,7 @@ namespace App
 
 		public int CountActiveChannels(int box)
 		{
-			int num = 0;
+			int activeCount = 0;
 
 			if (this.VirtualUnits[box] == null)
 			{
@@ -333,11 +333,11 @@ namespace App
 				if (this.VirtualUnits[box][i] != null
 					&& !this.VirtualUnits[box][i].Exclude)
 				{
-					num++;
+					activeCount++;
 				}
 			}
 
-			return num;
+			return activeCount;
 		}
 
 		public int FindFirstActiveChannel(int box)
@@ -484,18 +484,18 @@ namespace App
 				return "Dedicated Reference Line";
 			}
 
-			int referenceVirtualChannelIndex2 = GetReferenceChannel(vui);
-			if(referenceVirtualChannelIndex2 < 0)
+			int crosspointReferenceIndex = GetReferenceChannel(vui);
+			if(crosspointReferenceIndex < 0)
 			{
 				return "(unassigned)";
 			}
-			return "Chan " + (referenceVirtualChannelIndex2 + 1);
+			return "Chan " + (crosspointReferenceIndex + 1);
 		}
 
 		public bool IsUnused()
 		{
 			// The result is true only when no configured box reports its hardware as in use.
-			bool flag = false;
+			bool anyInUse = false;
 
 			for (int i = 0; i < this.boxInfos.Length; i++)
 			{
@@ -503,11 +503,11 @@ namespace App
 				{
 					if (this.boxInfos[i].Hardware.IsInUse(i, this.VirtualUnits))
 					{
-						flag = true;
+						anyInUse = true;
 					}
 				}
 			}
-			return !flag;
+			return !anyInUse;
 		}
 
 		public VirtualUnitInfo FindVirtualUnit(int boxIdx, int channel)
@@ -558,8 +558,8 @@ namespace App
 				return null;
 			}
 
-			PhysicalUnitInfo physicalChannelToVirtualChannel_firstChannel = this.PhysicalUnits[deviceIndex][instance][0];
-			VirtualUnitInfo vui = this.GetVirtualUnit(physicalChannelToVirtualChannel_firstChannel);
+			PhysicalUnitInfo firstChannel = this.PhysicalUnits[deviceIndex][instance][0];
+			VirtualUnitInfo vui = this.GetVirtualUnit(firstChannel);
 			if (vui == null)
 			{
 				return null;
@@ -868,10 +868,10 @@ namespace App
 				return (vui.RecordSpikes) && !this.IsReferenced(vui);
 			}
 
-			int num;
-			int num2;
-			this.GetBoxChannelRange(vui, out num, out num2);
-			for (int i = num; i <= num2; i++)
+			int first;
+			int last;
+			this.GetBoxChannelRange(vui, out first, out last);
+			for (int i = first; i <= last; i++)
 			{
 				VirtualUnitInfo member = this.VirtualUnits[vui.BoxIndex][i];
 
@@ -896,10 +896,10 @@ namespace App
 				return this.IsReferenced(vui);
 			}
 
-			int num;
-			int num2;
-			this.GetBoxChannelRange(vui, out num, out num2);
-			for (int i = num; i <= num2; i++)
+			int first;
+			int last;
+			this.GetBoxChannelRange(vui, out first, out last);
+			for (int i = first; i <= last; i++)
 			{
 				if (this.IsReferenced(this.VirtualUnits[vui.BoxIndex][i]))
 				{
@@ -917,10 +917,10 @@ namespace App
 			}
 
 
-			int num;
-			int num2;
-			this.GetBoxChannelRange(vui, out num, out num2);
-			for (int i = num; i <= num2; i++)
+			int first;
+			int last;
+			this.GetBoxChannelRange(vui, out first, out last);
+			for (int i = first; i <= last; i++)
 			{
 				ChannelHub.NotifyChannelChanged(vui.BoxIndex, i);
 			}
@@ -934,10 +934,10 @@ namespace App
 			}
 
 
-			int num;
-			int num2;
-			this.GetBoxChannelRange(vui, out num, out num2);
-			for (int i = num; i <= num2; i++)
+			int first;
+			int last;
+			this.GetBoxChannelRange(vui, out first, out last);
+			for (int i = first; i <= last; i++)
 			{
 				this.VirtualUnits[vui.BoxIndex][i].RecordSpikes = record;
 				ChannelHub.NotifyChannelChanged(vui.BoxIndex, i);

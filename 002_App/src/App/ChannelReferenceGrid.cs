@@ -282,12 +282,12 @@ namespace App
 						// label can land on a different channel.
 						for (int i = row_start; i < row_end; i++)
 						{
-							DataGridViewRow r2 = gridView.Rows[ChannelToRow(i)];
+							DataGridViewRow targetRow = gridView.Rows[ChannelToRow(i)];
 
-							if ((bool)r2.Cells[excludeColumnIndex].Value == false)
+							if ((bool)targetRow.Cells[excludeColumnIndex].Value == false)
 							{
-								DataGridViewComboBoxCell pRowCell2 = (DataGridViewComboBoxCell)r2.Cells[e.ColumnIndex];
-								pRowCell2.Value = pRowCell2.Items[idx];
+								DataGridViewComboBoxCell targetCell = (DataGridViewComboBoxCell)targetRow.Cells[e.ColumnIndex];
+								targetCell.Value = targetCell.Items[idx];
 							}
 						}
 
@@ -304,12 +304,12 @@ namespace App
 
 						for (int i = 0; i < gridView.ChannelRowCount(); i++)
 						{
-							DataGridViewRow r2 = gridView.Rows[ChannelToRow(i)];
+							DataGridViewRow targetRow = gridView.Rows[ChannelToRow(i)];
 
-							if ((bool)r2.Cells[excludeColumnIndex].Value == false)
+							if ((bool)targetRow.Cells[excludeColumnIndex].Value == false)
 							{
-								DataGridViewComboBoxCell pRowCell2 = (DataGridViewComboBoxCell)r2.Cells[e.ColumnIndex];
-								pRowCell2.Value = pRowCell2.Items[idx];
+								DataGridViewComboBoxCell targetCell = (DataGridViewComboBoxCell)targetRow.Cells[e.ColumnIndex];
+								targetCell.Value = targetCell.Items[idx];
 							}
 						}
 					}
@@ -373,10 +373,10 @@ namespace App
 
 				int rowIndex = ChannelToRow(i);
 
-				DataGridViewRow r2 = gridView.Rows[ChannelToRow(i)];
-				if ((bool)r2.Cells[excludeColumnIndex].Value == false)
+				DataGridViewRow targetRow = gridView.Rows[ChannelToRow(i)];
+				if ((bool)targetRow.Cells[excludeColumnIndex].Value == false)
 				{
-					DataGridViewTextBoxCell pRowCell = (DataGridViewTextBoxCell)r2.Cells[e.ColumnIndex];
+					DataGridViewTextBoxCell pRowCell = (DataGridViewTextBoxCell)targetRow.Cells[e.ColumnIndex];
 
 					pRowCell.Value = pRow.Value;
 
@@ -454,14 +454,14 @@ namespace App
 			{
 				case ChannelColumnKind.SoftwareReference:
 					{
-						int cellIndividualVal = gridView.GetSelectedIndex(pDataGridViewCell);
-						if (cellIndividualVal < 0)
+						int itemIndex = gridView.GetSelectedIndex(pDataGridViewCell);
+						if (itemIndex < 0)
 							return;
 
 						// A channel entry was chosen; index - 2 is the channel number, since
 						// softwareReferenceItemOffset is 2. Index 0 (Gnd) is sent as -1 and index
 						// 1 (Avg) as -2, matching the values RefreshChannel reads back.
-						if (cellIndividualVal >= softwareReferenceItemOffset)
+						if (itemIndex >= softwareReferenceItemOffset)
 						{
 							/* User choice binding */
 							if (!ChannelManagerForm.IsTestAllowed)
@@ -470,7 +470,7 @@ namespace App
 								bool invalid = false;
 								// An excluded channel cannot serve as a reference for a channel
 								// that is still included.
-								if (IsExcluded(cellIndividualVal - softwareReferenceItemOffset) && !IsExcluded(channel))
+								if (IsExcluded(itemIndex - softwareReferenceItemOffset) && !IsExcluded(channel))
 								{
 									invalid = true;
 									s = "Can't choose excluded channel as reference";
@@ -496,7 +496,7 @@ namespace App
 							{
 								n = new ReferenceCommand();
 
-								n.SetSoftwareReference(boxIndex, channel, cellIndividualVal - 2);
+								n.SetSoftwareReference(boxIndex, channel, itemIndex - 2);
 
 								n.Send(channelInfo, ref IsBusy);
 							}
@@ -507,11 +507,11 @@ namespace App
 							{
 								n = new ReferenceCommand();
 
-								if (cellIndividualVal == 0)
+								if (itemIndex == 0)
 								{
 									n.SetSoftwareReference(boxIndex, channel, -1);
 								}
-								else if (cellIndividualVal == 1)
+								else if (itemIndex == 1)
 								{
 									n.SetSoftwareReference(boxIndex, channel, -2);
 								}
@@ -521,12 +521,12 @@ namespace App
 
 						// Both the new and the old reference rows are recoloured, because a
 						// reference change can add or remove the referenced shading on each.
-						if (cellIndividualVal != selectedReferenceIndices[RowToChannel(e.RowIndex)])
+						if (itemIndex != selectedReferenceIndices[RowToChannel(e.RowIndex)])
 						{
-							RefreshRowColors(cellIndividualVal - softwareReferenceItemOffset);
+							RefreshRowColors(itemIndex - softwareReferenceItemOffset);
 							RefreshRowColors(selectedReferenceIndices[RowToChannel(e.RowIndex)] - softwareReferenceItemOffset);
 
-							selectedReferenceIndices[RowToChannel(e.RowIndex)] = cellIndividualVal;
+							selectedReferenceIndices[RowToChannel(e.RowIndex)] = itemIndex;
 						}
 						if (!IsUpdating)
 							lastClickedRow = e.RowIndex;
@@ -535,8 +535,8 @@ namespace App
 
 				case ChannelColumnKind.HardwareReference: // bank ref
 					{
-						int cellIndividualVal = gridView.GetSelectedIndex(pDataGridViewCell);
-						if (cellIndividualVal < 0)
+						int itemIndex = gridView.GetSelectedIndex(pDataGridViewCell);
+						if (itemIndex < 0)
 							return;
 
 						// Hardware references go through up to six crosspoint slots per bank. A
@@ -548,7 +548,7 @@ namespace App
 
 						int referenceChannel = gridView.GetSelectedChannel(pDataGridViewCell);
 
-						if (cellIndividualVal >= hardwareReferenceItemOffset)
+						if (itemIndex >= hardwareReferenceItemOffset)
 						{
 							slot = FindReferenceSlot(referenceChannel, out isNewSlot);
 
@@ -594,11 +594,11 @@ namespace App
 									if (s != null)
 										MessageBox.Show(s);
 
-									var old_i = selectedReferenceIndices[RowToChannel(e.RowIndex)];
-									if (old_i >= 0)
+									var previousItemIndex = selectedReferenceIndices[RowToChannel(e.RowIndex)];
+									if (previousItemIndex >= 0)
 									{
 										suppressValueChanged = true;
-										pDataGridViewCell.Value = ((DataGridViewComboBoxCell)pDataGridViewCell).Items[old_i];
+										pDataGridViewCell.Value = ((DataGridViewComboBoxCell)pDataGridViewCell).Items[previousItemIndex];
 										suppressValueChanged = false;
 									}
 									gridView.RefreshEdit();
@@ -660,11 +660,11 @@ namespace App
 							ClearUnusedReferences(boxIndex);
 						}
 
-						int old_i2 = selectedReferenceIndices[RowToChannel(e.RowIndex)];
-						if (referenceChannel != old_i2)
+						int previousReference = selectedReferenceIndices[RowToChannel(e.RowIndex)];
+						if (referenceChannel != previousReference)
 						{
 							RefreshRowColors(referenceChannel);
-							RefreshRowColors(old_i2);
+							RefreshRowColors(previousReference);
 
 							selectedReferenceIndices[RowToChannel(e.RowIndex)] = referenceChannel;
 						}
@@ -709,7 +709,7 @@ namespace App
 					if (!IsUpdating)
 					{
 						// A null checkbox value counts as unchecked.
-						bool checked2 = pDataGridViewCell.Value != null && (bool)pDataGridViewCell.Value;
+						bool isChecked = pDataGridViewCell.Value != null && (bool)pDataGridViewCell.Value;
 
 						if (lastClickedRow < 0)
 							lastClickedRow = e.RowIndex;
@@ -731,7 +731,7 @@ namespace App
 							if (i != e.RowIndex)
 							{
 								suppressValueChanged = true;
-								gridView.Rows[i].Cells[e.ColumnIndex].Value = checked2;
+								gridView.Rows[i].Cells[e.ColumnIndex].Value = isChecked;
 								suppressValueChanged = false;
 								RefreshRowColors(RowToChannel(i));
 							}
@@ -741,25 +741,25 @@ namespace App
 							switch (columns[e.ColumnIndex].Kind)
 							{
 								case ChannelColumnKind.RecordSpikes: /* spike record */
-									n.SetRecordSpikes(checked2);
+									n.SetRecordSpikes(isChecked);
 									break;
 
 								case ChannelColumnKind.RecordAllFilteredSamples: // full spike recording
-									n.SetRecordAllFilteredSamples(checked2);
+									n.SetRecordAllFilteredSamples(isChecked);
 									break;
 
 								case ChannelColumnKind.RecordLfp: // record LFP
-									n.SetRecordLfp(checked2);
+									n.SetRecordLfp(isChecked);
 									break;
 
 								case ChannelColumnKind.UseForAverageReference: // use for software reference calc
-									n.SetUseForAverage(checked2);
+									n.SetUseForAverage(isChecked);
 									break;
 
 								case ChannelColumnKind.Exclude: // exclude
 									RefreshRowColors(RowToChannel(i));
 
-									n.SetExclude(checked2);
+									n.SetExclude(isChecked);
 									break;
 
 								// The filter cases read the enable and frequency cells from the
@@ -846,8 +846,8 @@ namespace App
 			}
 
 			// A null checkbox value counts as disabled.
-			DataGridViewCell pCellCheck = gridView.Rows[rowIndex].Cells[enableColumn];
-			bool b = pCellCheck.Value != null && (bool)pCellCheck.Value;
+			DataGridViewCell enableCell = gridView.Rows[rowIndex].Cells[enableColumn];
+			bool filterEnabled = enableCell.Value != null && (bool)enableCell.Value;
 
 			int frequencyColumn;
 			if (spikes)
@@ -862,31 +862,31 @@ namespace App
 
 			if (frequencyColumn >= 0)
 			{
-				DataGridViewTextBoxCell pCell1 = (DataGridViewTextBoxCell)gridView.Rows[rowIndex].Cells[frequencyColumn];
+				DataGridViewTextBoxCell frequencyCell = (DataGridViewTextBoxCell)gridView.Rows[rowIndex].Cells[frequencyColumn];
 
-				frequency = ParseCutFrequency(pCell1.Value.ToString(), spikes, lowCut);
+				frequency = ParseCutFrequency(frequencyCell.Value.ToString(), spikes, lowCut);
 			}
 
 			if (spikes)
 			{
 				if (lowCut)
 				{
-					command.SetLowCutFrequency(b, frequency);
+					command.SetLowCutFrequency(filterEnabled, frequency);
 				}
 				else
 				{
-					command.SetHighCutFrequency(b, frequency);
+					command.SetHighCutFrequency(filterEnabled, frequency);
 				}
 			}
 			else
 			{
 				if (lowCut)
 				{
-					command.SetLowCutFrequencyLfp(b, frequency);
+					command.SetLowCutFrequencyLfp(filterEnabled, frequency);
 				}
 				else
 				{
-					command.SetHighCutFrequencyLfp(b, frequency);
+					command.SetHighCutFrequencyLfp(filterEnabled, frequency);
 				}
 			}
 		}

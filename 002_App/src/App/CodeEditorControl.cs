@@ -843,21 +843,21 @@ namespace App
                 // line's bounds.
                 int line1StartIndex = box.GetFirstCharIndexFromLine(location.Width);
                 int line1EndIndex = box.Lines[location.Width].Length + line1StartIndex;
-                int line2StartIndex = startIndex - line1StartIndex;
-                string ellipsescrap = "";
-                string ellipsescrap2 = "";
+                int snippetOffset = startIndex - line1StartIndex;
+                string leadingEllipsis = "";
+                string trailingEllipsis = "";
                 // The snippet keeps at most 30 characters on each side, with "..." where it is
                 // cut. For example, a match at 100 on a line starting at 40 gives a snippet from
                 // 70 and an Offset of 100-70+3 = 33.
                 if (line1StartIndex < startIndex - 30)
                 {
-                    ellipsescrap = "...";
+                    leadingEllipsis = "...";
                     line1StartIndex = startIndex - 30;
-                    line2StartIndex = startIndex - line1StartIndex + ellipsescrap.Length;
+                    snippetOffset = startIndex - line1StartIndex + leadingEllipsis.Length;
                 }
                 if (line1EndIndex > startIndex + text.Length + 30)
                 {
-                    ellipsescrap2 = "...";
+                    trailingEllipsis = "...";
                     line1EndIndex = startIndex + text.Length + 30;
                 }
                 string line1 = box.Text.Substring(line1StartIndex, line1EndIndex - line1StartIndex);
@@ -865,9 +865,9 @@ namespace App
                 // An empty char array trims white space. Offset is moved left by the number of
                 // leading characters removed.
                 line1 = line1.TrimStart(new char[0]);
-                if (line1.Length < before) line2StartIndex -= before - line1.Length;
-                location.Comment = ellipsescrap + line1.TrimEnd(new char[0]) + ellipsescrap2;
-                location.Offset = line2StartIndex;
+                if (line1.Length < before) snippetOffset -= before - line1.Length;
+                location.Comment = leadingEllipsis + line1.TrimEnd(new char[0]) + trailingEllipsis;
+                location.Offset = snippetOffset;
                 startIndex += length;
             }
             results = searchResults;

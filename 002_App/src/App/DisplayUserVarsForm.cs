@@ -31,11 +31,11 @@ namespace App {
 
             variables = new List<Language.Expression>(boxState.Labels.Count);
             int k = 0;
-            foreach (System.Collections.DictionaryEntry i in boxState.Labels) {
-                Language.Expression b = (Language.Expression)i.Value;
-                variables.Add(b);
-                dataGridViewUserVars.Rows[k].Cells[0].Value = i.Key;
-                dataGridViewUserVars.Rows[k].Cells[1].Value = b.Evaluate(boxState).ToString();
+            foreach (System.Collections.DictionaryEntry entry in boxState.Labels) {
+                Language.Expression expression = (Language.Expression)entry.Value;
+                variables.Add(expression);
+                dataGridViewUserVars.Rows[k].Cells[0].Value = entry.Key;
+                dataGridViewUserVars.Rows[k].Cells[1].Value = expression.Evaluate(boxState).ToString();
                 k++;
             }
         }
@@ -53,17 +53,17 @@ namespace App {
                 return;
             
             // change in the list goes to the variable
-            DataGridViewCellCollection f = dataGridViewUserVars.Rows[e.RowIndex].Cells;
+            DataGridViewCellCollection cells = dataGridViewUserVars.Rows[e.RowIndex].Cells;
             // Row index doubles as the list index, so variables must be filled in the same order
             // rows were numbered; the grid forbids adding or deleting rows to keep this true.
             Language.Expression variable = variables[e.RowIndex];
-            string text = (string)f[1].Value;
+            string text = (string)cells[1].Value;
             try {
                 // decimal.Parse uses the current culture and throws on empty or non-numeric text;
                 // the message box reports it and the cell keeps the rejected text.
                 variable.TrySetValue(boxState, decimal.Parse(text));
             } catch (Exception ex) {
-                MessageBox.Show(("Error " + ex.Message + " in value for " + f[0].Value));
+                MessageBox.Show(("Error " + ex.Message + " in value for " + cells[0].Value));
                 return;
             }
         }

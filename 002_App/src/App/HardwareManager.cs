@@ -208,9 +208,9 @@ namespace App
                     {
                         try
                         {
-                            int SoundRealtimeSampleRate;
-                            NiBoard.CountDevices(out SoundRealtimeSampleRate);
-                            ProgramPreferences.BoxCount = SoundRealtimeSampleRate;
+                            int boardCount;
+                            NiBoard.CountDevices(out boardCount);
+                            ProgramPreferences.BoxCount = boardCount;
                         }
                         catch
                         {

@@ -348,8 +348,8 @@ namespace App
 							}
 							App.Logger.Log(text);
 						}
-						long gapStart = (long)App.Clock.ToGlobalTimestamp(deviceIndex, channelInfo.ToDeviceTime((double)(timestamp - (long)gap - (long)this.packet.Divisor * 0.0041) * (double)timeScale));
-						long gapEnd = (long)App.Clock.ToGlobalTimestamp(deviceIndex, channelInfo.ToDeviceTime((double)(timestamp - 1L - (long)this.packet.Divisor * 0.0041) * (double)timeScale));
+						long gapStart = (long)App.Clock.ToGlobalTimestamp(deviceIndex, channelInfo.ToDeviceTime((timestamp - (long)gap - (long)this.packet.Divisor * 0.0041) * (double)timeScale));
+						long gapEnd = (long)App.Clock.ToGlobalTimestamp(deviceIndex, channelInfo.ToDeviceTime((timestamp - 1L - (long)this.packet.Divisor * 0.0041) * (double)timeScale));
 						if (this.echelonIndex == 0)
 						{
 							App.ChannelHub.Devices[deviceIndex].CurrentState.RecordEvent(257, gapStart);

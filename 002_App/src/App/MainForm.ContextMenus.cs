@@ -24,14 +24,14 @@ namespace App {
 			// The station number shown to the user is the configured first box id offset by b, so
 			// b = 2 with a first id of 5 reads "station 7".
 			MiteVex.BoxID station = ProgramPreferences.FirstBoxId.AddOffset(b);
-			int TP_I = ChannelHub.AppSession.Ephys.GetEphysTabIndexFromBoxIndex(b);
+			int tabIndex = ChannelHub.AppSession.Ephys.GetEphysTabIndexFromBoxIndex(b);
 
-			if (TP_I < 0)
+			if (tabIndex < 0)
 				return;
 			// An ephys tab index past the last Spikes/USV page means the box was given more
 			// stations than the tabs hold. The warning is only shown while the box is active, and
 			// the labels are then left unchanged.
-			if (TP_I >= debugTabs.TabPages.Count) {
+			if (tabIndex >= debugTabs.TabPages.Count) {
 				if (boxes[b].CurrentState.IsWorldActive)
 					MessageBox.Show("Warning: You are trying to do recordings in operant box number " + station + " that is not configured for electrophysiology. Please check the number of configured boxes in the settings.");
 				return;
@@ -48,16 +48,16 @@ namespace App {
 				s += isRunning ? " - Running" : "";
 			}
 			s += isOffline ? " - WARNING: amplifier offline" : "";
-			// All four tab controls share the index TP_I, so they have to hold the same number of
+			// All four tab controls share the index tabIndex, so they have to hold the same number of
 			// pages in the same box order.
-			channelTabs.TabPages[TP_I].Text = "Clusters" + s;
-			settingsTabs.TabPages[TP_I].Text = "Rasters" + s;
-			statusTabs.TabPages[TP_I].Text = "LFP" + s;
+			channelTabs.TabPages[tabIndex].Text = "Clusters" + s;
+			settingsTabs.TabPages[tabIndex].Text = "Rasters" + s;
+			statusTabs.TabPages[tabIndex].Text = "LFP" + s;
 
 			if (ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode))
-				debugTabs.TabPages[TP_I].Text = "USV" + s;
+				debugTabs.TabPages[tabIndex].Text = "USV" + s;
 			else
-				debugTabs.TabPages[TP_I].Text = "Spikes" + s;
+				debugTabs.TabPages[tabIndex].Text = "Spikes" + s;
 		}
 		#region config edit
 		/// <summary>
@@ -382,18 +382,18 @@ namespace App {
 			preampReader.triggerConfigUpdate();
 		}
 
-		private void setUnitAbsentMenuItem(bool v1, bool v2) {
-			if (v2) {
+		private void setUnitAbsentMenuItem(bool enabled, bool usvMode) {
+			if (usvMode) {
 				closeTabMenuItem.Enabled = false;
 				renameTabMenuItem.Enabled = false;
 				moveLeftMenuItem.Enabled = false;
 				detachMenuItem.Enabled = false;
 			}
 			else {
-				closeTabMenuItem.Enabled = v1;
-				renameTabMenuItem.Enabled = v1;
-				moveLeftMenuItem.Enabled = v1;
-				detachMenuItem.Enabled = v1;
+				closeTabMenuItem.Enabled = enabled;
+				renameTabMenuItem.Enabled = enabled;
+				moveLeftMenuItem.Enabled = enabled;
+				detachMenuItem.Enabled = enabled;
 			}
 		}
 		private void refreshSpikeShapePlots(int stationIndex, int virtualChannelNumber) {

@@ -306,10 +306,9 @@ namespace App
 					eventGrid.Columns.Add("Box", "Station ");
 					eventGrid.Columns[0].SortMode = DataGridViewColumnSortMode.NotSortable;
 
-					for (var n = 0; n < 64; n++)
+					for (var n = 0; n < ProgramPreferences.MaxOutputs; n++)
 					{
-						var n1 = n + 1;
-						string nn = n1.ToString();
+						string nn = (n + 1).ToString();
 						int columnIx;
 
 						columnIx = eventGrid.Columns.Add("ColumnOutput" + nn, nn);

@@ -1142,8 +1142,8 @@ namespace App
                     // within 0.5 s of the previous one.
                     deadTimeSamples = 0.5 * SampleRate;
 
-                    long odtc = (long)Clock.GetCurrentSample(boxId);  // Don't trigger if we are in the stimulation dead time
-                    if (odtc - lastSpikeTime < deadTimeSamples)
+                    long currentSample = (long)Clock.GetCurrentSample(boxId);  // Don't trigger if we are in the stimulation dead time
+                    if (currentSample - lastSpikeTime < deadTimeSamples)
                         return;
 
                     App.ChannelState channelTimestampInfo = spikeRecorder.channelStates[boxId][channelIndex];
@@ -1198,8 +1198,8 @@ namespace App
                         TriggerPulse(ChannelHub.CurrentStimulusMode, local_board, spikeSample, targetLatency);
 
                         // record antdromic time for this event
-                        double pulseTote = Clock.GetTimeSeconds(Clock.GetDeviceId(boxId));
-                        lastSpikeTime = Clock.TimeToSample(boxId, pulseTote);
+                        double pulseTimeSeconds = Clock.GetTimeSeconds(Clock.GetDeviceId(boxId));
+                        lastSpikeTime = Clock.TimeToSample(boxId, pulseTimeSeconds);
 
                         // Achieved latency is the target plus how late the pulse was started after
                         // the spike. Example: target 0.005 s, pulse started 80 samples after the
@@ -1213,7 +1213,7 @@ namespace App
                         ChannelHub.Parsers[boxId].CurrentState.Log2("Actual spike-to-laser latency\t" + achievedLatency.ToString("F6") + "\n", false);
                         spikeRecorder.WriteWaveformToFile(unit, ChannelHub.Parsers, "Spontaneous spike timestamp\t" + spikeSample + "\tLaser onset timestamp\t"
                                         + (long)(lastSpikeTime + targetLatency * SampleRate) + "\t",
-                                        (long)pulseTote, (int)(SampleRate * 0.01), (int)(SampleRate * (targetLatency + 0.010)));
+                                        (long)pulseTimeSeconds, (int)(SampleRate * 0.01), (int)(SampleRate * (targetLatency + 0.010)));
 
                         // take the first miss/hit for counting but only the first
                         pulseState = PulseState.Active;

@@ -29,12 +29,12 @@ internal class PageViewer {
             {
                 return false;
             }
-            int num2 = this.GetGroupSize(channel);
-            int num3 = ChannelHub.ChannelPositions[channel];
+            int groupSize = this.GetGroupSize(channel);
+            int position = ChannelHub.ChannelPositions[channel];
             // Round the position down to a multiple of the group size to get the group's first
             // page, e.g. position 13 with size 5 gives 10, so pages 10 to 14 match.
-            int num = num3 - (num3 % num2);
-            return ((page >= num) && (page < (num + num2)));
+            int groupStart = position - (position % groupSize);
+            return ((page >= groupStart) && (page < (groupStart + groupSize)));
         }
 
         public int GetGroupSize(int channel)
@@ -43,12 +43,12 @@ internal class PageViewer {
             {
                 return 1;
             }
-            int num = ChannelHub.AppSession.Config.GroupSizes[channel];
-            if (num <= 0)
+            int groupSize = ChannelHub.AppSession.Config.GroupSizes[channel];
+            if (groupSize <= 0)
             {
                 return 1;
             }
-            return num;
+            return groupSize;
         }
     }
 }

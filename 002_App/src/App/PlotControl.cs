@@ -304,10 +304,10 @@ namespace App
 			// running sum reaches the target. With no values, the target is 0 and the result is
 			// the lower edge of bin 0.
 			int target = (int)(_count * percent);
-			int suma = 0;
+			int runningSum = 0;
 			for(int i=0;i<_numBins;i++) {
-				suma += bins[i];
-				if (suma >= target)
+				runningSum += bins[i];
+				if (runningSum >= target)
 					return _menor + _step * i;
 			}
 			// This is reached only when the target exceeds the binned count, for example when

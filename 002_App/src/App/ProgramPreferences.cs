@@ -646,14 +646,14 @@ namespace App
         {
             get
             {
-                object sfOrg = companyKey.GetValue("ScriptFolder");
-                if (sfOrg == null)
+                object storedValue = companyKey.GetValue("ScriptFolder");
+                if (storedValue == null)
                 {
-                    string sf = Path.Combine(MedPcFolder, "MPC") + Path.DirectorySeparatorChar;
-                    if (!System.IO.Directory.Exists(sf))
-                        sf = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                    companyKey.SetValue("ScriptFolder", sf);
-                    return sf;
+                    string folder = Path.Combine(MedPcFolder, "MPC") + Path.DirectorySeparatorChar;
+                    if (!System.IO.Directory.Exists(folder))
+                        folder = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                    companyKey.SetValue("ScriptFolder", folder);
+                    return folder;
                 }
                 else
                     return (string)companyKey.GetValue("ScriptFolder", Environment.GetFolderPath(Environment.SpecialFolder.Personal));
@@ -746,18 +746,18 @@ namespace App
             // failure to create it is shown rather than thrown.
             if (MiteVex.Properties.Settings.Default.LaunchCommandWorkingDirectory == "")
             {
-                string lcwd = startupDirectory;
-                MiteVex.Properties.Settings.Default.LaunchCommandWorkingDirectory = lcwd;
+                string workingDirectory = startupDirectory;
+                MiteVex.Properties.Settings.Default.LaunchCommandWorkingDirectory = workingDirectory;
                 MiteVex.Properties.Settings.Default.Save();
                 MiteVex.Properties.Settings.Default.Reload();
                 try
                 {
-                    if (!System.IO.Directory.Exists(lcwd))
-                        System.IO.Directory.CreateDirectory(lcwd);
+                    if (!System.IO.Directory.Exists(workingDirectory))
+                        System.IO.Directory.CreateDirectory(workingDirectory);
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show("Error: " + ex.Message + "\nwhile creating directory \\" + lcwd + "\\");
+                    MessageBox.Show("Error: " + ex.Message + "\nwhile creating directory \\" + workingDirectory + "\\");
                 }
             }
         }
@@ -894,12 +894,12 @@ namespace App
                     // yields " 8". int.TryParse accepts the surrounding whitespace, so the result
                     // is 8.
                     pos += NumBoxesKey.Length;
-                    int pos2 = val.IndexOf('\r', pos);
-                    if (pos2 < 0)
-                        pos2 = val.Length;
-                    string val2 = val.Substring(pos, pos2 - pos);
+                    int lineEnd = val.IndexOf('\r', pos);
+                    if (lineEnd < 0)
+                        lineEnd = val.Length;
+                    string countText = val.Substring(pos, lineEnd - pos);
                     int count = -1;
-                    if (int.TryParse(val2, out count))
+                    if (int.TryParse(countText, out count))
                         return count;
                     else
                         return 0;

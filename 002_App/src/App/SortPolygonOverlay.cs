@@ -492,11 +492,11 @@ namespace App
             }
             else
             {
-                int tst1;
-                bool tst3;
+                int vertexIndex;
+                bool onVertex;
                 // Writes the hovered polygon index into mouseDownY, so the info text names the
                 // region under the cursor while no button is down.
-                if (!isMouseInPolygon(e.X, e.Y, out tst1, out mouseDownY, out tst3))
+                if (!isMouseInPolygon(e.X, e.Y, out vertexIndex, out mouseDownY, out onVertex))
                     this.Cursor = System.Windows.Forms.Cursors.Arrow;
             }
 

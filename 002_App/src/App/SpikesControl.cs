@@ -295,13 +295,13 @@ namespace App
                     // Empty device slots are skipped.
                     if (device == null)
                         continue;
-                    int numProblemChannels = device.HeadstageType.TotalNeuralChannels;
+                    int channelCount = device.HeadstageType.TotalNeuralChannels;
                     
-                    for (int channel = 0; channel < numProblemChannels; channel++)
+                    for (int channel = 0; channel < channelCount; channel++)
                     {
                         ChannelState dat = session.EphysData[spk, channel];
-                        VirtualUnitInfo threshold = session.Config.GetVirtualUnitInfo(spk, channel);
-                        if (threshold != null)
+                        VirtualUnitInfo unit = session.Config.GetVirtualUnitInfo(spk, channel);
+                        if (unit != null)
                         {
                             dat.Threshold.AutoThreshold();
                         }

@@ -40,15 +40,15 @@ namespace App
 		public const int SessionMinutes = 30;
 
 		/// <summary>
-		/// Emulation mode always gives a fixed 5.0, while otherwise the stored integer is returned
-		/// unscaled, so its unit differs between the two branches.
+		/// The display buffer's length in milliseconds: a fixed 5.0 in USV mode, else the stored
+		/// preference.
 		/// </summary>
 		public static double DisplayBufferDuration
 		{
 			get
 			{
-				bool emulate = ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode);
-				if (emulate) return 5.0;
+				bool usvMode = ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode);
+				if (usvMode) return 5.0;
 				return ProgramPreferences.GetInteger(ProgramPreferences.PreferenceInteger.DisplayBufferDurationMilliseconds);
 			}
 		}

@@ -14,9 +14,9 @@ namespace App
         public readonly int SessionId;
         public Packet LastPacket = new Packet();
 
-        public UdpConnection(int num)
+        public UdpConnection(int sessionId)
         {
-            SessionId = num;
+            SessionId = sessionId;
         }
     }
 }
