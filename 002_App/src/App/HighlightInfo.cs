@@ -535,11 +535,10 @@ namespace App
         public class CountingSortedDictionary<V> : SortedDictionary<string, V>
         {
             /// <summary>
-            /// The counts use the default string equality, so each is kept under its key's text as
-            /// stored; a key that the comparer treats as equal but that differs in text, such as in
-            /// case, is counted under the stored key.
+            /// The counts use the same comparer as the entries, so a key that differs in text but
+            /// that the comparer treats as equal, such as in case, reaches its entry's count.
             /// </summary>
-            private Dictionary<string, int> hitCounts = new Dictionary<string, int>();
+            private SortedDictionary<string, int> hitCounts;
 
             /// <summary>
             /// Initializes a new instance of CountingSortedDictionary.
@@ -547,6 +546,7 @@ namespace App
             public CountingSortedDictionary(IComparer<string> comparer)
                 : base(comparer)
             {
+                hitCounts = new SortedDictionary<string, int>(comparer);
             }
 
             /// <summary>
@@ -558,11 +558,10 @@ namespace App
             /// <returns>True if the key was found.</returns>
             public bool TryGetValueCounted(string key, out V value)
             {
-                // ContainsKey uses the sorted comparer. The count lookup below needs the exact key
-                // text used when the entry was added through TryAddCounted.
+                // ContainsKey and the count lookup below use the same sorted comparer.
                 if (ContainsKey(key))
                 {
-                    hitCounts[StoredKey(key)]++;
+                    hitCounts[key]++;
                     value = base[key];
                     return true;
                 }
@@ -582,20 +581,9 @@ namespace App
             {
                 // An unknown key reports 0 hits.
                 if (ContainsKey(key))
-                    return (hitCounts[StoredKey(key)]);
+                    return (hitCounts[key]);
                 else
                     return (0);
-            }
-
-            /// <summary>
-            /// Returns the key text as stored, for a key the comparer treats as present.
-            /// </summary>
-            private string StoredKey(string key)
-            {
-                foreach (string k in Keys)
-                    if (Comparer.Compare(k, key) == 0)
-                        return k;
-                return key;
             }
 
             /// <summary>
