@@ -38,7 +38,7 @@ namespace Tests
         /// Answers the modal windows the code opens, as a user would click them: Yes/OK, and the
         /// save button of a file dialog. Collects the texts of the message boxes.
         /// </summary>
-        sealed class Answerer : IDisposable
+        internal sealed class Answerer : IDisposable
         {
             public readonly List<string> Messages = new List<string>();
             readonly Timer timer = new Timer { Interval = 50 };
@@ -85,7 +85,8 @@ namespace Tests
 
         /// <summary>
         /// A NEX1 file as the reader takes it: a neuron, a neuron with its waveforms (4-byte points),
-        /// two event variables and two continuous variables (16-bit samples at the variable's offset).
+        /// waveforms with no neuron, two event variables and two continuous variables (16-bit samples
+        /// at the variable's offset).
         /// </summary>
         string WriteNex()
         {
@@ -93,7 +94,7 @@ namespace Tests
             using (var w = new BinaryWriter(File.Create(name)))
             {
                 w.Write(0x3158454E); w.Write(104); WriteFixed(w, "nex test", 256);
-                w.Write(40000.0); w.Write(0); w.Write(200000); w.Write(7);
+                w.Write(40000.0); w.Write(0); w.Write(200000); w.Write(8);
                 WriteFixed(w, "", 260);
                 const int data = 7504;
                 WriteNexVar(w, 0, "sig001a", data, 2, 1, 1, 40000, 0);
@@ -101,8 +102,9 @@ namespace Tests
                 WriteNexVar(w, 3, "sig002a_wf", data + 16, 2, 2, 2, 40000, 3);
                 WriteNexVar(w, 1, "Lever", data + 48, 2, 0, 0, 40000, 0);
                 WriteNexVar(w, 1, "Reward", data + 56, 1, 0, 0, 40000, 0);
-                WriteNexVar(w, 5, "FP01", data + 60, 1, 0, 0, 1000, 3);
-                WriteNexVar(w, 5, "FP02", data + 66, 1, 0, 0, 1000, 4);
+                WriteNexVar(w, 3, "sig003a_wf", data + 60, 1, 3, 1, 40000, 3);
+                WriteNexVar(w, 5, "FP01", data + 76, 1, 0, 0, 1000, 3);
+                WriteNexVar(w, 5, "FP02", data + 82, 1, 0, 0, 1000, 4);
                 w.Write(new byte[data - w.BaseStream.Position]);
                 w.Write(100); w.Write(100000);                  // sig001a
                 w.Write(200); w.Write(90000);                   // sig002a (its waveform variable holds them too)
@@ -110,6 +112,7 @@ namespace Tests
                 foreach (int v in new[] { 1, 2, 3, -1, -2, -3 }) w.Write(v);
                 w.Write(300); w.Write(400);                     // Lever
                 w.Write(500);                                   // Reward
+                w.Write(700); w.Write(4); w.Write(5); w.Write(6); // sig003a_wf
                 foreach (short v in new short[] { 7, 8, 9 }) w.Write(v);        // FP01
                 foreach (short v in new short[] { -4, -5, -6, -7 }) w.Write(v); // FP02
             }
@@ -285,9 +288,10 @@ namespace Tests
         /// <summary>
         /// A JAGA raw stream as the device code writes it: per packet the arrival time (8-byte double),
         /// then the datagram (12-byte header, samples as offset binary). Two channels at 1000 Hz,
-        /// 250 samples per channel a packet; the packet with sequence 1000 never arrived.
+        /// 250 samples per channel a packet; the packet with sequence 1000 never arrived. With TTL
+        /// acquisition on, each packet ends with its TTL bytes, one bit a sample.
         /// </summary>
-        DataJAGA_Dat WriteAndLoadJagaDat()
+        DataJAGA_Dat WriteAndLoadJagaDat(bool ttl = false)
         {
             string name = Path.Combine(dir, "jaga.dat");
             using (var w = new BinaryWriter(File.Create(name)))
@@ -296,12 +300,14 @@ namespace Tests
                 {
                     w.Write(1.7e9 + sequence / 1000.0);
                     w.Write(new byte[] { 0, 0, 2, 0 });                      // format 0, 2 channels
-                    w.Write((ushort)16); w.Write((ushort)1000); w.Write((ushort)0); w.Write((ushort)sequence);
+                    w.Write((ushort)(ttl ? 0x8010 : 16)); w.Write((ushort)1000); w.Write((ushort)0); w.Write((ushort)sequence);
                     for (int i = 0; i < 250; i++)
                     {
                         w.Write((ushort)(sequence + i + 32768));             // channel 1
                         w.Write((ushort)(-i + 32768));                       // channel 2
                     }
+                    if (ttl)
+                        w.Write(new byte[250 / 8 + 1]);
                 }
             }
 
@@ -314,10 +320,12 @@ namespace Tests
             return reader;
         }
 
-        [Fact]
-        public void JagaDatLoadsChannelsSamplesAndDataGaps()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void JagaDatLoadsChannelsSamplesAndDataGaps(bool ttl)
         {
-            DataJAGA_Dat reader = WriteAndLoadJagaDat();
+            DataJAGA_Dat reader = WriteAndLoadJagaDat(ttl);
             Assert.Equal(new[] { 0, 1500, 1500 }, reader.CurrentReadHeader.ContinuousCounts.Take(3));   // by channel ID, 1 and 2
             List<EphysDataArray.ContinuousBlockInfo> blocks = reader.DataArray.ContinuousChanArray[0].blockArray;
             Assert.Equal(new long[] { 0, 250, 500, 750, 1250, 1500 }, blocks.Select(b => b.TimestampInDaqSamples));
@@ -336,6 +344,8 @@ namespace Tests
             {
                 Assert.True(data.Resave(name, new FileBase.SelectiveSaveParameters(), false, DataStructuresBase.FileFormats.PLX));
                 Assert.True(plx.ReadDisplayAllHeaders(new ListBox(), new RichTextBox(), name, new FileBase.SelectiveLoadParameters()));
+                // The loaded file's header keeps the counts it wrote: the writes did not add to them.
+                Assert.Equal(plx.CurrentReadHeader.TSCounts, data.CurrentReadHeader.TSCounts);
                 Assert.Equal(new[] { "Successfully saved file: " + name }, answerer.Messages);
             }
             return plx;

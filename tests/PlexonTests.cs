@@ -10,8 +10,8 @@ namespace Tests
     public class PlexonTests
     {
         /// <summary>
-        /// Writes a .plx the way a box session does (headers, events, tracker samples, header rewrite)
-        /// and reads it back as the sorter does.
+        /// Writes a .plx the way a box session does (headers, events, queued spikes, tracker samples,
+        /// header rewrites) and reads it back as the sorter does.
         /// </summary>
         [Fact]
         public void SessionFileReadsBackWithItsEventsAndSamples()
@@ -30,7 +30,11 @@ namespace Tests
             writer.SignalHeadersFinished();
 
             Assert.True(writer.WriteEvent(1, 400));
+            writer.ReWriteHeaderForCurrentlyOpenFile(false);
             Assert.True(writer.WriteEvent(1, 800));
+            writer.QueueSpikeVoltages(1, 1, 900, new double[8], 8, 1, 1);
+            writer.QueueSpikeVoltages(1, 1, 700, new double[8], 8, 2, 1);
+            Assert.True(writer.FlushSpikeQueue());
             Assert.True(writer.WriteEvent(2, 1200));
             short[] samples = { 5, -6, 7, -8, 9 };
             Assert.True(writer.WriteContinuousRawData(1, 1000, samples, samples.Length, 0, 100));
@@ -38,7 +42,11 @@ namespace Tests
 
             var reader = new DataFilesPlexon(null);
             var headers = new RichTextBox();
-            Assert.True(reader.ReadDisplayAllHeaders(new ListBox(), headers, name, new FileBase.SelectiveLoadParameters()));
+            using (var answerer = new DataFileTests.Answerer())
+            {
+                Assert.True(reader.ReadDisplayAllHeaders(new ListBox(), headers, name, new FileBase.SelectiveLoadParameters()));
+                Assert.Empty(answerer.Messages);
+            }
 
             Assert.Equal(1, reader.CurrentReadHeader.NumSpikeChannels);
             Assert.Equal(3, reader.CurrentReadHeader.NumEventChannels);
@@ -47,6 +55,7 @@ namespace Tests
             var events = reader.DataArray.EventTimestampList;
             Assert.Equal(new long[] { 400, 800 }, events.First(e => e.EventID == 1).Timestamps);
             Assert.Equal(new long[] { 1200 }, events.First(e => e.EventID == 2).Timestamps);
+            Assert.Equal(new long[] { 700, 900 }, reader.DataArray.SingleWireArray[0].Spikes.Take(2).Select(s => s.TimestampTicks));
             var block = reader.DataArray.ContinuousChanArray[0].blockArray.Single();
             Assert.Equal(1000, block.TimestampInDaqSamples);
             Assert.Equal(samples, block.RawQuantizedValues);

@@ -136,6 +136,9 @@ namespace Tests
             Assert.Equal(wire.Spikes[0].RawWaveform.Max(), wire.Spikes[0].SpikeSortPoint.Sort1);
             Assert.Equal(wire.Spikes[0].RawWaveform.Min(), wire.Spikes[0].SpikeSortPoint.Sort2);
             Assert.Equal(SorterSample.SpikesPerUnit - 1, wire.ChannelRasterData.isiHistogram[1].TotalElements);
+            // The ISI grid's six histograms stand in two columns: the third starts the second row.
+            IsiView third = Field<PanelGrid<IsiView>>(host.Sorter, "isiGrid").Panels[2];
+            Assert.True(third.Left == 0 && third.Top > 0);
 
             // PCA separates the two units along its first component.
             host.Sorter.FirstSortCombo.SelectedItem = "PCA1";
@@ -212,6 +215,15 @@ namespace Tests
             Assert.Equal(0, host.Wire(0).NumTotalReadSpikes);
             host.Data.Undo();
             Assert.Equal(3 * SorterSample.SpikesPerUnit, host.Wire(0).NumTotalReadSpikes);
+
+            // Undo on two channels, then Redo: channel 0 gets back its own edit, not channel 1's spikes.
+            host.PickChannel(1);
+            EventAggregator.OnChangedInterspikePanelFocus(null, 1);
+            host.Click("buttonDeleteUnit");
+            host.Data.Undo();
+            host.Data.Undo();
+            host.Data.Redo();
+            Assert.Equal(new[] { 2 * SorterSample.SpikesPerUnit, SorterSample.SpikesPerUnit, 0 }, new[] { host.Count(0), host.Count(1), host.Count(2) });
         }
 
         [Fact]

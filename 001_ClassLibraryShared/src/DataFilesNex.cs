@@ -680,6 +680,12 @@ namespace ClassLibraryShared
                                     break;
                                 case NexGlobals.NexTypeWaveform:
                                     int pointsPerWaveform = nv.nPointsWave;
+                                    // A waveform variable with no neuron partner has no spike
+                                    // channel to be stored in.
+                                    if (nv.partnerVariableIndex < 0)
+                                    {
+                                        break;
+                                    }
                                     try
                                     {
                                         channelIndex = nfh.nexVarArray[nv.partnerVariableIndex].indexInTypeSpecificArray;

@@ -794,6 +794,11 @@ using System.Text;
                                 break;
                         }
                         br.ReadBytes(NumContinuousChannels * bytesPerPacket * 2);
+                        // The TTL bytes follow the samples, as in the data scan.
+                        if (tmpDataGram.AcquiringTTL)
+                        {
+                            br.ReadBytes((int)(bytesPerPacket / 8.0 + 1));
+                        }
                         
                     
                     

@@ -1911,6 +1911,8 @@ namespace ClassLibraryShared
             // Restored before checking for failure, so a failed write still leaves the header
             // unchanged.
             CurrentReadHeader.LastTimestampTicks = originalLastTimestamp;
+            // The header already holds the counts, so the writes below must not add to it.
+            mostRecentlyWrittenHeader = null;
             if (!headerWritten)
                 return false;
 
@@ -2158,8 +2160,8 @@ namespace ClassLibraryShared
                 newHeader.waveformData[i] = (short)quantizedValue;
             }
 
-            // An empty queue simply takes the block.
-            if (block == null)
+            // An empty queue, or one whose first block is later, takes the block first.
+            if (block == null || block.Value.GetEntireTimestamp() > timeStampTicks)
             {
                 blocks.AddFirst(newHeader);
                 return;
@@ -2690,9 +2692,12 @@ namespace ClassLibraryShared
             lock (this)
             {
                 // The PLX header has a fixed size, so writing it again from offset 0 overwrites it
-                // exactly with the updated counts.
+                // exactly with the updated counts. Writing then goes on where it was.
+                long position = bw.BaseStream.Position, fileSize = WriteFileSize;
                 bw.Seek(0, SeekOrigin.Begin);
                 WriteHeader(mostRecentlyWrittenHeader, saveMode);
+                bw.BaseStream.Position = position;
+                WriteFileSize = fileSize;
                 if (closeAfterWriting)
                     CloseForWriting();
             }

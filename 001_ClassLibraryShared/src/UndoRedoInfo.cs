@@ -17,10 +17,11 @@ namespace ClassLibraryShared
         LimitedStack<KeyValuePair<EphysDataArray.TrodeGroupID, EphysDataArray.TrodalGroup>> redoStack = new LimitedStack<KeyValuePair<EphysDataArray.TrodeGroupID, EphysDataArray.TrodalGroup>>(UNDO_CAPACITY);
 
         /// <summary>
-        /// Holds the snapshot most recently restored by Undo or Redo. SaveUndo resets it because a
-        /// new edit makes it stale.
+        /// Holds the snapshot most recently restored by Undo or Redo, and the group it was restored
+        /// to. SaveUndo resets it because a new edit makes it stale.
         /// </summary>
         EphysDataArray.TrodalGroup cachedCurrentState = null; // Allows redo after selecting a new tetrode
+        int cachedGroupIndex = -1;
 
         public UndoRedoInfo()
         {
@@ -92,10 +93,10 @@ namespace ClassLibraryShared
             if (groupId.TrodalGroupIndex >= dataArray.TrodeArray.Length)
                 return false;
 
-            // After an Undo or Redo, the restored snapshot is the current state and is reused.
-            // Otherwise the live group is copied, since it may hold edits made after the last
-            // snapshot.
-            if (cachedCurrentState != null)
+            // After an Undo or Redo of this group, the restored snapshot is its current state and
+            // is reused. Otherwise the live group is copied, since it may hold edits made after the
+            // last snapshot.
+            if (cachedCurrentState != null && cachedGroupIndex == groupId.TrodalGroupIndex)
             {
                 redoStack.Push(new KeyValuePair<EphysDataArray.TrodeGroupID, EphysDataArray.TrodalGroup>(groupId, cachedCurrentState));
             }
@@ -114,6 +115,7 @@ namespace ClassLibraryShared
             // This is remembered so that the next Undo or Redo can push it to the opposite stack
             // without copying the live group again.
             cachedCurrentState = item.Value;
+            cachedGroupIndex = groupId.TrodalGroupIndex;
             EventAggregator.OnChooseNewSelectedChannel(groupId.TrodalGroupIndex);
 
             EventAggregator.SetEnableUndoMenuItem(!undoStack.IsEmpty());
@@ -136,10 +138,14 @@ namespace ClassLibraryShared
             if (groupId.TrodalGroupIndex >= dataArray.TrodeArray.Length)
                 return false;
 
-            // Without a cached state nothing is pushed onto the undo stack.
-            if (cachedCurrentState != null)
+            // As in Undo, the cached state is pushed only when it belongs to this group.
+            if (cachedCurrentState != null && cachedGroupIndex == groupId.TrodalGroupIndex)
             {
                 undoStack.Push(new KeyValuePair<EphysDataArray.TrodeGroupID, EphysDataArray.TrodalGroup>(groupId, cachedCurrentState));
+            }
+            else
+            {
+                undoStack.Push(new KeyValuePair<EphysDataArray.TrodeGroupID, EphysDataArray.TrodalGroup>(groupId, new EphysDataArray.TrodalGroup(dataArray.TrodeArray[groupId.TrodalGroupIndex])));
             }
 
             //copy the contents of the top of the redo stack into the dataArray
@@ -147,6 +153,7 @@ namespace ClassLibraryShared
             dataArray.TrodeArray[groupId.TrodalGroupIndex].Reclassify(0, EventAggregator.UpdateType.None, EventAggregator.WaveformIdentificationMethod.None, null); //makes transition from unclassified state to classified state more clear
 
             cachedCurrentState = item.Value;
+            cachedGroupIndex = groupId.TrodalGroupIndex;
             EventAggregator.OnChooseNewSelectedChannel(groupId.TrodalGroupIndex);
 
             EventAggregator.SetEnableUndoMenuItem(!undoStack.IsEmpty());

@@ -308,6 +308,39 @@ namespace Tests
         }
 
         /// <summary>
+        /// The JAGA Penny's packets, one a frame: 16 words whose bit 0 spell the 14-bit counter, the
+        /// last word holding the one band's sample. A gap across the counter's wrap is filled, and a
+        /// full ring stops before it overwrites the oldest unread frame.
+        /// </summary>
+        [Fact]
+        public void PennyJitterBufferFillsAGapAcrossTheWrapAndKeepsUnreadFrames()
+        {
+            StartHardware(DemoGroup, 4);
+            ChannelInfo info = ChannelHub.AppSession.GetDevice(0);
+            Func<int, byte[]> packet = counter =>
+            {
+                var data = new byte[32];
+                for (int bit = 0; bit < 16; bit++)
+                    data[2 * bit + 1] = (byte)((counter >> (15 - bit)) & 1);
+                data[30] = 0x80;
+                return data;
+            };
+            var buffer = new JitterBuffer(1, 1, new TuningSettings());
+            buffer.ReceiveSinglePacket(packet(16380), 0, info, 1, 32);
+            buffer.ReceiveSinglePacket(packet(10), 0, info, 1, 32);
+            Assert.Equal(13 * 4, buffer.LostPacketCount);
+
+            buffer = new JitterBuffer(1, 1, new TuningSettings());
+            for (int counter = 0; counter < 399; counter++)
+                buffer.ReceiveSinglePacket(packet(counter), 0, info, 1, 32);
+            Assert.Throws<Exception>(() => buffer.ReceiveSinglePacket(packet(399), 0, info, 1, 32));
+            long timestamp;
+            bool isReady;
+            buffer.DequeueFrame(out timestamp, out isReady);
+            Assert.True(isReady);
+        }
+
+        /// <summary>
         /// JAGA16 samples at 1000 Hz, the rate the file's header gives: an event stamped on the
         /// station's clock (as a virtual input's is) lands with the samples recorded at that moment.
         /// </summary>

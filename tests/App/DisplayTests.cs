@@ -189,6 +189,77 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// An NI board's hardware references, 16 channels a bank: "All" copies the clicked channel's
+        /// choice to its own bank, and a choice refused (an excluded channel) goes back to the last.
+        /// </summary>
+        [Fact]
+        public void HardwareReferencesStayInTheirBankAndARefusedOneIsUndone()
+        {
+            Environment.SetEnvironmentVariable("NIDAQ_SIMULATED_DEVICES", "Dev1");
+            DaqMap map = new DaqMap(1);
+            map.SetDevice(0, 1, 0, 0, 32, false);
+            Xml.WriteXml(map, ProgramPreferences.XmlDaqMapFile);
+            try
+            {
+                using (var form = MainWindow.Start())
+                {
+                    ChannelHub.AppSession.ShowConfigurationWindow();
+                    DataGridView grid = ((TabControl)ChannelHub.AppSession.ConfigurationWindow.Controls.Find("tabControlChannelManager", true)[0]).TabPages[0].Controls.OfType<DataGridView>().First();
+                    int column = grid.Columns.Cast<DataGridViewColumn>().First(c => c.HeaderText.StartsWith("Hardware")).Index;
+                    Func<int, DataGridViewComboBoxCell> reference = channel => (DataGridViewComboBoxCell)grid.Rows[channel].Cells[column];
+
+                    reference(16).Value = reference(16).Items[2];
+                    Rectangle all = grid.GetCellDisplayRectangle(column, 0, false);
+                    foreach (string handler in new[] { "OnMouseDown", "OnMouseUp", "OnMouseClick" })
+                        Mouse(grid, handler, MouseButtons.Left, all.X + all.Width / 2, all.Y + all.Height / 2);
+                    Assert.Equal("2", reference(1).Value);
+                    Assert.Equal("Gnd", reference(17).Value);
+
+                    grid.Rows[3].Cells[grid.Columns.Cast<DataGridViewColumn>().First(c => c.HeaderText.StartsWith("Exclude")).Index].Value = true;
+                    using (var answerer = new DataFileTests.Answerer())
+                    {
+                        reference(5).Value = reference(5).Items[3];
+                        Assert.Equal(new[] { "Can't reference channel 5 to an excluded channel" }, answerer.Messages);
+                    }
+                    Assert.Equal("2", reference(5).Value);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("NIDAQ_SIMULATED_DEVICES", null);
+            }
+        }
+
+        [Fact]
+        public void TheReferencingBoxShowsTheSelectedStationsOwnSetting()
+        {
+            ProgramPreferences.BoxCount = 2;
+            DaqMap map = new DaqMap(2);
+            map.SetDevice(0, 0, 0, 0, 4, false);
+            map.SetDevice(1, 0, 1, 0, 4, false);
+            Xml.WriteXml(map, ProgramPreferences.XmlDaqMapFile);
+            try
+            {
+                using (var form = MainWindow.Start())
+                {
+                    ChannelHub.AppSession.ShowConfigurationWindow();
+                    Form manager = ChannelHub.AppSession.ConfigurationWindow;
+                    var tabs = (TabControl)manager.Controls.Find("tabControlChannelManager", true)[0];
+                    var referencing = (CheckBox)manager.Controls.Find("checkBoxAdvancedReferencing", true)[0];
+                    referencing.Checked = true;
+                    tabs.SelectedIndex = 1;
+                    Assert.False(referencing.Checked);
+                    tabs.SelectedIndex = 0;
+                    Assert.True(referencing.Checked);
+                }
+            }
+            finally
+            {
+                ProgramPreferences.BoxCount = 1;
+            }
+        }
+
         [Fact]
         public void DraggingTheThresholdChangesWhichSamplesAreSpikes()
         {

@@ -53,6 +53,25 @@ namespace Tests
 		}
 
 		[Fact]
+		public void UsvModeStoredInThePreferencesIsReadAtTheNextStart()
+		{
+			ProgramPreferences.Initialize();
+			try
+			{
+				// The mode changes the stations, so it is stored now and read at the next start.
+				Assert.True(ProgramPreferences.SetBoolean(ProgramPreferences.PreferenceBoolean.USVmode, true));
+				Assert.False(ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode));
+				ProgramPreferences.LoadPreferences();
+				Assert.True(ProgramPreferences.IsEnabled(ProgramPreferences.PreferenceBoolean.USVmode));
+			}
+			finally
+			{
+				ProgramPreferences.SetBoolean(ProgramPreferences.PreferenceBoolean.USVmode, false);
+				ProgramPreferences.LoadPreferences();
+			}
+		}
+
+		[Fact]
 		public void TimingOffsetsOpenOnTheSelectedStationAgainstTheTimingSource()
 		{
 			ProgramPreferences.Initialize();

@@ -332,12 +332,8 @@ namespace App
             }
             else
             {
-                // Only ever sets the box to checked here. An unchecked device does not clear a
-                // checkbox left checked by a previous tab.
-                if (device.IsUseAdvancedReferencing)
-                {
-                    checkBoxAdvancedReferencing.Checked = true;
-                }
+                // The box shows this tab's device, checked or not.
+                checkBoxAdvancedReferencing.Checked = device.IsUseAdvancedReferencing;
                 checkBoxAdvancedReferencing.Visible = device.DevInfo.isUseSoftwareReferencing;
             }
             PauseUpdateSelectedChannel = false;

@@ -270,8 +270,8 @@ namespace App
 
 						// The copy is limited to one bank, because hardware reference choices only
 						// list the channels of their own bank. Example with 16 channels per bank:
-						// r = 20 gives row_start 16 and row_end 32, clamped to the channel count.
-						int row_i = r / channelMap.GetChannelsPerBank(boxIndex);
+						// channel 20 gives row_start 16 and row_end 32, clamped to the channel count.
+						int row_i = RowToChannel(r) / channelMap.GetChannelsPerBank(boxIndex);
 						int row_start = row_i * channelMap.GetChannelsPerBank(boxIndex);
 						int row_end = Math.Min(row_start + channelMap.GetChannelsPerBank(boxIndex), gridView.ChannelRowCount());
 
@@ -594,11 +594,13 @@ namespace App
 									if (s != null)
 										MessageBox.Show(s);
 
-									var previousItemIndex = selectedReferenceIndices[RowToChannel(e.RowIndex)];
-									if (previousItemIndex >= 0)
+									// The stored reference is a channel; its item lies at its place in the
+									// bank, after Gnd.
+									var storedReference = selectedReferenceIndices[RowToChannel(e.RowIndex)];
+									if (storedReference >= 0)
 									{
 										suppressValueChanged = true;
-										pDataGridViewCell.Value = ((DataGridViewComboBoxCell)pDataGridViewCell).Items[previousItemIndex];
+										pDataGridViewCell.Value = ((DataGridViewComboBoxCell)pDataGridViewCell).Items[storedReference % channelMap.GetChannelsPerBank(boxIndex) + hardwareReferenceItemOffset];
 										suppressValueChanged = false;
 									}
 									gridView.RefreshEdit();
@@ -762,22 +764,22 @@ namespace App
 									n.SetExclude(isChecked);
 									break;
 
-								// The filter cases read the enable and frequency cells from the
-								// clicked row (e.RowIndex), not from row i.
+								// The filter cases read the enable and frequency cells from row i,
+								// so each row sends its own cut frequency.
 								case ChannelColumnKind.UseLowCutFilter: // spikes low cut filter
-									ApplyFilterSetting(e.RowIndex, n, true, true);
+									ApplyFilterSetting(i, n, true, true);
 									break;
 
 								case ChannelColumnKind.UseHighCutFilter: // spikes high cut filter
-									ApplyFilterSetting(e.RowIndex, n, true, false);
+									ApplyFilterSetting(i, n, true, false);
 									break;
 
 								case ChannelColumnKind.UseLowCutFilterLfp: // lfp low cut filter
-									ApplyFilterSetting(e.RowIndex, n, false, true);
+									ApplyFilterSetting(i, n, false, true);
 									break;
 
 								case ChannelColumnKind.UseHighCutFilterLfp: // lfp high cut filter
-									ApplyFilterSetting(e.RowIndex, n, false, false);
+									ApplyFilterSetting(i, n, false, false);
 									break;
 							}
 

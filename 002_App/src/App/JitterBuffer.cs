@@ -301,23 +301,24 @@ namespace App
       {
         return 0;
       }
-      // Near the wrap, lastCounter is moved down by 16384, so a counter of 10 after 16380 gives a
-      // gap of 14.
+      // Near the wrap, the counter is compared as if moved up by 16384, so a counter of 10 after
+      // 16380 gives a gap of 14. lastCounter stays non-negative, so the gap is filled.
+      int unwrappedCounter = counter;
       if (counter < 4096 && lastCounter > 12288)
       {
-        lastCounter -= 16384;
+        unwrappedCounter += 16384;
       }
-      if (lastCounter >= 0 && counter - lastCounter < 0)
+      if (lastCounter >= 0 && unwrappedCounter - lastCounter < 0)
       {
         return 0;
       }
-      if (lastCounter >= 0 && lastCounter > 16000 && counter < 1000)
+      if (lastCounter >= 0 && lastCounter > 16000 && unwrappedCounter < 1000)
       {
         return 0;
       }
       if (lastCounter >= 0)
       {
-        int gap = counter - lastCounter;
+        int gap = unwrappedCounter - lastCounter;
         newFrames += this.FillGap(gap, channel, info, tickScale);
       }
       lastCounter = counter;
@@ -400,11 +401,16 @@ namespace App
     }
 
     /// <summary>
-    /// The ring holds 400 frames. The next slot's info is cleared before the overflow check, and
-    /// the method throws when 400 frames are already pending.
+    /// The ring holds 400 frames, one of them the slot being written. The method throws, before
+    /// the writer moves on, when 399 frames are already pending, since the next slot is then the
+    /// oldest unread one.
     /// </summary>
     private bool AdvanceFrame()
     {
+      if (pendingFrames >= FrameBufferCount - 1)
+      {
+        throw new System.Exception("JAGA data has overflowed metabuffer. CPU is seriously lagging.");
+      }
       frameInfo[writeIndex].IsReady = true;
       writeIndex++;
       writePosition = 0;
@@ -413,10 +419,6 @@ namespace App
         writeIndex = 0;
       }
       frameInfo[writeIndex].Reset();
-      if (pendingFrames >= FrameBufferCount)
-      {
-        throw new System.Exception("JAGA data has overflowed metabuffer. CPU is seriously lagging.");
-      }
       pendingFrames++;
       return true;
     }

@@ -484,10 +484,14 @@ namespace App
         {
             if (File.Exists(path))
             {
-                Process process = new Process();
-                // The /k switch keeps the command window open after takeown and icacls run.
-                process.StartInfo = new ProcessStartInfo("cmd.exe", "/k takeown /f \"" + path + "\" && icacls \"" + path + "\" /grant %username%:F");
-                process.Start();
+                using (Process process = new Process())
+                {
+                    // The /c switch ends the command once takeown and icacls have run, and the
+                    // delete waits for it.
+                    process.StartInfo = new ProcessStartInfo("cmd.exe", "/c takeown /f \"" + path + "\" && icacls \"" + path + "\" /grant %username%:F");
+                    process.Start();
+                    process.WaitForExit();
+                }
                 File.Delete(path);
             }
         }

@@ -64,10 +64,11 @@ namespace ChannelPanels
 		{
 			int oldCount = Panels.Length;
 			this.panelCount = panelCount;
-			// Shrinking only stores the count. Existing panels are never removed, so Panels.Length
-			// can exceed panelCount.
+			// Shrinking stores the count and hides the surplus panels. Existing panels are never
+			// removed, so Panels.Length can exceed panelCount.
 			if (panelCount <= Panels.Length)
 			{
+				ApplyLayout();
 				return;
 			}
 			Array.Resize(ref Panels, panelCount);
@@ -83,6 +84,8 @@ namespace ChannelPanels
 
 		protected override void Dispose(bool disposing)
 		{
+			EventAggregator.ChangedTrackbarSelection -= OnChangedTrackbarSelection;
+			EventAggregator.RefreshVisiblePlotPanels -= OnRefreshVisiblePlotPanels;
 			if (Panels != null)
 			{
 				TPanel[] array = Panels;
@@ -232,15 +235,15 @@ namespace ChannelPanels
 				columnCount = panelCount;
 				break;
 			case LayoutMode.FixedRows:
-				// FixedRows keeps the setting as the column count and derives the row count.
+				// FixedRows keeps the setting as the row count and derives the column count.
 				// FixedColumns below does the reverse. The setting must be positive, or the
 				// divisions fail.
-				rowCount = (int)Math.Ceiling((double)panelCount / (double)fixedRowsSetting);
-				columnCount = fixedRowsSetting;
+				columnCount = (int)Math.Ceiling((double)panelCount / (double)fixedRowsSetting);
+				rowCount = fixedRowsSetting;
 				break;
 			case LayoutMode.FixedColumns:
-				columnCount = (int)Math.Ceiling((double)panelCount / (double)fixedColumnsSetting);
-				rowCount = fixedColumnsSetting;
+				rowCount = (int)Math.Ceiling((double)panelCount / (double)fixedColumnsSetting);
+				columnCount = fixedColumnsSetting;
 				break;
 			}
 			// A negative selection is replaced by 0 before the range is computed, so layout always
@@ -250,9 +253,9 @@ namespace ChannelPanels
 				State.SelectedIndex = 0;
 			}
 			GetVisibleRange(out var first, out var last);
-			// Only the first panelCount panels are laid out. SetPanelCount can lower panelCount
-			// without shrinking Panels, and the extra panels keep their old visibility.
-			for (int i = 0; i < panelCount; i++)
+			// SetPanelCount can lower panelCount without shrinking Panels; the extra panels lie past
+			// the visible range and are hidden.
+			for (int i = 0; i < Panels.Length; i++)
 			{
 				ChannelPanel panel = Panels[i];
 				if (i < first || i >= last)
@@ -294,7 +297,8 @@ namespace ChannelPanels
 				}
 				if (State.ShowGroupOnly)
 				{
-					last = first + State.ChannelsPerGroup;
+					// A final group with fewer channels ends at the last panel.
+					last = Math.Min(first + State.ChannelsPerGroup, panelCount);
 				}
 				else
 				{
