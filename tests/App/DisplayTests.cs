@@ -191,7 +191,8 @@ namespace Tests
 
         /// <summary>
         /// An NI board's hardware references, 16 channels a bank: "All" copies the clicked channel's
-        /// choice to its own bank, and a choice refused (an excluded channel) goes back to the last.
+        /// choice to its own bank, and a choice refused (an excluded channel) goes back to the last
+        /// one, a channel or Gnd.
         /// </summary>
         [Fact]
         public void HardwareReferencesStayInTheirBankAndARefusedOneIsUndone()
@@ -207,6 +208,7 @@ namespace Tests
                     ChannelHub.AppSession.ShowConfigurationWindow();
                     DataGridView grid = ((TabControl)ChannelHub.AppSession.ConfigurationWindow.Controls.Find("tabControlChannelManager", true)[0]).TabPages[0].Controls.OfType<DataGridView>().First();
                     int column = grid.Columns.Cast<DataGridViewColumn>().First(c => c.HeaderText.StartsWith("Hardware")).Index;
+                    int exclude = grid.Columns.Cast<DataGridViewColumn>().First(c => c.HeaderText.StartsWith("Exclude")).Index;
                     Func<int, DataGridViewComboBoxCell> reference = channel => (DataGridViewComboBoxCell)grid.Rows[channel].Cells[column];
 
                     reference(16).Value = reference(16).Items[2];
@@ -216,13 +218,17 @@ namespace Tests
                     Assert.Equal("2", reference(1).Value);
                     Assert.Equal("Gnd", reference(17).Value);
 
-                    grid.Rows[3].Cells[grid.Columns.Cast<DataGridViewColumn>().First(c => c.HeaderText.StartsWith("Exclude")).Index].Value = true;
+                    grid.Rows[3].Cells[exclude].Value = true;
                     using (var answerer = new DataFileTests.Answerer())
                     {
                         reference(5).Value = reference(5).Items[3];
                         Assert.Equal(new[] { "Can't reference channel 5 to an excluded channel" }, answerer.Messages);
                     }
                     Assert.Equal("2", reference(5).Value);
+                    grid.Rows[18].Cells[exclude].Value = true;
+                    using (var answerer = new DataFileTests.Answerer())
+                        reference(20).Value = reference(20).Items[2];
+                    Assert.Equal("Gnd", reference(20).Value);
                 }
             }
             finally

@@ -594,15 +594,12 @@ namespace App
 									if (s != null)
 										MessageBox.Show(s);
 
-									// The stored reference is a channel; its item lies at its place in the
-									// bank, after Gnd.
+									// The stored reference is a channel, or -1 for Gnd (item 0); a channel's
+									// item lies at its place in the bank, after Gnd.
 									var storedReference = selectedReferenceIndices[RowToChannel(e.RowIndex)];
-									if (storedReference >= 0)
-									{
-										suppressValueChanged = true;
-										pDataGridViewCell.Value = ((DataGridViewComboBoxCell)pDataGridViewCell).Items[storedReference % channelMap.GetChannelsPerBank(boxIndex) + hardwareReferenceItemOffset];
-										suppressValueChanged = false;
-									}
+									suppressValueChanged = true;
+									pDataGridViewCell.Value = ((DataGridViewComboBoxCell)pDataGridViewCell).Items[storedReference < 0 ? 0 : storedReference % channelMap.GetChannelsPerBank(boxIndex) + hardwareReferenceItemOffset];
+									suppressValueChanged = false;
 									gridView.RefreshEdit();
 
 									gridView.CommitEdit(DataGridViewDataErrorContexts.Commit);
@@ -1134,6 +1131,8 @@ namespace App
 								DataGridViewComboBoxCell pRowCell = (DataGridViewComboBoxCell)row.Cells[j];
 
 								pRowCell.Items.Add("Gnd");
+								// The row starts on Gnd, which the stored reference holds as -1.
+								selectedReferenceIndices[i] = -1;
 
 								hardwareReferenceItemOffset = pRowCell.Items.Count;
 
