@@ -147,6 +147,20 @@ namespace Tests
         }
 
         [Fact]
+        public void NexFileOfTheNewerFormatIsRefused()
+        {
+            string name = WriteNex();
+            using (var f = new FileStream(name, FileMode.Open))
+                f.Write(BitConverter.GetBytes(0x3558454E), 0, 4);   // "NEX5"
+
+            using (var answerer = new Answerer())
+            {
+                Assert.False(new DataFilesNex(null).ReadDisplayAllHeaders(new ListBox(), new RichTextBox(), name, new FileBase.SelectiveLoadParameters()));
+                Assert.Contains("NEX5", answerer.Messages.Single());
+            }
+        }
+
+        [Fact]
         public void TruncatedNexFileKeepsTheVariablesBeforeTheCut()
         {
             string name = WriteNex();
@@ -165,19 +179,20 @@ namespace Tests
         }
 
         /// <summary>
-        /// A .plx as a recording writes it (spikes of units 0-2 with waveforms, two named events, one
-        /// LFP channel), loaded as the sorter loads it.
+        /// A .plx as a recording writes it (spikes of units 0-2 with waveforms, two named events, LFP
+        /// samples on channel 1 of lfpChannels), loaded as the sorter loads it.
         /// </summary>
-        DataFilesPlexon WriteAndLoadPlx(RichTextBox dataText = null)
+        DataFilesPlexon WriteAndLoadPlx(RichTextBox dataText = null, int lfpChannels = 1)
         {
             string name = Path.Combine(dir, "source.plx");
             var writer = new DataFilesPlexon(null);
             Assert.True(writer.OpenForWriting(name, false, false, DataStructuresBase.FileFormats.PLX));
-            writer.WriteHeader(new DataFilesPlexon.PlxFileHeader(40000, 1, 2, 1, 3, 1, 16, 3000, 3000, 1, 0, 1, "plx", new DateTime(2026, 1, 2, 3, 4, 5)));
+            writer.WriteHeader(new DataFilesPlexon.PlxFileHeader(40000, 1, 2, lfpChannels, 3, 1, 16, 3000, 3000, 1, 0, 1, "plx", new DateTime(2026, 1, 2, 3, 4, 5)));
             writer.WriteSpikeChannelHeader(new DataFilesPlexon.PlxSpikeChanHeader("Wire1", 1, 1, 100, null, 0));
             writer.WriteEventHeader(new DataStructuresBase.EventHeader("Lever", 3));
             writer.WriteEventHeader(new DataStructuresBase.EventHeader("Reward", 4));
-            writer.WriteContinuousChannelHeader(new DataFilesPlexon.PlxContinuousChannelHeader("FP01", 1, 1000, 1, 1));
+            for (int c = lfpChannels; c >= 1; c--)   // the samples below go to the last header's channel, 1
+                writer.WriteContinuousChannelHeader(new DataFilesPlexon.PlxContinuousChannelHeader("FP" + c.ToString("00"), c, 1000, 1, 1));
             writer.SignalHeadersFinished();
             short[] units = { 1, 0, 2, 1 };
             for (int i = 0; i < units.Length; i++)
@@ -267,7 +282,7 @@ namespace Tests
         {
             var dataText = new RichTextBox();
             Assert.NotEqual(IntPtr.Zero, dataText.Handle);
-            DataFilesPlexon plx = WriteAndLoadPlx(dataText);
+            DataFilesPlexon plx = WriteAndLoadPlx(dataText, 65);
             string current = Environment.CurrentDirectory;
             Environment.CurrentDirectory = dir;   // the dialog proposes "<file>_LFP.txt" beside the working directory
             try
@@ -281,7 +296,8 @@ namespace Tests
             }
 
             double voltsPerQuantum = 3000.0 / 1 / 32768;
-            Assert.Equal(new[] { "Channel\tTimestamp\tVoltage", "0\t0\t" + 10 * voltsPerQuantum, "0\t0.001\t" + -20 * voltsPerQuantum, "0\t0.002\t" + 30 * voltsPerQuantum },
+            // Channel 1 is the last of 65 headers: its header index is 64.
+            Assert.Equal(new[] { "Channel\tTimestamp\tVoltage", "64\t0\t" + 10 * voltsPerQuantum, "64\t0.001\t" + -20 * voltsPerQuantum, "64\t0.002\t" + 30 * voltsPerQuantum },
                 File.ReadAllLines(Path.Combine(dir, "source_LFP.txt")));
         }
 

@@ -62,5 +62,37 @@ namespace Tests
             reader.CloseFile();
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void QueuedSpikesFlushedToACsvFileReadBackWithTheirWaveforms()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "plx" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string name = Path.Combine(dir, "session.csv");
+
+            var writer = new DataFilesPlexon(null);
+            Assert.True(writer.OpenForWriting(name, false, true, DataStructuresBase.FileFormats.CSV));
+            writer.WriteHeader(new DataFilesPlexon.PlxFileHeader(40000, 1, 0, 0, 3, 1, 16, 3000, 3000, 1, 0, 1, "test", new DateTime(2026, 1, 2, 3, 4, 5)), new FileBase.SelectiveSaveParameters());
+            writer.WriteSpikeChannelHeader(new DataFilesPlexon.PlxSpikeChanHeader("Spike1", 1, 1, 100, null, 0));
+            writer.SignalHeadersFinished();
+            writer.QueueSpikeVoltages(1, 1, 900, new double[] { 1, 2, 3 }, 3, 1, 1);
+            writer.QueueSpikeVoltages(1, 1, 700, new double[] { 4, 5, 6 }, 3, 2, 1);
+            Assert.True(writer.FlushSpikeQueue());
+            writer.CloseForWriting();
+
+            var reader = new DataFilesCSV(null);
+            using (var answerer = new DataFileTests.Answerer())
+            {
+                Assert.True(reader.ReadDisplayAllHeaders(new ListBox(), new RichTextBox(), name, new FileBase.SelectiveLoadParameters()));
+                Assert.Empty(answerer.Messages);
+            }
+            EphysDataArray.SpikeChannel wire = reader.DataArray.SingleWireArray[0];
+            Assert.Equal(2, wire.NumTotalReadSpikes);
+            Assert.Equal(new long[] { 700, 900 }, wire.Spikes.Take(2).Select(s => s.TimestampTicks));
+            Assert.Equal(new short[] { 2, 1 }, wire.Spikes.Take(2).Select(s => s.SortUnitID));
+            Assert.Equal(new short[] { 1, 2, 3 }, wire.Spikes[1].RawWaveform);
+            reader.CloseFile();
+            Directory.Delete(dir, true);
+        }
     }
 }

@@ -109,9 +109,8 @@ namespace ClassLibraryShared
                     NumPopulationChannels = 0;
                     NumMarkerChannels = 0;
                     NumWaveformChannels = 0;
-                    // Only this magic value leads to parsing of the file and variable headers. The
-                    // other accepted value below skips that block, so NumVars and nexVarArray keep
-                    // their previous values, and all channel counts stay zero.
+                    // Only this magic value (NEX1) leads to parsing of the file and variable
+                    // headers. Any other value, the newer format's (NEX5) included, is refused.
                     if (magic == 827868494) //start of NexFileHeader -------------------------
                     {
                         int version = br.ReadInt32();
@@ -227,9 +226,9 @@ namespace ClassLibraryShared
                             }
                         }
                     }
-                    else if (magic != 894977358)
+                    else
                     {
-                        throw new Exception("Wrong magic number " + magic + " for NEX file");
+                        throw new Exception((magic == 894977358 ? "Unsupported newer format (NEX5)" : "Wrong magic number " + magic) + " for NEX file");
                     }//-end of NexFileHeader -------------------------
 
                     // Fixed acquisition settings are applied for this format whatever the file

@@ -2211,8 +2211,6 @@ namespace ClassLibraryShared
                     DataBlockHeader blockHeader = block.Value;
                     WriteDataBlockHeader(blockHeader);
 
-                    // For CSV, only the block header text is written, with no samples, no newline
-                    // and no count update.
                     if (saveFormat == FileFormats.PLX)
                     { 
                         // Samples are written as 16-bit values, so the file grows by 2 bytes per
@@ -2222,6 +2220,14 @@ namespace ClassLibraryShared
 
                         IncrementHeaderCounts(block.Value);
                         WriteFileSize += blockHeader.NumberOfWordsInWaveform * 2;
+                    }
+                    else if (saveFormat == FileFormats.CSV)
+                    {
+                        // CSV samples follow the block header text on its line, as ExportSpikeDataCSV writes them.
+                        for (int i = 0; i < blockHeader.NumberOfWordsInWaveform; i++)
+                            WriteBinaryString("," + blockHeader.waveformData[i]);
+                        WriteBinaryString("\r\n");
+                        IncrementHeaderCounts(block.Value);
                     }
 
                     block = block.Next;
@@ -3698,7 +3704,7 @@ namespace ClassLibraryShared
                 SaveFileDialog fileDialog = new SaveFileDialog();
                 StringBuilder tmpstr = new StringBuilder("");
                 int burstCount = 0;
-                double[] eventsPerChanArray = new double[64];
+                double[] eventsPerChanArray = new double[ContinuousHeaderArray?.Length ?? 0];
                 int selectedContinuousChannelInd = -1;
                 bool couldNotHandleMultipleSelectedChannels = false;
                 double continuousVoltageMultiplier = 0;
